@@ -113,7 +113,7 @@ namespace Tabs.PersistentHealth.Mod
             panel.anchorMax = new Vector2(0.89f, 0.945f);
             panel.offsetMin = panel.offsetMax = Vector2.zero;
 
-            _back = ui.Button("Back", panel, "<  BACK", Back, font: 16f);
+            _back = ui.Button("Back", panel, "<  BACK", Back, fontSize: 16f);
             FormationUI.Place((RectTransform)_back.transform, 28f, -28f, 122f, 44f);
             TMP_Text title = ui.Text("Title", panel, "FLEE DISTANCE SETTINGS", 28f, TextAlignmentOptions.Left);
             title.rectTransform.anchorMin = new Vector2(0f, 1f); title.rectTransform.anchorMax = Vector2.one;
@@ -129,7 +129,7 @@ namespace Tabs.PersistentHealth.Mod
             {
                 int group = index;
                 Button tab = ui.Button(FleeDistanceParameters.Groups[index], categoryParent, FleeDistanceParameters.Groups[index],
-                    () => ShowCategory(group), font: 16f);
+                    () => ShowCategory(group), fontSize: 16f);
                 RectTransform at = (RectTransform)tab.transform;
                 at.anchorMin = new Vector2(index / 3f, 0f);
                 at.anchorMax = new Vector2((index + 1) / 3f, 1f);
@@ -144,9 +144,9 @@ namespace Tabs.PersistentHealth.Mod
 
             // Input being typed is committed first so the later ShowCategory does not write it
             // into the reset draft.
-            FormationUI.Place((RectTransform)ui.Button("Reset", panel, "RESET", () => { CommitInputs(); SetDraft(_data.Defaults); ShowCategory(_category); }, font: 16f).transform,
+            FormationUI.Place((RectTransform)ui.Button("Reset", panel, "RESET", () => { CommitInputs(); SetDraft(_data.Defaults); ShowCategory(_category); }, fontSize: 16f).transform,
                 28f, 22f, 122f, 44f, Vector2.zero, Vector2.zero);
-            FormationUI.Place((RectTransform)ui.Button("Revert", panel, "REVERT", () => { CommitInputs(); SetDraft(_opening); ShowCategory(_category); }, font: 16f).transform,
+            FormationUI.Place((RectTransform)ui.Button("Revert", panel, "REVERT", () => { CommitInputs(); SetDraft(_opening); ShowCategory(_category); }, fontSize: 16f).transform,
                 162f, 22f, 122f, 44f, Vector2.zero, Vector2.zero);
             _save = ui.Button("SaveMovement", panel, "SAVE MOVEMENT", Save, FormationUI.Accent, 16f);
             FormationUI.Place((RectTransform)_save.transform, -28f, 22f, 212f, 44f, new Vector2(1f, 0f), new Vector2(1f, 0f));

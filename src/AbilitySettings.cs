@@ -12,7 +12,10 @@ namespace Tabs.PersistentHealth.Mod
         public int version = 1;
         public List<WeaponSlotSettings> slots = new List<WeaponSlotSettings>();
 
-        internal bool HasValues => slots?.Any(slot => slot?.HasValues == true) == true;
+        /// <summary>
+        /// A slot holding only a custom name counts, so the name is stored and saved.
+        /// </summary>
+        internal bool HasValues => slots?.Any(slot => slot?.HasValues == true || !string.IsNullOrEmpty(slot?.customName)) == true;
 
         internal UnitAbilitySettings Clone() => new UnitAbilitySettings
         {
@@ -46,7 +49,7 @@ namespace Tabs.PersistentHealth.Mod
     {
         public int version = 1;
         public int[] abilityMods, abilityIds, indices;
-        public string[] keys, texts;
+        public string[] keys, texts, names;
         public float[] numbers;
 
         /// <summary>
@@ -62,6 +65,7 @@ namespace Tabs.PersistentHealth.Mod
             {
                 abilityMods = slots.Select(slot => slot?.weaponMod ?? 0).ToArray(),
                 abilityIds = slots.Select(slot => slot?.weaponId ?? 0).ToArray(),
+                names = slots.Select(slot => slot?.customName ?? "").ToArray(),
                 indices = values.Select(entry => entry.index).ToArray(),
                 keys = values.Select(entry => entry.value.key).ToArray(),
                 numbers = values.Select(entry => entry.value.number).ToArray(),
@@ -80,7 +84,7 @@ namespace Tabs.PersistentHealth.Mod
                 abilityMods.Length > 256 || indices == null ||
                 keys == null || numbers == null) return result;
             for (var i = 0; i < abilityIds.Length; i++)
-                result.slots.Add(new WeaponSlotSettings { weaponMod = abilityMods[i], weaponId = abilityIds[i] });
+                result.slots.Add(new WeaponSlotSettings { weaponMod = abilityMods[i], weaponId = abilityIds[i], customName = names != null && i < names.Length ? names[i] : null });
             // Values beyond the shortest of indices, keys and numbers are skipped. A short texts
             // array only leaves text null.
             var values = Math.Min(indices.Length, Math.Min(keys.Length, numbers.Length));

@@ -262,7 +262,7 @@ namespace Tabs.PersistentHealth.Mod
         }
     }
 
-    [HarmonyPatch(typeof(UnitPlacement.UnitPlacementBrush), nameof(UnitPlacement.UnitPlacementBrush.UnitToSpawn), MethodType.Getter)]
+    [HarmonyPatch(typeof(Landfall.TABS.UnitPlacement.UnitPlacementBrush), nameof(Landfall.TABS.UnitPlacement.UnitPlacementBrush.UnitToSpawn), MethodType.Getter)]
     internal static class SavedPlacementUnitPatch
     {
         static void Postfix(ref UnitBlueprint __result)

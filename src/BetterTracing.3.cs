@@ -33,7 +33,7 @@ namespace Tabs.PersistentHealth.Mod
         /// </summary>
         static bool NeedsScroll(Landfall.TABS.UnitEditor.UnitEditorStatsPageUI page) => page != null && page.GetType() == typeof(Landfall.TABS.UnitEditor.UnitEditorStatsPageUI)
             && page.contentParent != null && page.contentParent.GetComponentsInParent<ScrollRect>(true).Length == 0
-            && !Chainloader.PluginInfos.ContainsKey("modauthor.staycombatfix");
+            && !Chainloader.PluginInfos.ContainsKey("examplemodder.staycombatfix");
         void OnEnable() { Schedule(); }
         /// <summary>
         /// A stopped coroutine leaves _building set, so it is cleared here to let OnEnable schedule
@@ -100,6 +100,11 @@ namespace Tabs.PersistentHealth.Mod
     internal static class StandaloneUnitData
     {
         internal const string JsonKey = "betterTracingUnitStats";
+        /// <summary>
+        /// Cheap pre-check: the key, or a legacy field name that Read converts, appears in the text.
+        /// </summary>
+        internal static bool MayContain(string json) => !string.IsNullOrEmpty(json) && (json.IndexOf("\"" + JsonKey + "\"", StringComparison.Ordinal) >= 0 ||
+            json.IndexOf(".BalanceMultiplier", StringComparison.Ordinal) >= 0 || json.IndexOf("MoreStats.Spawner.", StringComparison.Ordinal) >= 0);
         // Preserve exactly one normalized save/spawn round trip, including a file being loaded before its spawn.
         // Different asynchronous serialized objects must not share this temporary value.
         [ThreadStatic] static StandaloneUnitSettings _snapshot;

@@ -6,6 +6,7 @@ using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
+using Landfall.TABS;
 using UnityEngine;
 
 namespace Tabs.PersistentHealth.Mod
@@ -88,6 +89,24 @@ namespace Tabs.PersistentHealth.Mod
             catch (Exception ex)
             {
                 Logger.LogWarning($"Could not enable movement/targeting stats: {ex.Message}");
+            }
+
+            try
+            {
+                RunicSpellsSpawns.Install(_harmony);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogWarning($"Could not enable Runic Spells spawn hooks: {ex.Message}");
+            }
+
+            try
+            {
+                CalbeTecRuntime.Install(_harmony);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogWarning($"Could not enable CalbeTec unit scaling: {ex.Message}");
             }
 
             // Restore the weapon settings of the user's units once the

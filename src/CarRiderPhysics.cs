@@ -132,11 +132,16 @@ namespace Tabs.PersistentHealth.Mod
         private void OnDestroy() => Release();
     }
 
-    // Bind the rider physics once a unit has mounted.
+    // Bind the rider physics once a unit has mounted: a car's rider gets CarRiderPhysics, a rider
+    // of any other unit its seated collisions.
     [HarmonyPatch(typeof(Mount), "EnterMount")]
     internal static class CarRiderMountedPatch
     {
-        private static void Postfix(Mount __instance) => CarRiderPhysics.Bind(__instance);
+        private static void Postfix(Mount __instance)
+        {
+            CarRiderPhysics.Bind(__instance);
+            SeatedRiderCollision.Bind(__instance);
+        }
     }
 
     // Attach a car rider's seat joint to the car's chassis and track the

@@ -6,7 +6,6 @@ using Landfall.TABS.Memory;
 using Pathfinding;
 using Pathfinding.RVO;
 using Pathfinding.RVO.Sampled;
-using Tabs.PersistentHealth.Mod.ECS;
 using Unity.Entities;
 using Unity.Mathematics;
 using UnityEngine;

@@ -76,7 +76,7 @@ namespace Tabs.PersistentHealth.Mod
             string equipment = JsonUtility.ToJson(payload);
             Member.equipmentJson = equipment;
             Member.abilitiesJson = null;
-            UnitFormationStats.Commit(Member);
+            UnitFormationStats.Commit(Member, null);
             FormationEquipmentData.Invalidate(Member);
             // Re-snapshots after writing. Without this, a second Save would see its own write as
             // an outside change and refuse.

@@ -19,7 +19,7 @@ internal sealed class FormationUI {
     /// </summary>
     internal static Sprite Circle => s_circle ??= Shape(false);
     internal static Sprite Ring => s_ring ??= Shape(true);
-    internal FormationUI(TMP_Text font, Sprite rounded, UISounds sounds) { _font = font; _rounded = rounded; _sounds = sounds; }
+    internal FormationUI(TMP_Text font, Sprite rounded = null, UISounds sounds = null) { _font = font; _rounded = rounded; _sounds = sounds; }
     internal static RectTransform Rect(string name, Transform parent) {
         // The new object takes the parent's layer so cameras and raycasts that filter by layer
         // still see it.
@@ -48,7 +48,7 @@ internal sealed class FormationUI {
         tmp.overflowMode = TextOverflowModes.Ellipsis;
         return tmp;
     }
-    internal Button Button(string name, Transform parent, string label, UnityAction action, Color? color = null, float size = 16) {
+    internal Button Button(string name, Transform parent, string label, UnityAction action, Color? color = null, float fontSize = 16) {
         var image = Panel(name, parent, color ?? Inset);
         var button = image.gameObject.AddComponent<Button>();
         button.targetGraphic = image;
@@ -60,7 +60,7 @@ internal sealed class FormationUI {
         colors.pressedColor = new Color(0.72f, 0.72f, 0.80f); colors.disabledColor = new Color(0.45f, 0.45f, 0.45f, 0.6f);
         colors.fadeDuration = 0.1f; button.colors = colors;
         button.onClick.AddListener(action);
-        var caption = Text("Label", image.transform, label, size, TextAlignmentOptions.Center) ;
+        var caption = Text("Label", image.transform, label, fontSize, TextAlignmentOptions.Center) ;
         // An 8 unit inset on each side keeps an ellipsised caption clear of the rounded edges.
         Stretch(caption.rectTransform, new Vector2(8f, 0f), new Vector2(-8f, 0f));
         if (_sounds != null) {
@@ -173,6 +173,8 @@ internal sealed class FormationUI {
         rect.anchoredPosition = new Vector2(x, y);
         rect.sizeDelta = new Vector2(width, height);
     }
+    internal static void Place(Transform rect, float x, float y, float width, float height,
+        Vector2? anchor = null, Vector2? pivot = null) => Place((RectTransform)rect, x, y, width, height, anchor, pivot);
     internal static void Stretch(RectTransform rect, Vector2 min = default, Vector2 max = default) {
         rect.anchorMin = Vector2.zero; rect.anchorMax = Vector2.one; rect.offsetMin = min; rect.offsetMax = max;
     }

@@ -6,7 +6,6 @@ using Landfall.TABS.AI.Components;
 using Landfall.TABS.UnitEditor;
 using Landfall.TABS.VisualAssets.Particles;
 using Landfall.TABS.VisualAssets.Particles.Specific;
-using Tabs.PersistentHealth.Mod.Formation;
 using TMPro;
 using Unity.Entities;
 using UnityEngine;

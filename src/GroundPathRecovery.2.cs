@@ -185,7 +185,7 @@ namespace Tabs.PersistentHealth.Mod
                 float stride = direction < 8 ? _wideStride : 1f;
                 Vector3 destination = node.Point + new Vector3(X[index] * _cellSize * stride, 0f, Z[index] * _cellSize * stride);
                 float originDx = destination.x - _origin.x, originDz = destination.z - _origin.z;
-                Vector3 supported;
+                Vector3 supported = default;
                 // The limit is tested before the step query, so targets outside the radius never
                 // call the query.
                 bool passable = originDx * originDx + originDz * originDz <= _limit * _limit && _step(node.Point, destination, out supported) && TracingGeometry.IsFinite(supported);

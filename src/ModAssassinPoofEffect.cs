@@ -284,7 +284,7 @@ namespace Tabs.PersistentHealth.Mod
                 return false;
             }
 
-            int ownTeam = m_unit.Team;
+            Team ownTeam = m_unit.Team;
             List<Unit> enemyTargets = UnityEngine.Object.FindObjectsOfType<Unit>()
                 .Where(delegate(Unit candidate)
                 {

@@ -125,7 +125,7 @@ namespace Tabs.PersistentHealth.Mod
         {
             // DestroyImmediate is used because the object is activated in the same call. A
             // deferred Destroy would still let the stripped components wake first.
-            foreach (Component component in visual.GetComponentsInChildren<Component>(true)) if (component != null && !IsVisualComponent(component.GetType())) UnityEngine.Object.DestroyImmediate(component);
+            foreach (UnityEngine.Component component in visual.GetComponentsInChildren<UnityEngine.Component>(true)) if (component != null && !IsVisualComponent(component.GetType())) UnityEngine.Object.DestroyImmediate(component);
         }
 
         /// <summary>

@@ -51,14 +51,19 @@ namespace Tabs.PersistentHealth.Mod
             return true;
         }
 
-        internal bool Swap(int first, int second)
+        internal bool CanSwap(int first, int second)
         {
             if (first == second || first < 0 || second < 0 || first >= Body.Slots.Length ||
                 second >= Body.Slots.Length)
                 return false;
             // Both units must be allowed in the other's slot, so a swap cannot place a rider where
             // it would be refused on assign.
-            if (!Allowed(Draft.Resolve(first), second) || !Allowed(Draft.Resolve(second), first))
+            return Allowed(Draft.Resolve(first), second) && Allowed(Draft.Resolve(second), first);
+        }
+
+        internal bool Swap(int first, int second)
+        {
+            if (!CanSwap(first, second))
                 return false;
             Draft.Swap(first, second);
             return true;

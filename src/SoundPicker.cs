@@ -225,7 +225,7 @@ internal sealed class UnitWeaponSoundPicker : MonoBehaviour
         // path gets a fixed label.
         choice.Category = path.Length == 0 ? "Disable the weapon sound" : path.Split('/')[0];choice.Owner = this;choice.Source = source;
         choice.tags.Add(new CharacterItem.Tag(CharacterItem.TagType.Faction,faction));
-        var entity = new DatabaseEntity(Workshop.WorkshopContentType.Weapon){Name = WeaponSoundNames.Display(path)};
+        var entity = new DatabaseEntity(Landfall.TABS.Workshop.WorkshopContentType.Weapon){Name = WeaponSoundNames.Display(path)};
         entity.SetSpriteIcon(Speaker());
         // The entity is written through reflection so the grid shows this name and the speaker
         // icon.

@@ -393,11 +393,32 @@ namespace Tabs.PersistentHealth.Mod
     internal static class UnitBaseCatalog
     {
         /// <summary>
+        /// The bases of units that come from mods (neither stock nor made by the player).
+        /// </summary>
+        internal static IEnumerable<GameObject> UsedByModUnits(this IEnumerable<UnitBlueprint> units)
+        {
+            return (units ?? Enumerable.Empty<UnitBlueprint>())
+                .Where(unit => unit != null && !unit.IsCustomUnit && unit.Entity != null && unit.Entity.GUID.m_modID != -1 && unit.UnitBase != null)
+                .Select(unit => unit.UnitBase).Distinct();
+        }
+
+        /// <summary>
+        /// Keeps the stock bases and the mod bases that a mod unit uses, once each. Without
+        /// reserved, the bases of every mod unit in the database are used.
+        /// </summary>
+        internal static IEnumerable<GameObject> Offered(this IEnumerable<GameObject> candidates, IEnumerable<GameObject> reserved = null)
+        {
+            var kept = new HashSet<GameObject>(reserved ?? DM.ContentDatabase.Instance().GetAllUnitBlueprints().UsedByModUnits());
+            return (candidates ?? Enumerable.Empty<GameObject>())
+                .Where(item => item != null && (UnitRiderCatalog.Id(item).m_modID == -1 || kept.Contains(item))).Distinct();
+        }
+
+        /// <summary>
         /// Returns the offered objects that are not already present, either as the same object or
         /// by a nonzero id. Offered items with id 0 are excluded, and duplicates among the offered
         /// items are kept only once.
         /// </summary>
-        internal static GameObject[] Missing(IEnumerable<GameObject> existing, IEnumerable<GameObject> offered)
+        internal static GameObject[] Missing(this IEnumerable<GameObject> existing, IEnumerable<GameObject> offered)
         {
             var objectIds = new HashSet<GameObject>();
             var assetIds = new HashSet<DatabaseID>();

@@ -76,6 +76,7 @@ internal static class UnitWeaponCatalog
         Add<Weapon>(WeaponCategory.Combat, nameof(Weapon.randomCooldown), "Random cooldown", "Vary attack timing instead of using a fixed interval.");
         Add<Weapon>(WeaponCategory.Combat, nameof(Weapon.startOnCooldown), "Start on cooldown", "Wait for the first cooldown before attacking.");
         Add<Weapon>(WeaponCategory.Combat, nameof(Weapon.m_weaponTargetType), "Valid targets", "Enemies only, or allies as well.");
+        Add<Weapon>(WeaponCategory.Combat, nameof(Weapon.auto), "Automatic attack", "Use this weapon's native automatic attack behavior.");
         Add<RangeWeapon>(WeaponCategory.Combat, nameof(RangeWeapon.possessionAimingMode), "Possession aiming", "How this weapon aims while you possess its unit.");
         Add<RangeWeapon>(WeaponCategory.Firing, nameof(RangeWeapon.spread), "Shot spread", "Lower values produce a tighter shot pattern.", 0);
         Add<RangeWeapon>(WeaponCategory.Firing, nameof(RangeWeapon.projectileSpeedSpread), "Speed variation", "Random variation in projectile launch speed.", 0);
@@ -99,6 +100,7 @@ internal static class UnitWeaponCatalog
         Add<RangeWeapon>(WeaponCategory.Firing, nameof(RangeWeapon.shootRecoil), "Weapon recoil", "Kick applied to the weapon when firing.");
         Add<RangeWeapon>(WeaponCategory.Firing, nameof(RangeWeapon.torsoRecoil), "Body recoil", "Kick applied to the unit when firing.");
         Add<RangeWeapon>(WeaponCategory.Firing, nameof(RangeWeapon.spawnPosition), "Shot origin", "Fire from the muzzle, target, ground, or own torso.");
+        Add<RangeWeapon>(WeaponCategory.Firing, nameof(RangeWeapon.spawnRotation), "Shot direction", "Direction used to spawn this weapon's projectiles.");
         Add<RangeWeapon>(WeaponCategory.Firing, nameof(RangeWeapon.characterForwardOffset), "Forward firing offset", "Move the shot origin along the unit's facing direction.");
         Add<RangeWeapon>(WeaponCategory.Firing, nameof(RangeWeapon.clampRange), "Maximum effect distance", "Maximum reach of this shot's target-based effect, such as a beam or lightning.", 0);
         Add<RangeWeapon>(WeaponCategory.Firing, nameof(RangeWeapon.fallTime), "Falling shot time", "Seconds a unit spawned by this weapon stays in its falling state.", 0);
@@ -183,6 +185,8 @@ internal static class UnitWeaponCatalog
         Add<BlockMove>(WeaponCategory.Combat, nameof(BlockMove.reflect), "Reflect projectiles", "Reflect blocked projectiles.");
         Add<BlockMove>(WeaponCategory.Combat, nameof(BlockMove.destoryProjectile), "Destroy blocked projectiles", "Destroy projectiles instead of leaving them active.");
         Add<BlockMove>(WeaponCategory.Combat, nameof(BlockMove.goodReflectChance), "Reflection chance", "Native chance of a successful reflection.", 0, 1);
+        Add<BlockMove>(WeaponCategory.Combat, nameof(BlockMove.timeBetweenMeleeBlocks), "Melee block cooldown", "Minimum interval between melee blocks.", 0);
+        Add<BlockMove>(WeaponCategory.Combat, nameof(BlockMove.blockFriendlyProjectiles), "Block friendly shots", "Allow this block to intercept allied projectiles.");
         Add<BlockMove>(WeaponCategory.Combat, nameof(BlockMove.switchTeam), "Convert reflected shots", "Change reflected projectiles to the blocking unit's team.");
         Add<Armor>(WeaponCategory.Combat, nameof(Armor.projectileHitForceMultiplier), "Shield impact multiplier", "Scale projectile knockback on this armored surface.", 0);
         Add<Holdable>(WeaponCategory.Handling, nameof(Holdable.ignoreDissarm), "Resist disarming", "Keep the weapon when disarm effects are applied.");
@@ -273,7 +277,7 @@ internal static class UnitWeaponCatalog
     /// yields no weapon rows and no projectile rows.
     /// </summary>
     internal static List<WeaponParameter> Build(GameObject? weapon,
-        GameObject? projectile, bool includeDefaultProjectile = true)
+        GameObject? projectile = null, bool includeDefaultProjectile = true)
     {
         if (includeDefaultProjectile)
             projectile = WeaponShotAssets.Resolve(weapon, projectile);
@@ -384,7 +388,7 @@ internal static class UnitWeaponCatalog
     /// assistance, volley size and lift. When references is true, it then recurses into referenced
     /// assets.
     /// </summary>
-    internal static List<WeaponParameter> Scan(GameObject? root, string prefix, int depth,
+    internal static List<WeaponParameter> Scan(GameObject? root, string prefix, int depth = 0,
         bool references = true)
     {
         var result = new List<WeaponParameter>();

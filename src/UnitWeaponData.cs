@@ -17,6 +17,7 @@ namespace Tabs.PersistentHealth.Mod
     public sealed class WeaponSlotSettings
     {
         public int weaponMod; public int weaponId; public int projectileMod; public int projectileId;
+        public string customName;
         public System.Collections.Generic.List<WeaponSettingValue> values = new System.Collections.Generic.List<WeaponSettingValue>();
         internal bool HasValues => values?.Count > 0;
         /// <summary>
@@ -24,12 +25,12 @@ namespace Tabs.PersistentHealth.Mod
         /// dropped, and for a duplicate key only the last entry is kept. For example, keys a=1,
         /// a=2, b=NaN become a=2.
         /// </summary>
-        internal WeaponSlotSettings Clone() => new WeaponSlotSettings { weaponMod = weaponMod, weaponId = weaponId, projectileMod = projectileMod, projectileId = projectileId, values = ((values ?? new System.Collections.Generic.List<WeaponSettingValue>()).Where(value => value != null && !string.IsNullOrEmpty(value.key) && FormationMember.Finite(value.number)).GroupBy(value => value.key).Select(group => group.Last().Clone())).ToList() };
+        internal WeaponSlotSettings Clone() => new WeaponSlotSettings { weaponMod = weaponMod, weaponId = weaponId, projectileMod = projectileMod, projectileId = projectileId, customName = customName, values = ((values ?? new System.Collections.Generic.List<WeaponSettingValue>()).Where(value => value != null && !string.IsNullOrEmpty(value.key) && FormationMember.Finite(value.number)).GroupBy(value => value.key).Select(group => group.Last().Clone())).ToList() };
         internal bool Matches(DatabaseID weapon) => weapon == new DatabaseID(weaponMod, weaponId);
         internal bool MatchesProjectile(DatabaseID projectile) => projectile == new DatabaseID(projectileMod, projectileId);
         internal bool SameValues(WeaponSlotSettings other)
         {
-            if (other == null || weaponMod != other.weaponMod || weaponId != other.weaponId || projectileMod != other.projectileMod || projectileId != other.projectileId) return false;
+            if (other == null || weaponMod != other.weaponMod || weaponId != other.weaponId || projectileMod != other.projectileMod || projectileId != other.projectileId || (customName ?? "") != (other.customName ?? "")) return false;
             var a = Clone().values;
             var b = other.Clone().values;
             // Values are compared as sets by key, after normalizing, so their order does not
@@ -43,7 +44,10 @@ namespace Tabs.PersistentHealth.Mod
         public int version = 1;
         public WeaponSlotSettings right;
         public WeaponSlotSettings left;
-        internal bool HasValues => (right?.HasValues ?? false) || (left?.HasValues ?? false);
+        /// <summary>
+        /// A slot holding only a custom name counts, so the name is stored and saved.
+        /// </summary>
+        internal bool HasValues => (right?.HasValues ?? false) || (left?.HasValues ?? false) || !string.IsNullOrEmpty(right?.customName) || !string.IsNullOrEmpty(left?.customName);
         internal UnitWeaponSettings Clone() => new UnitWeaponSettings { right = right?.Clone(), left = left?.Clone() };
     }
     [Serializable]
@@ -58,6 +62,7 @@ namespace Tabs.PersistentHealth.Mod
         public string[] keys;
         public string[] texts;
         public float[] numbers;
+        public string[] names;
         internal static SerializedUnitWeapons From(UnitWeaponSettings data)
         {
             var slots = new[] { data.right?.Clone(), data.left?.Clone() };
@@ -67,16 +72,16 @@ namespace Tabs.PersistentHealth.Mod
             var values = slots.SelectMany((slot, hand) => (slot?.values ?? new System.Collections.Generic.List<WeaponSettingValue>()).Select(value => new { hand, value })).ToArray();
             // The per-hand id arrays always have length 2, with zeros for a missing slot. Restore
             // rejects the payload unless all four arrays have that length.
-            return new SerializedUnitWeapons { weaponMods = slots.Select(slot => slot?.weaponMod ?? 0).ToArray(), weaponIds = slots.Select(slot => slot?.weaponId ?? 0).ToArray(), projectileMods = slots.Select(slot => slot?.projectileMod ?? 0).ToArray(), projectileIds = slots.Select(slot => slot?.projectileId ?? 0).ToArray(), hands = values.Select(entry => entry.hand).ToArray(), keys = values.Select(entry => entry.value.key).ToArray(), texts = values.Select(entry => entry.value.text ?? "").ToArray(), numbers = values.Select(entry => entry.value.number).ToArray() };
+            return new SerializedUnitWeapons { weaponMods = slots.Select(slot => slot?.weaponMod ?? 0).ToArray(), weaponIds = slots.Select(slot => slot?.weaponId ?? 0).ToArray(), projectileMods = slots.Select(slot => slot?.projectileMod ?? 0).ToArray(), projectileIds = slots.Select(slot => slot?.projectileId ?? 0).ToArray(), names = slots.Select(slot => slot?.customName ?? "").ToArray(), hands = values.Select(entry => entry.hand).ToArray(), keys = values.Select(entry => entry.value.key).ToArray(), texts = values.Select(entry => entry.value.text ?? "").ToArray(), numbers = values.Select(entry => entry.value.number).ToArray() };
         }
         internal UnitWeaponSettings Restore()
         {
             var result = new UnitWeaponSettings();
-            // A malformed payload yields empty settings rather than an exception. The texts array
-            // is optional.
+            // A malformed payload yields empty settings rather than an exception. The texts and
+            // names arrays are optional.
             if (weaponMods?.Length != 2 || weaponIds?.Length != 2 || projectileMods?.Length != 2 || projectileIds?.Length != 2 || hands == null || keys == null || numbers == null) return result;
             var slots = new WeaponSlotSettings[2];
-            for (var i = 0; i < 2; i++) slots[i] = new WeaponSlotSettings { weaponMod = weaponMods[i], weaponId = weaponIds[i], projectileMod = projectileMods[i], projectileId = projectileIds[i] };
+            for (var i = 0; i < 2; i++) slots[i] = new WeaponSlotSettings { weaponMod = weaponMods[i], weaponId = weaponIds[i], projectileMod = projectileMods[i], projectileId = projectileIds[i], customName = names?.Length == 2 ? names[i] : null };
             // If the parallel arrays differ in length, only the common prefix is read. Entries
             // with a hand outside 0 or 1 are skipped.
             var count = Math.Min(hands.Length, Math.Min(keys.Length, numbers.Length));

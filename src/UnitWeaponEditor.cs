@@ -831,7 +831,7 @@ namespace Tabs.PersistentHealth.Mod {
         private static string Format(WeaponParameter parameter, WeaponSettingValue value) {
             if (parameter.UnitChoice) {
                 DatabaseID unit = SpawnerAbilitySettings.DecodeUnit(value.text);
-                if (unit.m_ID == 0) return "NONE  Â·  CHOOSE UNIT";
+                if (unit.m_ID == 0) return "NONE  ·  CHOOSE UNIT";
                 var blueprint = DM.ContentDatabase.Instance()?.GetUnitBlueprint(unit);
                 return blueprint == null ? "Missing unit (" + value.text + ")" : UnitFormationEditor.UnitName(blueprint);
             }
@@ -1022,7 +1022,7 @@ namespace Tabs.PersistentHealth.Mod {
         private void UpdateStatus() {
             _status.text = _ability && _parameters.Count == 0
                 ? "This ability has no supported numeric settings. Its normal behavior is preserved."
-                : (_ability ? "ABILITY " + (_abilityIndex + 1) : (_right ? "RIGHT" : "LEFT") + " WEAPON") + "  Â·  " +
+                : (_ability ? "ABILITY " + (_abilityIndex + 1) : (_right ? "RIGHT" : "LEFT") + " WEAPON") + "  ·  " +
                     _draft.values.Count(value => value.key != "a:spawner/unit" || !string.IsNullOrEmpty(value.text)) + " CUSTOM SETTINGS";
         }
 
@@ -1056,7 +1056,7 @@ namespace Tabs.PersistentHealth.Mod {
             LayoutFooter();
             _scroll.ResizePages();
             int page = _scroll.CurrentPage;
-            _pageNumber.text = "PAGE " + (page + 1) + " / " + _pageCount + "   Â·   DRAG OR SCROLL LEFT / RIGHT";
+            _pageNumber.text = "PAGE " + (page + 1) + " / " + _pageCount + "   ·   DRAG OR SCROLL LEFT / RIGHT";
             _previous.interactable = page > 0; _next.interactable = page < _pageCount - 1;
         }
     }

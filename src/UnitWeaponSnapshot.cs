@@ -55,14 +55,16 @@ namespace Tabs.PersistentHealth.Mod {
   /// Describes one editable weapon value with its limits and how it is read and written.
   /// </summary>
   internal sealed class WeaponParameter {
-    internal string Key, Label, Hint;
+    internal string Key, Label, Hint, Member;
+    internal Component Owner;
+    internal Explosion PercentageOwner;
     internal WeaponCategory Category;
     internal WeaponValueKind Kind;
     internal bool Integer;
     internal float Min = float.MinValue, Max = float.MaxValue, Step = 0.1f;
     internal string[] Choices, LinkedKeys;
-    internal bool Sound, InlineSoundPitch, UnitChoice;
-    internal string SoundPitchKey;
+    internal bool Sound, InlineSoundPitch, InlineSoundControl, UnitChoice;
+    internal string SoundPitchKey, SoundVolumeKey;
     internal Func<float> Read;
     internal Action<float> Write;
     internal Func<string> ReadText;

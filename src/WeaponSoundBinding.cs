@@ -13,6 +13,8 @@ internal static class WeaponSoundBinding
 {
     internal const float MinimumPitch = 0.1f;
     internal const float MaximumPitch = 3.0f;
+    internal const float MinimumVolume = 0.0f;
+    internal const float MaximumVolume = 10.0f;
     private static readonly Dictionary<Type, FieldInfo> Fields = new Dictionary<Type, FieldInfo>();
 
     private static FieldInfo Field(Component owner)
@@ -41,6 +43,21 @@ internal static class WeaponSoundBinding
         var data = field?.GetValue(owner) as AudioPathData;
         if (data != null)
             field.SetValue(owner, new AudioPathData(data.Category, data.Effect, pitch, data.EffectVolume));
+    }
+
+    internal static float Volume(Component owner)
+    {
+        return Field(owner)?.GetValue(owner) is AudioPathData data ? data.EffectVolume : 1.0f;
+    }
+
+    internal static void SetVolume(Component owner, float volume)
+    {
+        // Volume outside 0 to 10, or not finite, is ignored.
+        if (!FormationMember.Finite(volume) || volume < MinimumVolume || volume > MaximumVolume) return;
+        var field = Field(owner);
+        var data = field?.GetValue(owner) as AudioPathData;
+        if (data != null)
+            field.SetValue(owner, new AudioPathData(data.Category, data.Effect, data.EffectPitch, volume));
     }
 
     internal static void SetSound(Component owner, Action<string> write, string sound)

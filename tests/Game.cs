@@ -1,0 +1,44 @@
+// Starts the plug-ins once per test run, by the same path as the example: the game's content
+// database and settings handler, the loader's chainloader over the built mod assembly, frames.
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using Landfall.TABS.Workshop;
+using Landfall.TABS;
+using Tabs.PersistentHealth.Mod;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tabs.PersistentHealth.Mod.Tests
+{
+    internal static class Game
+    {
+        internal static readonly string Folder = Path.Combine(Path.GetTempPath(), "better-tracing-tests-" + Guid.NewGuid().ToString("N"));
+        internal static GlobalSettingsHandler Settings;
+        private static bool s_started;
+
+        internal static void Start()
+        {
+            if (s_started) return;
+            s_started = true;
+            Paths.ConfigPath = Path.Combine(Folder, "config");
+            CustomContentFilePaths.Root = Path.Combine(Folder, "CustomContent");
+            var ability = new GameObject("Stock ability");
+            ability.AddComponent<SpecialAbility>();
+            DM.ContentDatabase.Instance().LandfallContentDatabase.AddCombatMove(ability);
+            Settings = new GameObject("Settings").AddComponent<GlobalSettingsHandler>();
+            ServiceLocator.Register(Settings);
+            Chainloader.LoadPlugins(typeof(BetterTracingPlugin).Assembly);
+            EngineLoop.Run(10);
+        }
+    }
+
+    /// <summary>Every test class derives from this, so the plug-ins are running before each test.</summary>
+    public abstract class GameTest
+    {
+        protected GameTest() => Game.Start();
+    }
+}
