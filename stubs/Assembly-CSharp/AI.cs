@@ -23,8 +23,8 @@ namespace Landfall.TABS.AI
     {
         public bool IsPossessed;
         public bool IsRemotelyControlled;
-        public float turnSpeed = 100f;
         private Unit m_unit;
+        private float m_turnSpeed = 100f;
         private GameObjectEntity m_entity;
         private float m_movementSpeed;
         private TargetData m_attackTarget;
@@ -60,7 +60,7 @@ namespace Landfall.TABS.AI
             }
             if (unit.unitBlueprint != null)
             {
-                turnSpeed = unit.unitBlueprint.turnSpeed;
+                m_turnSpeed = unit.unitBlueprint.turnSpeed;
             }
             manager.AddComponentData(entity, TargetData.Null);
             manager.AddComponentData(entity, new HasTargetTag { Target = Entity.Null });
@@ -155,8 +155,8 @@ namespace Landfall.TABS.AI
         }
 
         /// <summary>
-        /// Turns the unit's facing toward the direction, by turnSpeed times the unit's turn multiplier
-        /// degrees per second, or at once when forced.
+        /// Turns the unit's facing toward the direction, by the blueprint's turn speed times the unit's
+        /// turn multiplier in degrees per second, or at once when forced.
         /// </summary>
         public void SetLookDirection(Vector3 localDirection, bool forceSet = false)
         {
@@ -176,7 +176,7 @@ namespace Landfall.TABS.AI
                 unit.Input.SetRotation(wanted);
                 return;
             }
-            float maxDegrees = turnSpeed * unit.turnSpeedMultiplier * Time.deltaTime;
+            float maxDegrees = m_turnSpeed * unit.turnSpeedMultiplier * Time.deltaTime;
             unit.Input.SetRotation(Quaternion.RotateTowards(unit.Input.Direction.rotation, wanted, maxDegrees));
         }
 

@@ -17,7 +17,7 @@ namespace Landfall.TABS.AI.Systems
     {
         private readonly Dictionary<Entity, Unit> m_units = new Dictionary<Entity, Unit>();
 
-        public void AddUnit(Entity entity, Unit unit)
+        internal void AddUnit(Entity entity, Unit unit)
         {
             m_units[entity] = unit;
         }
@@ -31,7 +31,7 @@ namespace Landfall.TABS.AI.Systems
 
         public List<Unit> GetTeamUnits(Team team) => m_units.Values.Where(unit => unit != null && unit.Team == team).ToList();
 
-        public IEnumerable<KeyValuePair<Entity, Unit>> GetEntities() =>
+        internal IEnumerable<KeyValuePair<Entity, Unit>> GetEntities() =>
             m_units.Where(pair => pair.Value != null && EntityManager.Exists(pair.Key)).ToList();
 
         public DataHandler GetDataHandler(Entity entity) => m_units.TryGetValue(entity, out Unit unit) && unit != null ? unit.data : null;

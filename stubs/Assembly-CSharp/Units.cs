@@ -23,7 +23,7 @@ namespace Landfall.TABS
         public bool isUnitCopy;
         public bool IsRider;
         public bool IsRemotelyControlled;
-        public bool IsFrozen;
+        internal bool IsFrozen;
         public float thickness;
         public float turnSpeedMultiplier = 1f;
         public float m_AttackDistance;
@@ -322,9 +322,10 @@ public class RotationHandler : MonoBehaviour
         Vector3 wanted = data.input.Direction.forward;
         facing.y = 0f;
         wanted.y = 0f;
-        float angle = Vector3.SignedAngle(facing, wanted, Vector3.up);
+        // Signed angle in radians about the up axis, positive turning right.
+        float angle = -Mathf.Atan2(facing.x * wanted.z - facing.z * wanted.x, Vector3.Dot(facing, wanted));
         Vector3 spin = data.mainRig.angularVelocity;
-        spin.y = angle * Mathf.Deg2Rad * rotationForce * rotationMultiplier * data.muscleControl * 0.01f;
+        spin.y = angle * rotationForce * rotationMultiplier * data.muscleControl * 0.01f;
         data.mainRig.angularVelocity = spin;
     }
 }
