@@ -18,6 +18,8 @@ namespace Tabs.PersistentHealth.Mod.Tests
     {
         internal static readonly string Folder = Path.Combine(Path.GetTempPath(), "better-tracing-tests-" + Guid.NewGuid().ToString("N"));
         internal static GlobalSettingsHandler Settings;
+        /// <summary>The plug-ins' log up to the end of the start.</summary>
+        internal static string[] StartLog;
         private static bool s_started;
 
         internal static void Start()
@@ -33,6 +35,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             ServiceLocator.Register(Settings);
             Chainloader.LoadPlugins(typeof(BetterTracingPlugin).Assembly);
             EngineLoop.Run(10);
+            StartLog = BepInEx.Logging.ManualLogSource.Lines;
         }
     }
 

@@ -54,8 +54,8 @@ namespace Tabs.PersistentHealth.Mod.Tests
         {
             int classes = typeof(BetterTracingPlugin).Assembly.GetTypes()
                 .Count(type => type.GetCustomAttributes(typeof(HarmonyPatch), true).Any());
-            Assert.Contains(BepInEx.Logging.ManualLogSource.Lines, line => line.Contains($"Better Tracing loaded ({classes} patch classes)"));
-            Assert.DoesNotContain(BepInEx.Logging.ManualLogSource.Lines, line => line.Contains("Could not"));
+            Assert.Contains(Game.StartLog, line => line.Contains($"Better Tracing loaded ({classes} patch classes)"));
+            Assert.DoesNotContain(Game.StartLog, line => line.Contains("Could not"));
         }
     }
 }
