@@ -1,0 +1,128 @@
+// Helpers for the Creator stats tests: unit bodies in the content database, a unit editor with its
+// screen, the mod's buttons and stat cells found by name, the unit saved to its file and read back
+// as the game reads it, and spawned units. Dispose removes all of it again.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using DM;
+using Landfall.TABS;
+using Landfall.TABS.AI;
+using Landfall.TABS.UnitEditor;
+using Landfall.TABS.Workshop;
+using UnityEngine;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
+
+namespace Tabs.PersistentHealth.Mod.Tests
+{
+    internal sealed class CreatorKit : IDisposable
+    {
+        private static readonly FieldInfo BaseTable = typeof(LandfallContentDatabase).GetField("m_unitBases", BindingFlags.Instance | BindingFlags.NonPublic);
+        private readonly List<Object> _objects = new List<Object>();
+        private readonly List<DatabaseID> _bases = new List<DatabaseID>();
+        private readonly List<DatabaseID> _units = new List<DatabaseID>();
+        internal static ContentDatabase Database => ContentDatabase.Instance();
+        internal UnitEditorManager Manager;
+        /// <summary>The text of the unit file last written by SaveAndLoad.</summary>
+        internal string Json;
+
+        internal T Track<T>(T item) where T : Object { _objects.Add(item); return item; }
+
+        /// <summary>A body prefab: a Unit with a database id, its AI and its data; registered as a base unless told not to.</summary>
+        internal GameObject Body(string name, int id, int mod = -1, bool register = true)
+        {
+            var body = Track(new GameObject(name));
+            body.AddComponent<DataHandler>();
+            body.AddComponent<Unit>().Entity = new DatabaseEntity(WorkshopContentType.Unit) { GUID = new DatabaseID(mod, id), Name = name };
+            body.AddComponent<UnitAPI>();
+            if (register)
+            {
+                Database.LandfallContentDatabase.AddUnitBase(body);
+                _bases.Add(new DatabaseID(mod, id));
+            }
+            return body;
+        }
+
+        internal UnitBlueprint Blueprint(GameObject body, string name = null)
+        {
+            var blueprint = Track(ScriptableObject.CreateInstance<UnitBlueprint>());
+            blueprint.name = blueprint.Entity.Name = name ?? body.name;
+            blueprint.UnitBase = body;
+            return blueprint;
+        }
+
+        /// <summary>An editor whose base choices are the given bodies, with its screen on a 1920 x 1080 canvas, on the unit page.</summary>
+        internal UnitEditorManager Editor(params GameObject[] bodies)
+        {
+            var root = Track(new GameObject("Editor"));
+            root.SetActive(false);
+            Manager = root.AddComponent<UnitEditorManager>();
+            Manager.UnitBases = bodies.Select(body => new UnitEditorManager.UnitBaseWrapper { UnitBaseBlueprint = Blueprint(body), BaseDisplayName = body.name }).ToArray();
+            root.SetActive(true);
+            var canvas = (RectTransform)Manager.UIManager.GetComponentInChildren<Canvas>(true).transform;
+            canvas.anchorMin = canvas.anchorMax = new Vector2(.5f, .5f);
+            canvas.sizeDelta = new Vector2(1920f, 1080f);
+            EngineLoop.Run(3);
+            return Manager;
+        }
+
+        internal static Button Button(Component root, string name) =>
+            root.GetComponentsInChildren<Button>(true).Last(button => button.gameObject.activeInHierarchy
+                && (button.name == name || button.GetComponentInChildren<TMPro.TMP_Text>(true)?.text == name));
+
+        internal static void Click(Component root, string name)
+        {
+            Button(root, name).onClick.Invoke();
+            EngineLoop.Run(1);
+        }
+
+        internal static UnitEditorStatCell Cell(Component root, string stat) =>
+            root.GetComponentsInChildren<UnitEditorStatCell>().Single(cell => cell.m_NameText.LocaleID == stat);
+
+        /// <summary>Types the text into the stat's field and ends the edit, as the player does.</summary>
+        internal static void Type(Component root, string stat, string text) => Cell(root, stat).m_InputField.onEndEdit.Invoke(text);
+
+        /// <summary>Saves the edited unit under the name among the user's units; returns its file.</summary>
+        internal string Save(string name)
+        {
+            Manager.UIManager.SetUnitName(name);
+            Manager.SaveUnit();
+            var id = Manager.GetCurrentID();
+            _units.Add(id);
+            return Database.UserContentDatabase.GetUnitBlueprint(id).FilePath;
+        }
+
+        /// <summary>Reads a unit file back as the game loads user units.</summary>
+        internal UnitBlueprint Load(string path)
+        {
+            Json = File.ReadAllText(path);
+            var data = (SerializedUnitBlueprint)JsonUtility.FromJson(Json, typeof(SerializedUnitBlueprint));
+            return Track(UnitBlueprint.DeserializedUnit(data, Database.AssetLoader, Database.LandfallContentDatabase));
+        }
+
+        /// <summary>Spawns the unit for battle and starts its AI.</summary>
+        internal Unit Spawn(UnitBlueprint blueprint, Team team = Team.Red)
+        {
+            var objects = blueprint.Spawn(Vector3.zero, Quaternion.identity, team, out Unit unit);
+            foreach (var item in objects) Track(item);
+            unit.GetComponent<UnitAPI>().InitializeECSUnit();
+            return unit;
+        }
+
+        public void Dispose()
+        {
+            for (var index = _objects.Count - 1; index >= 0; index--)
+                if (_objects[index] != null) Object.DestroyImmediate(_objects[index]);
+            var bases = (Dictionary<DatabaseID, GameObject>)BaseTable.GetValue(Database.LandfallContentDatabase);
+            foreach (var id in _bases) bases.Remove(id);
+            foreach (var id in _units)
+            {
+                var path = Database.UserContentDatabase.GetUnitBlueprint(id)?.FilePath;
+                Database.UserContentDatabase.RemoveUnitBlueprint(id);
+                if (path != null && File.Exists(path)) File.Delete(path);
+            }
+        }
+    }
+}
