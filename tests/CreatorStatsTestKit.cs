@@ -64,6 +64,8 @@ namespace Tabs.PersistentHealth.Mod.Tests
             var canvas = (RectTransform)Manager.UIManager.GetComponentInChildren<Canvas>(true).transform;
             canvas.anchorMin = canvas.anchorMax = new Vector2(.5f, .5f);
             canvas.sizeDelta = new Vector2(1920f, 1080f);
+            // A new unit on the first body, with its preview, as the creator opens.
+            Manager.ClearUnit();
             EngineLoop.Run(3);
             return Manager;
         }
@@ -77,6 +79,11 @@ namespace Tabs.PersistentHealth.Mod.Tests
             Button(root, name).onClick.Invoke();
             EngineLoop.Run(1);
         }
+
+        /// <summary>The number field of the mod's row whose name text reads so.</summary>
+        internal static TMPro.TMP_InputField Field(Component root, string name) =>
+            root.GetComponentsInChildren<TMPro.TMP_Text>().Single(text => text.name == "Name" && text.text == name)
+                .transform.parent.GetComponentInChildren<TMPro.TMP_InputField>();
 
         internal static UnitEditorStatCell Cell(Component root, string stat) =>
             root.GetComponentsInChildren<UnitEditorStatCell>().Single(cell => cell.m_NameText.LocaleID == stat);

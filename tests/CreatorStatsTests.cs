@@ -97,5 +97,68 @@ namespace Tabs.PersistentHealth.Mod.Tests
             Assert.Equal(new[] { 0f, 1f, 1f, 1.5f, 3f, 100f }, Enumerable.Range(6, 6)
                 .Select(id => manager.GetStatValue((UnitEditorManager.StatsWrapper.UnitStat)id)));
         }
+    
+
+        // Job 20: BASE STATS lists the body's tunable fields; SAVE BASE keeps them with the unit and the spawned body uses them.
+        [Fact]
+        public void Job20_BaseStatsPageSavesFieldsThatTheSpawnedBodyUses()
+        {
+            using var kit = new CreatorKit();
+            var body = kit.Body("Job20 body", 2000001);
+            var legs = new GameObject("Legs");
+            legs.transform.SetParent(body.transform, false);
+            legs.AddComponent<MovementHandler>();
+            legs.AddComponent<Balance>();
+            var manager = kit.Editor(body);
+            CreatorKit.Click(manager.UIManager, "BASE STATS");
+            var page = UnitBaseEditor.Of(manager).Dialog;
+            CreatorKit.Field(page, "MOVEMENT FORCE").onEndEdit.Invoke("2.5");
+            CreatorKit.Field(page, "BALANCE FORCE").onEndEdit.Invoke("strong");
+            CreatorKit.Click(page, "SaveBase");
+            Assert.Contains(page.GetComponentsInChildren<TMPro.TMP_Text>(), text => text.text == "Correct the highlighted stat values before saving.");
+            CreatorKit.Field(page, "BALANCE FORCE").onEndEdit.Invoke("3");
+            CreatorKit.Click(page, "SaveBase");
+            CreatorKit.Click(page, "Back");
+            Assert.Null(UnitBaseEditor.Of(manager).Dialog);
+
+            var unit = kit.Spawn(kit.Load(kit.Save("Job20 unit")));
+            Assert.Contains("\"betterTracingBase\"", kit.Json);
+            Assert.Equal(2.5f, unit.GetComponentInChildren<MovementHandler>().multiplier);
+            Assert.Equal(3f, unit.GetComponentInChildren<Balance>().forceMultiplier);
+            Assert.Equal(1f, legs.GetComponent<MovementHandler>().multiplier);
+        }
+
+        // Job 21: BASE COLORS recolours each body part by hex, live on the preview; saved, the spawned body wears them.
+        [Fact]
+        public void Job21_BaseColorsRecolourPartsOnThePreviewAndInBattle()
+        {
+            using var kit = new CreatorKit();
+            var body = kit.Body("Job21 body", 2100001);
+            foreach (var part in new[] { "Head", "Torso" })
+            {
+                var child = new GameObject(part);
+                child.transform.SetParent(body.transform, false);
+                child.AddComponent<MeshRenderer>().sharedMaterial = kit.Track(new Material(Shader.Find("Standard")) { name = "MAT_" + part, color = Color.white });
+            }
+            var manager = kit.Editor(body);
+            CreatorKit.Click(manager.UIManager, "BASE COLORS");
+            var page = UnitBaseEditor.Of(manager).Dialog;
+            var hex = page.GetComponentsInChildren<TMPro.TMP_InputField>().Single(field => field.name == "HexColor");
+            CreatorKit.Click(page, "BodyPart0");
+            hex.onEndEdit.Invoke("#FF0000");
+            CreatorKit.Click(page, "BodyPart1");
+            hex.onEndEdit.Invoke("blue"); // not six hex digits: ignored
+            Assert.Contains(page.GetComponentsInChildren<TMPro.TMP_Text>(), text => text.text == "Use a six-digit hex color, such as FF6633.");
+            hex.onEndEdit.Invoke("0000FF");
+            EngineLoop.Run(1);
+            var preview = UnitBaseEditor.Of(manager).PreviewRoot.GetComponentsInChildren<MeshRenderer>();
+            Assert.Equal(new[] { Color.red, Color.blue }, preview.Select(renderer => renderer.sharedMaterial.color));
+            CreatorKit.Click(page, "SaveBase");
+            CreatorKit.Click(page, "Back");
+
+            var unit = kit.Spawn(kit.Load(kit.Save("Job21 unit")), Team.Blue);
+            Assert.Equal(new[] { Color.red, Color.blue }, unit.GetComponentsInChildren<MeshRenderer>().Select(renderer => renderer.sharedMaterial.color));
+            Assert.Equal(Color.white, body.GetComponentInChildren<MeshRenderer>().sharedMaterial.color);
+        }
     }
 }
