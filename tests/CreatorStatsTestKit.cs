@@ -20,6 +20,8 @@ namespace Tabs.PersistentHealth.Mod.Tests
     internal sealed class CreatorKit : IDisposable
     {
         private static readonly FieldInfo BaseTable = typeof(LandfallContentDatabase).GetField("m_unitBases", BindingFlags.Instance | BindingFlags.NonPublic);
+        private static readonly FieldInfo UnitTable = typeof(LandfallContentDatabase).GetField("m_unitBlueprints", BindingFlags.Instance | BindingFlags.NonPublic);
+        private readonly List<DatabaseID> _stockUnits = new List<DatabaseID>();
         private readonly List<Object> _objects = new List<Object>();
         private readonly List<DatabaseID> _bases = new List<DatabaseID>();
         private readonly List<DatabaseID> _units = new List<DatabaseID>();
@@ -48,9 +50,19 @@ namespace Tabs.PersistentHealth.Mod.Tests
         internal UnitBlueprint Blueprint(GameObject body, string name = null)
         {
             var blueprint = Track(ScriptableObject.CreateInstance<UnitBlueprint>());
-            blueprint.name = blueprint.Entity.Name = name ?? body.name;
+            blueprint.name = blueprint.Entity.Name = name ?? body?.name ?? "Unit";
             blueprint.UnitBase = body;
             return blueprint;
+        }
+
+        /// <summary>A unit of the game (or of a mod, by its mod id) on the body, in the content database.</summary>
+        internal UnitBlueprint StockUnit(GameObject body, string name, int id, int mod = -1)
+        {
+            var unit = Blueprint(body, name);
+            unit.Entity.GUID = new DatabaseID(mod, id);
+            Database.LandfallContentDatabase.AddUnitBlueprint(unit);
+            _stockUnits.Add(unit.Entity.GUID);
+            return unit;
         }
 
         /// <summary>An editor whose base choices are the given bodies, with its screen on a 1920 x 1080 canvas, on the unit page.</summary>
@@ -124,12 +136,59 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 if (_objects[index] != null) Object.DestroyImmediate(_objects[index]);
             var bases = (Dictionary<DatabaseID, GameObject>)BaseTable.GetValue(Database.LandfallContentDatabase);
             foreach (var id in _bases) bases.Remove(id);
+            var units = (Dictionary<DatabaseID, UnitBlueprint>)UnitTable.GetValue(Database.LandfallContentDatabase);
+            foreach (var id in _stockUnits) units.Remove(id);
             foreach (var id in _units)
             {
                 var path = Database.UserContentDatabase.GetUnitBlueprint(id)?.FilePath;
                 Database.UserContentDatabase.RemoveUnitBlueprint(id);
                 if (path != null && File.Exists(path)) File.Delete(path);
             }
+        }
+    }
+
+    /// <summary>A component of this assembly that ModComponentSpecs records describe while it lives.</summary>
+    public class SpecProbe : MonoBehaviour
+    {
+        public float hitInterval = 1f, hitChance = .5f, blastDamage = 10f, spawnCount = 3f, reach = 2f, big = 500f;
+        public bool armed;
+        public int shots = 2;
+        public string title = "x";
+    }
+
+    public sealed class DerivedSpecProbe : SpecProbe
+    {
+        public float extra = 1f;
+    }
+
+    /// <summary>Registers records for the probe types (assembly "tests") and removes them again.</summary>
+    internal sealed class SpecProbes : IDisposable
+    {
+        private static readonly FieldInfo Specs = typeof(ModComponentSpecs).GetField("Specs", BindingFlags.Static | BindingFlags.NonPublic);
+        private static readonly FieldInfo ByType = typeof(ModComponentSpecs).GetField("ByType", BindingFlags.Static | BindingFlags.NonPublic);
+        internal readonly DerivedSpecProbe Probe;
+
+        internal SpecProbes()
+        {
+            ModComponentSpecs.AddSpec("tests", "Tabs.PersistentHealth.Mod.Tests.DerivedSpecProbe", "extra", "Extra", "", WeaponCategory.Handling);
+            ModComponentSpecs.AddFields("tests", "SpecProbe", WeaponCategory.Effects, ("hitInterval", "Hit interval"), ("hitChance", "Hit chance"),
+                ("blastDamage", "Blast damage"), ("spawnCount", "Spawn count"), ("reach", "Reach distance"));
+            ModComponentSpecs.AddSpec("tests", "SpecProbe", "armed", "Armed", "", WeaponCategory.Combat, 0f, 50f);
+            ModComponentSpecs.AddSpec("tests", "SpecProbe", "shots", "Shots", "", WeaponCategory.Projectiles, 0f, 10f, .5f);
+            ModComponentSpecs.AddSpec("tests", "SpecProbe", "title", "Title", "", WeaponCategory.Combat);
+            ModComponentSpecs.AddSpec("tests", "SpecProbe", "missing", "Missing", "", WeaponCategory.Combat);
+            ModComponentSpecs.AddSpec("tests", "SpecProbe", "big", "Big", "", WeaponCategory.Combat, 0f, 100f);
+            Probe = new GameObject("Spec probe").AddComponent<DerivedSpecProbe>();
+        }
+
+        public void Dispose()
+        {
+            Object.DestroyImmediate(Probe.gameObject);
+            var specs = (System.Collections.IList)Specs.GetValue(null);
+            for (var index = specs.Count - 1; index >= 0; index--)
+                if ((string)specs[index].GetType().GetField("Assembly", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(specs[index]) == "tests") specs.RemoveAt(index);
+            var byType = (System.Collections.IDictionary)ByType.GetValue(null);
+            byType.Remove(typeof(DerivedSpecProbe));
         }
     }
 }
