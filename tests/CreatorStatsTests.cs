@@ -5,6 +5,8 @@ using System.Linq;
 using Landfall.TABS;
 using Landfall.TABS.AI;
 using Landfall.TABS.AI.Components;
+using Landfall.TABS.AI.Components.Modifiers;
+using Landfall.TABS.AI.Components.Tags;
 using Landfall.TABS.UnitEditor;
 using UnityEngine;
 using Unity.Entities;
@@ -46,7 +48,6 @@ namespace Tabs.PersistentHealth.Mod.Tests
             unit.api.SetAttackTarget(new TargetData { DistanceToTarget = 4f }, true);
             Assert.Equal(4f, unit.data.distanceToTarget);
         }
-    
 
         // Job 18: the "Melee distance" movement type, saved by name and held at 1.2 m in battle.
         [Fact]
@@ -69,7 +70,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             Assert.IsType<MeleeDistanceMovement>(blueprint.MovementComponents.Single());
             var unit = kit.Spawn(blueprint);
             var entity = unit.GetComponent<GameObjectEntity>();
-            Assert.True(entity.EntityManager.HasComponent<Landfall.TABS.AI.Components.Modifiers.KeepPreferredDistance>(entity.Entity));
+            Assert.True(entity.EntityManager.HasComponent<KeepPreferredDistance>(entity.Entity));
             Assert.Equal(1.2f, entity.EntityManager.GetComponentData<AiRange>(entity.Entity).PreferredRange);
             Assert.Equal(1.2f, unit.api.GetPrefferedRange());
             Assert.IsType<MeleeDistanceMovement>(blueprint.MovementComponents.Single());
@@ -99,7 +100,6 @@ namespace Tabs.PersistentHealth.Mod.Tests
             Assert.Equal(new[] { 0f, 1f, 1f, 1.5f, 3f, 100f }, Enumerable.Range(6, 6)
                 .Select(id => manager.GetStatValue((UnitEditorManager.StatsWrapper.UnitStat)id)));
         }
-    
 
         // Job 20: BASE STATS lists the body's tunable fields; SAVE BASE keeps them with the unit and the spawned body uses them.
         [Fact]
@@ -107,8 +107,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
         {
             using var kit = new CreatorKit();
             var body = kit.Body("Job20 body", 2000001);
-            var legs = new GameObject("Legs");
-            legs.transform.SetParent(body.transform, false);
+            var legs = Child(body, "Legs");
             legs.AddComponent<MovementHandler>();
             legs.AddComponent<Balance>();
             var manager = kit.Editor(body);
@@ -137,11 +136,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             using var kit = new CreatorKit();
             var body = kit.Body("Job21 body", 2100001);
             foreach (var part in new[] { "Head", "Torso" })
-            {
-                var child = new GameObject(part);
-                child.transform.SetParent(body.transform, false);
-                child.AddComponent<MeshRenderer>().sharedMaterial = kit.Track(new Material(Shader.Find("Standard")) { name = "MAT_" + part, color = Color.white });
-            }
+                Child(body, part).AddComponent<MeshRenderer>().sharedMaterial = kit.Track(new Material(Shader.Find("Standard")) { name = "MAT_" + part, color = Color.white });
             var manager = kit.Editor(body);
             CreatorKit.Click(manager.UIManager, "BASE COLORS");
             var page = UnitBaseEditor.Of(manager).Dialog;
@@ -162,7 +157,6 @@ namespace Tabs.PersistentHealth.Mod.Tests
             Assert.Equal(new[] { Color.red, Color.blue }, unit.GetComponentsInChildren<MeshRenderer>().Select(renderer => renderer.sharedMaterial.color));
             Assert.Equal(Color.white, body.GetComponentInChildren<MeshRenderer>().sharedMaterial.color);
         }
-    
 
         // Job 22: the base picker adds the stock bodies and the bodies mod units use, once each, in a scrolling grid.
         [Fact]
@@ -206,7 +200,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             knight.health = 300f;
             knight.rangeMultiplier = 2f;
             knight.VoicePitch = -3f; // no usable pitch: the copy speaks at 1
-            knight.MovementComponents = new System.Collections.Generic.List<Landfall.TABS.AI.Components.Modifiers.IMovementComponent> { new Landfall.TABS.AI.Components.Modifiers.NeverStopRunning() };
+            knight.MovementComponents = new List<IMovementComponent> { new NeverStopRunning() };
             kit.StockUnit(null, "Job23 Bodiless", 2300003); // no body: not offered
             var manager = kit.Editor(kit.Body("Job23 own body", 2300004));
             CreatorKit.Click(manager.UIManager, "Defaults");
@@ -224,11 +218,10 @@ namespace Tabs.PersistentHealth.Mod.Tests
             var saved = kit.Load(kit.Save("Job23 copy"));
             Assert.Equal(350f, saved.health);
             Assert.Equal(2f, saved.rangeMultiplier);
-            Assert.IsType<Landfall.TABS.AI.Components.Modifiers.NeverStopRunning>(saved.MovementComponents.Single());
+            Assert.IsType<NeverStopRunning>(saved.MovementComponents.Single());
             Assert.Contains("\"betterTracingDefaults\":{\"sourceMod\":-1,\"sourceUnit\":2300002", kit.Json);
             Assert.Equal(300f, knight.health);
         }
-    
 
         // ----- Job 17 rules -----
 
@@ -302,7 +295,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             var parameters = BehaviourCatalog.Parameters(Circle, false, circle);
             Assert.Equal(1000f, parameters.Single(parameter => parameter.Id == 6).Default);
             Assert.DoesNotContain(parameters, parameter => parameter.Id == 7);
-            var nearest = new Landfall.TABS.AI.Components.Tags.FindNearestFriendTargeting { PrioritizeMount = true };
+            var nearest = new FindNearestFriendTargeting { PrioritizeMount = true };
             Assert.Equal(1f, BehaviourCatalog.Parameters(BehaviourCatalog.Nearest, true, nearest).Single(parameter => parameter.Id == 28).Default);
         }
 
@@ -387,7 +380,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
         public void MeleeDistanceRules_AttackRangeAndHolding()
         {
             Assert.True(MeleeDistanceRules.IsMarker(default(MeleeDistanceMovement)));
-            Assert.False(MeleeDistanceRules.IsMarker(default(Landfall.TABS.AI.Components.Modifiers.KeepPreferredDistance)));
+            Assert.False(MeleeDistanceRules.IsMarker(default(KeepPreferredDistance)));
             Assert.False(MeleeDistanceRules.IsMarker(null));
             Assert.Equal(2.5f, MeleeDistanceRules.AttackRange(-1f, 2.5f, null));
             Assert.Equal(.1f, MeleeDistanceRules.AttackRange(float.NaN, null, float.NaN));
@@ -406,7 +399,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             var current = typeof(MeleeDistanceMovement).AssemblyQualifiedName;
             Assert.Equal(current, ExtraStatsCompatibility.MovementTypeName(" Tabs.PersistentHealth.Mod.MeleeDistanceMovement , MoreStats, Version=1.0.0.0"));
             Assert.Equal("Tabs.PersistentHealth.Mod.MeleeDistanceMovement", ExtraStatsCompatibility.MovementTypeName("Tabs.PersistentHealth.Mod.MeleeDistanceMovement"));
-            var stock = typeof(Landfall.TABS.AI.Components.Modifiers.KeepPreferredDistance).AssemblyQualifiedName;
+            var stock = typeof(KeepPreferredDistance).AssemblyQualifiedName;
             Assert.Equal(stock, ExtraStatsCompatibility.MovementTypeName(stock));
             Assert.Equal(" ", ExtraStatsCompatibility.MovementTypeName(" "));
             Assert.Null(ExtraStatsCompatibility.MovementTypeName(null));
@@ -704,11 +697,11 @@ namespace Tabs.PersistentHealth.Mod.Tests
         [Fact]
         public void UnitDefaultsControls_IndexOfMatchesByType()
         {
-            var choices = new List<Landfall.TABS.AI.Components.Modifiers.IMovementComponent> { null,
-                new Landfall.TABS.AI.Components.Modifiers.KeepPreferredDistance(), new Landfall.TABS.AI.Components.Modifiers.NeverStopRunning(),
-                new Landfall.TABS.AI.Components.Modifiers.NeverStopRunning() };
-            Assert.Equal(2, UnitDefaultsControls.IndexOf(choices, new Landfall.TABS.AI.Components.Modifiers.NeverStopRunning()));
-            Assert.Equal(-1, UnitDefaultsControls.IndexOf(choices, new Landfall.TABS.AI.Components.Modifiers.FleeDistance()));
+            var choices = new List<IMovementComponent> { null,
+                new KeepPreferredDistance(), new NeverStopRunning(),
+                new NeverStopRunning() };
+            Assert.Equal(2, UnitDefaultsControls.IndexOf(choices, new NeverStopRunning()));
+            Assert.Equal(-1, UnitDefaultsControls.IndexOf(choices, new FleeDistance()));
             Assert.Equal(-1, UnitDefaultsControls.IndexOf(choices, null));
         }
     }
