@@ -56,7 +56,7 @@ internal sealed class UnitBaseColorWheel
         centerRect.anchorMax = Vector2.one * .64f;
         centerRect.offsetMin = centerRect.offsetMax = Vector2.zero;
         _back.gameObject.AddComponent<BaseColorWheelCenter>();
-        var centerText = _back.GetComponentInChildren<TMP_Text>(true);
+        var centerText = _back.GetComponentInChildren<TMP_Text>();
         centerText.enableWordWrapping = true;
         centerText.enableAutoSizing = true;
         centerText.fontSizeMin = 10;
@@ -223,7 +223,7 @@ internal sealed class UnitBaseColorWheel
         // sector buttons.
         _back.transform.SetAsLastSibling();
         _back.interactable = _path.Count > 0;
-        _back.GetComponentInChildren<TMP_Text>(true).text = _path.Count > 0 ? "<\nBACK" : "COLORS";
+        _back.GetComponentInChildren<TMP_Text>().text = _path.Count > 0 ? "<\nBACK" : "COLORS";
         // Left and right wrap around the ring, and up and down go to the centre until Connect
         // overrides them.
         for (int i = 0; i < _buttons.Count; i++)

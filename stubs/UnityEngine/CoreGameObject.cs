@@ -127,7 +127,9 @@ namespace UnityEngine
 
         static void Collect(GameObject go, bool includeInactive, List<Component> result)
         {
-            if (go.m_Destroyed || !includeInactive && !go.activeInHierarchy) return;
+            // Only the searched object and those below it count: a hierarchy that is being built
+            // under an inactive parent still finds its own active parts.
+            if (go.m_Destroyed || !includeInactive && !go.activeSelf) return;
             result.AddRange(go.m_Components.Where(c => !c.m_Destroyed));
             foreach (Transform child in go.m_Transform.m_Children.ToArray()) Collect(child.gameObject, includeInactive, result);
         }
