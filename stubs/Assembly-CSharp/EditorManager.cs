@@ -429,6 +429,8 @@ namespace Landfall.TABS.UnitEditor
             }
             UIManager?.UpdateStatUI();
             UIManager?.UpdateItemCounts();
+            // A unit loaded while another waits for it is a sub unit: the page shows Back instead of Exit.
+            UIManager?.UnitPage?.Setup(isSubUnitTo != null);
             RespawnUnit();
         }
 
@@ -552,8 +554,8 @@ namespace Landfall.TABS.UnitEditor
             {
                 sub.UnitBase = Body?.UnitBase;
             }
-            LoadUnit(sub);
             isSubUnitTo = parent;
+            LoadUnit(sub);
             loadedUnit = sub;
         }
 

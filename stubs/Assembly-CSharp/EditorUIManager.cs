@@ -357,6 +357,15 @@ namespace Landfall.TABS.UnitEditor
                 Row("VoiceSelect", baseContent, "VOICE"),
                 riderRow);
             unitPage.riderButton = riderRow.correspondingButton;
+            // The rider row's content: its title, the rider's portrait and name, Edit (the rider as a unit of
+            // its own) and Remove.
+            RectTransform rider = Rect("ContentCheat", riderRow.transform);
+            Add<Image>("BG", rider);
+            Text("Title", rider, "RIDER");
+            Add<Image>("UnitButton", rider);
+            ui.riderName = Label("Name", rider, "");
+            Button("Edit", rider, "EDIT UNIT").onClick.AddListener(() => ui.unitEditorManager?.LoadRiderSubUnit());
+            Button("Remove", rider, "REMOVE").onClick.AddListener(() => ui.unitEditorManager?.SetRider(null));
             basePage.Init(ui);
 
             UnitEditorStatsPageUI stats = Page<UnitEditorStatsPageUI>("StatsTab", page);
@@ -408,7 +417,6 @@ namespace Landfall.TABS.UnitEditor
             unitPage.exitButton = Button("ExitButton", page, "EXIT").gameObject;
             unitPage.bundleName = Label("VoiceName", basePage.contentParent, "");
             unitPage.SetLabels(Label("MovementName", basePage.contentParent, ""), Label("TargetingName", basePage.contentParent, ""));
-            ui.riderName = Label("RiderName", basePage.contentParent, "");
             ui.unitNameField = Input("UnitName", page);
             ui.unitDescriptionField = Input("UnitDescription", page);
             ui.unitIcon = Add<RawImage>("UnitIcon", page);

@@ -213,7 +213,7 @@ namespace UnityEngine.EventSystems
 
     public class StandaloneInputModule : BaseInputModule { }
 
-    /// <summary>Holds the selection and sends select/deselect events. There is no screen, so raycasts find nothing.</summary>
+    /// <summary>Holds the selection, sends select/deselect events and asks the raycasters what lies under a pointer.</summary>
     public class EventSystem : UIBehaviour
     {
         internal override bool needsRect { get { return false; } }
@@ -260,9 +260,14 @@ namespace UnityEngine.EventSystems
             _selecting = false;
         }
 
+        /// <summary>What every active raycaster finds under the pointer, the topmost first.</summary>
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
         {
             raycastResults.Clear();
+            foreach (var raycaster in FindObjectsOfType<BaseRaycaster>())
+                if (raycaster.isActiveAndEnabled) raycaster.Raycast(eventData, raycastResults);
+            raycastResults.Sort((a, b) => a.sortingOrder != b.sortingOrder
+                ? b.sortingOrder.CompareTo(a.sortingOrder) : b.depth.CompareTo(a.depth));
         }
 
         public bool IsPointerOverGameObject()

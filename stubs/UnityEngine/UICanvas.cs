@@ -92,7 +92,7 @@ namespace UnityEngine.EventSystems
     {
         public virtual Camera eventCamera { get { return null; } }
 
-        /// <summary>There is no screen: nothing is hit.</summary>
+        /// <summary>A raycaster that knows no objects hits nothing.</summary>
         public virtual void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList) { }
     }
 }
@@ -111,5 +111,28 @@ namespace UnityEngine.UI
 
         public bool ignoreReversedGraphics { get; set; } = true;
         public BlockingObjects blockingObjects { get; set; }
+
+        /// <summary>
+        /// The graphics of this canvas (not of a canvas nested in it) that take the screen point; a graphic later
+        /// in the hierarchy lies above the earlier ones and gets the greater depth.
+        /// </summary>
+        public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
+        {
+            var canvas = GetComponent<Canvas>();
+            if (canvas == null) return;
+            var graphics = canvas.GetComponentsInChildren<Graphic>();
+            for (var depth = 0; depth < graphics.Length; depth++)
+            {
+                var graphic = graphics[depth];
+                if (graphic.canvas != canvas || !graphic.Raycast(eventData.position, eventCamera)) continue;
+                resultAppendList.Add(new RaycastResult
+                {
+                    gameObject = graphic.gameObject,
+                    depth = depth,
+                    sortingOrder = canvas.sortingOrder,
+                    screenPosition = eventData.position
+                });
+            }
+        }
     }
 }

@@ -170,10 +170,29 @@ namespace UnityEngine.UI
 
         public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { }
 
+        /// <summary>
+        /// True when the point lies in the rectangle and every raycast filter on the way up to the canvas lets it
+        /// through; a CanvasGroup that ignores its parent groups ends the check of the groups above it.
+        /// </summary>
         public virtual bool Raycast(Vector2 sp, Camera eventCamera)
         {
-            return isActiveAndEnabled && raycastTarget
-                && RectTransformUtility.RectangleContainsScreenPoint(rectTransform, sp, eventCamera);
+            if (!isActiveAndEnabled || !raycastTarget
+                || !RectTransformUtility.RectangleContainsScreenPoint(rectTransform, sp, eventCamera)) return false;
+            var groups = true;
+            for (var t = transform; t != null; t = t.parent)
+            {
+                foreach (var filter in t.GetComponents<ICanvasRaycastFilter>())
+                {
+                    if (filter is CanvasGroup group)
+                    {
+                        if (!groups || !group.enabled) continue;
+                        if (group.ignoreParentGroups) groups = false;
+                    }
+                    if (!filter.IsRaycastLocationValid(sp, eventCamera)) return false;
+                }
+                if (t.GetComponent<Canvas>() != null) break;
+            }
+            return true;
         }
 
         protected override void OnEnable()

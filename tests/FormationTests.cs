@@ -1,0 +1,118 @@
+// Jobs 24-29 (riders and formations) and their share of the persistence hub, tested through the
+// unit editor's stand-in, unit spawning, costs and unit files; then the rules those jobs rest on.
+using System;
+using System.IO;
+using System.Linq;
+using DM;
+using Landfall.TABS;
+using Landfall.TABS.UnitEditor;
+using TMPro;
+using UnityEngine;
+using Xunit;
+using static Landfall.TABS.MountPos.MountType;
+
+namespace Tabs.PersistentHealth.Mod.Tests
+{
+    public sealed class FormationTests : GameTest
+    {
+        private static string[] RiderNames(Transform overlay) =>
+            overlay.GetComponentsInChildren<TMP_Text>().Where(text => text.name == "RiderName").Select(text => text.text).ToArray();
+
+        // Job 24: MULTI RIDER lists each seat; riders chosen for two seats and swapped by a drag are
+        // saved with the unit and ride along when it spawns.
+        [Fact]
+        public void Job24_MultiRiderSeatsAreChosenSwappedAndSpawned()
+        {
+            using var world = new FormationWorld();
+            var horse = world.Body("Horse", Sit, Hold);
+            var human = world.Body("Human");
+            world.Unit("Archer", human);
+            world.Unit("Knight", human);
+            var manager = world.Editor(horse, human);
+            Assert.Equal("MULTI RIDER\n0 / 2", Ui.Label(Ui.Button(manager, "MULTI RIDER")));
+            Ui.Click(manager, "MULTI RIDER");
+            var overlay = Ui.Find(manager.UIManager, "MultiRiderOverlay");
+            Assert.Equal(new[] { "EMPTY  ·  SIT", "EMPTY  ·  CARRY" }, RiderNames(overlay));
+            foreach (var (slot, unit) in new[] { (0, "Archer"), (1, "Knight") })
+            {
+                Ui.ClickNamed(overlay, "Slot" + slot);
+                Ui.Click(overlay, "CHOOSE UNIT");
+                Ui.Pick(manager, unit);
+            }
+            Assert.Equal(new[] { "Archer  ·  SIT", "Knight  ·  CARRY" }, RiderNames(overlay));
+            // A drop beside the seats changes nothing; a drop on the other seat swaps the riders.
+            Ui.Drag(Ui.Find(overlay, "FixedSlot0"), new Vector3(5000f, 5000f, 0f));
+            Assert.Equal(new[] { "Archer  ·  SIT", "Knight  ·  CARRY" }, RiderNames(overlay));
+            Ui.Drag(Ui.Find(overlay, "FixedSlot0"), Ui.Find(overlay, "FixedSlot1").position);
+            Assert.Equal(new[] { "Knight  ·  SIT", "Archer  ·  CARRY" }, RiderNames(overlay));
+            Ui.Click(overlay, "SAVE RIDERS");
+            EngineLoop.Run(1);
+            Assert.Equal("MULTI RIDER\n2 / 2", Ui.Label(Ui.Button(manager, "MULTI RIDER")));
+
+            var spawned = world.Spawn(world.Track(manager.GetBlueprint()));
+            Assert.Equal(new[] { "Knight", "Archer" }, spawned.Skip(1).Select(unit => unit.unitBlueprint.Name));
+            Assert.All(spawned.Skip(1), unit => Assert.True(unit.IsRider));
+        }
+
+        // Job 25: a rider seat and an added unit open as private drafts with the mod's Back/Save bar,
+        // and Back returns to the parent with the saved draft in its place.
+        [Fact]
+        public void Job25_RiderSlotAndCompanionAreEditedPrivatelyAndReturnToTheParent()
+        {
+            using var world = new FormationWorld();
+            var horse = world.Body("Horse", Sit, Hold);
+            var human = world.Body("Human");
+            var archer = world.Unit("Archer", human);
+            world.Unit("Knight", human);
+            var manager = world.Editor(horse, human);
+            var page = manager.UIManager.UnitPage;
+            // The native rider Edit with no rider to edit opens nothing.
+            Ui.Click(Ui.Find(page, "ContentCheat"), "EDIT UNIT");
+            Assert.Null(page.transform.Find("BetterTracingRiderActions"));
+
+            Ui.Click(manager, "MULTI RIDER");
+            var overlay = Ui.Find(manager.UIManager, "MultiRiderOverlay");
+            Ui.Click(overlay, "CHOOSE UNIT");
+            Ui.Pick(manager, "Archer");
+            Ui.Click(Ui.Find(overlay, "Slot0"), "EDIT UNIT");
+            AssertDraftOpen(manager, "Archer");
+            Ui.Stat(manager.UIManager.StatsPage, "Health", "321");
+            SaveAndGoBack(manager);
+            Assert.Contains("Rider updated", Ui.Find(overlay, "Status").GetComponent<TMP_Text>().text);
+            Ui.Click(overlay, "SAVE RIDERS");
+
+            Ui.ClickNamed(manager, "AddUnit");
+            Ui.Pick(manager, "Knight");
+            Ui.Click(Ui.Find(manager, "AddedUnit0"), "STATS");
+            AssertDraftOpen(manager, "Knight");
+            Ui.Stat(manager.UIManager.StatsPage, "Health", "222");
+            SaveAndGoBack(manager);
+
+            var parent = world.Track(manager.GetBlueprint());
+            Assert.Equal(horse, parent.UnitBase);
+            Assert.Equal(321f, parent.UnitRiders[0].health);
+            Assert.Equal(100f, archer.health);
+            var member = UnitFormationData.Get(parent).units.Single();
+            Assert.Equal(222f, UnitFormationData.ResolveMember(member).health);
+            Assert.True(page.exitButton.activeSelf);
+        }
+
+        private static void AssertDraftOpen(UnitEditorManager manager, string name)
+        {
+            Assert.Equal(name, manager.UIManager.GetUnitName());
+            var bar = manager.UIManager.UnitPage.transform.Find("BetterTracingRiderActions");
+            Assert.True(bar.gameObject.activeSelf);
+            Assert.Equal(new[] { "BACK", "SAVE" }, bar.GetComponentsInChildren<UnityEngine.UI.Button>().Select(Ui.Label));
+            Assert.False(manager.UIManager.UnitPage.backButton.activeSelf);
+        }
+
+        private static void SaveAndGoBack(UnitEditorManager manager)
+        {
+            var bar = Ui.Find(manager.UIManager.UnitPage, "BetterTracingRiderActions");
+            Ui.Click(bar, "SAVE");
+            Assert.Equal("SAVED", Ui.Label(Ui.Find(bar, "Save")));
+            Ui.Click(bar, "BACK");
+            Assert.False(bar.gameObject.activeSelf);
+        }
+    }
+}
