@@ -69,7 +69,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             return unit;
         }
 
-        /// <summary>A unit editor on the given bodies, with its screen started and the base page open.</summary>
+        /// <summary>A unit editor on the given bodies, with its screen started on a new unit of the first body.</summary>
         internal UnitEditorManager Editor(params GameObject[] bodies)
         {
             if (EventSystem.current == null) Track(new GameObject("EventSystem")).AddComponent<EventSystem>();
@@ -83,6 +83,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             }).ToArray();
             root.SetActive(true);
             UnityEngine.EngineLoop.Run(3);
+            manager.ClearUnit();
             return manager;
         }
 
@@ -106,6 +107,8 @@ namespace Tabs.PersistentHealth.Mod.Tests
             for (var i = _objects.Count - 1; i >= 0; i--)
                 if (_objects[i] != null) UnityEngine.Object.DestroyImmediate(_objects[i]);
             UnitEditorManager.isTestingUnit = false;
+            // Lets the objects whose Destroy the clean-up deferred go too.
+            UnityEngine.EngineLoop.Run(1);
         }
     }
 
@@ -128,16 +131,19 @@ namespace Tabs.PersistentHealth.Mod.Tests
         internal static void ClickNamed(Component root, string name) => Find(root, name).GetComponent<Button>().onClick.Invoke();
 
         /// <summary>Types into the field and leaves it.</summary>
-        internal static void Type(Component field, string text)
+        internal static void Type(TMP_InputField input, string text)
         {
-            var input = field.GetComponentInChildren<TMP_InputField>(true);
             input.text = text;
             input.onEndEdit.Invoke(text);
         }
 
+        /// <summary>Types into the input field whose parent has that name.</summary>
+        internal static void Type(Component root, string parent, string text) =>
+            Type(root.GetComponentsInChildren<TMP_InputField>().First(input => input.transform.parent.name == parent), text);
+
         /// <summary>Types the value into the named stat of a stats page.</summary>
         internal static void Stat(Component page, string name, string value) =>
-            Type(page.GetComponentsInChildren<UnitEditorStatCell>(true).First(cell => cell.m_NameText.LocaleID == name), value);
+            Type(page.GetComponentsInChildren<UnitEditorStatCell>(true).First(cell => cell.m_NameText.LocaleID == name).m_InputField, value);
 
         /// <summary>Picks the named unit in the list screen once it has filled.</summary>
         internal static void Pick(UnitEditorManager manager, string unit)

@@ -97,6 +97,51 @@ namespace Tabs.PersistentHealth.Mod.Tests
             Assert.True(page.exitButton.activeSelf);
         }
 
+        // Job 26: UNIT FORMATION adds two units in default slots; the board moves one, turns it and
+        // moves the placement block, a bad number keeps the board open, and SAVE POSITIONS keeps the
+        // layout, which the group preview then shows around the edited unit.
+        [Fact]
+        public void Job26_FormationEditorAddsUnitsAndSavesTheirPositions()
+        {
+            using var world = new FormationWorld();
+            var human = world.Body("Human");
+            world.Unit("Archer", human);
+            world.Unit("Knight", human);
+            var manager = world.Editor(human);
+            foreach (var unit in new[] { "Archer", "Knight" })
+            {
+                Ui.ClickNamed(manager, "AddUnit");
+                Ui.Pick(manager, unit);
+            }
+            Assert.Equal("2 ADDED", Ui.Find(manager, "Count").GetComponent<TMP_Text>().text);
+            var formation = UnitFormationData.ForEditor(manager);
+            Assert.Equal(new[] { new Vector3(1.8f, 0f, 0f), new Vector3(-1.8f, 0f, 0f) }, formation.units.Select(member => member.LocalPosition));
+
+            Ui.Click(manager, "MOVE UNITS");
+            var board = Ui.Find(manager.UIManager, "BetterTracingFormationEditor");
+            Ui.ClickNamed(board, "Unit1");
+            Ui.Type(board, "LeftRight", "-3");
+            Ui.Type(board, "Facing", "-90");
+            Ui.Click(board, "MOVE PLACEMENT BLOCK");
+            Ui.Type(board, "BackFront", "2");
+            Ui.Click(board, "+");
+            Ui.Type(board, "LeftRight", "abc");
+            Ui.Click(board, "SAVE POSITIONS");
+            Assert.True(board.gameObject.activeSelf);
+            Assert.Equal(-1.8f, formation.units[1].right);
+            Ui.Type(board, "LeftRight", "0");
+            Ui.Click(board, "SAVE POSITIONS");
+            Assert.False(board.gameObject.activeSelf);
+
+            formation = UnitFormationData.ForEditor(manager);
+            Assert.Equal((-3f, 270f), (formation.units[1].right, formation.units[1].rotation));
+            Assert.Equal((true, 2f), (formation.customPlacement, formation.placementForward));
+            EngineLoop.Run(5);
+            var preview = UnityEngine.Object.FindObjectsOfType<Unit>().Where(unit => unit.IsFrozen).ToArray();
+            Assert.Equal(new[] { ("Archer", new Vector3(1.8f, 0f, 0f)), ("Knight", new Vector3(-3f, 0f, 0f)) },
+                preview.Select(unit => (unit.unitBlueprint.Name, unit.transform.position)).OrderBy(item => item.Name));
+        }
+
         private static void AssertDraftOpen(UnitEditorManager manager, string name)
         {
             Assert.Equal(name, manager.UIManager.GetUnitName());
