@@ -142,6 +142,125 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 preview.Select(unit => (unit.unitBlueprint.Name, unit.transform.position)).OrderBy(item => item.Name));
         }
 
+        // Job 27: placing a leader spawns its companions in their slots, its cost includes them,
+        // freezing it freezes them, and removing one removes the group; a companion whose unit is
+        // gone is skipped with a warning.
+        [Fact]
+        public void Job27_PlacedLeaderBringsItsGroupAndItsCost()
+        {
+            using var world = new FormationWorld();
+            var human = world.Body("Human");
+            var leader = world.Blueprint("Leader", human, 100f);
+            var missing = FormationWorld.NewId();
+            UnitFormationData.Set(leader, new UnitFormation
+            {
+                units =
+                {
+                    new FormationMember { unit = world.Unit("Archer", human, 50f).Entity.GUID, right = 2f, forward = 1f, rotation = 90f },
+                    new FormationMember { unit = missing, right = 5f },
+                    new FormationMember { unit = world.Unit("Knight", human, 70f).Entity.GUID, right = -2f }
+                }
+            });
+            Assert.Equal(220u, leader.GetUnitCost());
+
+            var brush = new Landfall.TABS.UnitPlacement.UnitPlacementBrush { Team = Team.Blue };
+            brush.SetUnitToSpawn(leader);
+            var placed = brush.Behaviour.Place(new Vector3(10f, 0f, 0f), Quaternion.Euler(0f, 90f, 0f));
+            var group = placed.spawnedObjects.Select(item => world.Track(item).GetComponent<Unit>()).ToArray();
+            Assert.Contains(BepInEx.Logging.ManualLogSource.Lines, line => line.Contains("Missing companion " + missing));
+            Assert.Equal(new[] { "Leader", "Archer", "Knight" }, group.Select(unit => unit.unitBlueprint.Name));
+            Assert.Equal(0f, Vector3.Distance(new Vector3(11f, 0f, -2f), group[1].transform.position), 4);
+            Assert.Equal(0f, Vector3.Distance(new Vector3(10f, 0f, 2f), group[2].transform.position), 4);
+            Assert.Equal(180f, group[1].transform.rotation.eulerAngles.y, 3);
+            Assert.All(group.Skip(1), unit => Assert.Equal(placed, unit.GetComponent<FormationCompanion>().Owner));
+            Assert.Equal(3, brush.Behaviour.UnitBoxes.Count);
+            placed.FreezeBody();
+            Assert.All(group, unit => Assert.True(unit.IsFrozen));
+
+            brush.RemoveUnit(group[2]);
+            EngineLoop.Run(1);
+            Assert.All(group, unit => Assert.True(unit == null));
+        }
+
+        // Job 28: ALL STATS gives every added unit the stats chosen once, and their spawned units
+        // carry them; with no added unit it opens nothing.
+        [Fact]
+        public void Job28_AllStatsOverrideEveryCompanion()
+        {
+            using var world = new FormationWorld();
+            var human = world.Body("Human");
+            var archer = world.Unit("Archer", human, 50f);
+            world.Unit("Knight", human, 70f);
+            var manager = world.Editor(human);
+            Ui.Click(manager, "ALL STATS");
+            Assert.Null(manager.UIManager.GetComponentsInChildren<UnitFormationStatsPage>(true).FirstOrDefault());
+            foreach (var unit in new[] { "Archer", "Knight" })
+            {
+                Ui.ClickNamed(manager, "AddUnit");
+                Ui.Pick(manager, unit);
+            }
+            Ui.Click(manager, "ALL STATS");
+            var page = manager.UIManager.GetComponentInChildren<UnitFormationStatsPage>();
+            Assert.Contains("2 ADDED UNITS", Ui.Find(page, "StatsHeading").GetComponent<TMP_Text>().text);
+            Ui.Stat(page, "Health", "250");
+            Ui.Stat(page, "Damage", "3");
+            Ui.Click(page, "SAVE");
+            EngineLoop.Run(1);
+            Assert.True(page == null);
+
+            var spawned = world.Spawn(world.Track(manager.GetBlueprint()));
+            Assert.Equal(new[] { ("Archer", 250f, 3f), ("Knight", 250f, 3f) },
+                spawned.Skip(1).Select(unit => (unit.unitBlueprint.Name, unit.unitBlueprint.health, unit.unitBlueprint.damageMultiplier)));
+            Assert.Equal(50f, archer.health);
+        }
+
+        // Job 29: a spawner that uses its root's weapon gives each converted unit the weapon and
+        // weapon settings of the unit it came from and keeps its own blueprint; one that does not
+        // use the root's weapon spawns the plain unit.
+        [Fact]
+        public void Job29_ConvertedSpawnsCarryTheirRootsWeapons()
+        {
+            using var world = new FormationWorld();
+            var human = world.Body("Human");
+            human.AddComponent<HoldingHandler>();
+            var zombie = world.Blueprint("Zombie", human);
+            var previous = ServiceLocator.GetService<Landfall.TABS.RuntimeCleanup.RuntimeGarbageCollector>();
+            var collector = new Landfall.TABS.RuntimeCleanup.RuntimeGarbageCollector();
+            ServiceLocator.Register(collector);
+            try
+            {
+                foreach (var (weapon, useRoot) in new[] { ("Sword", true), ("Bow", true), ("Axe", false) })
+                {
+                    var root = world.Blueprint("Root", human);
+                    root.RightWeapon = world.Track(new GameObject(weapon));
+                    root.RightWeapon.AddComponent<WeaponItem>();
+                    root.damageMultiplier = 2f;
+                    UnitWeaponData.Set(root, new UnitWeaponSettings { right = new WeaponSlotSettings { values = { new WeaponSettingValue { key = "w:damage", number = 40f } } } });
+                    var rootUnit = world.Spawn(root)[0];
+                    var spawner = new GameObject("Spawner").AddComponent<UnitSpawner>();
+                    spawner.transform.SetParent(rootUnit.transform, false);
+                    spawner.unitBlueprint = zombie;
+                    spawner.useRootWeapon = useRoot;
+                    spawner.spawnWithRootScaleAndMass = true;
+                    EngineLoop.Run(1);
+                    spawner.Spawn();
+                    var converted = UnityEngine.Object.FindObjectsOfType<Unit>().Single(unit => unit.unitBlueprint?.Name == "Zombie");
+                    world.Track(converted.gameObject);
+                    Assert.Equal(useRoot, converted.GetComponentsInChildren<WeaponItem>().Any(item => item.name.StartsWith(weapon)));
+                    Assert.Equal(useRoot ? 40f : (float?)null, UnitWeaponData.Get(converted.unitBlueprint)?.right.values[0].number);
+                    Assert.Equal(useRoot ? 2f : 1f, converted.unitBlueprint.damageMultiplier);
+                    Assert.Same(zombie, spawner.unitBlueprint);
+                    UnityEngine.Object.DestroyImmediate(converted.gameObject);
+                }
+                Assert.Null(zombie.RightWeapon);
+            }
+            finally
+            {
+                collector.CleanUp();
+                ServiceLocator.Register(previous);
+            }
+        }
+
         private static void AssertDraftOpen(UnitEditorManager manager, string name)
         {
             Assert.Equal(name, manager.UIManager.GetUnitName());

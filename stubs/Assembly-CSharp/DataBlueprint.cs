@@ -225,6 +225,7 @@ namespace Landfall.TABS
                     riderUnit.IsRider = true;
                 }
             }
+            unitToSpawn.spawnedObjects = spawned.ToArray();
             return spawned.ToArray();
         }
 

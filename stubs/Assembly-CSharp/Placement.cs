@@ -54,12 +54,14 @@ namespace Landfall.TABS.UnitPlacement
 
         public void RemoveUnit(Unit unit) => RemoveUnitInternal(unit);
 
-        // Takes the unit off the field and out of the game mode.
+        // Takes the unit, and everything spawned with it, off the field and out of the game mode.
         void RemoveUnitInternal(Unit unit)
         {
             if (unit == null) return;
             m_placedUnits.Remove(unit);
             ServiceLocator.GetService<GameModeService>()?.CurrentGameMode?.OnUnitRemoved(unit, unit.Team);
+            foreach (GameObject spawned in unit.spawnedObjects ?? System.Array.Empty<GameObject>())
+                if (spawned != null) UnityEngine.Object.Destroy(spawned);
             UnityEngine.Object.Destroy(unit.gameObject);
         }
     }
