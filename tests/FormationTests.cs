@@ -261,6 +261,304 @@ namespace Tabs.PersistentHealth.Mod.Tests
             }
         }
 
+        // Persistence hub (formations and riders): a unit file keeps the formation, a private
+        // copy's captured stats and the rider seats, and reading it back restores them; a
+        // formation payload of another version is left out.
+        [Fact]
+        public void Hub_FormationCopyStatsAndRidersAreSavedWithTheUnitFile()
+        {
+            using var world = new FormationWorld();
+            var horse = world.Body("Horse", Sit, Hold);
+            var human = world.Body("Human");
+            var archer = world.Unit("Archer", human);
+            var knight = world.Unit("Knight", human);
+            var leader = world.Unit("Leader", horse);
+            archer.weaponSeparation = 3f;
+            var copy = UnitFormationData.CreateCopy(archer);
+            archer.weaponSeparation = 1f;
+            copy.right = 2f;
+            UnitFormationData.Set(leader, new UnitFormation { units = { copy, new FormationMember { unit = knight.Entity.GUID, forward = -2f } }, customPlacement = true, placementRight = 1.5f });
+            var seats = UnitRiderData.From(leader);
+            seats.Put(0, knight.Entity.GUID);
+            seats.Put(1, archer.Entity.GUID);
+            UnitRiderData.Set(leader, seats);
+
+            var database = ContentDatabase.Instance();
+            var json = File.ReadAllText(database.SaveUserUnitBlueprint(leader));
+            Assert.Contains("\"betterTracingFormation\":{\"version\":1", json);
+            Assert.Contains("\"betterTracingRiders\":", json);
+            Assert.Contains("betterTracingCopyStats", json);
+            UnitBlueprint Read(string text) => world.Track(UnitBlueprint.DeserializedUnit(
+                (SerializedUnitBlueprint)JsonUtility.FromJson(text, typeof(SerializedUnitBlueprint)), database.AssetLoader, database.LandfallContentDatabase));
+
+            var loaded = Read(json);
+            var formation = UnitFormationData.Get(loaded);
+            Assert.Equal((true, 1.5f), (formation.customPlacement, formation.placementRight));
+            Assert.Equal(new[] { new Vector3(2f, 0f, 0f), new Vector3(0f, 0f, -2f) }, formation.units.Select(member => member.LocalPosition));
+            var copied = UnitFormationData.ResolveMember(formation.units[0]);
+            Assert.Equal(("Archer", 3f), (copied.Name, copied.weaponSeparation));
+            Assert.Same(knight, UnitFormationData.ResolveMember(formation.units[1]));
+            Assert.Equal(new[] { knight, archer }, loaded.UnitRiders);
+            Assert.Equal(new[] { 0, 1 }.Select(seats.At), new[] { 0, 1 }.Select(UnitRiderData.Get(loaded).At));
+
+            var other = Read(json.Replace("\"betterTracingFormation\":{\"version\":1", "\"betterTracingFormation\":{\"version\":2"));
+            Assert.Null(UnitFormationData.Get(other));
+            Assert.NotNull(UnitRiderData.Get(other));
+        }
+
+        // ----- Rules -----
+
+        [Fact]
+        public void UnitRiderSettings_AtPutSwapSameAndClone()
+        {
+            var seats = new UnitRiderSettings { slots = new[] { "0/0", "1/0" }, riderMods = new[] { 1, 2 }, riderIds = new[] { 10, 20 }, copies = new[] { "{copy}" } };
+            Assert.Equal(new DatabaseID(2, 20), seats.At(1));
+            Assert.Equal(default, seats.At(2));
+            Assert.Equal(default, seats.At(-1));
+            var clone = seats.Clone();
+            Assert.True(seats.Same(clone));
+            clone.Swap(0, 1);
+            Assert.Equal((new DatabaseID(2, 20), "", new DatabaseID(1, 10), "{copy}"), (clone.At(0), clone.CopyAt(0), clone.At(1), clone.CopyAt(1)));
+            Assert.Equal((new DatabaseID(1, 10), "{copy}"), (seats.At(0), seats.CopyAt(0)));
+            Assert.False(seats.Same(clone));
+            // Put writes the id and drops the seat's copy; a missing copy equals an empty one.
+            seats.Put(0, new DatabaseID(1, 10));
+            Assert.Equal("", seats.CopyAt(0));
+            Assert.True(seats.Same(new UnitRiderSettings { slots = seats.slots, riderMods = new[] { 1, 2 }, riderIds = new[] { 10, 20 }, copies = null }));
+            Assert.False(seats.Same(null));
+        }
+
+        [Fact]
+        public void RiderDraftSession_AssignSwapAndCommitEditFollowTheSeats()
+        {
+            using var world = new FormationWorld();
+            var horse = world.Body("Horse", Sit, Hold);
+            var archer = world.Unit("Archer", world.Body("Human"));
+            var mule = world.Unit("Mule", world.Body("Handless", false));
+            var leader = world.Unit("Leader", horse);
+            var session = new RiderDraftSession(UnitRiderCatalog.For(horse), UnitRiderData.From(leader), leader.Entity.GUID);
+            Assert.False(session.Assign(2, archer));
+            Assert.False(session.Assign(1, mule));
+            Assert.False(session.Assign(0, leader));
+            Assert.True(session.Assign(0, mule));
+            Assert.True(session.Assign(1, archer));
+            // A seat cannot swap with itself, with no seat, or with a seat its rider cannot use.
+            Assert.False(session.CanSwap(0, 0));
+            Assert.False(session.CanSwap(0, 2));
+            Assert.False(session.Swap(0, 1));
+            Assert.True(session.Assign(0, null));
+            Assert.True(session.Swap(0, 1));
+            Assert.Equal((archer.Entity.GUID, default(DatabaseID)), (session.Draft.At(0), session.Draft.At(1)));
+            Assert.Equal(default, session.Opening.At(0));
+            // An edit is taken only into a filled seat whose draft has not changed since it opened.
+            Assert.False(session.CommitEdit(0, session.Opening, archer));
+            Assert.False(session.CommitEdit(1, session.Draft.Clone(), archer));
+            Assert.True(session.CommitEdit(0, session.Draft.Clone(), archer));
+            Assert.NotEqual("", session.Draft.CopyAt(0));
+        }
+
+        [Fact]
+        public void RiderRecipe_CapturesAUnitWithItsSeatsAndRebuildsItOnce()
+        {
+            using var world = new FormationWorld();
+            var horse = world.Body("Horse", Sit);
+            var knight = world.Unit("Knight", world.Body("Human"), 80f);
+            var mount = world.Unit("Warhorse", horse, 300f);
+            var seats = UnitRiderData.From(mount);
+            seats.Put(0, knight.Entity.GUID);
+            UnitRiderData.Set(mount, seats);
+
+            var json = RiderRecipe.Capture(mount);
+            var recipe = new RiderRecipe(json);
+            var rebuilt = world.Track(recipe.Resolve());
+            Assert.Equal(("Warhorse", 300f, horse), (rebuilt.Name, rebuilt.health, rebuilt.UnitBase));
+            Assert.Equal(knight.Entity.GUID, UnitRiderData.Get(rebuilt).At(0));
+            Assert.Same(rebuilt, recipe.Resolve());
+            Assert.Equal(recipe.Hash, new RiderRecipe(json).Hash);
+            Assert.Null(new RiderRecipe("{ not json").Resolve());
+            Assert.Contains(BepInEx.Logging.ManualLogSource.Lines, line => line.Contains("Could not read this parent's rider copy"));
+        }
+
+        [Fact]
+        public void CompanionUnitSession_SavesOnlyWhileItsSnapshotHolds()
+        {
+            using var world = new FormationWorld();
+            var human = world.Body("Human");
+            var archer = world.Unit("Archer", human);
+            var knight = world.Unit("Knight", human, 90f);
+            var parent = FormationWorld.NewId();
+            var formation = new UnitFormation { units = { new FormationMember { unit = archer.Entity.GUID, statsJson = "{}" } } };
+            Assert.Throws<ArgumentException>(() => new CompanionUnitSession(formation, 1, parent));
+            Assert.Throws<InvalidOperationException>(() => new CompanionUnitSession(new UnitFormation { units = { new FormationMember { unit = FormationWorld.NewId() } } }, 0, parent));
+            var session = new CompanionUnitSession(formation, 0, parent);
+            Assert.True(session.Save(formation, knight));
+            var member = formation.units[0];
+            Assert.Equal((null, (string)null), (member.statsJson, member.abilitiesJson));
+            Assert.Equal(90f, world.Track(UnitFormationData.ResolveMember(member)).health);
+            // Its own save becomes the new snapshot; a change from outside, another formation or a
+            // unit that leads back to the parent is refused.
+            Assert.True(session.Save(formation, knight));
+            Assert.False(session.Save(formation.Clone(), knight));
+            var cycle = world.Unit("Parent", human);
+            Assert.False(new CompanionUnitSession(formation, 0, cycle.Entity.GUID).Save(formation, cycle));
+            member.statsJson = "{}";
+            Assert.False(session.Save(formation, knight));
+        }
+
+        [Fact]
+        public void UnitFormation_CloneNormalisesMembersAndDefaultPositionAlternatesSides()
+        {
+            var id = new DatabaseID(5, 6);
+            var member = new FormationMember { unit = id, right = float.PositiveInfinity, forward = 3f, rotation = -90f };
+            var clone = new UnitFormation { placementRight = float.NaN, placementForward = 2f, units = { null, new FormationMember(), member } }.Clone();
+            Assert.Equal((0f, 2f), (clone.placementRight, clone.placementForward));
+            var copied = Assert.Single(clone.units);
+            Assert.NotSame(member, copied);
+            Assert.Equal((id, 0f, 3f, 270f), (copied.unit, copied.right, copied.forward, copied.rotation));
+            Assert.False(new UnitFormation().HasData);
+            Assert.True(new UnitFormation { customPlacement = true }.HasData);
+            Assert.Equal(new Vector3(-2.5f, 0f, -2.5f), UnitFormation.DefaultPosition(3, 2.5f));
+            Assert.Equal(new Vector3(1.8f, 0f, 0f), UnitFormation.DefaultPosition(0, 1f));
+            Assert.Equal(new Vector3(1.8f, 0f, -1.8f), UnitFormation.DefaultPosition(2, float.NaN));
+        }
+
+        [Fact]
+        public void SerializedFormation_RoundTripsAndReadsUnevenArrays()
+        {
+            var formation = new UnitFormation { customPlacement = true, placementForward = 4f, units = { new FormationMember { unit = new DatabaseID(1, 2), right = 1f, rotation = 45f, copyJson = "{c}", equipmentJson = "{e}" }, null } };
+            var back = JsonUtility.FromJson<SerializedFormation>(JsonUtility.ToJson(SerializedFormation.From(formation))).Restore();
+            var member = Assert.Single(back.units);
+            Assert.Equal((new DatabaseID(1, 2), 1f, 45f, "{c}", "", "{e}"), (member.unit, member.right, member.rotation, member.copyJson, member.statsJson, member.equipmentJson));
+            Assert.Equal((true, 4f), (back.customPlacement, back.placementForward));
+            // Members run to the shortest core array, extras may be short, default ids are dropped,
+            // and without every core array only the placement is kept.
+            var uneven = new SerializedFormation { modIds = new[] { 1, 0, 3 }, unitIds = new[] { 1, 0, 3 }, right = new[] { 1f, 2f, 3f }, forward = new[] { 0f, 0f, 0f }, facing = new[] { 0f, 0f }, stats = new[] { "{s}" } }.Restore();
+            Assert.Equal(new[] { "{s}" }, uneven.units.Select(item => item.statsJson));
+            Assert.Empty(new SerializedFormation { modIds = new[] { 1 }, placementRight = 2f }.Restore().units);
+        }
+
+        [Fact]
+        public void UnitFormationCatalog_FingerprintIgnoresIdentityButNotStatsOrRiders()
+        {
+            using var world = new FormationWorld();
+            var human = world.Body("Human");
+            var first = world.Blueprint("Archer", human);
+            var second = world.Blueprint("Bowman", human);
+            Assert.Equal(UnitFormationCatalog.Fingerprint(first), UnitFormationCatalog.Fingerprint(second));
+            second.health = 101f;
+            Assert.NotEqual(UnitFormationCatalog.Fingerprint(first), UnitFormationCatalog.Fingerprint(second));
+            second.health = first.health;
+            second.SetCustomRider(world.Blueprint("Rider", human));
+            Assert.NotEqual(UnitFormationCatalog.Fingerprint(first), UnitFormationCatalog.Fingerprint(second));
+        }
+
+        [Fact]
+        public void UnitFormationMovement_ComposeSlotAndLagPace()
+        {
+            var entry = new FormationMember { right = 1f, forward = 2f, rotation = 90f };
+            Assert.Equal(0f, Vector3.Distance(new Vector3(2f, 0f, 2f), UnitFormationMovement.ComposeSlot(entry, new Vector3(0f, 0f, 1f))), 4);
+            Assert.Equal(1f, UnitFormationMovement.LagPace(1.5f, 1f));
+            Assert.Equal(.89f, UnitFormationMovement.LagPace(3.75f, 1f), 4);
+            Assert.Equal(.78f, UnitFormationMovement.LagPace(10f, 2f), 4);
+        }
+
+        [Theory]
+        [InlineData(float.PositiveInfinity, 2f, 1f, false, false, 1f)]
+        [InlineData(float.NaN, 2f, 1f, false, false, 0f)]
+        [InlineData(2.5f, 2f, 1f, false, false, 0f)]
+        [InlineData(4f, 2f, 1f, true, true, 0f)]
+        [InlineData(6f, 2f, 1f, false, false, .5f)]
+        [InlineData(11.5f, 2f, 1f, true, false, 1f)]
+        public void UnitFormationMovement_CombatWeightReleasesNearTargets(float distance, float range, float thickness, bool visible, bool inRange, float weight)
+        {
+            Assert.Equal(weight, UnitFormationMovement.CombatWeight(distance, range, thickness, visible, inRange), 3);
+        }
+
+        [Fact]
+        public void UnitFormationMovement_PlanSteersTowardTheSlot()
+        {
+            var forward = Vector3.forward;
+            // Not applied: a slow or broken native plan, or a slot too far away.
+            Assert.False(UnitFormationMovement.Plan(forward, .05f, forward, Vector3.zero, 3f, 1f, 1f).Applied);
+            Assert.False(UnitFormationMovement.Plan(forward, 1f, new Vector3(float.NaN, 0f, 0f), Vector3.zero, 3f, 1f, 1f).Applied);
+            Assert.False(UnitFormationMovement.Plan(forward, 1f, forward * 3f, new Vector3(24f, 0f, 0f), 3f, 1f, 1f).Applied);
+            // A slot to the right turns the heading toward it, never more than 45 degrees.
+            var turn = UnitFormationMovement.Plan(forward, 1f, forward * 3f, new Vector3(4f, 0f, 0f), 3f, 1f, 1f);
+            Assert.True(turn.Applied);
+            Assert.InRange(turn.Direction.x, .01f, .7072f);
+            // A slot behind slows the unit rather than turning it round.
+            var back = UnitFormationMovement.Plan(forward, 2f, Vector3.zero, new Vector3(0f, 0f, -8f), 3f, 1f, 1f);
+            Assert.Equal(forward, back.Direction);
+            Assert.Equal(2f * .3625f, back.Speed, 4);
+        }
+
+        [Fact]
+        public void UnitFormationStats_ReadOverridesTakesOnlyKnownFiniteStats()
+        {
+            var json = UnitFormationStats.WriteOverrides(new System.Collections.Generic.Dictionary<string, float> { ["health"] = 250f, ["damageMultiplier"] = 2f });
+            Assert.Equal(new[] { "damageMultiplier", "health" }, JsonUtility.FromJson<SerializedFormationStats>(json).fields);
+            Assert.Equal(250f, UnitFormationStats.ReadOverrides(json)["health"]);
+            Assert.Null(UnitFormationStats.WriteOverrides(new System.Collections.Generic.Dictionary<string, float>()));
+            var mixed = JsonUtility.ToJson(new SerializedFormationStats { fields = new[] { "health", "speed", null, "sizeMultiplier", "massMultiplier" }, values = new[] { 5f, 1f, 1f, float.NaN } });
+            Assert.Equal(new[] { "health" }, UnitFormationStats.ReadOverrides(mixed).Keys);
+            Assert.Empty(UnitFormationStats.ReadOverrides(JsonUtility.ToJson(new SerializedFormationStats { version = 2, fields = new[] { "health" }, values = new[] { 5f } })));
+            Assert.Empty(UnitFormationStats.ReadOverrides(""));
+            Assert.Empty(UnitFormationStats.ReadOverrides("{ broken"));
+            Assert.Contains(BepInEx.Logging.ManualLogSource.Lines, line => line.Contains("Could not read companion stats"));
+        }
+
+        [Fact]
+        public void SerializedFormationEquipment_ReplacesTheCompanionUntilTheLibraryChanges()
+        {
+            using var world = new FormationWorld();
+            var human = world.Body("Human");
+            var archer = world.Unit("Archer", human);
+            var armed = world.Blueprint("Archer", human);
+            armed.LeftWeapon = world.Track(new GameObject("Bow"));
+            var member = new FormationMember { unit = archer.Entity.GUID };
+            foreach (var json in new[] { "{\"version\":2,\"recipe\":\"{}\"}", "{\"version\":1}", "{ broken" })
+            {
+                member.equipmentJson = json;
+                Assert.Same(archer, FormationEquipmentData.Resolve(member, archer));
+            }
+            member.equipmentJson = FormationEquipmentData.Capture(archer, armed);
+            var replaced = world.Track(FormationEquipmentData.Resolve(member, archer));
+            Assert.Equal((human, false), (replaced.UnitBase, member.EquipmentFullUnit));
+            Assert.Same(replaced, FormationEquipmentData.Resolve(member, archer));
+            world.Unit("Newcomer", human);
+            Assert.NotSame(replaced, world.Track(FormationEquipmentData.Resolve(member, archer)));
+            member.equipmentJson = member.equipmentJson.Replace("\"fullUnit\":false", "\"fullUnit\":true");
+            world.Track(FormationEquipmentData.Resolve(member, archer));
+            Assert.True(member.EquipmentFullUnit);
+        }
+
+        [Fact]
+        public void RiderContact_AMissingColliderNeverOverlaps()
+        {
+            var collider = new GameObject("Body").AddComponent<BoxCollider>();
+            Assert.False(RiderContact.Overlaps(null, collider));
+            UnityEngine.Object.DestroyImmediate(collider.gameObject);
+            Assert.False(RiderContact.Overlaps(collider, collider));
+        }
+
+        // RiderSeatAlignment: a rider that falls off collides with its mount again at once.
+        [Fact]
+        public void RiderSeatAlignment_FallingOffRestoresTheRidersCollisions()
+        {
+            using var world = new FormationWorld();
+            var horse = world.Body("Horse", Sit);
+            var human = world.Body("Human");
+            var vehicle = world.Spawn(world.Blueprint("Warhorse", horse))[0];
+            var rider = world.Spawn(world.Blueprint("Knight", human))[0];
+            var horseBody = vehicle.gameObject.AddComponent<BoxCollider>();
+            var riderBody = rider.gameObject.AddComponent<BoxCollider>();
+            var mount = rider.gameObject.AddComponent<Mount>();
+            mount.EnterMount(vehicle.data, vehicle.GetComponentInChildren<MountPos>());
+            Assert.True(Physics.GetIgnoreCollision(riderBody, horseBody));
+            mount.Fall();
+            Assert.False(Physics.GetIgnoreCollision(riderBody, horseBody));
+        }
+
         private static void AssertDraftOpen(UnitEditorManager manager, string name)
         {
             Assert.Equal(name, manager.UIManager.GetUnitName());
