@@ -69,6 +69,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             // The native rider Edit with no rider to edit opens nothing.
             Ui.Click(Ui.Find(page, "ContentCheat"), "EDIT UNIT");
             Assert.Null(page.transform.Find("BetterTracingRiderActions"));
+            Assert.False(page.backButton.activeSelf);
 
             Ui.Click(manager, "MULTI RIDER");
             var overlay = Ui.Find(manager.UIManager, "MultiRiderOverlay");
@@ -124,7 +125,9 @@ namespace Tabs.PersistentHealth.Mod.Tests
             Ui.Type(board, "Facing", "-90");
             Ui.Click(board, "MOVE PLACEMENT BLOCK");
             Ui.Type(board, "BackFront", "2");
+            var view = Ui.Find(board, "Scale").GetComponent<TMP_Text>().text;
             Ui.Click(board, "+");
+            Assert.NotEqual(view, Ui.Find(board, "Scale").GetComponent<TMP_Text>().text);
             Ui.Type(board, "LeftRight", "abc");
             Ui.Click(board, "SAVE POSITIONS");
             Assert.True(board.gameObject.activeSelf);
