@@ -94,9 +94,15 @@ namespace Landfall.TABS
 
         public string GetSpriteIconPath() => m_spriteIconPath;
 
-        // Hands over the stored sprite (null when there is none); images are not decoded here.
+        // Hands over the icon: the stored sprite, or else the picture at the icon path, read once and kept.
         public void GetSpriteIconAsync(Action<Sprite> callback)
         {
+            if (m_spriteIcon == null && !string.IsNullOrEmpty(m_spriteIconPath) && System.IO.File.Exists(m_spriteIconPath))
+            {
+                var texture = new Texture2D(2, 2);
+                if (texture.LoadImage(System.IO.File.ReadAllBytes(m_spriteIconPath)))
+                    m_spriteIcon = Sprite.Create(texture, new Rect(0f, 0f, texture.width, texture.height), new Vector2(.5f, .5f));
+            }
             callback?.Invoke(m_spriteIcon);
         }
     }

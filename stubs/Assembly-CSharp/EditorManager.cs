@@ -838,13 +838,18 @@ namespace Landfall.TABS.UnitEditor
             if (UIManager != null) UIManager.gameObject.SetActive(false);
         }
 
+        // Ends the test: the screen comes back on the unit page, over a new preview.
         public void StopTestingUnit()
         {
             if (!isTestingUnit) return;
             isTestingUnit = false;
             testing = false;
             DestroyTestObjects();
-            if (UIManager != null) UIManager.gameObject.SetActive(true);
+            if (UIManager != null)
+            {
+                UIManager.gameObject.SetActive(true);
+                UIManager.OpenUIComponent(UIManager.UnitPage, false);
+            }
             RespawnUnit();
         }
 

@@ -122,15 +122,15 @@ namespace Landfall.TABS.UnitEditor
             NavigateToPage("VOICESELECT");
         }
 
-        // Opens the page of an equipped ability.
+        // Opens the page of an equipped ability; the page is set up once it is shown.
         public void SetupEquipedAbility(UnitEditorManager.EquipedSpecialAbility ability)
         {
             if (EquipedClothing == null || ability == null) return;
-            EquipedClothing.Setup(ability);
             OpenUIComponent(EquipedClothing, false);
+            EquipedClothing.Setup(ability);
         }
 
-        // Opens the page of the weapon in that hand.
+        // Opens the page of the weapon in that hand; the page is set up once it is shown.
         public void ClickedUnitEditorWeaponSlot(bool isRightHand)
         {
             UnitEditorManager.EquipedWeaponWrapper weapon = unitEditorManager?.GetEquipedWeapon(isRightHand);
@@ -139,8 +139,8 @@ namespace Landfall.TABS.UnitEditor
                 OpenContent(isRightHand ? UnitEditorContentGrid.ContentType.Right : UnitEditorContentGrid.ContentType.Left);
                 return;
             }
-            EquipedClothing.Setup(weapon);
             OpenUIComponent(EquipedClothing, false);
+            EquipedClothing.Setup(weapon);
         }
 
         // Opens the content grid with the items of that kind.
@@ -413,7 +413,7 @@ namespace Landfall.TABS.UnitEditor
             ui.unitDescriptionField = Input("UnitDescription", page);
             ui.unitIcon = Add<RawImage>("UnitIcon", page);
 
-            // The page of one equipped item.
+            // The page of one equipped item; it first opens on its Weapon tab.
             UnitEditorEquipedClothing item = Page<UnitEditorEquipedClothing>("EquipedClothing", root);
             item.uiManager = ui;
             RectTransform itemTabs = Rect("TABS", item.transform);
@@ -430,6 +430,7 @@ namespace Landfall.TABS.UnitEditor
             wheel.colorCell = colorCell;
             GameObject projectileStat = Rect("ProjectileStat", weaponMenu.transform).gameObject;
             item.SetTabs(new[] { Tab("Colors", itemTabs, colorMenu), Tab("Weapon", itemTabs, weaponMenu) });
+            item.SwitchTab(1, true, true);
             item.SetParts(wheel, Label("ItemName", item.transform, ""), projectileStat, itemTabs.gameObject, itemContent.gameObject);
 
             // The pickers.
@@ -453,8 +454,10 @@ namespace Landfall.TABS.UnitEditor
             RectTransform viewport = Rect("Viewport", list.transform);
             ScrollRect scroll = viewport.gameObject.AddComponent<ScrollRect>();
             RectTransform listContent = Rect("Content", viewport);
-            listContent.gameObject.AddComponent<VerticalLayoutGroup>();
-            listContent.gameObject.AddComponent<ContentSizeFitter>();
+            VerticalLayoutGroup rows = listContent.gameObject.AddComponent<VerticalLayoutGroup>();
+            rows.childForceExpandHeight = false;
+            rows.spacing = 10f;
+            listContent.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
             scroll.viewport = viewport;
             scroll.content = listContent;
             scroll.horizontal = false;
@@ -544,6 +547,7 @@ namespace Landfall.TABS.UnitEditor
         private static GameObject UnitRow(Transform parent)
         {
             Image image = Add<Image>("UnitRow", parent);
+            image.gameObject.AddComponent<LayoutElement>().preferredHeight = 90f;
             UnitEditorRiderSelectCell cell = image.gameObject.AddComponent<UnitEditorRiderSelectCell>();
             cell.targetGraphic = image;
             Image buttonImage = Add<Image>("UnitButton", image.transform);

@@ -1,0 +1,389 @@
+// Jobs 30-36: the Creator's quality-of-life tools, through the editor as the game drives it.
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using HarmonyLib;
+using Landfall.TABS;
+using Landfall.TABS.UnitEditor;
+using Stitcher;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Tabs.PersistentHealth.Mod.Tests
+{
+    public sealed class CreatorToolsTests : GameTest
+    {
+        // Job 30: clothing and abilities go past the game's limits (15 and 3), and the counter shows no limit.
+        [Fact]
+        public void Job30_ClothingAndAbilitiesGoPastTheLimits()
+        {
+            using var creator = new Creator();
+            CharacterItem hat = creator.Item<CharacterItem>("T6 Hat");
+            SpecialAbility rage = creator.Item<SpecialAbility>("T6 Rage");
+            for (int i = 0; i < 17; i++) creator.Manager.EquipNewProp(hat);
+            creator.Manager.EquipNewProp(null);
+            for (int i = 0; i < 5; i++) creator.Manager.EquipNewAbility(rage);
+
+            Assert.Equal(17, creator.Clothes.Count);
+            Assert.Equal(5, creator.Abilities.Count);
+            UnitEditorItemCounter abilities = creator.UI.GetComponentsInChildren<UnitEditorItemCounter>(true).Single(counter => counter.name == "AbilityCounter");
+            Assert.Contains(abilities.Count.text, new[] { "∞", "Any" });
+            PageCounter clothing = creator.UI.GetComponentInChildren<PageCounter>(true);
+            Assert.All(clothing.GetComponentsInChildren<TMP_Text>(true).Where(text => text != clothing.PageNumber), text => Assert.False(text.enabled));
+        }
+
+        // Job 31: the pencil on the item page renames the weapon and the ability; the names are saved with the unit.
+        [Fact]
+        public void Job31_RenamedWeaponAndAbilityKeepTheirNamesThroughTheUnitFile()
+        {
+            using var creator = new Creator();
+            WeaponItem sword = creator.Loadable(creator.Item<WeaponItem>("T6 Sword"));
+            SpecialAbility rage = creator.Loadable(creator.Item<SpecialAbility>("T6 Rage"));
+            creator.Manager.EquipWeapon(sword, true);
+            creator.Manager.EquipNewAbility(rage);
+            creator.UI.ClickedUnitEditorWeaponSlot(true);
+            Rename(creator, "Frost Edge\n");
+            creator.UI.SetupEquipedAbility(creator.Abilities[0]);
+            Rename(creator, "  Battle Cry");
+
+            Assert.Equal("Frost Edge", creator.UI.MainSlot.nameText.Text.text);
+            Assert.Equal("Battle Cry", AbilityNames(creator).Single());
+            string json = File.ReadAllText(creator.Save("T6 Named").FilePath);
+            Assert.Contains("Frost Edge", json);
+            Assert.Contains("Battle Cry", json);
+
+            var read = JsonUtility.FromJson<SerializedUnitBlueprint>(json);
+            var database = DM.ContentDatabase.Instance();
+            creator.Manager.LoadUnit(creator.Keep(UnitBlueprint.DeserializedUnit(read, database.AssetLoader, database.LandfallContentDatabase)));
+            EngineLoop.Run(1);
+            Assert.Equal("Frost Edge", creator.UI.MainSlot.nameText.Text.text);
+            Assert.Equal("Battle Cry", AbilityNames(creator).Single());
+
+            // A blank name gives the weapon its own name back.
+            creator.UI.ClickedUnitEditorWeaponSlot(true);
+            Rename(creator, "   ");
+            Assert.Equal("T6 Sword", creator.UI.MainSlot.nameText.Text.text);
+        }
+
+        private static void Rename(Creator creator, string name)
+        {
+            UnitEditorEquipedClothing page = creator.UI.EquipedClothing;
+            Creator.Button(page, "RenameEquippedItem").onClick.Invoke();
+            TMP_InputField input = page.GetComponentsInChildren<TMP_InputField>().Single(field => field.name == "EquipmentNameInput");
+            input.text = name;
+            input.OnSubmit(null);
+        }
+
+        private static string[] AbilityNames(Creator creator) =>
+            creator.UI.EquipedAbilityGrid.GetComponentsInChildren<UnitEditorEquipedAbilityCell>(true).Where(cell => cell.gameObject.activeSelf).Select(cell => cell.nameText.Text.text).ToArray();
+
+        // Job 32: clothing keeps its own default colours, in a copy of its data, and sits on the wearer's rig.
+        [Fact]
+        public void Job32_ClothingKeepsItsDefaultColoursAndUsesTheWearersRig()
+        {
+            var bones = (System.Collections.Generic.Dictionary<TransformCatalog.RigType, System.Collections.Generic.List<string>>)
+                AccessTools.Field(typeof(TransformCatalog), "s_bones").GetValue(null);
+            bones.TryGetValue(TransformCatalog.RigType.Minotaur, out var before);
+            using var creator = new Creator(body =>
+            {
+                body.GetComponent<Unit>().RigType = TransformCatalog.RigType.Minotaur;
+                var rig = new GameObject("Rig").AddComponent<UnitRig>();
+                rig.transform.SetParent(body.transform, false);
+                new GameObject("T6 Helmet").transform.SetParent(rig.transform, false);
+            });
+            try
+            {
+                bones[TransformCatalog.RigType.Minotaur] = new System.Collections.Generic.List<string> { "T6 Helmet" };
+                CharacterItem helmet = Clothing(creator, "T6 Helmet", new PropItemData(), (4, false), (2, true));
+                CharacterItem cape = Clothing(creator, "T6 Cape", new PropItemData { m_colors = new[] { 1 } }, (7, false), (3, true));
+                creator.Manager.EquipNewProp(helmet);
+                creator.Manager.EquipNewProp(cape);
+
+                UnitBlueprint unit = creator.Keep(creator.Manager.GetBlueprint());
+                Assert.Equal(new[] { 4, 2 }, unit.m_propData[0].m_colors);
+                Assert.Equal(new[] { false, true }, unit.m_propData[0].m_isTeamColor);
+                Assert.Equal(new[] { 1, 3 }, unit.m_propData[1].m_colors);
+                Assert.Equal(new[] { false, true }, unit.m_propData[1].m_isTeamColor);
+                Assert.Empty(helmet.PropData.m_colors);
+                Assert.NotSame(creator.Clothes[0].propData, unit.m_propData[0]);
+                Assert.Equal("T6 Helmet", creator.Clothes[0].spawnedProp.transform.parent.name);
+            }
+            finally
+            {
+                if (before != null) bones[TransformCatalog.RigType.Minotaur] = before;
+                else bones.Remove(TransformCatalog.RigType.Minotaur);
+            }
+        }
+
+        private static CharacterItem Clothing(Creator creator, string name, PropItemData data, params (int palette, bool team)[] defaults)
+        {
+            CharacterItem item = creator.Item<CharacterItem>(name);
+            item.PropData = data;
+            AccessTools.Field(typeof(CharacterItem), "m_defaultColors").SetValue(item, defaults
+                .Select(entry => new CharacterItem.RendererMaterialWrapper { m_paletteIndex = entry.palette, m_hasTeamColor = entry.team }).ToArray());
+            return item;
+        }
+
+        // Job 33: "Choose PNG" on the photo page; the picker's answer becomes the unit's icon, and a bad file is refused.
+        [Fact]
+        public void Job33_ChosenPngBecomesTheUnitIcon()
+        {
+            using var creator = new Creator();
+            Texture2D picture = creator.Keep(new Texture2D(4, 2));
+            picture.SetPixels(Enumerable.Repeat(Color.red, 8).ToArray());
+            string png = Path.Combine(creator.Folder, "knight.png");
+            File.WriteAllBytes(png, picture.EncodeToPNG());
+            string bad = Path.Combine(creator.Folder, "notes.png");
+            File.WriteAllText(bad, "not a picture");
+
+            creator.Manager.EnterPhotoMode();
+            EngineLoop.Run(2);
+            Button choose = Creator.Button(creator.UI, "Choose PNG");
+            Assert.True(choose.gameObject.activeInHierarchy);
+            choose.onClick.Invoke();
+            TMP_Text notice = creator.UI.GetComponentsInChildren<TMP_Text>(true).Single(text => text.name == "PNG hint");
+            Assert.Equal("PNG file selection is available on Windows.", notice.text);
+
+            Answer(creator, 0, "BT-PORTRAIT-1:" + Convert.ToBase64String(Encoding.UTF8.GetBytes(bad)));
+            Assert.Equal("This file is not a valid PNG image.", notice.text);
+            Assert.Null(creator.UI.unitIcon.texture);
+
+            Answer(creator, 0, "BT-PORTRAIT-1:" + Convert.ToBase64String(Encoding.UTF8.GetBytes(png)));
+            var icon = (Texture2D)creator.UI.unitIcon.texture;
+            Assert.Equal((512, 512), (icon.width, icon.height));
+            Assert.Equal(Color.red, icon.GetPixel(256, 256));
+            Assert.Equal(0f, icon.GetPixel(256, 10).a);
+            Assert.False(creator.UI.photoUI.IsOpen);
+        }
+
+        /// <summary>What the Windows file dialog prints, handed to the open picker request in place of PowerShell.</summary>
+        private static void Answer(Creator creator, int exitCode, string output)
+        {
+            var import = creator.UI.photoUI.GetComponent<UnitPortraitImport>();
+            AccessTools.Field(typeof(UnitPortraitImport), "_request").SetValue(import, new PortraitFileRequest(_ => PortraitFilePicker.Parse(exitCode, output)));
+            for (int frame = 0; frame < 600 && AccessTools.Field(typeof(UnitPortraitImport), "_request").GetValue(import) != null; frame++)
+            {
+                System.Threading.Thread.Sleep(1);
+                EngineLoop.Run(1);
+            }
+        }
+
+        // Job 34: on the open unit list, the pooled picker searches, shows few rows and loads icons only for rows in view.
+        // Nothing in the mod starts CreatorUnitPicker.Setup (see the report), so the test starts it on the open list screen.
+        [Fact]
+        public void Job34_UnitPickerSearchesPooledRowsAndLoadsIconsInView()
+        {
+            using var creator = new Creator();
+            string icon = Path.Combine(creator.Folder, "scout.png");
+            File.WriteAllBytes(icon, creator.Keep(new Texture2D(2, 2)).EncodeToPNG());
+            UnitBlueprint[] scouts = Enumerable.Range(1, 30).Select(i => creator.Unit($"T6 Scout {i:00}")).ToArray();
+            foreach (UnitBlueprint scout in scouts) scout.Entity.SetSpriteIconPath(icon);
+            UnitEditorListSelectScreen picker = creator.UI.listSelectScreen;
+            creator.UI.NavigateToPage("VOICESELECT");
+            creator.Manager.StartCoroutine(CreatorUnitPicker.Setup(picker, scouts));
+            EngineLoop.Run(20);
+
+            Assert.InRange(picker.SpawnedItems.Count, 11, 16);
+            Assert.NotNull(scouts[0].Entity.SpriteIcon);
+            Assert.Null(scouts[14].Entity.SpriteIcon);
+            Assert.Null(scouts[29].Entity.SpriteIcon);
+            picker.Search("scout 30");
+            EngineLoop.Run(2);
+            Assert.Equal(new[] { "T6 Scout 30" }, Shown(picker));
+            Assert.NotNull(scouts[29].Entity.SpriteIcon);
+            picker.Search("zzz");
+            Assert.Empty(Shown(picker));
+            picker.ClearList();
+        }
+
+        private static string[] Shown(UnitEditorListSelectScreen picker) =>
+            picker.SpawnedItems.Where(row => row.gameObject.activeSelf).Select(row => ((UnitEditorRiderSelectCell)row).m_unitName.text).ToArray();
+
+        // Job 35: a test run removes what it spawned and then returns to the item page it was started from.
+        [Fact]
+        public void Job35_TestRunCleansUpAndReturnsToTheSamePage()
+        {
+            using var creator = new Creator();
+            WeaponItem sword = creator.Item<WeaponItem>("T6 Sword");
+            creator.Manager.EquipWeapon(sword, true);
+            creator.UI.ClickedUnitEditorWeaponSlot(true);
+            EngineLoop.Run(2);
+
+            creator.Manager.TestUnit();
+            GameObject summoned = creator.Unit("T6 Summon").Spawn(Vector3.zero, Quaternion.identity, Team.Red, out Unit _)[0];
+            EngineLoop.Run(2);
+            creator.Manager.StopTestingUnit();
+            EngineLoop.Run(5);
+
+            Assert.True(summoned == null);
+            Assert.Same(creator.UI.EquipedClothing, creator.UI.CurrentComponent);
+            Assert.Same(sword, creator.UI.EquipedClothing.Wrapper.prop);
+        }
+
+        // Job 36: the automatic cost is cached until an input changes; the equipment tabs and the stats page scroll.
+        [Fact]
+        public void Job36_CachedAutoCostAndScrollingTabs()
+        {
+            using var creator = new Creator();
+            var counter = new Harmony("t6.blueprint-count");
+            counter.Patch(AccessTools.Method(typeof(UnitEditorManager), nameof(UnitEditorManager.GetBlueprint)), postfix: new HarmonyMethod(typeof(CreatorToolsTests), nameof(CountBlueprint)));
+            try
+            {
+                s_blueprints = 0;
+                uint first = creator.Manager.GetAutoCost();
+                Assert.Equal(first, creator.Manager.GetAutoCost());
+                Assert.Equal(1, s_blueprints);
+                creator.Manager.SetStatValue(UnitEditorManager.StatsWrapper.UnitStat.Health, 140f);
+                Assert.Equal(first + 40u, creator.Manager.GetAutoCost());
+                creator.Manager.ClearUnit();
+                Assert.Equal(first, creator.Manager.GetAutoCost());
+                Assert.Equal(3, s_blueprints);
+            }
+            finally
+            {
+                counter.UnpatchAll("t6.blueprint-count");
+            }
+
+            creator.UI.UnitPage.SwitchTab(2);
+            EngineLoop.Run(5);
+            Transform weapons = creator.UI.UnitPage.transform.Find("WeaponTab");
+            Assert.Same(weapons.Find("BetterTracingTabViewport/Content"), weapons.GetComponentInChildren<ScrollRect>().content);
+            creator.UI.UnitPage.SwitchTab(1);
+            EngineLoop.Run(2);
+            Assert.Same(creator.UI.StatsPage.contentParent.parent, creator.UI.StatsPage.GetComponentInChildren<ScrollRect>().content);
+        }
+
+        private static int s_blueprints;
+
+        private static void CountBlueprint() => s_blueprints++;
+
+        // Job 32 rule: colours are padded to one per renderer from the defaults and cut to that length; team colour is
+        // inferred only where no flag was saved and the colour is the default one.
+        [Fact]
+        public void ClothingColoursAreCompletedFromTheDefaults()
+        {
+            CharacterItem.RendererMaterialWrapper Slot(int palette) => new CharacterItem.RendererMaterialWrapper { m_paletteIndex = palette, m_hasTeamColor = true };
+            var defaults = new[] { Slot(4), Slot(5), null, Slot(6) };
+            var saved = new PropItemData { m_colors = new[] { 9, 7 }, m_isTeamColor = new[] { true } };
+            OriginalClothingColorData.Complete(saved, defaults);
+            Assert.Equal(new[] { 9, 7, -1, 6 }, saved.m_colors);
+            Assert.Equal(new[] { true, false, false, true }, saved.m_isTeamColor);
+
+            var longer = new PropItemData { m_colors = new[] { 4, 5, 0, 6, 8 }, m_isTeamColor = null };
+            OriginalClothingColorData.Complete(longer, defaults);
+            Assert.Equal(new[] { 4, 5, 0, 6 }, longer.m_colors);
+            Assert.Equal(new[] { true, true, false, true }, longer.m_isTeamColor);
+
+            OriginalClothingColorData.Complete(null, defaults);
+            OriginalClothingColorData.Complete(longer, null);
+            Assert.Equal(4, longer.m_colors.Length);
+        }
+
+        // Job 33 rule: the dialog's output is one marked Base64 line naming a rooted .png path; an empty answer is a cancel.
+        [Theory]
+        [InlineData(1, "", null, "The file picker exited with code 1.")]
+        [InlineData(0, " \n", null, null)]
+        [InlineData(0, "Windows PowerShell", null, "Unexpected file picker response.")]
+        [InlineData(0, "BT-PORTRAIT-1:@@@", null, "Invalid file picker response: FormatException")]
+        [InlineData(0, "BT-PORTRAIT-1:/w==", null, "Invalid file picker response: DecoderFallbackException")]
+        [InlineData(0, "BT-PORTRAIT-1:cmVsYXRpdmUucG5n", null, "Invalid PNG selection.")]
+        [InlineData(0, "BT-PORTRAIT-1:L3AvYS5qcGc=", null, "Invalid PNG selection.")]
+        [InlineData(0, "BT-PORTRAIT-1:L3AvYS5QTkc=\r\n", "/p/a.PNG", null)]
+        public void PortraitPickerOutputIsParsed(int exitCode, string output, string path, string detail)
+        {
+            PortraitFileChoice choice = PortraitFilePicker.Parse(exitCode, output);
+            Assert.Equal(path, choice.Path);
+            Assert.Equal(detail, choice.Detail);
+            Assert.Equal(detail == null ? null : "Could not open the file picker. Please try again.", choice.Error);
+        }
+
+        // Job 33 rule: the PNG header must be a PNG signature and IHDR, and the size at most 8192 a side and 16 megapixels.
+        [Theory]
+        [InlineData(4096, 4096, true)]
+        [InlineData(0, 2, false)]
+        [InlineData(8193, 1, false)]
+        [InlineData(8192, 4096, false)]
+        public void PortraitHeaderLimitsTheSize(int width, int height, bool accepted)
+        {
+            Exception error = Record.Exception(() => PortraitPng.Validate(Header(width, height)));
+            Assert.Equal(accepted, error == null);
+            if (!accepted) Assert.Equal("Choose a PNG up to 8192 pixels per side and 16 megapixels.", Assert.IsType<InvalidDataException>(error).Message);
+        }
+
+        [Fact]
+        public void PortraitHeaderMustBeAPng()
+        {
+            byte[] wrongSignature = Header(4, 2);
+            wrongSignature[1] = (byte)'J';
+            byte[] noHeaderChunk = Header(4, 2);
+            noHeaderChunk[12] = (byte)'i';
+            foreach (byte[] bytes in new[] { null, Header(4, 2).Take(32).ToArray(), wrongSignature, noHeaderChunk })
+                Assert.Equal("This file is not a valid PNG image.", Assert.Throws<InvalidDataException>(() => PortraitPng.Validate(bytes)).Message);
+        }
+
+        private static byte[] Header(int width, int height)
+        {
+            byte[] Big(int value) => BitConverter.GetBytes(value).Reverse().ToArray();
+            return new byte[] { 137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, 73, 72, 68, 82 }
+                .Concat(Big(width)).Concat(Big(height)).Concat(new byte[9]).ToArray();
+        }
+
+        // Job 35 rule: a test run starts once a frame, not while testing nor right after a stop, and stops once a frame.
+        [Fact]
+        public void TestRunStartsAndStopsOncePerFrame()
+        {
+            var cycle = new EditorTestCycle();
+            Assert.True(cycle.Start(false, 0));
+            Assert.False(cycle.Start(false, 0));
+            Assert.False(cycle.Start(true, 5));
+            Assert.False(cycle.Stop(false, 5));
+            Assert.True(cycle.Stop(true, 100));
+            Assert.False(cycle.Stop(true, 100));
+            Assert.False(cycle.Start(false, 101));
+            Assert.True(cycle.Start(false, 102));
+        }
+
+        // Job 36 rule: the cost snapshot matches only while the body, weapons, stats and abilities are as they were.
+        [Fact]
+        public void CostSnapshotNoticesEachInputOfTheCost()
+        {
+            using var creator = new Creator();
+            UnitEditorManager manager = creator.Manager;
+            var snapshot = new UnitCreatorCostCache.Snapshot(manager);
+            Assert.True(snapshot.Matches(manager));
+
+            manager.EquipWeapon(creator.Item<WeaponItem>("T6 Sword"), false);
+            Assert.False(snapshot.Matches(manager));
+            manager.RemoveWeapon(false);
+            manager.SetStatValue(UnitEditorManager.StatsWrapper.UnitStat.Health, 130f);
+            Assert.False(snapshot.Matches(manager));
+            manager.SetStatValue(UnitEditorManager.StatsWrapper.UnitStat.Health, 100f);
+            manager.EquipNewAbility(creator.Item<SpecialAbility>("T6 Rage"));
+            Assert.False(snapshot.Matches(manager));
+            manager.RemoveAbility(creator.Abilities[0]);
+            Assert.True(snapshot.Matches(manager));
+
+            UnitEditorManager.StatsWrapper[] stats = manager.Stats;
+            manager.Stats = null;
+            Assert.False(snapshot.Matches(manager));
+            manager.Stats = stats;
+            var body = AccessTools.Field(typeof(UnitEditorManager), "currentUnitBase");
+            body.SetValue(manager, 7);
+            Assert.False(snapshot.Matches(manager));
+            body.SetValue(manager, 0);
+            Assert.True(snapshot.Matches(manager));
+        }
+
+        // Job 31 rule (EquipmentName.Clean): control characters go, the ends are trimmed, null gives "".
+        [Fact]
+        public void EquipmentNamesAreCleaned()
+        {
+            Assert.Equal("", EquipmentName.Clean(null));
+            Assert.Equal("", EquipmentName.Clean(" \t\r\n "));
+            Assert.Equal("Frost  Edge ∞", EquipmentName.Clean("  Frost \u0007 Edge ∞\n"));
+        }
+    }
+}
