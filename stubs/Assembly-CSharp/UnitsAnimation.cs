@@ -23,8 +23,9 @@ namespace Landfall.TABS
         }
 
         /// <summary>
-        /// The foot nearer the rig center is the standing foot; when the center has drifted further
-        /// than allowedFootDistance from it, the rig is pushed back over it.
+        /// The foot nearer the centre of mass without height (the data's centerOfMassWithoutY) is the
+        /// standing foot; when the centre has drifted further than allowedFootDistance from it, the rig
+        /// is pushed back over it.
         /// </summary>
         public void DoBalance()
         {
@@ -32,7 +33,7 @@ namespace Landfall.TABS
             {
                 return;
             }
-            Vector3 center = data.mainRig.position;
+            Vector3 center = data.centerOfMassWithoutY;
             float left = Vector3.Distance(data.footLeft.position, center);
             float right = Vector3.Distance(data.footRight.position, center);
             Transform foot = left <= right ? data.footLeft : data.footRight;
