@@ -2,7 +2,6 @@
 // battle-start settling, scaled-unit grounding, car bases, headbutt motion), through the game methods the mod
 // patches, then the rules they rest on.
 using System.Collections.Generic;
-using System.Linq;
 using HarmonyLib;
 using Landfall.TABS;
 using Landfall.TABS.AI.Components.Pathfinding;
@@ -48,7 +47,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
         private static void CaptureRoute(Path path) => s_routeConstraint = path.nnConstraint;
 
         // Job 3: a walking unit with no walkable support ahead is held back, a body resting on the floor counts as
-        // grounded, and the native route asks for walkable nodes; with Better Tracing off none of this happens.
+        // grounded, and the native route asks for walkable nodes; with Better Tracing off it walks and any node will do.
         [Fact]
         public void Job03_GroundRecoveryHoldsBackGroundsAndConstrainsTheRoute()
         {
@@ -365,6 +364,252 @@ namespace Tabs.PersistentHealth.Mod.Tests
             {
                 Kit.Destroy(a, b, enemy, template, ability, guided, blind);
             }
+        }
+
+        // Job 2 rule: the tunnelling guard sweeps only physical steps (no teleports, no jitter), only surfaces
+        // crossed from front to back, and takes away only the velocity into the surface.
+        [Fact]
+        public void Job02_TunnellingGuardRules()
+        {
+            Vector3 start = Vector3.zero, step = new Vector3(0.5f, 0f, 0f), above = Vector3.up, below = Vector3.down;
+            Assert.True(FastUnitCollisionGuard.IsPhysicalStep(start, step, 10f, 12f, 0.02f, 0.2f));
+            Assert.False(FastUnitCollisionGuard.IsPhysicalStep(start, new Vector3(0.9f, 0f, 0f), 10f, 12f, 0.02f, 0.2f));
+            Assert.False(FastUnitCollisionGuard.IsPhysicalStep(start, new Vector3(0.03f, 0f, 0f), 10f, 12f, 0.02f, 0.02f));
+            Assert.False(FastUnitCollisionGuard.IsPhysicalStep(start, step, float.NaN, 12f, 0.02f, 0.2f));
+            Assert.False(FastUnitCollisionGuard.IsPhysicalStep(start, step, 10f, 12f, 0f, 0.2f));
+            Assert.True(FastUnitCollisionGuard.CrossedSurface(above, below, Vector3.zero, Vector3.up));
+            Assert.False(FastUnitCollisionGuard.CrossedSurface(below, above, Vector3.zero, Vector3.up));
+            Assert.False(FastUnitCollisionGuard.CrossedSurface(above, below, Vector3.zero, Vector3.zero));
+            Assert.Equal(new Vector3(3f, 0f, 0f), FastUnitCollisionGuard.RemoveInwardVelocity(new Vector3(3f, -4f, 0f), Vector3.up));
+            Assert.Equal(new Vector3(3f, 4f, 0f), FastUnitCollisionGuard.RemoveInwardVelocity(new Vector3(3f, 4f, 0f), Vector3.up));
+        }
+
+        // Job 2 rule: a detour on the committed side beats a nearer one on the other side, and an overlap may only
+        // be left outward and shallower.
+        [Fact]
+        public void Job02_DetourRules()
+        {
+            float cos30 = Mathf.Cos(30f * Mathf.Deg2Rad), cos55 = Mathf.Cos(55f * Mathf.Deg2Rad);
+            Assert.Equal(cos55 + 0.65f, LocalObstacleAvoidance.ScoreCandidate(cos55, 1, 1), 4);
+            Assert.Equal(cos30, LocalObstacleAvoidance.ScoreCandidate(cos30, -1, 1), 4);
+            Assert.Equal(cos55, LocalObstacleAvoidance.ScoreCandidate(cos55, 1, 0), 4);
+            Assert.True(LocalObstacleAvoidance.CanEscapeOverlap(Vector3.right, Vector3.right, 0.3f, 0.1f));
+            Assert.False(LocalObstacleAvoidance.CanEscapeOverlap(Vector3.left, Vector3.right, 0.3f, 0.1f));
+            Assert.False(LocalObstacleAvoidance.CanEscapeOverlap(Vector3.right, Vector3.right, 0.3f, 0.3f));
+        }
+
+        // Job 2 rule: terrain is any solid collider that is no unit's, not a held weapon, not a trigger and not set
+        // to ignore the body; only active, living, locally driven units that neither ride nor carry are steered.
+        [Fact]
+        public void Job02_EnvironmentAndSteeringRules()
+        {
+            Unit unit = Kit.Body("Probe", Vector3.zero), rider = Kit.Body("Rider", new Vector3(3f, 0f, 0f));
+            Collider rock = new GameObject("Rock").AddComponent<BoxCollider>();
+            var sword = new GameObject("Held sword");
+            Collider blade = sword.AddComponent<BoxCollider>();
+            sword.AddComponent<Weapon>().connectedData = rider.data;
+            try
+            {
+                Collider body = unit.data.mainRig.GetComponent<Collider>();
+                Assert.True(TracingGeometry.IsEnvironment(rock, unit, body));
+                Assert.False(TracingGeometry.IsEnvironment(rider.data.mainRig.GetComponent<Collider>(), unit));
+                Assert.False(TracingGeometry.IsEnvironment(blade, unit));
+                Physics.IgnoreCollision(body, rock);
+                Assert.False(TracingGeometry.IsEnvironment(rock, unit, body));
+                Physics.IgnoreCollision(body, rock, false);
+                rock.isTrigger = true;
+                Assert.False(TracingGeometry.IsEnvironment(rock, unit, body));
+
+                Assert.False(TracingGeometry.IsLocallyControlled(unit));
+                unit.api.InitializeECSUnit();
+                rider.api.InitializeECSUnit();
+                rider.IsRider = true;
+                Assert.True(TracingGeometry.IsLocallyControlled(unit));
+                Assert.False(TracingGeometry.IsLocallyControlled(rider));
+                unit.data.Dead = true;
+                Assert.False(TracingGeometry.IsLocallyControlled(unit));
+            }
+            finally
+            {
+                Kit.Destroy(unit, rider, rock, sword);
+            }
+        }
+
+        private static bool AroundWall(Vector3 from, Vector3 to, out Vector3 supported)
+        {
+            supported = to;
+            return (from.x < 2f) == (to.x < 2f) || Mathf.Abs(from.z + to.z) * 0.5f >= 3f;
+        }
+
+        // Job 3 rule: the grid search walks round a wall to the goal, gives the same route when its work is spread
+        // over small budgets, and ends without a route when nothing is walkable or the input is bad.
+        [Fact]
+        public void Job03_GroundRouteSearchRules()
+        {
+            Vector3 goal = new Vector3(4f, 0f, 0f);
+            var search = new GroundRouteSearch(Vector3.zero, goal, 0.5f, AroundWall);
+            search.Tick(() => true);
+            var route = new List<Vector3>();
+            Assert.True(search.TryCopyRoute(route));
+            Assert.Equal(Vector3.zero, route[0]);
+            Assert.True(Vector3.Distance(route[route.Count - 1], goal) <= 0.8f);
+            Assert.Contains(route, point => Mathf.Abs(point.z) >= 3f);
+            for (int i = 1; i < route.Count; i++) Assert.True(AroundWall(route[i - 1], route[i], out _));
+
+            var stepped = new GroundRouteSearch(Vector3.zero, goal, 0.5f, AroundWall);
+            int ticks = 0;
+            while (!stepped.Complete)
+            {
+                int budget = 5;
+                stepped.Tick(() => budget-- > 0);
+                ticks++;
+            }
+            var steppedRoute = new List<Vector3>();
+            stepped.CopyRoute(steppedRoute);
+            Assert.True(ticks > 1);
+            Assert.Equal(route, steppedRoute);
+
+            var walled = new GroundRouteSearch(Vector3.zero, goal, 0.5f, (Vector3 from, Vector3 to, out Vector3 at) => { at = to; return false; });
+            walled.Tick(() => true);
+            Assert.True(walled.Complete && !walled.Found && walled.Visited == 1);
+            var broken = new GroundRouteSearch(new Vector3(float.NaN, 0f, 0f), goal, 0.5f, AroundWall);
+            Assert.True(broken.Complete && !broken.Found && !broken.TryCopyRoute(route));
+            Assert.True(new GroundRouteSearch(Vector3.zero, goal, 0.5f, null).Complete);
+        }
+
+        // Job 3 rule: a unit counts as stalled after 6 s near one spot (moving on restarts the clock), and a blocked
+        // attempt blocks edges heading the same way from there, on that level, for 30 s.
+        [Fact]
+        public void Job03_GroundRouteHistoryRules()
+        {
+            var history = new GroundRouteHistory();
+            Vector3 near = new Vector3(0.1f, 0f, 0f), away = new Vector3(2f, 0f, 0f), ahead = new Vector3(0f, 0f, 2f);
+            Assert.False(history.IsStalled(Vector3.zero, 0.5f, 0f));
+            Assert.False(history.IsStalled(near, 0.5f, 5.9f));
+            Assert.True(history.IsStalled(near, 0.5f, 6f));
+            Assert.False(history.IsStalled(away, 0.5f, 7f));
+            Assert.False(history.IsStalled(away, 0.5f, 12.9f));
+            Assert.True(history.IsStalled(away, 0.5f, 13f));
+
+            Assert.False(history.Block(Vector3.zero, Vector3.up, 0.5f, 0f));
+            Assert.True(history.Block(Vector3.zero, Vector3.forward, 0.5f, 0f));
+            Assert.True(history.Blocks(Vector3.zero, ahead, 1f));
+            Assert.False(history.Blocks(Vector3.zero, away, 1f));
+            Assert.False(history.Blocks(Vector3.up * 3f, Vector3.up * 3f + ahead, 1f));
+            Assert.False(history.Blocks(Vector3.right * 3f, Vector3.right * 3f + ahead, 1f));
+            Assert.False(history.Blocks(Vector3.zero, ahead, 30f));
+            history.Clear();
+            Assert.False(history.Blocks(Vector3.zero, ahead, 1f));
+        }
+
+        // Job 3 rule: a resting contact grounds only a slow body over walkable floor after a while without feet;
+        // route movement is the flat local heading at the asked speed, or nothing when it cannot be formed.
+        [Fact]
+        public void Job03_RestingContactAndRouteMovementRules()
+        {
+            Assert.True(GroundPathRecovery.CanRecoverRestingContact(0.6f, 1f, 0.6f, 0.08f));
+            Assert.False(GroundPathRecovery.CanRecoverRestingContact(0.5f, 1f, 0.6f, 0.08f));
+            Assert.False(GroundPathRecovery.CanRecoverRestingContact(0.6f, 1.1f, 0.6f, 0.08f));
+            Assert.False(GroundPathRecovery.CanRecoverRestingContact(0.6f, 1f, 0.5f, 0.08f));
+            Assert.False(GroundPathRecovery.CanRecoverRestingContact(0.6f, 1f, 0.6f, 0.07f));
+            Transform basis = new GameObject("Basis").transform;
+            basis.rotation = Quaternion.Euler(0f, 90f, 0f);
+            try
+            {
+                Assert.True(Vector3.Distance(new Vector3(0f, 0f, 2f), GroundPathRecovery.LocalMovement(basis, new Vector3(1f, 1f, 0f), 2f)) < 1e-4f);
+                Assert.Equal(Vector3.zero, GroundPathRecovery.LocalMovement(null, Vector3.right, 2f));
+                Assert.Equal(Vector3.zero, GroundPathRecovery.LocalMovement(basis, Vector3.up, 2f));
+                Assert.Equal(Vector3.zero, GroundPathRecovery.LocalMovement(basis, Vector3.right, float.NaN));
+            }
+            finally
+            {
+                Kit.Destroy(basis);
+            }
+        }
+
+        // Job 3 rule: the search aims at the first native route corner 2–12 m ahead (a farther corner is cut to 8 m
+        // along its leg), and at the goal when the route is too short or ends far from it.
+        [Fact]
+        public void Job03_SearchGoalRules()
+        {
+            Vector3 goal = new Vector3(5f, 0f, 10f), corner = new Vector3(5f, 0f, 0f);
+            Assert.Equal(goal, GroundPathRecovery.ChooseSearchGoal(new[] { Vector3.zero }, Vector3.zero, goal));
+            Assert.Equal(goal, GroundPathRecovery.ChooseSearchGoal(new[] { Vector3.zero, new Vector3(30f, 0f, 0f) }, Vector3.zero, goal));
+            Assert.Equal(corner, GroundPathRecovery.ChooseSearchGoal(new[] { Vector3.zero, Vector3.right, corner, goal }, Vector3.zero, goal));
+            Vector3 far = new Vector3(20f, 0f, 0f), end = new Vector3(20f, 0f, 5f);
+            Assert.Equal(new Vector3(8f, 0f, 0f), GroundPathRecovery.ChooseSearchGoal(new[] { Vector3.zero, far, end }, Vector3.zero, end));
+        }
+
+        // Job 5 rule: the ramp runs 0.45 s as a smoothstep from 15 %, advancing once per physics time by at most
+        // 0.05 s; holding stops and restarts it, and once finished it stays at full strength. Turning shares
+        // 180°/s per frame.
+        [Fact]
+        public void Job05_SpawnLocomotionPolicyRules()
+        {
+            float Ramp(float elapsed) => 0.15f + 0.85f * (elapsed / 0.45f) * (elapsed / 0.45f) * (3f - 2f * elapsed / 0.45f);
+            var policy = new SpawnLocomotionPolicy();
+            for (int step = 1; step <= 5; step++) policy.Strength(step, 0.045f);
+            Assert.Equal(0.575f, policy.Strength(5f, 0.045f), 4);
+            Assert.Equal(Ramp(0.275f), policy.Strength(6f, 9f), 4);
+            Assert.Equal(3f, policy.HeadingBudget(1, 1f / 60f), 4);
+            policy.SpendHeading(2f);
+            Assert.Equal(1f, policy.HeadingBudget(1, 1f / 60f), 4);
+            Assert.Equal(3f, policy.HeadingBudget(2, 1f / 60f), 4);
+            Assert.Equal(0f, policy.HeadingBudget(3, float.NaN));
+
+            policy.Hold();
+            Assert.Equal(0f, policy.Strength(7f, 0.02f));
+            Assert.Equal(0f, policy.HeadingBudget(4, 0.02f));
+            policy.Release();
+            Assert.Equal(0.15f, policy.Strength(8f, 0f), 4);
+            for (int step = 9; step < 20; step++) policy.Strength(step, 0.05f);
+            policy.Hold();
+            Assert.True(policy.Finished && !policy.Holding);
+            Assert.Equal(1f, policy.Strength(30f, 0.02f));
+            Assert.Equal(float.PositiveInfinity, policy.HeadingBudget(5, 0.02f));
+        }
+
+        // Job 6 rule: the size ratio (mirrored sizes count by size, larger ones and bad input give 1) unscales heights
+        // above the offset and the standing height, shrinks contact offsets (never below 0.0001) and lifts a rising body.
+        [Fact]
+        public void Job06_ScaledGroundingRules()
+        {
+            Assert.Equal(0.5f, ScaledGroundingRules.Ratio(-0.5f, 1f));
+            Assert.Equal(1f, ScaledGroundingRules.Ratio(2f, 1f));
+            Assert.Equal(1f, ScaledGroundingRules.Ratio(0f, 1f));
+            Assert.Equal(1f, ScaledGroundingRules.Ratio(0.5f, float.NaN));
+            Assert.Equal(2.5f, ScaledGroundingRules.BodyHeight(1.5f, 0.5f, 0.5f), 4);
+            Assert.Equal(1.5f, ScaledGroundingRules.BodyHeight(1.5f, 0.5f, 1f));
+            Assert.Equal(1.5f, ScaledGroundingRules.StandingHeight(1f, 1f, 2f, 2f, 0.5f), 4);
+            Assert.Equal(1f, ScaledGroundingRules.StandingHeight(1f, 1f, 0f, 2f, 0.5f));
+            Assert.Equal(0.01f, ScaledGroundingRules.ContactOffset(0.02f, 0.5f), 6);
+            Assert.Equal(0.0001f, ScaledGroundingRules.ContactOffset(0.02f, 0.001f), 6);
+            Assert.Equal(0.02f, ScaledGroundingRules.ContactOffset(0.02f, 1f));
+            Assert.Equal(1.08f, ScaledGroundingRules.RisingHeight(1f, 2f, 0.5f, 0.02f), 4);
+            Assert.Equal(1f, ScaledGroundingRules.RisingHeight(1f, -2f, 0.5f, 0.02f));
+        }
+
+        // Job 8 rule: playback is speed times the forward speed on a positive curve (each at least 0.01, bad values
+        // count as 1), force scales with playback against the authored one, accuracy maps 0–100 to 0–1, the lead is
+        // at most 0.2 s, and only a mass multiplier above 1 raises the impact.
+        [Fact]
+        public void Job08_HeadbuttMotionPolicyRules()
+        {
+            Assert.Equal(1.2f, HeadbuttMotionPolicy.Playback(1f, 1.2f, 1f), 4);
+            Assert.Equal(1f, HeadbuttMotionPolicy.Playback(1f, 1.2f, -1f));
+            Assert.Equal(0.01f, HeadbuttMotionPolicy.Playback(0f, 5f, 0f), 4);
+            Assert.Equal(1f, HeadbuttMotionPolicy.Playback(float.NaN, float.NaN, 1f));
+            Assert.Equal(2f, HeadbuttMotionPolicy.ForceScale(1.6f, 1f, 0.8f, 1f, 0f), 4);
+            Assert.Equal(0.5f, HeadbuttMotionPolicy.Accuracy(50f), 4);
+            Assert.Equal(0f, HeadbuttMotionPolicy.Accuracy(-5f));
+            Assert.Equal(1f, HeadbuttMotionPolicy.Accuracy(150f));
+            Assert.Equal(1f, HeadbuttMotionPolicy.Accuracy(float.NaN));
+            Assert.Equal(0.2f, HeadbuttMotionPolicy.LeadTime(3f, 10f), 4);
+            Assert.Equal(0.125f, HeadbuttMotionPolicy.LeadTime(0.5f, 2f), 4);
+            Assert.Equal(1.6f, HeadbuttMotionPolicy.ImpactScale(10f, 4f), 4);
+            Assert.Equal(1f, HeadbuttMotionPolicy.ImpactScale(10f, 1f));
+            Assert.Equal(1f, HeadbuttMotionPolicy.ImpactScale(0f, 4f));
+            Assert.Equal(1f, HeadbuttMotionPolicy.ImpactScale(float.NaN, 4f));
         }
     }
 }
