@@ -64,7 +64,7 @@ namespace Tabs.PersistentHealth.Mod {
             var units=DM.ContentDatabase.Instance().GetAllUnitBlueprints().Where(unit => unit?.Entity!=null && (current==default(DatabaseID) || unit.Entity.GUID!=current));
             var bases=(manager.UnitBases ?? Array.Empty<UnitEditorManager.UnitBaseWrapper>()) .Select(wrapper => wrapper==null ? null : wrapper.UnitBaseBlueprint);
             var selectable=UnitFormationCatalog.DistinctUnits(units,UnitFormationEditor.UnitName,bases);
-            var setup=screen.Setup(selectable);
+            var setup=CreatorUnitPicker.Setup(screen,selectable);
             var batch=0;
             while(setup.MoveNext()){
                 if(generation!=_generation)yield break;

@@ -759,7 +759,7 @@ internal sealed class UnitFormationEditor : MonoBehaviour
             (_manager.UnitBases ?? System.Array.Empty<UnitEditorManager.UnitBaseWrapper>())
                 .Select(wrapper => wrapper?.UnitBaseBlueprint)
         );
-        var setup = _picker.Setup(sourceUnits);
+        var setup = CreatorUnitPicker.Setup(_picker, sourceUnits);
         var batch = 0;
         while (setup.MoveNext())
         {

@@ -171,8 +171,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             }
         }
 
-        // Job 34: on the open unit list, the pooled picker searches, shows few rows and loads icons only for rows in view.
-        // Nothing in the mod starts CreatorUnitPicker.Setup (see the report), so the test starts it on the open list screen.
+        // Job 34: the formation editor's ADD UNIT list is pooled: it searches, shows few rows and loads icons only for rows in view.
         [Fact]
         public void Job34_UnitPickerSearchesPooledRowsAndLoadsIconsInView()
         {
@@ -182,8 +181,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             UnitBlueprint[] scouts = Enumerable.Range(1, 30).Select(i => creator.Unit($"T6 Scout {i:00}")).ToArray();
             foreach (UnitBlueprint scout in scouts) scout.Entity.SetSpriteIconPath(icon);
             UnitEditorListSelectScreen picker = creator.UI.listSelectScreen;
-            creator.UI.NavigateToPage("VOICESELECT");
-            creator.Manager.StartCoroutine(CreatorUnitPicker.Setup(picker, scouts));
+            Ui.ClickNamed(creator.Manager, "AddUnit");
             EngineLoop.Run(20);
 
             Assert.InRange(picker.SpawnedItems.Count, 11, 16);

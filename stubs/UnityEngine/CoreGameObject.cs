@@ -140,7 +140,9 @@ namespace UnityEngine
             for (Transform t = m_Transform; !ReferenceEquals(t, null); t = t.m_Parent)
             {
                 GameObject go = t.gameObject;
-                if (!includeInactive && !go.activeInHierarchy) continue;
+                // As for children, an object counts by its own active state: a list that is filled
+                // under a hidden page still finds its own active scroll view.
+                if (!includeInactive && !go.activeSelf) continue;
                 result.AddRange(go.m_Components.Where(c => !c.m_Destroyed));
             }
             return result;

@@ -485,6 +485,10 @@ namespace UnityEngine.UI
 
         public static float GetFlexibleSize(RectTransform rect, int axis) { return axis == 0 ? GetFlexibleWidth(rect) : GetFlexibleHeight(rect); }
 
+        // Like the groups' children, a part counts by its own object's state, so a forced rebuild also lays
+        // out a list filled under a hidden page; the canvas update still waits until it is shown.
+        internal static bool Counts(Behaviour part) => part.enabled && part.gameObject.activeSelf;
+
         public static float GetLayoutProperty(RectTransform rect, Func<ILayoutElement, float> property, float defaultValue)
         {
             if (rect == null) return 0f;
@@ -493,7 +497,7 @@ namespace UnityEngine.UI
             foreach (var component in rect.GetComponents<Component>())
             {
                 if (!(component is ILayoutElement element)) continue;
-                if (component is Behaviour behaviour && !behaviour.isActiveAndEnabled) continue;
+                if (component is Behaviour behaviour && !Counts(behaviour)) continue;
                 float candidate = property(element);
                 if (candidate < 0f) continue;
                 if (element.layoutPriority > priority)
@@ -550,20 +554,20 @@ namespace UnityEngine.UI
 
         private static void Rebuild(RectTransform rect)
         {
-            if (!rect.gameObject.activeInHierarchy) return;
+            if (!rect.gameObject.activeSelf) return;
             foreach (var fitter in rect.GetComponents<ContentSizeFitter>())
             {
-                if (!fitter.isActiveAndEnabled) continue;
+                if (!LayoutUtility.Counts(fitter)) continue;
                 fitter.SetLayoutHorizontal();
                 fitter.SetLayoutVertical();
             }
             foreach (var fitter in rect.GetComponents<AspectRatioFitter>())
             {
-                if (fitter.isActiveAndEnabled) fitter.SetLayoutHorizontal();
+                if (LayoutUtility.Counts(fitter)) fitter.SetLayoutHorizontal();
             }
             foreach (var group in rect.GetComponents<LayoutGroup>())
             {
-                if (group.isActiveAndEnabled) group.SetLayout();
+                if (LayoutUtility.Counts(group)) group.SetLayout();
             }
             for (int i = 0; i < rect.childCount; i++)
             {
