@@ -241,6 +241,8 @@ namespace Landfall.TABS
             GameObject spawned = Instantiate(weaponObject, unit.transform.position, unit.transform.rotation, unit.transform);
             objects?.Add(spawned);
             PropItemData data = handType == HoldingHandler.HandType.Right ? RightWeaponData : LeftWeaponData;
+            // The weapon in the hand is set up for the unit's team before it takes its saved look.
+            spawned.GetComponent<WeaponItem>()?.Initialize(unit.Team);
             CharacterItem item = spawned.GetComponent<CharacterItem>();
             if (item != null && data != null) item.SetPropData(data, unit.Team);
             Weapon weapon = spawned.GetComponent<Weapon>();

@@ -139,8 +139,9 @@ namespace Landfall.TABS.UnitEditor
                 OpenContent(isRightHand ? UnitEditorContentGrid.ContentType.Right : UnitEditorContentGrid.ContentType.Left);
                 return;
             }
-            EquipedClothing.Setup(weapon);
+            // The page is showing when it is filled, so what the item's setup builds on it is live.
             OpenUIComponent(EquipedClothing, false);
+            EquipedClothing.Setup(weapon);
         }
 
         // Opens the content grid with the items of that kind.
