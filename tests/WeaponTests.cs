@@ -81,7 +81,8 @@ namespace Tabs.PersistentHealth.Mod.Tests
         }
 
         // Job 10: the Firing sound row opens the content grid as a searchable list of the bank's
-        // sounds; the picked sound and its pitch are saved to the weapon's cast sound.
+        // sounds; closing the grid returns to the panel; the picked sound and its pitch are saved
+        // to the weapon's cast sound.
         [Fact]
         public void Job10_SoundRowPicksFromTheSearchableSoundGridWithPitch()
         {
@@ -109,20 +110,27 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 WeaponKit.Type(pitch, "5");
                 Assert.Equal("Pitch must be between 0.1 and 3. One keeps the native pitch.", Status(panel));
                 WeaponKit.Type(pitch, "1.5");
-                WeaponKit.Button(panel, "Zap").onClick.Invoke();
-
                 var grid = manager.UIManager.contentGrid;
+                WeaponKit.Button(panel, "Zap").onClick.Invoke();
                 Assert.True(grid.IsOpen);
+                manager.UIManager.GoBack();
+                UnityEngine.EngineLoop.Run(1);
+                Assert.True(panel.gameObject.activeInHierarchy);
+                Assert.Empty(Shown(grid));
+
+                WeaponKit.Button(panel, "Zap").onClick.Invoke();
                 Assert.Equal(new[] { "SOUND OPTIONS", "SHARED SOUNDS" },
                     grid.contentParent.GetComponentsInChildren<ContentCatagoryUI>().Select(header => header.text.LocaleID));
                 Assert.Equal(new[] { "", "Misc/Pop", "Bows/Twang", "Magic/Zap" }, Shown(grid));
+                Assert.Equal("<noparse>Pop</noparse>\n<size=65%><noparse>Misc</noparse></size>", grid.contentParent
+                    .GetComponentsInChildren<UnitEditorWeaponCell>().Single(cell => (cell.Item as WeaponSoundChoice)?.Path == "Misc/Pop").nameText.LocaleID);
                 grid.EnterFilter("misc");
                 Assert.Equal(new[] { "Misc/Pop" }, Shown(grid));
                 grid.contentParent.GetComponentsInChildren<UnitEditorWeaponCell>().Single().SetWeapon();
 
                 Assert.True(panel.gameObject.activeInHierarchy);
                 Assert.Empty(Shown(grid));
-                WeaponKit.Button(panel, "Pop");
+                Assert.NotNull(WeaponKit.Button(panel, "Pop"));
                 WeaponKit.Button(panel, "SAVE WEAPON").onClick.Invoke();
                 var sound = manager.GetEquipedWeapon(true).spawnedProp.GetComponent<RangeWeapon>().ObjectToSpawn.GetComponentInChildren<PlaySoundEffect>(true);
                 Assert.Equal("Misc/Pop", sound.SoundRef);
@@ -468,7 +476,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             Assert.Equal(new[] { "SOUND OPTIONS", "SHARED SOUNDS", null },
                 new[] { "BETTERTRACING_SOUND_OPTIONS", "BETTERTRACING_SHARED_SOUNDS", "FACTION_VIKING" }.Select(WeaponSoundNames.Header));
             Assert.Equal("FACTION_VIKING", WeaponSoundNames.Faction("Viking", null));
-            Assert.Equal("FACTION_FANTASYGOOD", WeaponSoundNames.Faction("Fantasy Good", new string[0]));
+            Assert.Equal("FACTION_FANTASYGOOD", WeaponSoundNames.Faction("Fantasy good-", new string[0]));
             Assert.Equal("BETTERTRACING_SHARED_SOUNDS", WeaponSoundNames.Faction("Misc", null));
             Assert.Equal("BETTERTRACING_SHARED_SOUNDS", WeaponSoundNames.Faction(null, new string[] { null, "" }));
             Assert.Equal("FACTION_VIKING", WeaponSoundNames.Faction("Viking", new[] { "FACTION_ASIA", "FACTION_VIKING" }));
@@ -521,8 +529,14 @@ namespace Tabs.PersistentHealth.Mod.Tests
             Assert.Equal(new[] { Cooldown, Reload }, WeaponMagazineRules.Apply(draft, defaults, Magazine, 1));
             Assert.Empty(draft.values);
             Assert.Empty(WeaponMagazineRules.Apply(draft, defaults, Magazine, 1));
+            draft.values.Add(V(Reload, 2));
+            Assert.Equal(new[] { Cooldown }, WeaponMagazineRules.Apply(draft, defaults, Magazine, 5));
+            draft.values.Clear();
 
             Assert.Empty(WeaponMagazineRules.Apply(draft, defaults, Cooldown, 5));
+            defaults[Cooldown] = V(Cooldown, 0.05f);
+            Assert.Empty(WeaponMagazineRules.Apply(draft, defaults, Magazine, 1));
+            defaults[Cooldown] = V(Cooldown, 2);
             defaults[Magazine] = V(Magazine, 3);
             Assert.Empty(WeaponMagazineRules.Apply(draft, defaults, Magazine, 5));
             defaults[Magazine] = V(Magazine, 1);
