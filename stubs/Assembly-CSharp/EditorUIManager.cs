@@ -139,6 +139,7 @@ namespace Landfall.TABS.UnitEditor
                 OpenContent(isRightHand ? UnitEditorContentGrid.ContentType.Right : UnitEditorContentGrid.ContentType.Left);
                 return;
             }
+            // The page is showing when it is filled, so what the item's setup builds on it is live.
             OpenUIComponent(EquipedClothing, false);
             EquipedClothing.Setup(weapon);
         }
