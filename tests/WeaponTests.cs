@@ -224,10 +224,14 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 (0, "p:@ProjectileHit#0/allowRepeat", 0f), (1, "w:@Landfall.TABS.CollisionWeapon#0/teamDamage", 0.5f)))));
 
             var shot = kit.Keep(WeaponKit.Held<RangeWeapon>(unit, bow).SpawnProjectile(Vector3.forward)).GetComponent<ProjectileHit>();
-            var first = kit.Keep(new GameObject("First")).AddComponent<Dummy>();
-            var second = kit.Keep(new GameObject("Second")).AddComponent<Dummy>();
-            foreach (var target in new[] { first, second, first })
-                shot.Hit(WeaponKit.HitOn(target.gameObject.AddComponent<BoxCollider>()));
+            Dummy Target(string name)
+            {
+                var target = kit.Keep(new GameObject(name));
+                target.AddComponent<BoxCollider>();
+                return target.AddComponent<Dummy>();
+            }
+            Dummy first = Target("First"), second = Target("Second");
+            Assert.Equal(new[] { true, true, false }, new[] { first, second, first }.Select(target => shot.Hit(WeaponKit.HitOn(target.GetComponent<Collider>()))));
             Assert.Equal(50f, first.Taken);
             Assert.Equal(50f, second.Taken);
 
