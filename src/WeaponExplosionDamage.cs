@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection.Emit;
+using HarmonyLib;
 using Landfall.TABS;
 using UnityEngine;
 
@@ -50,6 +55,29 @@ namespace Tabs.PersistentHealth.Mod
                     return;
             }
             WeaponProjectileDamage.ExplosionDamage(target, damage, direction, source, damageType, explosion, percentageDamage);
+        }
+    }
+
+    [HarmonyPatch(typeof(Explosion), "Explode")]
+    internal static class WeaponExplosionDamagePatch
+    {
+        private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
+        {
+            var source = AccessTools.Method(typeof(Damagable), nameof(Damagable.TakeDamage), new[] { typeof(float), typeof(Vector3), typeof(Unit), typeof(DamageType) });
+            var code = instructions.Select(instruction => new CodeInstruction(instruction)).ToList();
+            var calls = code.Where(instruction => instruction.Calls(source)).ToList();
+            // The flat damage call, then the percentage-of-max-health call; any other count means the
+            // game method changed and the patch refuses to guess.
+            if (calls.Count != 2)
+                throw new InvalidOperationException("Native explosion damage calls changed (expected two calls).");
+            for (var part = 0; part < 2; part++)
+            {
+                // Loads the Explosion and the percentageDamage flag as the extra last arguments.
+                code.InsertRange(code.IndexOf(calls[part]), new[] { new CodeInstruction(OpCodes.Ldarg_0).MoveLabelsFrom(calls[part]).MoveBlocksFrom(calls[part]), new CodeInstruction(part == 0 ? OpCodes.Ldc_I4_0 : OpCodes.Ldc_I4_1) });
+                calls[part].opcode = OpCodes.Call;
+                calls[part].operand = AccessTools.Method(typeof(WeaponExplosionDamage), nameof(WeaponExplosionDamage.TakeDamage));
+            }
+            return code;
         }
     }
 }

@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Reflection.Emit;
+using HarmonyLib;
 using Landfall.TABS;
 using Landfall.TABS.UnitEditor;
 using TMPro;
@@ -208,7 +210,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
 
         // Job 12: with "Repeated target hits" off, one arrow damages each of two targets once; the
         // club's blast carries its friendly-damage multiplier; an ice-arrow unit saved at damage 1
-        // deals no damage and one at 2 deals the base ice damage.
+        // deals no damage and one at 2 deals the base ice damage; its blast halves an ally's damage, not an enemy's.
         [Fact]
         public void Job12_ArrowHitsEachTargetOnceBlastScalesAlliesIceArrowsDealSaneDamage()
         {
@@ -239,6 +241,20 @@ namespace Tabs.PersistentHealth.Mod.Tests
             Assert.NotSame(blast, spawned);
             Assert.Equal(0.5f, spawned.GetComponent<WeaponExplosionDamageState>().friendlyMultiplier);
             Assert.Null(blast.GetComponent<WeaponExplosionDamageState>());
+            // The stand-in's physics finds no one inside a blast, so the patched Explode is checked for
+            // handing its flat and percentage calls on, and that handler is given an ally and an enemy.
+            var explode = PatchProcessor.GetCurrentInstructions(AccessTools.Method(typeof(Explosion), "Explode"));
+            Assert.Equal(new[] { OpCodes.Ldc_I4_0, OpCodes.Ldc_I4_1 }, explode.Where(code => code.Calls(AccessTools.Method(typeof(WeaponExplosionDamage),
+                nameof(WeaponExplosionDamage.TakeDamage)))).Select(code => explode[explode.IndexOf(code) - 1].opcode));
+            float Blasted(Team team)
+            {
+                var victim = kit.Keep(new GameObject(team + " victim"));
+                victim.AddComponent<Unit>().Team = team;
+                var dummy = victim.AddComponent<Dummy>();
+                WeaponExplosionDamage.TakeDamage(dummy, 40f, Vector3.up, unit.GetComponent<Unit>(), default, spawned.GetComponent<Explosion>(), false);
+                return dummy.Taken;
+            }
+            Assert.Equal(new[] { 20f, 40f }, new[] { Blasted(Team.Red), Blasted(Team.Blue) });
 
             var ice = kit.Projectile("Ice arrow");
             ice.GetComponent<ProjectileHit>().damage = 0f;

@@ -203,8 +203,8 @@ public class Explosion : MonoBehaviour
             Damagable target = collider.GetComponentInParent<Damagable>();
             if (target != null && done.Add(target))
             {
-                float amount = damage + (unit != null && unit.data != null ? unit.data.maxHealth * percentDamage : 0f);
-                if (amount != 0f) target.TakeDamage(amount, direction, own, damageType);
+                if (damage != 0f) target.TakeDamage(damage, direction, own, damageType);
+                if (percentDamage > 0f) target.TakeDamage((unit != null && unit.data != null ? unit.data.maxHealth : 0f) * percentDamage, direction, own, damageType);
                 if (stopAttacksFor > 0f && unit != null)
                     foreach (Weapon weapon in unit.GetComponentsInChildren<Weapon>()) weapon.internalCounter = Mathf.Min(weapon.internalCounter, -stopAttacksFor);
             }
