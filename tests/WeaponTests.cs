@@ -210,7 +210,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
 
         // Job 12: with "Repeated target hits" off, one arrow damages each of two targets once; the
         // club's blast carries its friendly-damage multiplier; an ice-arrow unit saved at damage 1
-        // deals no damage and one at 2 deals the base ice damage; its blast halves an ally's damage, not an enemy's.
+        // deals no damage and one at 2 deals the base ice damage; the club's blast halves an ally's damage, not an enemy's.
         [Fact]
         public void Job12_ArrowHitsEachTargetOnceBlastScalesAlliesIceArrowsDealSaneDamage()
         {
