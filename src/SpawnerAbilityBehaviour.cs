@@ -34,7 +34,8 @@ namespace Tabs.PersistentHealth.Mod
             int instance = System.Array.IndexOf(owned, this);
             // Without settings the behaviour stays idle, because Update returns early while
             // m_settings is null.
-            if (instance < 0 || !SpawnerAbilityData.TryGetRuntimeSettings(m_owner.unitBlueprint, instance, out m_settings)) yield break;
+            if (instance < 0 || !SpawnerAbilityData.TryGetRuntimeSettings(m_owner.unitBlueprint, instance, out SpawnerAbilitySettings settings)) yield break;
+            m_settings = settings;
             m_gameStateManager = ServiceLocator.GetService<GameStateManager>();
             m_schedule = new SpawnerSchedule(m_settings);
         }

@@ -139,7 +139,7 @@ internal static class SpawnerAbilityData
 
     internal static void RestoreFromExtendedSave(SerializedUnitBlueprint serializedUnit, UnitBlueprint blueprint)
     {
-        if (serializedUnit == null || blueprint == null || serializedUnit.GetType().FullName != ExtendedSaveTypeName) return;
+        if (serializedUnit == null || blueprint == null || StandaloneUnitData.HasModern(serializedUnit) || serializedUnit.GetType().FullName != ExtendedSaveTypeName) return;
         var namesField = AccessTools.Field(serializedUnit.GetType(), "extraFieldNames");
         var valuesField = AccessTools.Field(serializedUnit.GetType(), "extraFieldValues");
         if (namesField?.GetValue(serializedUnit) is not IList<string> names || valuesField?.GetValue(serializedUnit) is not IList<string> values) return;

@@ -233,4 +233,15 @@ Number("effect",(float)(int)value.SpawnEffect,0f);
             return PrefabNames[(int)Normalize((float)(int)effect)];
         }
     }
+
+    /// <summary>The visual played on a summoned unit; the order is the one of the editor's list.</summary>
+    internal enum SpawnerSpawnEffect {
+        Off=0,None=Off,Fire=1,WitchPoof=2,VampirePoof=3,
+        DarkTransformation=4,TimeTransformation=5,IceStorm=6,HolySmite=7
+    }
+
+    /// <summary>Where a summon appears: on the ground (older saves: campaign) or at head height (sandbox).</summary>
+    internal enum SpawnerSpawnLevel {
+        Base=0,Campaign=Base,Head=1,Sandbox=Head
+    }
 }

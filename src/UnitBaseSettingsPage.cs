@@ -562,16 +562,6 @@ namespace Tabs.PersistentHealth.Mod
             if (!Save(true)) DismissPrompt();
         }
 
-        /// <summary>
-        /// Back first dismisses an open prompt; otherwise it closes the page, which previews the
-        /// opening settings again and so drops unsaved edits.
-        /// </summary>
-        internal void Back()
-        {
-            if (_prompt != null) DismissPrompt();
-            else Close();
-        }
-
         private void DismissPrompt()
         {
             if (_prompt != null)

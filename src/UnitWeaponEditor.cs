@@ -1027,12 +1027,13 @@ namespace Tabs.PersistentHealth.Mod {
         }
 
         /// <summary>
-        /// Back returns to the unit page unless a field has focus, so Back while typing stays in
-        /// the field. The frame of a test resume is also skipped.
+        /// Back returns to the unit page unless a field or the item name box has focus, so Back
+        /// while typing stays in the field. The frame of a test resume is also skipped.
         /// </summary>
         private void Update() {
             if (_resumedFrame != Time.frameCount && _root != null && _root.gameObject.activeInHierarchy &&
-                Landfall.TABS_Input.PlayerActions.Instance.m_back.WasPressed && !_inputs.Any(input => input != null && input.isFocused))
+                Landfall.TABS_Input.PlayerActions.Instance.m_back.WasPressed && !_inputs.Any(input => input != null && input.isFocused) &&
+                _page.GetComponent<UnitItemNameEditor>()?.BlocksInput != true)
                 _page.BackToUnitPage();
         }
         /// <summary>

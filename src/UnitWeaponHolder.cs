@@ -27,8 +27,8 @@ namespace Tabs.PersistentHealth.Mod
             // reset to those values before overriding, so overrides never stack across reuse.
             if (_parameters == null) {
                 _scale = prefab != null ? prefab.transform.localScale : transform.localScale;
-                _parameters = UnitWeaponCatalog.Scan(gameObject, "p");
-                Dictionary<string, WeaponSettingValue> authored = UnitWeaponCatalog.Scan(prefab, "p").ToDictionary(parameter => parameter.Key, parameter => parameter.Value());
+                _parameters = UnitWeaponCatalog.Scan(gameObject, "p", 0, false);
+                Dictionary<string, WeaponSettingValue> authored = UnitWeaponCatalog.Scan(prefab, "p", 0, false).ToDictionary(parameter => parameter.Key, parameter => parameter.Value());
                 // Prefers values read from the prefab, since the live object may already hold
                 // overrides from an earlier shot.
                 _original = _parameters.Select(parameter => authored.TryGetValue(parameter.Key, out WeaponSettingValue value) ? value : parameter.Value()).ToList();

@@ -28,7 +28,7 @@ namespace Tabs.PersistentHealth.Mod {
       // nothing is saved.
       if (selected.prop.gameObject != asset || !draft.Matches(UnitWeaponData.Id(asset))) return false;
       var selectedProjectile = manager.GetProjectile(selected);
-      if (selectedProjectile?.gameObject != projectile || !draft.MatchesProjectile(UnitWeaponData.Id(projectile))) return false;
+      if (WeaponShotAssets.Resolve(asset, selectedProjectile?.gameObject) != projectile || !draft.MatchesProjectile(UnitWeaponData.Id(projectile))) return false;
       var field = right ? RightProjectile : LeftProjectile;
       if (field == null) return false;
       var projectileValue = field.GetValue(manager) as ProjectileEntity;

@@ -59,7 +59,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
         }
 
         // Job 14: the Spawner registered at start summons the unit picked with SELECT SPAWN UNIT, wave after
-        // wave in battle; a spawner whose unit has gone summons nothing and says so.
+        // wave in battle; a spawner whose unit has gone summons nothing and says so; one with no unit chosen stays idle.
         [Fact]
         public void Job14_SpawnerSummonsThePickedUnitEveryInterval()
         {
@@ -70,11 +70,15 @@ namespace Tabs.PersistentHealth.Mod.Tests
             var state = new GameStateManager();
             UnitBlueprint blueprint = null;
             GameObject[] spawned = Array.Empty<GameObject>();
+            int exceptions = 0;
+            Application.LogCallback count = (_, _, type) => exceptions += type == LogType.Exception ? 1 : 0;
+            Application.logMessageReceived += count;
             try
             {
                 // MOD ONLY: registered as a combat move, hidden from the Creator's list.
                 Assert.Equal("Spawner", spawner.GetComponent<SpecialAbility>().DisplayName);
                 Assert.False(spawner.GetComponent<SpecialAbility>().ShowInEditor);
+                manager.EquipNewAbility(spawner.GetComponent<CharacterItem>());
                 manager.EquipNewAbility(spawner.GetComponent<CharacterItem>());
                 manager.EquipNewAbility(spawner.GetComponent<CharacterItem>());
                 Pick(manager, 0, "Summon A");
@@ -90,9 +94,11 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 Assert.Equal(2, Object.FindObjectsOfType<Unit>().Count(unit => unit.unitBlueprint == summonA && unit.Team == Team.Red));
                 Assert.DoesNotContain(Object.FindObjectsOfType<Unit>(), unit => unit.unitBlueprint == summonB);
                 Assert.Single(ManualLogSource.Lines, line => line.Contains("could not resolve unit -1:9202"));
+                Assert.Equal(0, exceptions);
             }
             finally
             {
+                Application.logMessageReceived -= count;
                 ServiceLocator.Register(previous);
                 foreach (Unit unit in Object.FindObjectsOfType<Unit>().Where(unit => unit.unitBlueprint == summonA))
                     Kit.Destroy(unit.gameObject);

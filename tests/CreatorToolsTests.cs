@@ -35,7 +35,8 @@ namespace Tabs.PersistentHealth.Mod.Tests
             Assert.All(clothing.GetComponentsInChildren<TMP_Text>(true).Where(text => text != clothing.PageNumber), text => Assert.False(text.enabled));
         }
 
-        // Job 31: the pencil on the item page renames the weapon and the ability; the names are saved with the unit.
+        // Job 31: the pencil on the item page renames the weapon and the ability; the names are saved with the unit;
+        // Back while typing cancels the name and stays on the item page.
         [Fact]
         public void Job31_RenamedWeaponAndAbilityKeepTheirNamesThroughTheUnitFile()
         {
@@ -46,6 +47,12 @@ namespace Tabs.PersistentHealth.Mod.Tests
             creator.Manager.EquipNewAbility(rage);
             creator.UI.ClickedUnitEditorWeaponSlot(true);
             Rename(creator, "Frost Edge\n");
+            creator.UI.EquipedClothing.SwitchTab(1);
+            Creator.Button(creator.UI.EquipedClothing, "RenameEquippedItem").onClick.Invoke();
+            Landfall.TABS_Input.PlayerActions.Instance.m_back.WasPressed = true;
+            EngineLoop.Run(1);
+            Landfall.TABS_Input.PlayerActions.Instance.m_back.WasPressed = false;
+            Assert.Same(creator.UI.EquipedClothing, creator.UI.CurrentComponent);
             creator.UI.SetupEquipedAbility(creator.Abilities[0]);
             Rename(creator, "  Battle Cry");
 

@@ -328,8 +328,9 @@ namespace Tabs.PersistentHealth.Mod.Tests
             AssassinPoofCompatibility.ReplaceLegacyAbilityIds(null, Id(2));
         }
 
-        // Job 41 (legacy data): balance and spawners from the old extra fields, in a StayCombatFix record
-        // (found by its type name) and in the unit file's JSON read into the game's own record.
+        // Job 41: balance and spawners from the old extra fields, in a StayCombatFix record (found by its
+        // type name) and in the unit file's JSON read into the game's own record; a StayCombatFix record
+        // read from a newer file keeps its spawners; the legacy plug-in keeps its id, after the main one.
         [Fact]
         public void Job41_OldExtraFieldsGiveBalanceAndSpawners()
         {
@@ -348,6 +349,14 @@ namespace Tabs.PersistentHealth.Mod.Tests
             unit = Load(JsonUtility.FromJson<SerializedUnitBlueprint>(json));
             Assert.Equal(100f, unit.balanceMultiplier);
             Assert.Equal(new[] { ModId + "|5|4|1" }, SpawnerAbilityData.ExportLegacy(unit));
+
+            json = "{\"m_id\":{\"m_modID\":7007,\"m_ID\":43},\"betterTracingUnitStats\":{\"version\":1,\"spawners\":[\"7007|6|4|1\"]}}";
+            unit = Load(JsonUtility.FromJson<ExtraSerializedUnit>(json));
+            Assert.Equal(new[] { ModId + "|6|4|1" }, SpawnerAbilityData.ExportLegacy(unit));
+
+            var ids = BepInEx.Bootstrap.Chainloader.PluginInfos.Keys.ToList();
+            Assert.True(ids.IndexOf("ixmeren.tabs.better_tracing") < ids.IndexOf("ixmeren.tabs.more_stats"));
+            Assert.IsType<MoreStatsPlugin>(BepInEx.Bootstrap.Chainloader.PluginInfos["ixmeren.tabs.more_stats"].Instance);
         }
     }
 }

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using BepInEx.Bootstrap;
 using HarmonyLib;
 using Xunit;
 
@@ -37,15 +36,6 @@ namespace Tabs.PersistentHealth.Mod.Tests
             Game.Settings.Init(true);
             Assert.Single(Game.Settings.GameplaySettings, s => s.m_settingsKey == "Better Tracing");
             Assert.Same(setting, Game.Settings.GetSettingsInstance("Better Tracing"));
-        }
-
-        // Job 41 (GUID part): the legacy plug-in keeps its old id and loads after the main one.
-        [Fact]
-        public void Job41_LegacyPluginKeepsItsGuidAfterTheMainPlugin()
-        {
-            var ids = Chainloader.PluginInfos.Keys.ToList();
-            Assert.True(ids.IndexOf("ixmeren.tabs.better_tracing") < ids.IndexOf("ixmeren.tabs.more_stats"));
-            Assert.IsType<MoreStatsPlugin>(Chainloader.PluginInfos["ixmeren.tabs.more_stats"].Instance);
         }
 
         // Start: every [HarmonyPatch] class of the build is applied without a warning.

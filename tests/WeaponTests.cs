@@ -13,7 +13,8 @@ namespace Tabs.PersistentHealth.Mod.Tests
     public sealed class WeaponTests : GameTest
     {
         // Job 9: the WEAPON SETTINGS panel on each hand's weapon page; SAVE WEAPON reaches the
-        // preview, and the unit built from the editor fires with the saved values in battle.
+        // preview, and the unit built from the editor fires with the saved values in battle; a
+        // shot's blast radius goes to its own copy, not the shared blast; SAVE TO BOTH with two bows.
         [Fact]
         public void Job09_WeaponSettingsPanelSavesEachHandForPreviewAndBattle()
         {
@@ -21,6 +22,8 @@ namespace Tabs.PersistentHealth.Mod.Tests
             var arrow = kit.Projectile();
             var bow = kit.Weapon<RangeWeapon>("Bow", arrow);
             var crossbow = kit.Weapon<RangeWeapon>("Crossbow", arrow);
+            var blast = kit.Asset("Blast").AddComponent<Explosion>();
+            arrow.GetComponent<ProjectileHit>().objectsToSpawn = new[] { new ObjectToSpawn { objectToSpawn = blast.gameObject } };
             var manager = kit.Editor();
             manager.EquipWeapon(bow.GetComponent<WeaponItem>(), true);
             manager.EquipWeapon(crossbow.GetComponent<WeaponItem>(), false);
@@ -33,7 +36,9 @@ namespace Tabs.PersistentHealth.Mod.Tests
             WeaponKit.Type(cooldown, "0.25");
             WeaponKit.Button(panel, "PROJECTILES").onClick.Invoke();
             WeaponKit.Type(WeaponKit.Field(panel, "Projectile damage"), "80");
-            Assert.Equal("RIGHT WEAPON  ·  2 CUSTOM SETTINGS", Status(panel));
+            WeaponKit.Button(panel, "EFFECTS").onClick.Invoke();
+            WeaponKit.Type(WeaponKit.Field(panel, "Explosion radius"), "4");
+            Assert.Equal("RIGHT WEAPON  ·  3 CUSTOM SETTINGS", Status(panel));
             WeaponKit.Button(panel, "SAVE WEAPON").onClick.Invoke();
 
             panel = Open(manager, false);
@@ -48,8 +53,18 @@ namespace Tabs.PersistentHealth.Mod.Tests
             var left = WeaponKit.Held<RangeWeapon>(unit, crossbow);
             Assert.Equal(0.25f, right.internalCooldown);
             Assert.Equal(3f, left.internalCooldown);
-            Assert.Equal(80f, kit.Keep(right.SpawnProjectile(Vector3.forward)).GetComponent<ProjectileHit>().damage);
+            var shot = kit.Keep(right.SpawnProjectile(Vector3.forward)).GetComponent<ProjectileHit>();
+            Assert.Equal(80f, shot.damage);
             Assert.Equal(50f, kit.Keep(left.SpawnProjectile(Vector3.forward)).GetComponent<ProjectileHit>().damage);
+            var shotBlast = kit.Keep(shot.objectsToSpawn[0].Spawn(Vector3.zero, Quaternion.identity));
+            Assert.Equal((4f, 2f), (shotBlast.GetComponent<Explosion>().radius, shotBlast.transform.localScale.x));
+            Assert.Equal(2f, blast.radius);
+
+            manager.EquipWeapon(bow.GetComponent<WeaponItem>(), false);
+            panel = Open(manager, true);
+            WeaponKit.Type(WeaponKit.Field(panel, "Attack cooldown"), "0.5");
+            WeaponKit.Button(panel, "SAVE TO BOTH").onClick.Invoke();
+            Assert.Equal(0.5f, manager.GetEquipedWeapon(false).spawnedProp.GetComponent<RangeWeapon>().internalCooldown);
         }
 
         // Shared persistence hub (weapons): betterTracingWeapons in a unit file is read with the unit,

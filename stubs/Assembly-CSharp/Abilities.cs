@@ -93,29 +93,6 @@ namespace Landfall.TABS
             if (m_unit != null) canDoStuff = m_unit.data == null || !m_unit.data.Dead;
         }
     }
-
-    /// <summary>The visual played on a summoned unit; the order is the one of the editor's list.</summary>
-    public enum SpawnerSpawnEffect
-    {
-        Off = 0,
-        None = Off,
-        Fire = 1,
-        WitchPoof = 2,
-        VampirePoof = 3,
-        DarkTransformation = 4,
-        TimeTransformation = 5,
-        IceStorm = 6,
-        HolySmite = 7
-    }
-
-    /// <summary>Where a summon appears: on the ground (older saves: campaign) or at head height (sandbox).</summary>
-    public enum SpawnerSpawnLevel
-    {
-        Base = 0,
-        Campaign = Base,
-        Head = 1,
-        Sandbox = Head
-    }
 }
 
 /// <summary>
