@@ -254,8 +254,8 @@ namespace Tabs.PersistentHealth.Mod.Tests
         }
 
         // Job 7: an enemy of a car measures its target distance to the car body's surface and swings at that
-        // surface; riders of the car (two of them) do not collide with it or each other and are jointed to its
-        // chassis, and all of it is undone when a rider falls off. A rider of another unit gets none of this.
+        // surface; riders of the car (two of them) do not collide with it or each other, a seat on its roof is
+        // jointed to its chassis, and all of it is undone when a rider falls off. A rider of another unit gets none of this.
         [Fact]
         public void Job07_CarTargetsAimAtTheBodyAndRidersSitStably()
         {
@@ -286,7 +286,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
 
                 Mount firstSeat = first.gameObject.AddComponent<Mount>(), secondSeat = second.gameObject.AddComponent<Mount>();
                 Mount otherSeat = other.gameObject.AddComponent<Mount>();
-                firstSeat.EnterMount(car.data, null);
+                firstSeat.EnterMount(car.data, car.data.head.gameObject.AddComponent<MountPos>()); // a seat on the roof
                 secondSeat.EnterMount(car.data, null);
                 otherSeat.EnterMount(horse.data, null);
                 Collider firstHip = first.data.mainRig.GetComponent<Collider>(), secondHip = second.data.mainRig.GetComponent<Collider>();
@@ -294,7 +294,8 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 Assert.Equal(12, first.data.mainRig.solverIterations);
                 Assert.Null(other.GetComponent<CarRiderPhysics>());
                 Assert.Equal(6, other.data.mainRig.solverIterations);
-                ConfigurableJoint seat = JointActions.AttachJoint(first.data.mainRig, car.data.head.GetComponent<Rigidbody>(), 0f, 0f, true, true, 0f);
+                EngineLoop.Run(1);
+                ConfigurableJoint seat = first.data.mainRig.GetComponent<ConfigurableJoint>();
                 Assert.Same(car.data.mainRig, seat.connectedBody);
                 Assert.False(seat.enableCollision);
 

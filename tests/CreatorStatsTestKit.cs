@@ -32,6 +32,15 @@ namespace Tabs.PersistentHealth.Mod.Tests
 
         internal T Track<T>(T item) where T : Object { _objects.Add(item); return item; }
 
+        private TeamColorPaletteData[] _teamColors;
+
+        /// <summary>Gives the colour palette these team colours until Dispose.</summary>
+        internal void TeamColors(params TeamColorPaletteData[] colors)
+        {
+            _teamColors = _teamColors ?? Database.GetUnitEditorColorPalette().TeamColors;
+            Database.GetUnitEditorColorPalette().TeamColors = colors;
+        }
+
         /// <summary>A body prefab: a Unit with a database id, its AI and its data; registered as a base unless told not to.</summary>
         internal GameObject Body(string name, int id, int mod = -1, bool register = true)
         {
@@ -65,7 +74,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             return unit;
         }
 
-        /// <summary>An editor whose base choices are the given bodies, with its screen on a 1920 x 1080 canvas, on the unit page.</summary>
+        /// <summary>An editor whose base choices are the given bodies, with its screen on the unit page.</summary>
         internal UnitEditorManager Editor(params GameObject[] bodies)
         {
             var root = Track(new GameObject("Editor"));
@@ -73,9 +82,6 @@ namespace Tabs.PersistentHealth.Mod.Tests
             Manager = root.AddComponent<UnitEditorManager>();
             Manager.UnitBases = bodies.Select(body => new UnitEditorManager.UnitBaseWrapper { UnitBaseBlueprint = Blueprint(body), BaseDisplayName = body.name }).ToArray();
             root.SetActive(true);
-            var canvas = (RectTransform)Manager.UIManager.GetComponentInChildren<Canvas>(true).transform;
-            canvas.anchorMin = canvas.anchorMax = new Vector2(.5f, .5f);
-            canvas.sizeDelta = new Vector2(1920f, 1080f);
             // A new unit on the first body, with its preview, as the creator opens.
             Manager.ClearUnit();
             EngineLoop.Run(3);
@@ -132,6 +138,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
 
         public void Dispose()
         {
+            if (_teamColors != null) Database.GetUnitEditorColorPalette().TeamColors = _teamColors;
             for (var index = _objects.Count - 1; index >= 0; index--)
                 if (_objects[index] != null) Object.DestroyImmediate(_objects[index]);
             var bases = (Dictionary<DatabaseID, GameObject>)BaseTable.GetValue(Database.LandfallContentDatabase);

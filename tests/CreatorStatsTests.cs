@@ -137,6 +137,11 @@ namespace Tabs.PersistentHealth.Mod.Tests
             var body = kit.Body("Job21 body", 2100001);
             foreach (var part in new[] { "Head", "Torso" })
                 Child(body, part).AddComponent<MeshRenderer>().sharedMaterial = kit.Track(new Material(Shader.Find("Standard")) { name = "MAT_" + part, color = Color.white });
+            // The torso wears the team colour; the palette's entry for its material is green on the blue side.
+            var team = body.transform.Find("Torso").gameObject.AddComponent<TeamColor>();
+            team.redMaterial = team.GetComponent<MeshRenderer>().sharedMaterial;
+            team.blueMaterial = kit.Track(new Material(team.redMaterial) { name = "MAT_Blue" });
+            kit.TeamColors(new TeamColorPaletteData { m_materialRed = team.redMaterial, m_materialBlue = team.blueMaterial, m_colorBlue = Color.green });
             var manager = kit.Editor(body);
             CreatorKit.Click(manager.UIManager, "BASE COLORS");
             var page = UnitBaseEditor.Of(manager).Dialog;
@@ -153,8 +158,10 @@ namespace Tabs.PersistentHealth.Mod.Tests
             CreatorKit.Click(page, "SaveBase");
             CreatorKit.Click(page, "Back");
 
+            // A blue unit keeps its colours when the game writes its team colours again.
             var unit = kit.Spawn(kit.Load(kit.Save("Job21 unit")), Team.Blue);
-            Assert.Equal(new[] { Color.red, Color.blue }, unit.GetComponentsInChildren<MeshRenderer>().Select(renderer => renderer.sharedMaterial.color));
+            unit.GetComponentInChildren<TeamColor>().SetTeamColor(Team.Blue);
+            Assert.Equal(new[] { Color.red, Color.green }, unit.GetComponentsInChildren<MeshRenderer>().Select(renderer => renderer.sharedMaterial.color));
             Assert.Equal(Color.white, body.GetComponentInChildren<MeshRenderer>().sharedMaterial.color);
         }
 

@@ -23,7 +23,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
         /// <summary>A folder for the test's own files, deleted on Dispose.</summary>
         internal readonly string Folder = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(Game.Folder, Guid.NewGuid().ToString("N"))).FullName;
 
-        /// <summary>The editor as its scene holds it: one body to build on, the screen sized like a 1920 x 1080 display.</summary>
+        /// <summary>The editor as its scene holds it: one body to build on.</summary>
         internal Creator(Action<GameObject> shapeBody = null)
         {
             Body = Keep(new GameObject("T6 Body"));
@@ -36,7 +36,6 @@ namespace Tabs.PersistentHealth.Mod.Tests
             Manager = _root.AddComponent<UnitEditorManager>();
             Manager.UnitBases = new[] { new UnitEditorManager.UnitBaseWrapper { UnitBaseBlueprint = body, BaseDisplayName = "T6 Body" } };
             _root.SetActive(true);
-            ((RectTransform)UI.transform.Find("Canvas")).sizeDelta = new Vector2(1920f, 1080f);
             EngineLoop.Run(2);
             Manager.RespawnUnit();
         }

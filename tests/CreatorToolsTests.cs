@@ -110,6 +110,11 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 Assert.Empty(helmet.PropData.m_colors);
                 Assert.NotSame(creator.Clothes[0].propData, unit.m_propData[0]);
                 Assert.Equal("T6 Helmet", creator.Clothes[0].spawnedProp.transform.parent.name);
+
+                // A loaded unit's helmet, saved with one colour, gets the other from its defaults.
+                unit.m_propData[0].m_colors = new[] { 9 };
+                creator.Manager.LoadUnit(unit);
+                Assert.Equal(new[] { 9, 2 }, creator.Clothes[0].propData.m_colors);
             }
             finally
             {
@@ -251,7 +256,13 @@ namespace Tabs.PersistentHealth.Mod.Tests
             Assert.Same(weapons.Find("BetterTracingTabViewport/Content"), weapons.GetComponentInChildren<ScrollRect>().content);
             creator.UI.UnitPage.SwitchTab(1);
             EngineLoop.Run(2);
-            Assert.Same(creator.UI.StatsPage.contentParent.parent, creator.UI.StatsPage.GetComponentInChildren<ScrollRect>().content);
+            var scroll = creator.UI.StatsPage.GetComponentInChildren<ScrollRect>();
+            Assert.Same(creator.UI.StatsPage.contentParent.parent, scroll.content);
+            // The rows keep their height: the list is taller than its viewport and scrolls to its end.
+            float rows = creator.UI.StatsPage.GetComponentsInChildren<UnitEditorStatCell>().Sum(cell => ((RectTransform)cell.transform).rect.height);
+            Assert.True(rows > scroll.viewport.rect.height);
+            scroll.verticalNormalizedPosition = 0f;
+            Assert.Equal(rows - scroll.viewport.rect.height, scroll.content.anchoredPosition.y, 1);
         }
 
         private static int s_blueprints;

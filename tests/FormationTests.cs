@@ -120,6 +120,13 @@ namespace Tabs.PersistentHealth.Mod.Tests
 
             Ui.Click(manager, "MOVE UNITS");
             var board = Ui.Find(manager.UIManager, "BetterTracingFormationEditor");
+            // A drag moves the pin with the pointer, at the board's pixels per metre (then it is typed back).
+            var pin = (RectTransform)Ui.Find(board, "Companion0");
+            var scale = pin.anchoredPosition.x / 1.8f;
+            var to = pin.position + new Vector3(60f, 0f, 0f);
+            Ui.Drag(pin, to);
+            Assert.Equal(to.x, pin.position.x, .125f * scale);
+            Ui.Type(board, "LeftRight", "1.8");
             Ui.ClickNamed(board, "Unit1");
             Ui.Type(board, "LeftRight", "-3");
             Ui.Type(board, "Facing", "-90");

@@ -222,6 +222,10 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 Assert.Equal(new[] { zed, alpha }, creator.Units);
                 Click(creator, "Gold value");
                 Assert.Equal(new[] { alpha, zed }, creator.Units);
+                // Dragging the second unit onto the first cell puts it first.
+                EngineLoop.Run(1);
+                Ui.Drag(creator.FactionListParent.GetChild(1), creator.FactionListParent.GetChild(0).position);
+                Assert.Equal(new[] { zed, alpha }, creator.Units);
 
                 // The side panel sorts the saved faction and writes its file.
                 ServiceLocator.Register(new FileIOWrapper());

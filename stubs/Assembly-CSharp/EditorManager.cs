@@ -392,6 +392,8 @@ namespace Landfall.TABS.UnitEditor
                     float? value = stat == null ? null : ReadStat(blueprint, stat.unitStat);
                     if (value.HasValue) stat.CurrentValue = value.Value;
                 }
+                // The body's preview exists before the saved items are put on it.
+                RespawnUnit();
                 holdingWithTwoHands = blueprint.holdinigWithTwoHands;
                 projectileMainHand = blueprint.rightProjectile;
                 projectileOffhand = blueprint.leftProjectile;

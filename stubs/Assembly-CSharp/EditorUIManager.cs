@@ -371,6 +371,7 @@ namespace Landfall.TABS.UnitEditor
 
             UnitEditorStatsPageUI stats = Page<UnitEditorStatsPageUI>("StatsTab", page);
             RectTransform statsPanel = Rect("Stats", stats.transform);
+            statsPanel.gameObject.AddComponent<VerticalLayoutGroup>();
             RectTransform statsContent = Rect("Content", statsPanel);
             statsContent.gameObject.AddComponent<VerticalLayoutGroup>();
             stats.contentParent = statsContent;
@@ -522,6 +523,7 @@ namespace Landfall.TABS.UnitEditor
         private static UnitEditorStatCell StatCell(Transform parent)
         {
             Image image = Add<Image>("StatCell", parent);
+            image.gameObject.AddComponent<LayoutElement>().preferredHeight = 90f;
             UnitEditorStatCell cell = image.gameObject.AddComponent<UnitEditorStatCell>();
             cell.targetGraphic = image;
             cell.m_NameText = Label("Name", image.transform, "");

@@ -88,12 +88,12 @@ namespace Landfall.TABS
         {
             if (factionParent == null)
             {
-                factionParent = new GameObject("Faction");
+                factionParent = new GameObject("Faction", typeof(RectTransform));
                 factionParent.transform.SetParent(transform, false);
             }
             if (unitsGrid == null)
             {
-                unitsGrid = new GameObject("Units").transform;
+                unitsGrid = new GameObject("Units", typeof(RectTransform), typeof(GridLayoutGroup)).transform;
                 unitsGrid.SetParent(factionParent.transform, false);
             }
         }
@@ -107,7 +107,7 @@ namespace Landfall.TABS
             if (FactionName != null) FactionName.text = faction?.Entity?.Name ?? "";
             foreach (UnitBlueprint unit in faction?.Units ?? Array.Empty<UnitBlueprint>())
             {
-                var item = new GameObject(unit?.Name ?? "Unit");
+                var item = new GameObject(unit?.Name ?? "Unit", typeof(RectTransform));
                 item.transform.SetParent(unitsGrid, false);
                 item.AddComponent<UnitButtonBase>().SetUnit(unit);
                 objectsToClear.Add(item);
@@ -158,7 +158,7 @@ namespace Landfall.TABS.Workshop
         {
             if (FactionListParent == null)
             {
-                var pool = new GameObject("FactionList");
+                var pool = new GameObject("FactionList", typeof(RectTransform), typeof(GridLayoutGroup));
                 pool.transform.SetParent(transform, false);
                 FactionListParent = pool.transform;
             }
@@ -209,7 +209,7 @@ namespace Landfall.TABS.Workshop
 
         void Spawn(UnitBlueprint unit)
         {
-            var item = new GameObject(unit.Name ?? "Unit");
+            var item = new GameObject(unit.Name ?? "Unit", typeof(RectTransform));
             item.transform.SetParent(FactionListParent, false);
             var button = item.AddComponent<UnitButtonBase>();
             button.SetUnit(unit);

@@ -1,4 +1,5 @@
 // Stand-in for the game's unit and handler classes (Assembly-CSharp), written from the mod's calls; not the game's code.
+using System.Collections;
 using System.Collections.Generic;
 using Landfall.TABS;
 using Landfall.TABS.AI;
@@ -553,22 +554,30 @@ public class Mount : MonoBehaviour
 
     public bool IsMounted { get; private set; }
 
-    /// <summary>Seats this unit at the mount position of the other unit and joints it there.</summary>
+    /// <summary>Seats this unit at the mount position of the other unit; the seat joint follows once this has returned.</summary>
     public void EnterMount(DataHandler otherData, MountPos mountPos)
     {
         OtherData = otherData;
         this.mountPos = mountPos;
         DataHandler own = GetComponentInChildren<DataHandler>();
-        Rigidbody seat = mountPos != null ? mountPos.GetComponentInParent<Rigidbody>() : otherData != null ? otherData.mainRig : null;
-        if (own != null && own.mainRig != null && seat != null)
+        if (own != null && own.mainRig != null && mountPos != null)
         {
-            if (mountPos != null)
-            {
-                own.mainRig.position = mountPos.transform.position;
-            }
-            m_seatJoint = JointActions.AttachJoint(own.mainRig, seat, 0f, 0f, true, mountPos != null && mountPos.mountType != MountPos.MountType.Hold, 0f);
+            own.mainRig.position = mountPos.transform.position;
         }
         IsMounted = true;
+        StartCoroutine(AttachSeat());
+    }
+
+    // Joints the seated unit to the seat's body (the other unit's main body without a mount position) on the next frame.
+    private IEnumerator AttachSeat()
+    {
+        yield return null;
+        DataHandler own = GetComponentInChildren<DataHandler>();
+        Rigidbody seat = mountPos != null ? mountPos.GetComponentInParent<Rigidbody>() : OtherData != null ? OtherData.mainRig : null;
+        if (IsMounted && m_seatJoint == null && own != null && own.mainRig != null && seat != null)
+        {
+            m_seatJoint = JointActions.AttachJoint(own.mainRig, seat, 0f, 0f, true, mountPos != null && mountPos.mountType != MountPos.MountType.Hold, 0f);
+        }
     }
 
     /// <summary>Drops off the mount: the seat joint goes and the other unit's data is let go.</summary>

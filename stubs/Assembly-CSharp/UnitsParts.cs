@@ -36,13 +36,17 @@ namespace Landfall.TABS
         public Material blueMaterial;
         private Team m_currentTeam;
 
+        /// <summary>Keeps the team and writes its colours with the GAMEPLAY_FLIP_COLORS setting's value.</summary>
         public void SetTeamColor(Team team)
         {
             m_currentTeam = team;
-            UpdateTeamColors(team == Team.Blue ? 1 : 0);
+            UpdateTeamColors(ServiceLocator.GetService<GlobalSettingsHandler>()?.GetSettingsInstance("GAMEPLAY_FLIP_COLORS")?.currentValue ?? 0);
         }
 
-        /// <summary>Puts the red (0) or blue (1) material into this renderer's materialID slot.</summary>
+        /// <summary>
+        /// Puts the team's material into this renderer's materialID slot: blue for the blue team, red for the
+        /// red one, swapped when value (the flip-colours setting) is 1.
+        /// </summary>
         public void UpdateTeamColors(int value)
         {
             Renderer renderer = GetComponent<Renderer>();
@@ -55,7 +59,7 @@ namespace Landfall.TABS
             {
                 return;
             }
-            materials[materialID] = value == 1 ? blueMaterial : redMaterial;
+            materials[materialID] = (m_currentTeam == Team.Blue) != (value == 1) ? blueMaterial : redMaterial;
             renderer.sharedMaterials = materials;
         }
     }

@@ -159,8 +159,14 @@ namespace UnityEngine
 
         public void ForceUpdateRectTransforms() { }
 
+        /// <summary>The size of the screen the stand-in engine shows, in pixels.</summary>
+        internal static readonly Vector2 ScreenSize = new Vector2(1920f, 1080f);
+
         private Vector2 Size()
         {
+            // A root canvas on the screen takes the screen's size, over its scale factor.
+            if (!(parent is RectTransform) && GetComponent<Canvas>() is Canvas canvas && canvas.isRootCanvas && canvas.renderMode != RenderMode.WorldSpace)
+                return ScreenSize / canvas.scaleFactor;
             var parentSize = ParentRect().size;
             return new Vector2(parentSize.x * (_anchorMax.x - _anchorMin.x) + _sizeDelta.x,
                 parentSize.y * (_anchorMax.y - _anchorMin.y) + _sizeDelta.y);
