@@ -57,14 +57,14 @@ namespace Tabs.PersistentHealth.Mod.Tests
             return manager;
         }
 
-        /// <summary>Opens the page of an equipped ability the way the editor returns to it: the item page on its stats tab.</summary>
+        /// <summary>Opens the page of an equipped ability as the player does: back to the unit page, its CLOTHES tab, the ability's cell.</summary>
         internal static UnitEditorEquipedClothing OpenAbility(UnitEditorManager manager, int index)
         {
-            UnitEditorEquipedClothing page = manager.UIManager.EquipedClothing;
-            manager.UIManager.NavigateToPage("EQUIPEDCLOTHING");
-            page.SwitchTab(1);
-            manager.UIManager.SetupEquipedAbility(UnitAbilityRuntime.Equipped(manager)[index]);
-            return page;
+            manager.UIManager.EquipedClothing.BackToUnitPage();
+            Button(manager.UIManager.UnitPage, "CLOTHES").onClick.Invoke();
+            EngineLoop.Run(1);
+            manager.UIManager.EquipedAbilityGrid.GetComponentsInChildren<UnitEditorEquipedAbilityCell>()[index].OnPointerClick(null);
+            return manager.UIManager.EquipedClothing;
         }
 
         internal static Button Button(Component root, string label) =>

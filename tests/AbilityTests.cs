@@ -173,7 +173,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             GameObject[] spawned = Array.Empty<GameObject>();
             try
             {
-                manager.SelectMovementType(manager.MovementTypesComponents.FindIndex(movement => movement is FleeDistance));
+                Ui.Choose(manager, "Movement", "Flee Distance");
                 EngineLoop.Run(1);
                 manager.UIManager.GetComponentsInChildren<UnityEngine.UI.Button>().First(button => button.name == "Flee Distance stats").onClick.Invoke();
                 FleeDistanceStatsPage page = manager.UIManager.GetComponentInChildren<FleeDistanceStatsPage>();

@@ -57,7 +57,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             var manager = kit.Editor(kit.Body("Job18 body", 1800001));
             // The editor's Awake and its screen's Start both add the type, once.
             Assert.Single(manager.MovementTypes, type => type.DisplayName == "Melee distance");
-            manager.SelectMovementType(Array.FindIndex(manager.MovementTypes, type => type.DisplayName == "Melee distance"));
+            Ui.Choose(manager, "Movement", "Melee distance");
             var label = manager.UIManager.GetComponentsInChildren<LocalizeText>(true).Single(text => text.name == "MovementName");
             Assert.False(label.Localized);
             Assert.Equal("Melee distance", label.LocaleID);
@@ -82,7 +82,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
         {
             using var kit = new CreatorKit();
             var manager = kit.Editor(kit.Body("Job19 body", 1900001));
-            manager.UIManager.UnitPage.SwitchTab(1); // the STATS tab
+            CreatorKit.Click(manager.UIManager, "STATS");
             var stats = manager.UIManager.StatsPage;
             CreatorKit.Type(stats, "Target Priority", "0");
             CreatorKit.Type(stats, "Turn Speed", "1.5");
@@ -183,7 +183,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 var manager = kit.Editor(own);
                 var bases = manager.UnitBases.Select(wrapper => wrapper.UnitBaseBlueprint.UnitBase).ToList();
                 Assert.Equal(new[] { own, stock, modded }, bases.Where(body => body.name.StartsWith("Job22")));
-                manager.UIManager.NavigateToPage("UNITBASE");
+                CreatorKit.Click(manager.UIManager, "UNIT BASE");
                 var grid = manager.UIManager.unitBaseGrid;
                 Assert.NotNull(grid.GetComponentInChildren<UnityEngine.UI.ScrollRect>());
                 var buttons = grid.GetComponentsInChildren<UnitEditorUnitBaseButton>().Where(button => button.name.StartsWith("Job22")).ToList();

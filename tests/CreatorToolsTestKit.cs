@@ -100,6 +100,14 @@ namespace Tabs.PersistentHealth.Mod.Tests
         internal static Button Button(Component root, string name) =>
             root.GetComponentsInChildren<Button>(true).First(button => button.name == name);
 
+        /// <summary>Goes back to the unit page and clicks the tab, then the control on it, as the player does.</summary>
+        internal void Click(string tab, string control)
+        {
+            UI.EquipedClothing.BackToUnitPage();
+            CreatorKit.Click(UI.UnitPage, tab);
+            CreatorKit.Click(UI.UnitPage, control);
+        }
+
         public void Dispose()
         {
             if (UnitEditorManager.isTestingUnit) Manager.StopTestingUnit();

@@ -44,9 +44,9 @@ namespace Tabs.PersistentHealth.Mod.Tests
             SpecialAbility rage = creator.Loadable(creator.Item<SpecialAbility>("T6 Rage"));
             creator.Manager.EquipWeapon(sword, true);
             creator.Manager.EquipNewAbility(rage);
-            creator.UI.ClickedUnitEditorWeaponSlot(true);
+            creator.Click("WEAPONS", "MainSlot");
             Rename(creator, "Frost Edge\n");
-            creator.UI.SetupEquipedAbility(creator.Abilities[0]);
+            AbilityTestKit.OpenAbility(creator.Manager, 0);
             Rename(creator, "  Battle Cry");
 
             Assert.Equal("Frost Edge", creator.UI.MainSlot.nameText.Text.text);
@@ -63,7 +63,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             Assert.Equal("Battle Cry", AbilityNames(creator).Single());
 
             // A blank name gives the weapon its own name back.
-            creator.UI.ClickedUnitEditorWeaponSlot(true);
+            creator.Click("WEAPONS", "MainSlot");
             Rename(creator, "   ");
             Assert.Equal("T6 Sword", creator.UI.MainSlot.nameText.Text.text);
         }
@@ -144,7 +144,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             string bad = Path.Combine(creator.Folder, "notes.png");
             File.WriteAllText(bad, "not a picture");
 
-            creator.Manager.EnterPhotoMode();
+            CreatorKit.Click(creator.UI, "PHOTO");
             EngineLoop.Run(2);
             Button choose = Creator.Button(creator.UI, "Choose PNG");
             Assert.True(choose.gameObject.activeInHierarchy);
@@ -193,11 +193,11 @@ namespace Tabs.PersistentHealth.Mod.Tests
             Assert.NotNull(scouts[0].Entity.SpriteIcon);
             Assert.Null(scouts[14].Entity.SpriteIcon);
             Assert.Null(scouts[29].Entity.SpriteIcon);
-            picker.Search("scout 30");
+            picker.searchField.text = "scout 30";
             EngineLoop.Run(2);
             Assert.Equal(new[] { "T6 Scout 30" }, Shown(picker));
             Assert.NotNull(scouts[29].Entity.SpriteIcon);
-            picker.Search("zzz");
+            picker.searchField.text = "zzz";
             Assert.Empty(Shown(picker));
             picker.ClearList();
         }
@@ -212,7 +212,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             using var creator = new Creator();
             WeaponItem sword = creator.Item<WeaponItem>("T6 Sword");
             creator.Manager.EquipWeapon(sword, true);
-            creator.UI.ClickedUnitEditorWeaponSlot(true);
+            creator.Click("WEAPONS", "MainSlot");
             EngineLoop.Run(2);
 
             creator.Manager.TestUnit();
@@ -250,11 +250,11 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 counter.UnpatchAll("t6.blueprint-count");
             }
 
-            creator.UI.UnitPage.SwitchTab(2);
+            CreatorKit.Click(creator.UI, "WEAPONS");
             EngineLoop.Run(5);
             Transform weapons = creator.UI.UnitPage.transform.Find("WeaponTab");
             Assert.Same(weapons.Find("BetterTracingTabViewport/Content"), weapons.GetComponentInChildren<ScrollRect>().content);
-            creator.UI.UnitPage.SwitchTab(1);
+            CreatorKit.Click(creator.UI, "STATS");
             EngineLoop.Run(2);
             var scroll = creator.UI.StatsPage.GetComponentInChildren<ScrollRect>();
             Assert.Same(creator.UI.StatsPage.contentParent.parent, scroll.content);

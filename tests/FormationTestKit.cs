@@ -130,6 +130,14 @@ namespace Tabs.PersistentHealth.Mod.Tests
 
         internal static void ClickNamed(Component root, string name) => Find(root, name).GetComponent<Button>().onClick.Invoke();
 
+        /// <summary>Clicks the base page's Movement or Targeting row until it shows the choice.</summary>
+        internal static void Choose(UnitEditorManager manager, string row, string choice)
+        {
+            var content = manager.UIManager.BasePage.contentParent;
+            for (var clicks = 0; clicks < 20 && content.Find(row + "Name").GetComponent<LocalizeText>().LocaleID != choice; clicks++)
+                content.Find(row + "Type/Button").GetComponent<Button>().onClick.Invoke();
+        }
+
         /// <summary>Types into the field and leaves it.</summary>
         internal static void Type(TMP_InputField input, string text)
         {

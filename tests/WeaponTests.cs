@@ -37,6 +37,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             WeaponKit.Button(panel, "SAVE WEAPON").onClick.Invoke();
 
             panel = Open(manager, false);
+            WeaponKit.Button(panel, "COMBAT").onClick.Invoke(); // the panel kept the PROJECTILES page
             WeaponKit.Type(WeaponKit.Field(panel, "Attack cooldown"), "3");
             WeaponKit.Button(panel, "SAVE WEAPON").onClick.Invoke();
 
@@ -175,7 +176,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
 
                 Open(manager, true);
                 var page = manager.UIManager.EquipedClothing;
-                page.SwitchTab(0);
+                CreatorKit.Click(page, "COLORS");
                 Assert.Equal(new[] { Color.green, Color.red }, page.GetComponentsInChildren<UnitEditorEquipedColorCell>()
                     .Select(cell => HarmonyLib.Traverse.Create(cell).Field<UnityEngine.UI.Image>("m_Image").Value.color));
                 var wheel = page.GetComponentInChildren<UnitEditorColorWheel>();
@@ -616,9 +617,11 @@ namespace Tabs.PersistentHealth.Mod.Tests
 
         private static RectTransform Open(UnitEditorManager manager, bool right)
         {
-            // The item page shows its weapon tab (tab 1), where the mod's panel lives.
-            manager.UIManager.EquipedClothing.SwitchTab(1);
-            manager.UIManager.ClickedUnitEditorWeaponSlot(right);
+            // The hand's slot on the WEAPONS tab opens the item page; its WEAPON tab holds the mod's panel.
+            manager.UIManager.EquipedClothing.BackToUnitPage();
+            CreatorKit.Click(manager.UIManager.UnitPage, "WEAPONS");
+            CreatorKit.Click(manager.UIManager.UnitPage, right ? "MainSlot" : "OffhandSlot");
+            CreatorKit.Click(manager.UIManager.EquipedClothing, "WEAPON");
             var panel = manager.UIManager.EquipedClothing.GetComponentsInChildren<RectTransform>(true)
                 .Single(part => part.name == "BetterTracingWeaponStats");
             Assert.True(panel.gameObject.activeInHierarchy);

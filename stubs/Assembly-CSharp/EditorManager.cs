@@ -183,6 +183,10 @@ namespace Landfall.TABS.UnitEditor
 
         internal IReadOnlyList<EquipedSpecialAbility> EquipedAbilities => equipedAbilities;
 
+        internal int MovementTypeIndex => currentMovementType;
+
+        internal int TargetingTypeIndex => currentTargetingType;
+
         // Both when each hand holds a weapon, otherwise the hand that holds one.
         public WeaponMode WeaponHandMode =>
             RightHandedWeapon?.prop != null && LeftHandedWeapon?.prop != null ? WeaponMode.Both

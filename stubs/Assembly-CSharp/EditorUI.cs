@@ -478,7 +478,7 @@ namespace Landfall.TABS.UnitEditor
     }
 
     // An equipped ability on the unit page.
-    public class UnitEditorEquipedAbilityCell : Selectable
+    public class UnitEditorEquipedAbilityCell : Selectable, IPointerClickHandler
     {
         public LocalizeText nameText;
         private UnitEditorManager.EquipedSpecialAbility wrapper;
@@ -498,6 +498,12 @@ namespace Landfall.TABS.UnitEditor
         public void Remove()
         {
             manager?.RemoveAbility(wrapper);
+        }
+
+        // A click opens the ability's page.
+        public void OnPointerClick(PointerEventData eventData)
+        {
+            manager?.UIManager?.SetupEquipedAbility(wrapper);
         }
     }
 

@@ -350,13 +350,19 @@ namespace Landfall.TABS.UnitEditor
             RectTransform baseContent = Rect("Content", basePage.transform);
             baseContent.gameObject.AddComponent<VerticalLayoutGroup>();
             basePage.contentParent = baseContent;
+            UnitEditorSelectableItem baseRow = Row("UnitBase", baseContent, "UNIT BASE");
+            UnitEditorSelectableItem movementRow = Row("MovementType", baseContent, "MOVEMENT");
+            UnitEditorSelectableItem targetingRow = Row("TargetingType", baseContent, "TARGETING");
             UnitEditorSelectableItem riderRow = Row("Rider", baseContent, "RIDER");
-            basePage.SetRows(
-                Row("UnitBase", baseContent, "UNIT BASE"),
-                Row("MovementType", baseContent, "MOVEMENT"),
-                Row("TargetingType", baseContent, "TARGETING"),
-                Row("VoiceSelect", baseContent, "VOICE"),
-                riderRow);
+            basePage.SetRows(baseRow, movementRow, targetingRow, Row("VoiceSelect", baseContent, "VOICE"), riderRow);
+            // The base row opens the base picker and the rider row the list of units; the movement and targeting
+            // rows step to the next choice.
+            baseRow.correspondingButton.onClick.AddListener(() => ui.NavigateToPage("UNITBASE"));
+            riderRow.correspondingButton.onClick.AddListener(ui.ShowRiders);
+            movementRow.correspondingButton.onClick.AddListener(() => ui.unitEditorManager?.SelectMovementType(
+                (ui.unitEditorManager.MovementTypeIndex + 1) % ui.unitEditorManager.MovementTypesComponents.Count));
+            targetingRow.correspondingButton.onClick.AddListener(() => ui.unitEditorManager?.SelectTargetingType(
+                (ui.unitEditorManager.TargetingTypeIndex + 1) % ui.unitEditorManager.TargetingTypesComponents.Count));
             unitPage.riderButton = riderRow.correspondingButton;
             // The rider row's content: its title, the rider's portrait and name, Edit (the rider as a unit of
             // its own) and Remove.
@@ -422,6 +428,7 @@ namespace Landfall.TABS.UnitEditor
             ui.unitNameField = Input("UnitName", page);
             ui.unitDescriptionField = Input("UnitDescription", page);
             ui.unitIcon = Add<RawImage>("UnitIcon", page);
+            Button("Photo", page, "PHOTO").onClick.AddListener(() => ui.NavigateToPage("PHOTO"));
 
             // The page of one equipped item; it first opens on its Weapon tab.
             UnitEditorEquipedClothing item = Page<UnitEditorEquipedClothing>("EquipedClothing", root);
@@ -461,6 +468,7 @@ namespace Landfall.TABS.UnitEditor
             list.uiManager = ui;
             list.header = Label("Header", list.transform, "SELECT UNIT");
             list.searchField = Input("Search", list.transform);
+            list.searchField.onValueChanged.AddListener(list.Search);
             RectTransform viewport = Rect("Viewport", list.transform);
             ScrollRect scroll = viewport.gameObject.AddComponent<ScrollRect>();
             RectTransform listContent = Rect("Content", viewport);

@@ -111,9 +111,15 @@ namespace GamepadUI.StateManager.Core
             }
         }
 
+        // Each tab's button opens its tab.
         public void SetTabs(TabbedUIPage[] tabs)
         {
             TABS = tabs ?? Array.Empty<TabbedUIPage>();
+            for (int i = 0; i < TABS.Length; i++)
+            {
+                int index = i;
+                TABS[i]?.toggleTab?.onClick.AddListener(() => SwitchTab(index));
+            }
         }
     }
 }
