@@ -87,6 +87,8 @@ namespace Tabs.PersistentHealth.Mod.Tests
         {
             UnitBlueprint body = manager.UnitBases[0].UnitBaseBlueprint;
             Destroy(manager.gameObject, body.UnitBase, body);
+            // The editor's preview is destroyed at the end of a frame, so it goes before the next test.
+            EngineLoop.Run(1);
         }
 
         internal static void Remove(UnitBlueprint unit)

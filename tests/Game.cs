@@ -1,6 +1,7 @@
 // Starts the plug-ins once per test run, by the same path as the example: the game's content
 // database and settings handler, the loader's chainloader over the built mod assembly, frames.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -39,9 +40,29 @@ namespace Tabs.PersistentHealth.Mod.Tests
         }
     }
 
-    /// <summary>Every test class derives from this, so the plug-ins are running before each test.</summary>
-    public abstract class GameTest
+    /// <summary>
+    /// Every test class derives from this, so the plug-ins are running before each test; a test during which the
+    /// engine logged an exception (thrown in Update, a coroutine or another engine message) fails.
+    /// </summary>
+    public abstract class GameTest : IDisposable
     {
-        protected GameTest() => Game.Start();
+        private readonly List<string> _exceptions = new List<string>();
+
+        protected GameTest()
+        {
+            Application.logMessageReceived += Logged;
+            Game.Start();
+        }
+
+        private void Logged(string condition, string stackTrace, LogType type)
+        {
+            if (type == LogType.Exception) _exceptions.Add(condition + Environment.NewLine + stackTrace);
+        }
+
+        public void Dispose()
+        {
+            Application.logMessageReceived -= Logged;
+            Assert.True(_exceptions.Count == 0, "The engine logged exceptions:" + Environment.NewLine + string.Join(Environment.NewLine, _exceptions));
+        }
     }
 }
