@@ -57,14 +57,14 @@ namespace Tabs.PersistentHealth.Mod.Tests
             return manager;
         }
 
-        /// <summary>Opens the page of an equipped ability the way the editor returns to it: the item page on its stats tab.</summary>
+        /// <summary>Opens the page of an equipped ability as the player does: back to the unit page, its CLOTHES tab, the ability's cell.</summary>
         internal static UnitEditorEquipedClothing OpenAbility(UnitEditorManager manager, int index)
         {
-            UnitEditorEquipedClothing page = manager.UIManager.EquipedClothing;
-            manager.UIManager.NavigateToPage("EQUIPEDCLOTHING");
-            page.SwitchTab(1);
-            manager.UIManager.SetupEquipedAbility(UnitAbilityRuntime.Equipped(manager)[index]);
-            return page;
+            manager.UIManager.EquipedClothing.BackToUnitPage();
+            Button(manager.UIManager.UnitPage, "CLOTHES").onClick.Invoke();
+            EngineLoop.Run(1);
+            manager.UIManager.EquipedAbilityGrid.GetComponentsInChildren<UnitEditorEquipedAbilityCell>()[index].OnPointerClick(null);
+            return manager.UIManager.EquipedClothing;
         }
 
         internal static Button Button(Component root, string label) =>
@@ -87,6 +87,8 @@ namespace Tabs.PersistentHealth.Mod.Tests
         {
             UnitBlueprint body = manager.UnitBases[0].UnitBaseBlueprint;
             Destroy(manager.gameObject, body.UnitBase, body);
+            // The editor's preview is destroyed at the end of a frame, so it goes before the next test.
+            EngineLoop.Run(1);
         }
 
         internal static void Remove(UnitBlueprint unit)

@@ -57,7 +57,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             var manager = kit.Editor(kit.Body("Job18 body", 1800001));
             // The editor's Awake and its screen's Start both add the type, once.
             Assert.Single(manager.MovementTypes, type => type.DisplayName == "Melee distance");
-            manager.SelectMovementType(Array.FindIndex(manager.MovementTypes, type => type.DisplayName == "Melee distance"));
+            Ui.Choose(manager, "Movement", "Melee distance");
             var label = manager.UIManager.GetComponentsInChildren<LocalizeText>(true).Single(text => text.name == "MovementName");
             Assert.False(label.Localized);
             Assert.Equal("Melee distance", label.LocaleID);
@@ -82,7 +82,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
         {
             using var kit = new CreatorKit();
             var manager = kit.Editor(kit.Body("Job19 body", 1900001));
-            manager.UIManager.UnitPage.SwitchTab(1); // the STATS tab
+            CreatorKit.Click(manager.UIManager, "STATS");
             var stats = manager.UIManager.StatsPage;
             CreatorKit.Type(stats, "Target Priority", "0");
             CreatorKit.Type(stats, "Turn Speed", "1.5");
@@ -137,6 +137,11 @@ namespace Tabs.PersistentHealth.Mod.Tests
             var body = kit.Body("Job21 body", 2100001);
             foreach (var part in new[] { "Head", "Torso" })
                 Child(body, part).AddComponent<MeshRenderer>().sharedMaterial = kit.Track(new Material(Shader.Find("Standard")) { name = "MAT_" + part, color = Color.white });
+            // The torso wears the team colour; the palette's entry for its material is green on the blue side.
+            var team = body.transform.Find("Torso").gameObject.AddComponent<TeamColor>();
+            team.redMaterial = team.GetComponent<MeshRenderer>().sharedMaterial;
+            team.blueMaterial = kit.Track(new Material(team.redMaterial) { name = "MAT_Blue" });
+            kit.TeamColors(new TeamColorPaletteData { m_materialRed = team.redMaterial, m_materialBlue = team.blueMaterial, m_colorBlue = Color.green });
             var manager = kit.Editor(body);
             CreatorKit.Click(manager.UIManager, "BASE COLORS");
             var page = UnitBaseEditor.Of(manager).Dialog;
@@ -153,8 +158,10 @@ namespace Tabs.PersistentHealth.Mod.Tests
             CreatorKit.Click(page, "SaveBase");
             CreatorKit.Click(page, "Back");
 
+            // A blue unit keeps its colours when the game writes its team colours again.
             var unit = kit.Spawn(kit.Load(kit.Save("Job21 unit")), Team.Blue);
-            Assert.Equal(new[] { Color.red, Color.blue }, unit.GetComponentsInChildren<MeshRenderer>().Select(renderer => renderer.sharedMaterial.color));
+            unit.GetComponentInChildren<TeamColor>().SetTeamColor(Team.Blue);
+            Assert.Equal(new[] { Color.red, Color.green }, unit.GetComponentsInChildren<MeshRenderer>().Select(renderer => renderer.sharedMaterial.color));
             Assert.Equal(Color.white, body.GetComponentInChildren<MeshRenderer>().sharedMaterial.color);
         }
 
@@ -176,7 +183,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 var manager = kit.Editor(own);
                 var bases = manager.UnitBases.Select(wrapper => wrapper.UnitBaseBlueprint.UnitBase).ToList();
                 Assert.Equal(new[] { own, stock, modded }, bases.Where(body => body.name.StartsWith("Job22")));
-                manager.UIManager.NavigateToPage("UNITBASE");
+                CreatorKit.Click(manager.UIManager, "UNIT BASE");
                 var grid = manager.UIManager.unitBaseGrid;
                 Assert.NotNull(grid.GetComponentInChildren<UnityEngine.UI.ScrollRect>());
                 var buttons = grid.GetComponentsInChildren<UnitEditorUnitBaseButton>().Where(button => button.name.StartsWith("Job22")).ToList();

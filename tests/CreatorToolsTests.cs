@@ -45,7 +45,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             SpecialAbility rage = creator.Loadable(creator.Item<SpecialAbility>("T6 Rage"));
             creator.Manager.EquipWeapon(sword, true);
             creator.Manager.EquipNewAbility(rage);
-            creator.UI.ClickedUnitEditorWeaponSlot(true);
+            creator.Click("WEAPONS", "MainSlot");
             Rename(creator, "Frost Edge\n");
             creator.UI.EquipedClothing.SwitchTab(1);
             Creator.Button(creator.UI.EquipedClothing, "RenameEquippedItem").onClick.Invoke();
@@ -53,7 +53,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             EngineLoop.Run(1);
             Landfall.TABS_Input.PlayerActions.Instance.m_back.WasPressed = false;
             Assert.Same(creator.UI.EquipedClothing, creator.UI.CurrentComponent);
-            creator.UI.SetupEquipedAbility(creator.Abilities[0]);
+            AbilityTestKit.OpenAbility(creator.Manager, 0);
             Rename(creator, "  Battle Cry");
 
             Assert.Equal("Frost Edge", creator.UI.MainSlot.nameText.Text.text);
@@ -70,7 +70,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             Assert.Equal("Battle Cry", AbilityNames(creator).Single());
 
             // A blank name gives the weapon its own name back.
-            creator.UI.ClickedUnitEditorWeaponSlot(true);
+            creator.Click("WEAPONS", "MainSlot");
             Rename(creator, "   ");
             Assert.Equal("T6 Sword", creator.UI.MainSlot.nameText.Text.text);
         }
@@ -117,6 +117,11 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 Assert.Empty(helmet.PropData.m_colors);
                 Assert.NotSame(creator.Clothes[0].propData, unit.m_propData[0]);
                 Assert.Equal("T6 Helmet", creator.Clothes[0].spawnedProp.transform.parent.name);
+
+                // A loaded unit's helmet, saved with one colour, gets the other from its defaults.
+                unit.m_propData[0].m_colors = new[] { 9 };
+                creator.Manager.LoadUnit(unit);
+                Assert.Equal(new[] { 9, 2 }, creator.Clothes[0].propData.m_colors);
             }
             finally
             {
@@ -146,7 +151,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             string bad = Path.Combine(creator.Folder, "notes.png");
             File.WriteAllText(bad, "not a picture");
 
-            creator.Manager.EnterPhotoMode();
+            CreatorKit.Click(creator.UI, "PHOTO");
             EngineLoop.Run(2);
             Button choose = Creator.Button(creator.UI, "Choose PNG");
             Assert.True(choose.gameObject.activeInHierarchy);
@@ -195,11 +200,11 @@ namespace Tabs.PersistentHealth.Mod.Tests
             Assert.NotNull(scouts[0].Entity.SpriteIcon);
             Assert.Null(scouts[14].Entity.SpriteIcon);
             Assert.Null(scouts[29].Entity.SpriteIcon);
-            picker.Search("scout 30");
+            picker.searchField.text = "scout 30";
             EngineLoop.Run(2);
             Assert.Equal(new[] { "T6 Scout 30" }, Shown(picker));
             Assert.NotNull(scouts[29].Entity.SpriteIcon);
-            picker.Search("zzz");
+            picker.searchField.text = "zzz";
             Assert.Empty(Shown(picker));
             picker.ClearList();
         }
@@ -214,7 +219,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             using var creator = new Creator();
             WeaponItem sword = creator.Item<WeaponItem>("T6 Sword");
             creator.Manager.EquipWeapon(sword, true);
-            creator.UI.ClickedUnitEditorWeaponSlot(true);
+            creator.Click("WEAPONS", "MainSlot");
             EngineLoop.Run(2);
 
             creator.Manager.TestUnit();
@@ -252,13 +257,19 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 counter.UnpatchAll("t6.blueprint-count");
             }
 
-            creator.UI.UnitPage.SwitchTab(2);
+            CreatorKit.Click(creator.UI, "WEAPONS");
             EngineLoop.Run(5);
             Transform weapons = creator.UI.UnitPage.transform.Find("WeaponTab");
             Assert.Same(weapons.Find("BetterTracingTabViewport/Content"), weapons.GetComponentInChildren<ScrollRect>().content);
-            creator.UI.UnitPage.SwitchTab(1);
+            CreatorKit.Click(creator.UI, "STATS");
             EngineLoop.Run(2);
-            Assert.Same(creator.UI.StatsPage.contentParent.parent, creator.UI.StatsPage.GetComponentInChildren<ScrollRect>().content);
+            var scroll = creator.UI.StatsPage.GetComponentInChildren<ScrollRect>();
+            Assert.Same(creator.UI.StatsPage.contentParent.parent, scroll.content);
+            // The rows keep their height: the list is taller than its viewport and scrolls to its end.
+            float rows = creator.UI.StatsPage.GetComponentsInChildren<UnitEditorStatCell>().Sum(cell => ((RectTransform)cell.transform).rect.height);
+            Assert.True(rows > scroll.viewport.rect.height);
+            scroll.verticalNormalizedPosition = 0f;
+            Assert.Equal(rows - scroll.viewport.rect.height, scroll.content.anchoredPosition.y, 1);
         }
 
         private static int s_blueprints;

@@ -183,6 +183,10 @@ namespace Landfall.TABS.UnitEditor
 
         internal IReadOnlyList<EquipedSpecialAbility> EquipedAbilities => equipedAbilities;
 
+        internal int MovementTypeIndex => currentMovementType;
+
+        internal int TargetingTypeIndex => currentTargetingType;
+
         // Both when each hand holds a weapon, otherwise the hand that holds one.
         public WeaponMode WeaponHandMode =>
             RightHandedWeapon?.prop != null && LeftHandedWeapon?.prop != null ? WeaponMode.Both
@@ -392,6 +396,8 @@ namespace Landfall.TABS.UnitEditor
                     float? value = stat == null ? null : ReadStat(blueprint, stat.unitStat);
                     if (value.HasValue) stat.CurrentValue = value.Value;
                 }
+                // The body's preview exists before the saved items are put on it.
+                RespawnUnit();
                 holdingWithTwoHands = blueprint.holdinigWithTwoHands;
                 projectileMainHand = blueprint.rightProjectile;
                 projectileOffhand = blueprint.leftProjectile;
