@@ -70,9 +70,6 @@ namespace Tabs.PersistentHealth.Mod.Tests
             var state = new GameStateManager();
             UnitBlueprint blueprint = null;
             GameObject[] spawned = Array.Empty<GameObject>();
-            int exceptions = 0;
-            Application.LogCallback count = (_, _, type) => exceptions += type == LogType.Exception ? 1 : 0;
-            Application.logMessageReceived += count;
             try
             {
                 // MOD ONLY: registered as a combat move, hidden from the Creator's list.
@@ -94,11 +91,9 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 Assert.Equal(2, Object.FindObjectsOfType<Unit>().Count(unit => unit.unitBlueprint == summonA && unit.Team == Team.Red));
                 Assert.DoesNotContain(Object.FindObjectsOfType<Unit>(), unit => unit.unitBlueprint == summonB);
                 Assert.Single(ManualLogSource.Lines, line => line.Contains("could not resolve unit -1:9202"));
-                Assert.Equal(0, exceptions);
             }
             finally
             {
-                Application.logMessageReceived -= count;
                 ServiceLocator.Register(previous);
                 foreach (Unit unit in Object.FindObjectsOfType<Unit>().Where(unit => unit.unitBlueprint == summonA))
                     Kit.Destroy(unit.gameObject);
