@@ -1,6 +1,13 @@
 // Stand-in for the engine's physics queries (UnityEngine.Physics, RaycastHit, LayerMask), written from the mod's
-// calls; not the engine's code. There is no physics scene: every cast and overlap finds nothing. Ignore settings
-// between colliders and layers are kept, so they read back as set.
+// calls; not the engine's code. Queries answer from the enabled colliders of active objects by plain geometry on
+// each collider's world bounds (an axis-aligned box): rays and sphere/capsule casts meet the box grown by the
+// radius (and by the capsule's half span), overlaps measure the distance to the box, and ComputePenetration pushes
+// one box out of the other along the shortest axis (each box moved to the given position; rotations are not
+// applied). A sweep that starts inside a box reports it at distance 0, its normal against the sweep; a ray that
+// starts inside one skips it. The layer mask, triggers (QueryTriggerInteraction, queriesHitTriggers) and
+// IgnoreCollision pairs are honoured; the All/NonAlloc forms list hits in scene order, not by distance. No
+// simulation: bodies do not move by themselves and SyncTransforms does nothing, since bounds are read from the
+// transforms. Ignore settings between colliders and layers are kept, so they read back as set.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -18,15 +25,19 @@ namespace UnityEngine
     {
         private Collider m_Collider;
 
+        internal RaycastHit(Collider collider, Vector3 point, Vector3 normal, float distance)
+        {
+            m_Collider = collider;
+            this.point = point;
+            this.normal = normal;
+            this.distance = distance;
+        }
+
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Vector3 barycentricCoordinate { get; set; }
-        public int triangleIndex => -1;
-        public Vector2 textureCoord => Vector2.zero;
         public Collider collider => m_Collider;
         public Transform transform => m_Collider != null ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
     }
 
     [Serializable]
@@ -39,9 +50,6 @@ namespace UnityEngine
             get => m_Mask;
             set => m_Mask = value;
         }
-
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
     }
 
     public static class Physics
@@ -52,169 +60,100 @@ namespace UnityEngine
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
-        public static bool autoSyncTransforms { get; set; }
-        public static bool autoSimulation { get; set; } = true;
-        public static float defaultContactOffset { get; set; } = 0.01f;
-        public static float bounceThreshold { get; set; } = 2f;
-        public static float sleepThreshold { get; set; } = 0.005f;
-        public static int defaultSolverIterations { get; set; } = 6;
-        public static int defaultSolverVelocityIterations { get; set; } = 1;
 
         private static readonly ConditionalWeakTable<Collider, HashSet<Collider>> IgnoredPairs = new ConditionalWeakTable<Collider, HashSet<Collider>>();
         private static readonly bool[,] IgnoredLayers = new bool[32, 32];
 
-        // Casts and overlaps: there is nothing to hit.
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return false;
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            hitInfo = default;
-            return false;
-        }
-
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return false;
-        }
-
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            hitInfo = default;
-            return false;
-        }
-
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return new RaycastHit[0];
+            return Cast(origin, Vector3.zero, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false).ToArray();
         }
 
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return 0;
-        }
-
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            hitInfo = default;
-            return false;
+            return Fill(Cast(origin, Vector3.zero, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false), results);
         }
 
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return new RaycastHit[0];
+            return Cast(origin, Vector3.zero, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
         }
 
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return 0;
-        }
-
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo,
-            float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            hitInfo = default;
-            return false;
+            return Fill(Cast(origin, Vector3.zero, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true), results);
         }
 
         public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return new RaycastHit[0];
+            return Cast((point1 + point2) * 0.5f, Abs(point2 - point1) * 0.5f, radius, direction, maxDistance, layerMask,
+                queryTriggerInteraction, true).ToArray();
         }
 
         public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results,
             float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return 0;
-        }
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return false;
-        }
-
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return false;
+            return Fill(Cast((point1 + point2) * 0.5f, Abs(point2 - point1) * 0.5f, radius, direction, maxDistance, layerMask,
+                queryTriggerInteraction, true), results);
         }
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return new Collider[0];
-        }
-
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return 0;
+            return Overlap(position, position, radius, layerMask, queryTriggerInteraction).ToArray();
         }
 
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return new Collider[0];
+            return Overlap(point0, point1, radius, layerMask, queryTriggerInteraction).ToArray();
         }
 
         public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return 0;
+            return Fill(Overlap(point0, point1, radius, layerMask, queryTriggerInteraction), results);
         }
 
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return new Collider[0];
+            Bounds query = Bounds.Transformed(new Bounds(Vector3.zero, halfExtents * 2f), Matrix4x4.TRS(center, orientation, Vector3.one));
+            var found = new List<Collider>();
+            foreach (Collider collider in Colliders(layerMask, queryTriggerInteraction))
+                if (collider.bounds.Intersects(query)) found.Add(collider);
+            return found.ToArray();
         }
 
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents)
-        {
-            return new Collider[0];
-        }
-
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return 0;
-        }
-
-        /// <summary>No contact solver: reports no overlap.</summary>
+        /// <summary>The shortest move of A's box (placed at positionA) out of B's box (placed at positionB).</summary>
         public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA,
             Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
         {
             direction = Vector3.zero;
             distance = 0f;
-            return false;
-        }
-
-        public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation)
-        {
-            return collider != null ? collider.ClosestPoint(point) : point;
+            if (GetIgnoreCollision(colliderA, colliderB)) return false;
+            Bounds a = colliderA.bounds, b = colliderB.bounds;
+            a.center += positionA - colliderA.transform.position;
+            b.center += positionB - colliderB.transform.position;
+            for (int axis = 0; axis < 3; axis++)
+            {
+                float depth = Math.Min(a.max[axis], b.max[axis]) - Math.Max(a.min[axis], b.min[axis]);
+                if (depth <= 0f) return false;
+                if (axis > 0 && depth >= distance) continue;
+                distance = depth;
+                direction = Vector3.zero;
+                direction[axis] = a.center[axis] >= b.center[axis] ? 1f : -1f;
+            }
+            return true;
         }
 
         public static void SyncTransforms()
-        {
-        }
-
-        public static void Simulate(float step)
         {
         }
 
@@ -250,6 +189,104 @@ namespace UnityEngine
         {
             if (layer1 < 0 || layer1 > 31 || layer2 < 0 || layer2 > 31) return false;
             return IgnoredLayers[layer1, layer2];
+        }
+
+        // The enabled colliders of active objects that the mask and the trigger rule let through, in scene order.
+        private static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction triggers)
+        {
+            bool hitTriggers = triggers == QueryTriggerInteraction.Collide
+                || (triggers == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            foreach (Object item in Object.s_Live.Values)
+            {
+                if (item is Collider collider && !item.m_Destroyed && collider.enabled && !ReferenceEquals(collider.m_GameObject, null)
+                    && collider.m_GameObject.activeInHierarchy && (layerMask & (1 << collider.m_GameObject.layer)) != 0
+                    && (hitTriggers || !collider.isTrigger))
+                    yield return collider;
+            }
+        }
+
+        // Moves a box (centre, half span grown by radius) along the direction; a ray when both are zero.
+        private static List<RaycastHit> Cast(Vector3 center, Vector3 halfSpan, float radius, Vector3 direction, float maxDistance,
+            int layerMask, QueryTriggerInteraction triggers, bool sweep)
+        {
+            var hits = new List<RaycastHit>();
+            float length = direction.magnitude;
+            if (!(length > 1e-6f) || float.IsInfinity(length)) return hits;
+            Vector3 along = direction / length, grow = halfSpan + Vector3.one * radius;
+            foreach (Collider collider in Colliders(layerMask, triggers))
+            {
+                Bounds shape = collider.bounds, box = shape;
+                box.Expand(grow * 2f);
+                if (box.Contains(center))
+                {
+                    if (sweep) hits.Add(new RaycastHit(collider, shape.ClosestPoint(center), -along, 0f));
+                }
+                else if (Enter(box, center, along, out float distance, out Vector3 normal) && distance <= maxDistance)
+                    hits.Add(new RaycastHit(collider, shape.ClosestPoint(center + along * distance), normal, distance));
+            }
+            return hits;
+        }
+
+        // Where a ray from outside first enters the box, and that face's outward normal.
+        private static bool Enter(Bounds box, Vector3 origin, Vector3 direction, out float enter, out Vector3 normal)
+        {
+            enter = 0f;
+            normal = Vector3.zero;
+            float exit = float.PositiveInfinity;
+            Vector3 min = box.min, max = box.max;
+            for (int axis = 0; axis < 3; axis++)
+            {
+                if (Math.Abs(direction[axis]) < 1e-8f)
+                {
+                    if (origin[axis] < min[axis] || origin[axis] > max[axis]) return false;
+                    continue;
+                }
+                float to = (min[axis] - origin[axis]) / direction[axis], from = (max[axis] - origin[axis]) / direction[axis];
+                if (Math.Min(to, from) > enter)
+                {
+                    enter = Math.Min(to, from);
+                    normal = Vector3.zero;
+                    normal[axis] = direction[axis] > 0f ? -1f : 1f;
+                }
+                exit = Math.Min(exit, Math.Max(to, from));
+                if (enter > exit) return false;
+            }
+            return normal != Vector3.zero;
+        }
+
+        // Colliders whose box lies within the radius of the segment from a to b.
+        private static List<Collider> Overlap(Vector3 a, Vector3 b, float radius, int layerMask, QueryTriggerInteraction triggers)
+        {
+            var found = new List<Collider>();
+            Bounds reach = new Bounds((a + b) * 0.5f, Abs(b - a) + Vector3.one * (2f * radius));
+            foreach (Collider collider in Colliders(layerMask, triggers))
+            {
+                Bounds box = collider.bounds;
+                if (box.Intersects(reach) && SqrDistance(box, a, b) <= radius * radius) found.Add(collider);
+            }
+            return found;
+        }
+
+        // The distance to a box is convex along a segment, so a ternary search finds its least value.
+        private static float SqrDistance(Bounds box, Vector3 a, Vector3 b)
+        {
+            float low = 0f, high = 1f;
+            for (int i = 0; i < 40 && a != b; i++)
+            {
+                float first = low + (high - low) / 3f, second = high - (high - low) / 3f;
+                if (box.SqrDistance(a + (b - a) * first) <= box.SqrDistance(a + (b - a) * second)) high = second;
+                else low = first;
+            }
+            return box.SqrDistance(a + (b - a) * low);
+        }
+
+        private static Vector3 Abs(Vector3 value) => new Vector3(Math.Abs(value.x), Math.Abs(value.y), Math.Abs(value.z));
+
+        private static int Fill<T>(List<T> found, T[] results)
+        {
+            int count = Math.Min(found.Count, results.Length);
+            found.CopyTo(0, results, 0, count);
+            return count;
         }
 
         private sealed class ReferenceComparer : IEqualityComparer<Collider>
