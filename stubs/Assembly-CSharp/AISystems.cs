@@ -79,7 +79,7 @@ namespace Landfall.TABS.AI.Systems
 
     /// <summary>
     /// Asks a path to each unit's target and writes the finished path into the unit's path buffer.
-    /// Nothing here has a navigation graph, so a path runs straight from start to end.
+    /// Nothing here has a navigation graph, so a path runs straight from the unit's ground to its target's.
     /// </summary>
     public class CalculateNavPathSystem : ComponentSystem
     {
@@ -110,7 +110,7 @@ namespace Landfall.TABS.AI.Systems
                     pathID = ++m_nextPathID,
                     nnConstraint = NNConstraint.None,
                     startPoint = pair.Value.api.GetGroundPosition(),
-                    endPoint = targetRig.position
+                    endPoint = targetRig.GetComponentInParent<UnitAPI>() is UnitAPI targetApi ? targetApi.GetGroundPosition() : targetRig.position
                 };
                 m_pathIDs[path.pathID] = pair.Key;
                 path.vectorPath.Add(path.startPoint);

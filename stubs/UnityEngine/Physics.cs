@@ -61,6 +61,9 @@ namespace UnityEngine
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
 
+        // Every collider made, in creation (scene) order; destroyed ones are dropped as queries pass.
+        internal static readonly List<Collider> s_Colliders = new List<Collider>();
+        private static int s_Epoch, s_Frame = -1;
         private static readonly ConditionalWeakTable<Collider, HashSet<Collider>> IgnoredPairs = new ConditionalWeakTable<Collider, HashSet<Collider>>();
         private static readonly bool[,] IgnoredLayers = new bool[32, 32];
 
@@ -127,7 +130,7 @@ namespace UnityEngine
             Bounds query = Bounds.Transformed(new Bounds(Vector3.zero, halfExtents * 2f), Matrix4x4.TRS(center, orientation, Vector3.one));
             var found = new List<Collider>();
             foreach (Collider collider in Colliders(layerMask, queryTriggerInteraction))
-                if (collider.bounds.Intersects(query)) found.Add(collider);
+                if (Box(collider).Intersects(query)) found.Add(collider);
             return found.ToArray();
         }
 
@@ -153,9 +156,8 @@ namespace UnityEngine
             return true;
         }
 
-        public static void SyncTransforms()
-        {
-        }
+        /// <summary>Makes the next queries take every collider's box afresh.</summary>
+        public static void SyncTransforms() => s_Epoch++;
 
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
         {
@@ -196,13 +198,29 @@ namespace UnityEngine
         {
             bool hitTriggers = triggers == QueryTriggerInteraction.Collide
                 || (triggers == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
-            foreach (Object item in Object.s_Live.Values)
+            if (s_Frame != Time.frameCount)
             {
-                if (item is Collider collider && !item.m_Destroyed && collider.enabled && !ReferenceEquals(collider.m_GameObject, null)
-                    && collider.m_GameObject.activeInHierarchy && (layerMask & (1 << collider.m_GameObject.layer)) != 0
-                    && (hitTriggers || !collider.isTrigger))
+                s_Frame = Time.frameCount;
+                s_Epoch++;
+            }
+            s_Colliders.RemoveAll(collider => collider.m_Destroyed);
+            foreach (Collider collider in s_Colliders.ToArray())
+            {
+                if (collider.enabled && !ReferenceEquals(collider.m_GameObject, null) && collider.m_GameObject.activeInHierarchy
+                    && (layerMask & (1 << collider.m_GameObject.layer)) != 0 && (hitTriggers || !collider.isTrigger))
                     yield return collider;
             }
+        }
+
+        // The collider's world box as the scene holds it: taken at its first query of a frame or after SyncTransforms.
+        private static Bounds Box(Collider collider)
+        {
+            if (collider.m_BoxEpoch != s_Epoch)
+            {
+                collider.m_Box = collider.bounds;
+                collider.m_BoxEpoch = s_Epoch;
+            }
+            return collider.m_Box;
         }
 
         // Moves a box (centre, half span grown by radius) along the direction; a ray when both are zero.
@@ -215,7 +233,7 @@ namespace UnityEngine
             Vector3 along = direction / length, grow = halfSpan + Vector3.one * radius;
             foreach (Collider collider in Colliders(layerMask, triggers))
             {
-                Bounds shape = collider.bounds, box = shape;
+                Bounds shape = Box(collider), box = shape;
                 box.Expand(grow * 2f);
                 if (box.Contains(center))
                 {
@@ -261,23 +279,41 @@ namespace UnityEngine
             Bounds reach = new Bounds((a + b) * 0.5f, Abs(b - a) + Vector3.one * (2f * radius));
             foreach (Collider collider in Colliders(layerMask, triggers))
             {
-                Bounds box = collider.bounds;
+                Bounds box = Box(collider);
                 if (box.Intersects(reach) && SqrDistance(box, a, b) <= radius * radius) found.Add(collider);
             }
             return found;
         }
 
-        // The distance to a box is convex along a segment, so a ternary search finds its least value.
+        // The squared distance from the segment a-b to the box is convex and piecewise quadratic along it: its least
+        // value lies at an end, where the segment crosses a face plane, or where one piece levels out.
         private static float SqrDistance(Bounds box, Vector3 a, Vector3 b)
         {
-            float low = 0f, high = 1f;
-            for (int i = 0; i < 40 && a != b; i++)
+            Vector3 d = b - a, min = box.min, max = box.max;
+            var marks = new List<float> { 0f, 1f };
+            for (int axis = 0; axis < 3; axis++)
             {
-                float first = low + (high - low) / 3f, second = high - (high - low) / 3f;
-                if (box.SqrDistance(a + (b - a) * first) <= box.SqrDistance(a + (b - a) * second)) high = second;
-                else low = first;
+                if (d[axis] == 0f) continue;
+                float low = (min[axis] - a[axis]) / d[axis], high = (max[axis] - a[axis]) / d[axis];
+                if (low > 0f && low < 1f) marks.Add(low);
+                if (high > 0f && high < 1f) marks.Add(high);
             }
-            return box.SqrDistance(a + (b - a) * low);
+            marks.Sort();
+            float best = box.SqrDistance(a);
+            for (int i = 1; i < marks.Count; i++)
+            {
+                float middle = (marks[i - 1] + marks[i]) * 0.5f, slope = 0f, curve = 0f;
+                for (int axis = 0; axis < 3; axis++)
+                {
+                    float value = a[axis] + d[axis] * middle, face = Mathf.Clamp(value, min[axis], max[axis]);
+                    if (face == value) continue;
+                    slope += d[axis] * (a[axis] - face);
+                    curve += d[axis] * d[axis];
+                }
+                float level = curve > 0f ? Mathf.Clamp(-slope / curve, marks[i - 1], marks[i]) : marks[i];
+                best = Math.Min(best, Math.Min(box.SqrDistance(a + d * level), box.SqrDistance(a + d * marks[i])));
+            }
+            return best;
         }
 
         private static Vector3 Abs(Vector3 value) => new Vector3(Math.Abs(value.x), Math.Abs(value.y), Math.Abs(value.z));

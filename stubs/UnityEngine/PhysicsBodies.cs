@@ -166,6 +166,12 @@ namespace UnityEngine
 
     public class Collider : Component
     {
+        public Collider() => Physics.s_Colliders.Add(this);
+
+        // The box the physics queries hold for this collider, and the scene epoch it was taken in.
+        [NonSerialized] internal Bounds m_Box;
+        [NonSerialized] internal int m_BoxEpoch = -1;
+
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public float contactOffset { get; set; } = 0.01f;
