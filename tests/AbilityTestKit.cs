@@ -20,11 +20,12 @@ namespace Tabs.PersistentHealth.Mod.Tests
             return ability;
         }
 
-        /// <summary>A unit body prefab: an API, data with a main rig, hands, and the Unit.</summary>
+        /// <summary>A unit body prefab: an API, input, data with a main rig, hands, and the Unit.</summary>
         internal static GameObject Body(string name)
         {
             var body = new GameObject(name);
             body.AddComponent<UnitAPI>();
+            body.AddComponent<GeneralInput>();
             var data = new GameObject("Data");
             data.transform.SetParent(body.transform);
             new GameObject("Hip").AddComponent<Rigidbody>().transform.SetParent(data.transform);

@@ -59,7 +59,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
         }
 
         // Job 14: the Spawner registered at start summons the unit picked with SELECT SPAWN UNIT, wave after
-        // wave in battle; a spawner whose unit has gone summons nothing and says so.
+        // wave in battle, onto the ground; a spawner whose unit has gone summons nothing and says so.
         [Fact]
         public void Job14_SpawnerSummonsThePickedUnitEveryInterval()
         {
@@ -70,6 +70,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             var state = new GameStateManager();
             UnitBlueprint blueprint = null;
             GameObject[] spawned = Array.Empty<GameObject>();
+            BoxCollider floor = BattleTestKit.Floor(0.5f);
             try
             {
                 // MOD ONLY: registered as a combat move, hidden from the Creator's list.
@@ -87,7 +88,9 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 state.EnterBattleState();
                 EngineLoop.Run(60 * 11);
                 // The first wave comes after 5 s, the next 5 s later.
-                Assert.Equal(2, Object.FindObjectsOfType<Unit>().Count(unit => unit.unitBlueprint == summonA && unit.Team == Team.Red));
+                // They stand on the raised floor, 4 cm above it.
+                Assert.Equal(new[] { 0.54f, 0.54f }, Object.FindObjectsOfType<Unit>().Where(unit => unit.unitBlueprint == summonA && unit.Team == Team.Red)
+                    .Select(unit => (float)Math.Round(unit.transform.position.y, 4)));
                 Assert.DoesNotContain(Object.FindObjectsOfType<Unit>(), unit => unit.unitBlueprint == summonB);
                 Assert.Single(ManualLogSource.Lines, line => line.Contains("could not resolve unit -1:9202"));
             }
@@ -97,7 +100,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 foreach (Unit unit in Object.FindObjectsOfType<Unit>().Where(unit => unit.unitBlueprint == summonA))
                     Kit.Destroy(unit.gameObject);
                 Kit.Destroy(spawned);
-                Kit.Destroy(blueprint);
+                Kit.Destroy(blueprint, floor.gameObject);
                 Kit.Close(manager);
                 Kit.Remove(summonA);
                 Kit.Remove(summonB);
@@ -160,7 +163,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
         }
 
         // Job 16: the FLEE DISTANCE SETTINGS page of a Flee unit saves its values (not a path range whose
-        // maximum is below its minimum), and the flee AI holds attacks while an enemy is inside that distance.
+        // maximum is below its minimum), and the flee AI holds attacks and walks away while an enemy is inside that distance.
         [Fact]
         public void Job16_FleePageSavesTheDistanceThatTheFleeAiKeeps()
         {
@@ -171,6 +174,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             stock.UnitBase = enemy.UnitBase = manager.UnitBases[0].UnitBaseBlueprint.UnitBase;
             stock.MovementComponents.Add(new FleeDistance { Value = 10f });
             GameObject[] spawned = Array.Empty<GameObject>();
+            BoxCollider floor = BattleTestKit.Floor();
             try
             {
                 manager.SelectMovementType(manager.MovementTypesComponents.FindIndex(movement => movement is FleeDistance));
@@ -199,12 +203,15 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 foreach (Unit unit in units.Take(2)) unit.api.SetAttackTarget(TargetData.Null, true);
                 // The enemy 20 m away is inside the saved 25 m but outside the stock 10 m.
                 Assert.Equal(new[] { false, true }, units.Take(2).Select(unit => (bool)AccessTools.Field(typeof(UnitAPI), "m_attacking").GetValue(unit.api)));
+                // On the floor, the fleeing unit walks away from the enemy (+x).
+                EngineLoop.Run(2);
+                Assert.True(units[0].Input.Direction.TransformDirection(units[0].Input.inputDirection).x < -0.9f);
             }
             finally
             {
                 ServiceLocator.Register(previous);
                 Kit.Destroy(spawned);
-                Kit.Destroy(fleeing, stock, enemy);
+                Kit.Destroy(fleeing, stock, enemy, floor.gameObject);
                 Kit.Close(manager);
             }
         }

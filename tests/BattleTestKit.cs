@@ -48,6 +48,17 @@ namespace Tabs.PersistentHealth.Mod.Tests
             return part.AddComponent<Rigidbody>();
         }
 
+        /// <summary>A box collider of that size centred there: a floor (top at y = 0 by default) or a wall.</summary>
+        internal static BoxCollider Box(string name, Vector3 center, Vector3 size)
+        {
+            var box = new GameObject(name).AddComponent<BoxCollider>();
+            box.transform.position = center;
+            box.size = size;
+            return box;
+        }
+
+        internal static BoxCollider Floor(float top = 0f) => Box("Floor", new Vector3(0f, top - 0.5f, 0f), new Vector3(60f, 1f, 60f));
+
         internal static UnitBlueprint Blueprint(GameObject unitBase)
         {
             var blueprint = ScriptableObject.CreateInstance<UnitBlueprint>();

@@ -18,11 +18,13 @@ namespace Tabs.PersistentHealth.Mod.Tests
     public sealed class BattleTests : GameTest
     {
         // Job 2: every unit the AI initialises carries one obstacle-avoidance steerer and one tunnelling guard,
-        // also when it is initialised again; with nothing in the way the unit turns where it is asked.
+        // also when it is initialised again; with nothing in the way the unit turns where it is asked, with a wall
+        // between it and its enemy it turns away from the wall, and a hip falling through the floor is held at it.
         [Fact]
         public void Job02_InitializedUnitsGetObstacleAvoidanceAndTunnellingGuard()
         {
-            Unit a = Kit.Body("A", Vector3.zero), b = Kit.Body("B", new Vector3(4f, 0f, 0f), Team.Blue);
+            Unit a = Kit.Body("A", Vector3.zero), b = Kit.Body("B", new Vector3(10f, 0f, 0f), Team.Blue);
+            Collider floor = Kit.Floor(), wall = null;
             try
             {
                 a.api.InitializeECSUnit();
@@ -35,10 +37,30 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 }
                 a.api.SetLookDirection(Vector3.right, true);
                 Assert.Equal(90f, a.Input.Direction.rotation.eulerAngles.y, 1);
+
+                wall = Kit.Box("Wall", new Vector3(1.5f, 1.5f, 0f), new Vector3(0.4f, 3f, 3f));
+                Kit.Aim(a, b);
+                for (int frame = 0; frame < 10; frame++)
+                {
+                    a.api.SetLookDirection(Vector3.right);
+                    a.api.SetMovementSpeed(1f);
+                    EngineLoop.Frame();
+                }
+                Assert.True(Mathf.Abs(Mathf.DeltaAngle(a.Input.Direction.rotation.eulerAngles.y, 90f)) >= 30f);
+
+                // A step of 1.3 m down at 40 m/s would take the hip's centre from 1 m above the floor to 0.3 m below it;
+                // the guard sets it back to where its sweep (radius 0.375) meets the floor, less 2 cm.
+                Rigidbody hip = b.data.mainRig;
+                hip.velocity = new Vector3(0f, -40f, 0f);
+                EngineLoop.Frame();
+                hip.position += Vector3.down * 1.3f;
+                EngineLoop.Frame();
+                Assert.Equal(0.395f, hip.position.y, 3);
+                Assert.True(hip.velocity.y >= 0f);
             }
             finally
             {
-                Kit.Destroy(a, b);
+                Kit.Destroy(a, b, floor, wall);
             }
         }
 
@@ -46,13 +68,14 @@ namespace Tabs.PersistentHealth.Mod.Tests
 
         private static void CaptureRoute(Path path) => s_routeConstraint = path.nnConstraint;
 
-        // Job 3: a walking unit with no walkable support ahead is held back, a body resting on the floor counts as
-        // grounded, and the native route asks for walkable nodes; with Better Tracing off it walks and any node will do.
+        // Job 3: a walking unit with no walkable support ahead is held back and on a floor keeps walking, a body resting
+        // on the floor counts as grounded, the native route asks for walkable nodes, and a unit stuck at a wall searches a
+        // route round it; with Better Tracing off it walks and any node will do.
         [Fact]
         public void Job03_GroundRecoveryHoldsBackGroundsAndConstrainsTheRoute()
         {
-            Unit walker = Kit.Body("Walker", Vector3.zero), target = Kit.Body("Target", new Vector3(0f, 0f, 10f), Team.Blue);
-            Collider floor = new GameObject("Floor").AddComponent<BoxCollider>();
+            Unit walker = Kit.Body("Walker", Vector3.zero), target = Kit.Body("Target", new Vector3(0f, 0f, 3f), Team.Blue);
+            Collider floor = null, wall = null;
             var harmony = new Harmony("tests.battle.route");
             try
             {
@@ -63,6 +86,10 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 Kit.Aim(walker, target);
                 walker.api.SetMovementSpeed(1f);
                 Assert.Equal(Vector3.zero, walker.Input.inputDirection);
+                floor = Kit.Floor();
+                EngineLoop.Run(7);
+                walker.api.SetMovementSpeed(1f);
+                Assert.Equal(1f, walker.Input.inputDirection.z);
                 World.Active.GetOrCreateManager<CalculateNavPathSystem>().Update();
                 Assert.IsType<PathNNConstraint>(s_routeConstraint);
 
@@ -70,10 +97,23 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 walker.data.isGrounded = false;
                 walker.data.sinceGrounded = 1f;
                 var contact = walker.data.mainRig.GetComponent<GroundPathBodyContact>();
-                Kit.Send(contact, "OnCollisionStay", Kit.Touch(target.data.mainRig.GetComponent<Collider>(), new Vector3(0f, 0.5f, 0f), Vector3.up));
+                Kit.Send(contact, "OnCollisionStay", Kit.Touch(target.data.mainRig.GetComponent<Collider>(), Vector3.zero, Vector3.up));
                 Assert.False(walker.data.isGrounded);
-                Kit.Send(contact, "OnCollisionStay", Kit.Touch(floor, new Vector3(0f, 0.5f, 0f), Vector3.up));
+                Kit.Send(contact, "OnCollisionStay", Kit.Touch(floor, Vector3.zero, Vector3.up));
                 Assert.True(walker.data.isGrounded);
+
+                // A wall across the way, open past its left end (-x): the searched route heads round that end.
+                wall = Kit.Box("Wall", new Vector3(1.2f, 1.5f, 1.2f), new Vector3(3f, 3f, 0.4f));
+                var recovery = walker.GetComponent<GroundPathRecovery>();
+                bool rounding = false;
+                for (int frame = 0; frame < 300 && !rounding; frame++)
+                {
+                    walker.api.SetMovementSpeed(1f);
+                    EngineLoop.Frame();
+                    Vector3 heading = walker.Input.Direction.forward;
+                    rounding = recovery.IsSteering && heading.x < -0.5f && heading.z > 0.2f;
+                }
+                Assert.True(rounding);
 
                 Kit.Enable(false);
                 walker.api.SetMovementSpeed(1f);
@@ -85,7 +125,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             {
                 Kit.Enable(true);
                 harmony.UnpatchAll("tests.battle.route");
-                Kit.Destroy(walker, target, floor);
+                Kit.Destroy(walker, target, floor, wall);
             }
         }
 

@@ -9,6 +9,7 @@ using Landfall.TABS.UnitEditor;
 using Stitcher;
 using TMPro;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
@@ -200,25 +201,44 @@ namespace Tabs.PersistentHealth.Mod.Tests
         private static string[] Shown(UnitEditorListSelectScreen picker) =>
             picker.SpawnedItems.Where(row => row.gameObject.activeSelf).Select(row => ((UnitEditorRiderSelectCell)row).m_unitName.text).ToArray();
 
-        // Job 35: a test run removes what it spawned and then returns to the item page it was started from.
+        // Job 35: in the unit creator, a test run lifts a unit on a cannon base onto the ground, removes what it spawned and
+        // then returns to the item page it was started from.
         [Fact]
         public void Job35_TestRunCleansUpAndReturnsToTheSamePage()
         {
-            using var creator = new Creator();
-            WeaponItem sword = creator.Item<WeaponItem>("T6 Sword");
-            creator.Manager.EquipWeapon(sword, true);
-            creator.UI.ClickedUnitEditorWeaponSlot(true);
-            EngineLoop.Run(2);
+            SceneManager.LoadScene("UnitCreator");
+            try
+            {
+                using var creator = new Creator(body =>
+                {
+                    body.GetComponent<Unit>().Entity.GUID = new DatabaseID(-1, 1932460658);
+                    var barrel = new GameObject("Barrel");
+                    barrel.transform.SetParent(body.transform, false);
+                    barrel.AddComponent<Rigidbody>();
+                    barrel.AddComponent<BoxCollider>();
+                });
+                creator.Keep(BattleTestKit.Floor().gameObject);
+                WeaponItem sword = creator.Item<WeaponItem>("T6 Sword");
+                creator.Manager.EquipWeapon(sword, true);
+                creator.UI.ClickedUnitEditorWeaponSlot(true);
+                EngineLoop.Run(2);
 
-            creator.Manager.TestUnit();
-            GameObject summoned = creator.Unit("T6 Summon").Spawn(Vector3.zero, Quaternion.identity, Team.Red, out Unit _)[0];
-            EngineLoop.Run(2);
-            creator.Manager.StopTestingUnit();
-            EngineLoop.Run(5);
+                creator.Manager.TestUnit();
+                GameObject summoned = creator.Unit("T6 Summon").Spawn(Vector3.zero, Quaternion.identity, Team.Red, out Unit _)[0];
+                // The barrel's bottom, half a metre below the spawn point, is set on the floor with its contact offset and 1 cm.
+                Assert.Equal(0.52f, summoned.transform.position.y, 4);
+                EngineLoop.Run(2);
+                creator.Manager.StopTestingUnit();
+                EngineLoop.Run(5);
 
-            Assert.True(summoned == null);
-            Assert.Same(creator.UI.EquipedClothing, creator.UI.CurrentComponent);
-            Assert.Same(sword, creator.UI.EquipedClothing.Wrapper.prop);
+                Assert.True(summoned == null);
+                Assert.Same(creator.UI.EquipedClothing, creator.UI.CurrentComponent);
+                Assert.Same(sword, creator.UI.EquipedClothing.Wrapper.prop);
+            }
+            finally
+            {
+                SceneManager.LoadScene("SampleScene");
+            }
         }
 
         // Job 36: the automatic cost is cached until an input changes; the equipment tabs and the stats page scroll.

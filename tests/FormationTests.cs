@@ -145,7 +145,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 preview.Select(unit => (unit.unitBlueprint.Name, unit.transform.position)).OrderBy(item => item.Name));
         }
 
-        // Job 27: placing a leader spawns its companions in their slots, its cost includes them,
+        // Job 27: placing a leader spawns its companions in their slots on the ground, its cost includes them,
         // freezing it freezes them, and removing one removes the group; a companion whose unit is
         // gone is skipped with a warning.
         [Fact]
@@ -166,13 +166,16 @@ namespace Tabs.PersistentHealth.Mod.Tests
             });
             Assert.Equal(220u, leader.GetUnitCost());
 
+            // The Archer's slot lies over a step half a metre above the floor.
+            world.Track(BattleTestKit.Floor().gameObject);
+            world.Track(BattleTestKit.Box("Step", new Vector3(11f, 0.25f, -2f), new Vector3(1f, 0.5f, 1f)).gameObject);
             var brush = new Landfall.TABS.UnitPlacement.UnitPlacementBrush { Team = Team.Blue };
             brush.SetUnitToSpawn(leader);
             var placed = brush.Behaviour.Place(new Vector3(10f, 0f, 0f), Quaternion.Euler(0f, 90f, 0f));
             var group = placed.spawnedObjects.Select(item => world.Track(item).GetComponent<Unit>()).ToArray();
             Assert.Contains(BepInEx.Logging.ManualLogSource.Lines, line => line.Contains("Missing companion " + missing));
             Assert.Equal(new[] { "Leader", "Archer", "Knight" }, group.Select(unit => unit.unitBlueprint.Name));
-            Assert.Equal(0f, Vector3.Distance(new Vector3(11f, 0f, -2f), group[1].transform.position), 4);
+            Assert.Equal(0f, Vector3.Distance(new Vector3(11f, 0.5f, -2f), group[1].transform.position), 4);
             Assert.Equal(0f, Vector3.Distance(new Vector3(10f, 0f, 2f), group[2].transform.position), 4);
             Assert.Equal(180f, group[1].transform.rotation.eulerAngles.y, 3);
             Assert.All(group.Skip(1), unit => Assert.Equal(placed, unit.GetComponent<FormationCompanion>().Owner));

@@ -8,6 +8,7 @@ using Landfall.TABS.Workshop;
 using Landfall.TABS;
 using Tabs.PersistentHealth.Mod;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -28,10 +29,13 @@ namespace Tabs.PersistentHealth.Mod.Tests
             s_started = true;
             Paths.ConfigPath = Path.Combine(Folder, "config");
             CustomContentFilePaths.Root = Path.Combine(Folder, "CustomContent");
+            // The stock ability is an asset and the settings handler outlives scenes, so a test that loads a scene keeps them.
             var ability = new GameObject("Stock ability");
             ability.AddComponent<SpecialAbility>();
+            Object.DontDestroyOnLoad(ability);
             DM.ContentDatabase.Instance().LandfallContentDatabase.AddCombatMove(ability);
             Settings = new GameObject("Settings").AddComponent<GlobalSettingsHandler>();
+            Object.DontDestroyOnLoad(Settings);
             ServiceLocator.Register(Settings);
             Chainloader.LoadPlugins(typeof(BetterTracingPlugin).Assembly);
             EngineLoop.Run(10);

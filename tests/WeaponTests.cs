@@ -1,6 +1,4 @@
 using System.Linq;
-using System.Reflection.Emit;
-using HarmonyLib;
 using Landfall.TABS;
 using Landfall.TABS.UnitEditor;
 using TMPro;
@@ -210,7 +208,8 @@ namespace Tabs.PersistentHealth.Mod.Tests
 
         // Job 12: with "Repeated target hits" off, one arrow damages each of two targets once; the
         // club's blast carries its friendly-damage multiplier; an ice-arrow unit saved at damage 1
-        // deals no damage and one at 2 deals the base ice damage; the club's blast halves an ally's damage, not an enemy's.
+        // deals no damage and one at 2 deals the base ice damage; the blast the club spawns where it hits
+        // halves an ally's damage, not an enemy's.
         [Fact]
         public void Job12_ArrowHitsEachTargetOnceBlastScalesAlliesIceArrowsDealSaneDamage()
         {
@@ -241,20 +240,20 @@ namespace Tabs.PersistentHealth.Mod.Tests
             Assert.NotSame(blast, spawned);
             Assert.Equal(0.5f, spawned.GetComponent<WeaponExplosionDamageState>().friendlyMultiplier);
             Assert.Null(blast.GetComponent<WeaponExplosionDamageState>());
-            // The stand-in's physics finds no one inside a blast, so the patched Explode is checked for
-            // handing its flat and percentage calls on, and that handler is given an ally and an enemy.
-            var explode = PatchProcessor.GetCurrentInstructions(AccessTools.Method(typeof(Explosion), "Explode"));
-            Assert.Equal(new[] { OpCodes.Ldc_I4_0, OpCodes.Ldc_I4_1 }, explode.Where(code => code.Calls(AccessTools.Method(typeof(WeaponExplosionDamage),
-                nameof(WeaponExplosionDamage.TakeDamage)))).Select(code => explode[explode.IndexOf(code) - 1].opcode));
-            float Blasted(Team team)
+            // The club hits a post; the blast it spawns there hurts the ally beside it by half, the enemy in full.
+            Dummy Placed(string name, float x, Team? team = null)
             {
-                var victim = kit.Keep(new GameObject(team + " victim"));
-                victim.AddComponent<Unit>().Team = team;
-                var dummy = victim.AddComponent<Dummy>();
-                WeaponExplosionDamage.TakeDamage(dummy, 40f, Vector3.up, unit.GetComponent<Unit>(), default, spawned.GetComponent<Explosion>(), false);
-                return dummy.Taken;
+                var placed = Target(name);
+                placed.transform.position = new Vector3(x, 0f, 10f);
+                if (team != null) placed.gameObject.AddComponent<Unit>().Team = team.Value;
+                return placed;
             }
-            Assert.Equal(new[] { 20f, 40f }, new[] { Blasted(Team.Red), Blasted(Team.Blue) });
+            Dummy post = Placed("Post", 0f), ally = Placed("Ally", 1f, Team.Red), enemy = Placed("Enemy", -1f, Team.Blue);
+            BattleTestKit.Send(WeaponKit.Held<CollisionWeapon>(unit, club), "OnCollisionEnter",
+                BattleTestKit.Touch(post.GetComponent<Collider>(), post.transform.position, Vector3.up));
+            EngineLoop.Run(1);
+            kit.Keep(Object.FindObjectsOfType<Explosion>().Single(found => found.transform.position == post.transform.position).gameObject);
+            Assert.Equal(new[] { 25f, 50f }, new[] { ally.Taken, enemy.Taken });
 
             var ice = kit.Projectile("Ice arrow");
             ice.GetComponent<ProjectileHit>().damage = 0f;

@@ -110,7 +110,9 @@ namespace Landfall.TABS.AI.Systems
                     pathID = ++m_nextPathID,
                     nnConstraint = NNConstraint.None,
                     startPoint = pair.Value.api.GetGroundPosition(),
-                    endPoint = targetRig.GetComponentInParent<UnitAPI>() is UnitAPI targetApi ? targetApi.GetGroundPosition() : targetRig.position
+                    endPoint = targetRig.GetComponentInParent<UnitAPI>() is UnitAPI targetApi
+                        ? targetApi.GetGroundPosition()
+                        : targetRig.position
                 };
                 m_pathIDs[path.pathID] = pair.Key;
                 path.vectorPath.Add(path.startPoint);

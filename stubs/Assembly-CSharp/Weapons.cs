@@ -129,7 +129,10 @@ namespace Landfall.TABS
         {
             if (objectToSpawn == null) return;
             Vector3 position = hitTransform != null ? hitTransform.position : transform.position;
-            Object.Instantiate(objectToSpawn, position, transform.rotation);
+            GameObject spawned = Object.Instantiate(objectToSpawn, position, transform.rotation);
+            // The spawned object carries its wielder's team.
+            Unit own = GetComponentInParent<Weapon>() is Weapon weapon ? weapon.OwnUnit : GetComponentInParent<Unit>();
+            if (own != null) (spawned.GetComponent<TeamHolder>() ?? spawned.AddComponent<TeamHolder>()).team = own.Team;
         }
     }
 

@@ -5,9 +5,10 @@
 // one box out of the other along the shortest axis (each box moved to the given position; rotations are not
 // applied). A sweep that starts inside a box reports it at distance 0, its normal against the sweep; a ray that
 // starts inside one skips it. The layer mask, triggers (QueryTriggerInteraction, queriesHitTriggers) and
-// IgnoreCollision pairs are honoured; the All/NonAlloc forms list hits in scene order, not by distance. No
-// simulation: bodies do not move by themselves and SyncTransforms does nothing, since bounds are read from the
-// transforms. Ignore settings between colliders and layers are kept, so they read back as set.
+// IgnoreCollision pairs are honoured; the All/NonAlloc forms list hits in scene order, not by distance. As the
+// engine syncs transforms to its physics scene, a collider's box is taken at its first query in a frame and again
+// after SyncTransforms, so a move made in between is not seen. No simulation: bodies do not move by themselves.
+// Ignore settings between colliders and layers are kept, so they read back as set.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
