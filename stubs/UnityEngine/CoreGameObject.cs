@@ -136,16 +136,14 @@ namespace UnityEngine
 
         IEnumerable<Component> InParents(bool includeInactive)
         {
-            var result = new List<Component>();
             for (Transform t = m_Transform; !ReferenceEquals(t, null); t = t.m_Parent)
             {
                 GameObject go = t.gameObject;
                 // As for children, an object counts by its own active state: a list that is filled
                 // under a hidden page still finds its own active scroll view.
                 if (!includeInactive && !go.activeSelf) continue;
-                result.AddRange(go.m_Components.Where(c => !c.m_Destroyed));
+                foreach (Component c in go.m_Components.ToArray()) if (!c.m_Destroyed) yield return c;
             }
-            return result;
         }
     }
 
