@@ -1,17 +1,13 @@
 // Stand-in for the engine's renderers (Renderer, MeshRenderer, SkinnedMeshRenderer, LineRenderer, TrailRenderer)
-// and UnityEngine.Rendering's settings, written from the mod's calls; not the engine's code. Renderers keep their
+// and the UnityEngine.Rendering namespace, written from the mod's calls; not the engine's code. Renderers keep their
 // materials and shape data; nothing is drawn.
 using System;
-using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
+    // The mod's files import this namespace and use nothing in it; this type keeps the namespace in being.
     public enum ShadowCastingMode
     {
-        Off = 0,
-        On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3
     }
 }
 
@@ -20,14 +16,8 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] m_Materials = new Material[0];
-        // The materials this renderer copied for itself through material/materials (a copy of the renderer owns none).
-        [NonSerialized]
-        private Material[] m_Instances = new Material[0];
 
         public bool enabled { get; set; } = true;
-        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
 
         /// <summary>A copy of the material array; assigning copies the given array.</summary>
         public Material[] sharedMaterials
@@ -45,41 +35,6 @@ namespace UnityEngine
                 next[0] = value;
                 m_Materials = next;
             }
-        }
-
-        /// <summary>The first material, copied for this renderer on first use (as materials).</summary>
-        public Material material
-        {
-            get
-            {
-                if (m_Materials.Length == 0) return null;
-                return materials[0];
-            }
-            set => sharedMaterial = value;
-        }
-
-        /// <summary>The materials, each replaced by this renderer's own copy on first use.</summary>
-        public Material[] materials
-        {
-            get
-            {
-                Material[] next = (Material[])m_Materials.Clone();
-                bool changed = false;
-                for (int i = 0; i < next.Length; i++)
-                {
-                    if (next[i] == null || Array.IndexOf(m_Instances, next[i]) >= 0) continue;
-                    Material copy = new Material(next[i]) { name = next[i].name + " (Instance)" };
-                    next[i] = copy;
-                    Material[] owned = new Material[m_Instances.Length + 1];
-                    Array.Copy(m_Instances, owned, m_Instances.Length);
-                    owned[m_Instances.Length] = copy;
-                    m_Instances = owned;
-                    changed = true;
-                }
-                if (changed) m_Materials = next;
-                return (Material[])next.Clone();
-            }
-            set => sharedMaterials = value;
         }
 
         /// <summary>World-space box around what this renderer shows.</summary>
@@ -101,18 +56,10 @@ namespace UnityEngine
 
     public class SkinnedMeshRenderer : Renderer
     {
-        private Transform[] m_Bones = new Transform[0];
         private Bounds? m_LocalBounds;
 
         public Mesh sharedMesh { get; set; }
         public Transform rootBone { get; set; }
-        public bool updateWhenOffscreen { get; set; }
-
-        public Transform[] bones
-        {
-            get => (Transform[])m_Bones.Clone();
-            set => m_Bones = value != null ? (Transform[])value.Clone() : new Transform[0];
-        }
 
         /// <summary>Box in the root bone's space; the mesh's bounds unless set.</summary>
         public Bounds localBounds
@@ -130,13 +77,6 @@ namespace UnityEngine
                 return Bounds.Transformed(localBounds, space.localToWorldMatrix);
             }
         }
-
-        /// <summary>Copies the mesh as it stands into the given mesh (bind pose: nothing is skinned).</summary>
-        public void BakeMesh(Mesh mesh)
-        {
-            if (mesh == null) throw new ArgumentNullException(nameof(mesh));
-            mesh.CopyFrom(sharedMesh);
-        }
     }
 
     public class LineRenderer : Renderer
@@ -144,13 +84,8 @@ namespace UnityEngine
         private Vector3[] m_Positions = new Vector3[0];
 
         public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
         public float widthMultiplier { get; set; } = 1f;
         public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public AnimationCurve widthCurve { get; set; } = AnimationCurve.Constant(0f, 1f, 1f);
 
         /// <summary>Number of points; growing adds points at the origin.</summary>
         public int positionCount
@@ -162,15 +97,6 @@ namespace UnityEngine
                 Array.Copy(m_Positions, next, Math.Min(next.Length, m_Positions.Length));
                 m_Positions = next;
             }
-        }
-
-        public Vector3 GetPosition(int index) => m_Positions[index];
-
-        public void SetPosition(int index, Vector3 position)
-        {
-            Vector3[] next = (Vector3[])m_Positions.Clone();
-            next[index] = position;
-            m_Positions = next;
         }
 
         /// <summary>Copies the points into the array; returns how many were copied.</summary>
@@ -208,23 +134,8 @@ namespace UnityEngine
         public float time { get; set; } = 5f;
         public float widthMultiplier { get; set; } = 1f;
         public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public float minVertexDistance { get; set; } = 0.1f;
-        public bool emitting { get; set; } = true;
-        public bool autodestruct { get; set; }
 
         public int positionCount => m_Positions.Length;
-
-        public Vector3 GetPosition(int index) => m_Positions[index];
-
-        public void SetPosition(int index, Vector3 position)
-        {
-            Vector3[] next = (Vector3[])m_Positions.Clone();
-            next[index] = position;
-            m_Positions = next;
-        }
 
         public int GetPositions(Vector3[] positions)
         {
@@ -238,16 +149,6 @@ namespace UnityEngine
         {
             m_Positions = positions != null ? (Vector3[])positions.Clone() : new Vector3[0];
         }
-
-        public void AddPosition(Vector3 position)
-        {
-            Vector3[] next = new Vector3[m_Positions.Length + 1];
-            Array.Copy(m_Positions, next, m_Positions.Length);
-            next[m_Positions.Length] = position;
-            m_Positions = next;
-        }
-
-        public void Clear() => m_Positions = new Vector3[0];
 
         public override Bounds bounds => LineRenderer.PointBounds(m_Positions, Matrix4x4.identity, transform.position);
     }
