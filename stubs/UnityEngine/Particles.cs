@@ -15,30 +15,24 @@ namespace UnityEngine
     public enum ParticleSystemScalingMode
     {
         Hierarchy = 0,
-        Local = 1,
-        Shape = 2
+        Local = 1
     }
 
     public enum ParticleSystemCurveMode
     {
         Constant = 0,
         Curve = 1,
-        TwoCurves = 2,
         TwoConstants = 3
     }
 
     public enum ParticleSystemStopAction
     {
-        None = 0,
-        Disable = 1,
-        Destroy = 2,
-        Callback = 3
+        None = 0
     }
 
     public enum ParticleSystemStopBehavior
     {
-        StopEmittingAndClear = 0,
-        StopEmitting = 1
+        StopEmittingAndClear = 0
     }
 
     public sealed class ParticleSystem : Component
@@ -48,8 +42,6 @@ namespace UnityEngine
         {
             private ParticleSystemCurveMode m_Mode;
             private float m_CurveMultiplier;
-            private AnimationCurve m_CurveMin;
-            private AnimationCurve m_CurveMax;
             private float m_ConstantMin;
             private float m_ConstantMax;
 
@@ -57,45 +49,17 @@ namespace UnityEngine
             {
                 m_Mode = ParticleSystemCurveMode.Constant;
                 m_CurveMultiplier = 0f;
-                m_CurveMin = null;
-                m_CurveMax = null;
                 m_ConstantMin = 0f;
                 m_ConstantMax = constant;
             }
 
-            public MinMaxCurve(float min, float max) : this(max)
-            {
-                m_Mode = ParticleSystemCurveMode.TwoConstants;
-                m_ConstantMin = min;
-            }
-
-            public MinMaxCurve(float multiplier, AnimationCurve curve) : this(0f)
-            {
-                m_Mode = ParticleSystemCurveMode.Curve;
-                m_CurveMultiplier = multiplier;
-                m_CurveMax = curve;
-            }
-
-            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this(0f)
-            {
-                m_Mode = ParticleSystemCurveMode.TwoCurves;
-                m_CurveMultiplier = multiplier;
-                m_CurveMin = min;
-                m_CurveMax = max;
-            }
-
             public ParticleSystemCurveMode mode { get => m_Mode; set => m_Mode = value; }
             public float curveMultiplier { get => m_CurveMultiplier; set => m_CurveMultiplier = value; }
-            public AnimationCurve curveMax { get => m_CurveMax; set => m_CurveMax = value; }
-            public AnimationCurve curveMin { get => m_CurveMin; set => m_CurveMin = value; }
             public float constantMax { get => m_ConstantMax; set => m_ConstantMax = value; }
             public float constantMin { get => m_ConstantMin; set => m_ConstantMin = value; }
 
             /// <summary>The single constant (the same value as constantMax).</summary>
             public float constant { get => m_ConstantMax; set => m_ConstantMax = value; }
-
-            /// <summary>The single curve (the same curve as curveMax).</summary>
-            public AnimationCurve curve { get => m_CurveMax; set => m_CurveMax = value; }
 
             /// <summary>The value at a normalized time; lerpFactor picks between the min and max.</summary>
             public float Evaluate(float time, float lerpFactor)
@@ -106,12 +70,8 @@ namespace UnityEngine
                         return m_ConstantMax;
                     case ParticleSystemCurveMode.TwoConstants:
                         return Mathf.Lerp(m_ConstantMin, m_ConstantMax, lerpFactor);
-                    case ParticleSystemCurveMode.Curve:
-                        return (m_CurveMax != null ? m_CurveMax.Evaluate(time) : 0f) * m_CurveMultiplier;
                     default:
-                        float low = m_CurveMin != null ? m_CurveMin.Evaluate(time) : 0f;
-                        float high = m_CurveMax != null ? m_CurveMax.Evaluate(time) : 0f;
-                        return Mathf.Lerp(low, high, lerpFactor) * m_CurveMultiplier;
+                        return 0f; // no curve is kept here
                 }
             }
 
@@ -128,7 +88,6 @@ namespace UnityEngine
             public float startLifetime { get; set; }
             public Color32 startColor { get; set; }
             public float rotation { get; set; }
-            public float angularVelocity { get; set; }
 
             /// <summary>The size on X; setting it sets all three axes.</summary>
             public float startSize
@@ -156,12 +115,8 @@ namespace UnityEngine
             public float duration { get => m_System.m_Duration; set => m_System.m_Duration = value; }
             public bool loop { get => m_System.m_Loop; set => m_System.m_Loop = value; }
             public bool playOnAwake { get => m_System.m_PlayOnAwake; set => m_System.m_PlayOnAwake = value; }
-            public MinMaxCurve startLifetime { get => m_System.m_StartLifetime; set => m_System.m_StartLifetime = value; }
             public MinMaxCurve startSpeed { get => m_System.m_StartSpeed; set => m_System.m_StartSpeed = value; }
             public bool startSize3D { get => m_System.m_StartSize3D; set => m_System.m_StartSize3D = value; }
-
-            /// <summary>The single size (the same curve as startSizeX).</summary>
-            public MinMaxCurve startSize { get => m_System.m_StartSizeX; set => m_System.m_StartSizeX = value; }
 
             public MinMaxCurve startSizeX { get => m_System.m_StartSizeX; set => m_System.m_StartSizeX = value; }
             public MinMaxCurve startSizeY { get => m_System.m_StartSizeY; set => m_System.m_StartSizeY = value; }
@@ -172,21 +127,6 @@ namespace UnityEngine
             public Transform customSimulationSpace { get => m_System.m_CustomSimulationSpace; set => m_System.m_CustomSimulationSpace = value; }
             public ParticleSystemScalingMode scalingMode { get => m_System.m_ScalingMode; set => m_System.m_ScalingMode = value; }
             public ParticleSystemStopAction stopAction { get => m_System.m_StopAction; set => m_System.m_StopAction = value; }
-            public int maxParticles { get => m_System.m_MaxParticles; set => m_System.m_MaxParticles = value; }
-        }
-
-        public struct EmissionModule
-        {
-            private readonly ParticleSystem m_System;
-
-            internal EmissionModule(ParticleSystem system)
-            {
-                m_System = system;
-            }
-
-            public bool enabled { get => m_System.m_EmissionEnabled; set => m_System.m_EmissionEnabled = value; }
-            public MinMaxCurve rateOverTime { get => m_System.m_RateOverTime; set => m_System.m_RateOverTime = value; }
-            public MinMaxCurve rateOverDistance { get => m_System.m_RateOverDistance; set => m_System.m_RateOverDistance = value; }
         }
 
         public struct ShapeModule
@@ -200,7 +140,6 @@ namespace UnityEngine
 
             public bool enabled { get => m_System.m_ShapeEnabled; set => m_System.m_ShapeEnabled = value; }
             public float radius { get => m_System.m_ShapeRadius; set => m_System.m_ShapeRadius = value; }
-            public float angle { get => m_System.m_ShapeAngle; set => m_System.m_ShapeAngle = value; }
             public Vector3 position { get => m_System.m_ShapePosition; set => m_System.m_ShapePosition = value; }
             public Vector3 rotation { get => m_System.m_ShapeRotation; set => m_System.m_ShapeRotation = value; }
             public Vector3 scale { get => m_System.m_ShapeScale; set => m_System.m_ShapeScale = value; }
@@ -224,7 +163,6 @@ namespace UnityEngine
             public MinMaxCurve orbitalOffsetX { get => m_System.m_OrbitalOffsetX; set => m_System.m_OrbitalOffsetX = value; }
             public MinMaxCurve orbitalOffsetY { get => m_System.m_OrbitalOffsetY; set => m_System.m_OrbitalOffsetY = value; }
             public MinMaxCurve orbitalOffsetZ { get => m_System.m_OrbitalOffsetZ; set => m_System.m_OrbitalOffsetZ = value; }
-            public ParticleSystemSimulationSpace space { get => m_System.m_VelocitySpace; set => m_System.m_VelocitySpace = value; }
         }
 
         public struct ForceOverLifetimeModule
@@ -240,7 +178,6 @@ namespace UnityEngine
             public MinMaxCurve x { get => m_System.m_ForceX; set => m_System.m_ForceX = value; }
             public MinMaxCurve y { get => m_System.m_ForceY; set => m_System.m_ForceY = value; }
             public MinMaxCurve z { get => m_System.m_ForceZ; set => m_System.m_ForceZ = value; }
-            public ParticleSystemSimulationSpace space { get => m_System.m_ForceSpace; set => m_System.m_ForceSpace = value; }
         }
 
         public struct LimitVelocityOverLifetimeModule
@@ -261,7 +198,6 @@ namespace UnityEngine
             public MinMaxCurve limitX { get => m_System.m_LimitX; set => m_System.m_LimitX = value; }
             public MinMaxCurve limitY { get => m_System.m_LimitY; set => m_System.m_LimitY = value; }
             public MinMaxCurve limitZ { get => m_System.m_LimitZ; set => m_System.m_LimitZ = value; }
-            public float dampen { get => m_System.m_LimitDampen; set => m_System.m_LimitDampen = value; }
         }
 
         public struct NoiseModule
@@ -276,13 +212,9 @@ namespace UnityEngine
             public bool enabled { get => m_System.m_NoiseEnabled; set => m_System.m_NoiseEnabled = value; }
             public bool separateAxes { get => m_System.m_NoiseSeparateAxes; set => m_System.m_NoiseSeparateAxes = value; }
 
-            /// <summary>The single strength (the same curve as strengthX).</summary>
-            public MinMaxCurve strength { get => m_System.m_NoiseStrengthX; set => m_System.m_NoiseStrengthX = value; }
-
             public MinMaxCurve strengthX { get => m_System.m_NoiseStrengthX; set => m_System.m_NoiseStrengthX = value; }
             public MinMaxCurve strengthY { get => m_System.m_NoiseStrengthY; set => m_System.m_NoiseStrengthY = value; }
             public MinMaxCurve strengthZ { get => m_System.m_NoiseStrengthZ; set => m_System.m_NoiseStrengthZ = value; }
-            public float frequency { get => m_System.m_NoiseFrequency; set => m_System.m_NoiseFrequency = value; }
         }
 
         public struct TrailModule
@@ -341,12 +273,8 @@ namespace UnityEngine
         private ParticleSystemScalingMode m_ScalingMode = ParticleSystemScalingMode.Local;
         private ParticleSystemStopAction m_StopAction = ParticleSystemStopAction.None;
         private int m_MaxParticles = 1000;
-        private bool m_EmissionEnabled = true;
-        private MinMaxCurve m_RateOverTime = 10f;
-        private MinMaxCurve m_RateOverDistance = 0f;
         private bool m_ShapeEnabled = true;
         private float m_ShapeRadius = 1f;
-        private float m_ShapeAngle = 25f;
         private Vector3 m_ShapePosition = Vector3.zero;
         private Vector3 m_ShapeRotation = Vector3.zero;
         private Vector3 m_ShapeScale = Vector3.one;
@@ -359,24 +287,20 @@ namespace UnityEngine
         private MinMaxCurve m_OrbitalOffsetX = 0f;
         private MinMaxCurve m_OrbitalOffsetY = 0f;
         private MinMaxCurve m_OrbitalOffsetZ = 0f;
-        private ParticleSystemSimulationSpace m_VelocitySpace = ParticleSystemSimulationSpace.Local;
         private bool m_ForceEnabled;
         private MinMaxCurve m_ForceX = 0f;
         private MinMaxCurve m_ForceY = 0f;
         private MinMaxCurve m_ForceZ = 0f;
-        private ParticleSystemSimulationSpace m_ForceSpace = ParticleSystemSimulationSpace.Local;
         private bool m_LimitEnabled;
         private bool m_LimitSeparateAxes;
         private MinMaxCurve m_LimitX = 1f;
         private MinMaxCurve m_LimitY = 1f;
         private MinMaxCurve m_LimitZ = 1f;
-        private float m_LimitDampen = 1f;
         private bool m_NoiseEnabled;
         private bool m_NoiseSeparateAxes;
         private MinMaxCurve m_NoiseStrengthX = 1f;
         private MinMaxCurve m_NoiseStrengthY = 1f;
         private MinMaxCurve m_NoiseStrengthZ = 1f;
-        private float m_NoiseFrequency = 0.5f;
         private bool m_TrailsEnabled;
         private bool m_TrailsSizeAffectsWidth = true;
         private MinMaxCurve m_TrailsWidth = 1f;
@@ -386,12 +310,8 @@ namespace UnityEngine
 
         // Live particles; every change assigns a new array.
         private Particle[] m_Particles = new Particle[0];
-        private bool m_Playing;
-        private bool m_Paused;
-        private bool m_Emitting;
 
         public MainModule main => new MainModule(this);
-        public EmissionModule emission => new EmissionModule(this);
         public ShapeModule shape => new ShapeModule(this);
         public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
         public ForceOverLifetimeModule forceOverLifetime => new ForceOverLifetimeModule(this);
@@ -402,10 +322,6 @@ namespace UnityEngine
         public TriggerModule trigger => new TriggerModule(this);
 
         public int particleCount => m_Particles.Length;
-        public bool isPlaying => m_Playing && !m_Paused;
-        public bool isPaused => m_Paused;
-        public bool isStopped => !m_Playing && !m_Paused;
-        public bool isEmitting => m_Emitting && isPlaying;
         public float time { get; set; }
 
         /// <summary>Copies the live particles into the array; returns how many were copied.</summary>
@@ -460,51 +376,12 @@ namespace UnityEngine
 
         public void Play(bool withChildren)
         {
-            foreach (ParticleSystem system in Systems(withChildren))
-            {
-                system.m_Playing = true;
-                system.m_Paused = false;
-                system.m_Emitting = true;
-            }
         }
-
-        public void Pause() => Pause(true);
-
-        public void Pause(bool withChildren)
-        {
-            foreach (ParticleSystem system in Systems(withChildren))
-                if (system.m_Playing) system.m_Paused = true;
-        }
-
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (ParticleSystem system in Systems(withChildren))
-            {
-                system.m_Playing = false;
-                system.m_Paused = false;
-                system.m_Emitting = false;
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) system.m_Particles = new Particle[0];
-            }
-        }
-
-        public void Clear() => Clear(true);
-
-        public void Clear(bool withChildren)
-        {
-            foreach (ParticleSystem system in Systems(withChildren)) system.m_Particles = new Particle[0];
-        }
-
-        public bool IsAlive() => IsAlive(true);
-
-        public bool IsAlive(bool withChildren)
-        {
-            foreach (ParticleSystem system in Systems(withChildren))
-                if (system.m_Playing || system.m_Particles.Length > 0) return true;
-            return false;
         }
 
         private ParticleSystem[] Systems(bool withChildren)

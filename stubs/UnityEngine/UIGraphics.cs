@@ -25,8 +25,6 @@ namespace UnityEngine.UI
 
         public int currentVertCount { get { return _vertices.Count; } }
 
-        public int currentIndexCount { get { return _indices.Count; } }
-
         public void Clear()
         {
             _vertices.Clear();
@@ -38,40 +36,11 @@ namespace UnityEngine.UI
             _vertices.Add(new UIVertex { position = position, color = color, uv0 = uv0 });
         }
 
-        public void AddVert(UIVertex v)
-        {
-            _vertices.Add(v);
-        }
-
         public void AddTriangle(int idx0, int idx1, int idx2)
         {
             _indices.Add(idx0);
             _indices.Add(idx1);
             _indices.Add(idx2);
-        }
-
-        public void AddUIVertexQuad(UIVertex[] verts)
-        {
-            int start = currentVertCount;
-            for (int i = 0; i < 4; i++) AddVert(verts[i]);
-            AddTriangle(start, start + 1, start + 2);
-            AddTriangle(start + 2, start + 3, start);
-        }
-
-        public void PopulateUIVertex(ref UIVertex vertex, int i)
-        {
-            vertex = _vertices[i];
-        }
-
-        public void SetUIVertex(UIVertex vertex, int i)
-        {
-            _vertices[i] = vertex;
-        }
-
-        public void GetUIVertexStream(List<UIVertex> stream)
-        {
-            stream.Clear();
-            foreach (var index in _indices) stream.Add(_vertices[index]);
         }
 
         public void Dispose() { Clear(); }
@@ -109,14 +78,9 @@ namespace UnityEngine.UI
             set { _material = value; SetMaterialDirty(); }
         }
 
-        public virtual Texture mainTexture { get { return null; } }
-
         public RectTransform rectTransform { get { return RectOf(this); } }
 
         public Canvas canvas { get { return GetComponentInParent<Canvas>(); } }
-
-        /// <summary>True once the mesh was marked for rebuilding; cleared by <see cref="Rebuild"/>.</summary>
-        public bool verticesDirty { get; private set; }
 
         public virtual void SetAllDirty()
         {
@@ -130,19 +94,9 @@ namespace UnityEngine.UI
             if (rectTransform != null) LayoutRebuilder.MarkLayoutForRebuild(rectTransform);
         }
 
-        public virtual void SetVerticesDirty()
-        {
-            verticesDirty = true;
-        }
+        public virtual void SetVerticesDirty() { }
 
         public virtual void SetMaterialDirty() { }
-
-        /// <summary>Builds the mesh into <paramref name="vh"/>, as drawing would.</summary>
-        public void Rebuild(VertexHelper vh)
-        {
-            verticesDirty = false;
-            OnPopulateMesh(vh);
-        }
 
         protected virtual void OnPopulateMesh(VertexHelper vh)
         {
@@ -165,10 +119,6 @@ namespace UnityEngine.UI
 
         /// <summary>Drawing does nothing, so a colour fade has nothing to fade.</summary>
         public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) { }
-
-        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha, bool useRGB) { }
-
-        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { }
 
         /// <summary>
         /// True when the point lies in the rectangle and every raycast filter on the way up to the canvas lets it
@@ -200,39 +150,20 @@ namespace UnityEngine.UI
             base.OnEnable();
             SetAllDirty();
         }
-
-        protected override void OnRectTransformDimensionsChange()
-        {
-            SetVerticesDirty();
-        }
     }
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic, ILayoutElement
     {
         public enum Type
         {
-            Simple = 0,
-            Sliced = 1,
-            Tiled = 2,
-            Filled = 3
-        }
-
-        public enum FillMethod
-        {
-            Horizontal = 0,
-            Vertical = 1,
-            Radial90 = 2,
-            Radial180 = 3,
-            Radial360 = 4
+            Sliced = 1
         }
 
         private Sprite _sprite;
-        private float _fillAmount = 1f;
 
         public Sprite sprite
         {
@@ -240,22 +171,9 @@ namespace UnityEngine.UI
             set { _sprite = value; SetAllDirty(); }
         }
 
-        public Sprite overrideSprite { get; set; }
         public Type type { get; set; }
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
-        public int fillOrigin { get; set; }
-        public bool fillClockwise { get; set; } = true;
-        public bool fillCenter { get; set; } = true;
         public bool preserveAspect { get; set; }
-        public bool useSpriteMesh { get; set; }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
-        public float alphaHitTestMinimumThreshold { get; set; }
-
-        public float fillAmount
-        {
-            get { return _fillAmount; }
-            set { _fillAmount = Mathf.Clamp01(value); SetVerticesDirty(); }
-        }
 
         public virtual float minWidth { get { return 0f; } }
         public virtual float preferredWidth { get { return 0f; } }
@@ -264,8 +182,6 @@ namespace UnityEngine.UI
         public virtual float preferredHeight { get { return 0f; } }
         public virtual float flexibleHeight { get { return -1f; } }
         public virtual int layoutPriority { get { return 0; } }
-
-        public virtual void SetNativeSize() { }
     }
 
     public class RawImage : MaskableGraphic
@@ -277,8 +193,6 @@ namespace UnityEngine.UI
             get { return _texture; }
             set { _texture = value; SetMaterialDirty(); }
         }
-
-        public override Texture mainTexture { get { return _texture; } }
 
         public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
     }
@@ -292,44 +206,18 @@ namespace UnityEngine.UI
 
     public class RectMask2D : UIBehaviour
     {
-        public Vector4 padding { get; set; }
-
         public RectTransform rectTransform { get { return RectOf(this); } }
-
-        public Rect canvasRect { get { return rectTransform != null ? rectTransform.rect : new Rect(0f, 0f, 0f, 0f); } }
     }
 
     public abstract class BaseMeshEffect : UIBehaviour
     {
-        public Graphic graphic { get { return GetComponent<Graphic>(); } }
-
-        public abstract void ModifyMesh(VertexHelper vh);
     }
 
-    /// <summary>Adds an offset copy of the mesh behind it.</summary>
+    /// <summary>An offset shadow behind the mesh; nothing is drawn.</summary>
     public class Shadow : BaseMeshEffect
     {
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-        public bool useGraphicAlpha { get; set; } = true;
-
-        public override void ModifyMesh(VertexHelper vh)
-        {
-            if (!IsActive()) return;
-            int count = vh.currentVertCount;
-            var copies = new List<UIVertex>();
-            for (int i = 0; i < count; i++)
-            {
-                var v = new UIVertex();
-                vh.PopulateUIVertex(ref v, i);
-                v.position = new Vector3(v.position.x + effectDistance.x, v.position.y + effectDistance.y, v.position.z);
-                var tint = effectColor;
-                if (useGraphicAlpha) tint.a *= v.color.a / 255f;
-                v.color = tint;
-                copies.Add(v);
-            }
-            foreach (var v in copies) vh.AddVert(v);
-        }
     }
 
     public class Outline : Shadow { }
