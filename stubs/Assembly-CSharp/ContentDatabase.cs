@@ -22,9 +22,6 @@ namespace DM
 
         public static ContentDatabase Instance() => s_instance ?? (s_instance = new ContentDatabase());
 
-        // Replaces the shared database (a host or test sets up its own content with this).
-        public static void SetInstance(ContentDatabase database) => s_instance = database;
-
         public UnitBlueprint GetUnitBlueprint(DatabaseID id) =>
             LandfallContentDatabase.GetUnitBlueprint(id) ?? UserContentDatabase.GetUnitBlueprint(id);
 
@@ -50,8 +47,6 @@ namespace DM
 
         public Faction GetFaction(DatabaseID id) => LandfallContentDatabase.GetFaction(id) ?? UserContentDatabase.GetFaction(id);
 
-        public IEnumerable<Faction> GetAllFactions() => LandfallContentDatabase.GetFactions().Concat(UserContentDatabase.GetFactions());
-
         public IEnumerable<Faction> GetUserFactions() => UserContentDatabase.GetFactions();
 
         public void AddUserFaction(Faction faction) => UserContentDatabase.AddFaction(faction);
@@ -74,35 +69,6 @@ namespace DM
             unit.SetCustomUnit(unit.Entity.GUID.m_modID, path);
             AddUserUnitBlueprint(unit);
             return path;
-        }
-
-        // Reads every unit file of the units folder back into the user's units.
-        public void LoadUserUnitBlueprints()
-        {
-            string folder = CustomContentFilePaths.FilePathUnit;
-            if (!Directory.Exists(folder)) return;
-            foreach (string path in Directory.GetFiles(folder, "*.json").OrderBy(p => p, StringComparer.Ordinal))
-            {
-                var data = (SerializedUnitBlueprint)JsonUtility.FromJson(File.ReadAllText(path), typeof(SerializedUnitBlueprint));
-                UnitBlueprint unit = UnitBlueprint.DeserializedUnit(data, AssetLoader, LandfallContentDatabase);
-                if (unit == null) continue;
-                unit.SetCustomUnit(data.m_id.m_modID, path);
-                AddUserUnitBlueprint(unit);
-            }
-        }
-
-        // Reads every faction file (<factions folder>/<id>/<id>.json) back into the user's factions.
-        public void LoadUserFactions()
-        {
-            string folder = CustomContentFilePaths.FilePathFaction;
-            if (!Directory.Exists(folder)) return;
-            foreach (string directory in Directory.GetDirectories(folder).OrderBy(p => p, StringComparer.Ordinal))
-            {
-                string path = Path.Combine(directory, Path.GetFileName(directory) + ".json");
-                if (!File.Exists(path)) continue;
-                var data = (SerializedFaction)JsonUtility.FromJson(File.ReadAllText(path), typeof(SerializedFaction));
-                AddUserFaction(Faction.Deserialize(data, GetUnitBlueprint));
-            }
         }
     }
 
@@ -130,17 +96,6 @@ namespace DM
 
         public void AddCombatMove(GameObject combatMove) => Add(m_combatMoves, combatMove);
 
-        public void AddCharacterProp(GameObject prop) => Add(m_characterProps, prop);
-
-        public void AddVoiceBundle(VoiceBundle voice) { if (voice?.Entity != null) m_voiceBundles[voice.Entity.GUID] = voice; }
-
-        public void AddFaction(Faction faction, bool onDefaultHotbar = true)
-        {
-            if (faction?.Entity == null) return;
-            m_factions[faction.Entity.GUID] = faction;
-            if (onDefaultHotbar && !m_defaultHotbarFactionIds.Contains(faction.Entity.GUID)) m_defaultHotbarFactionIds.Add(faction.Entity.GUID);
-        }
-
         public UnitBlueprint GetUnitBlueprint(DatabaseID id) =>
             m_unitBlueprints.TryGetValue(id, out UnitBlueprint unit) ? unit : null;
 
@@ -157,8 +112,6 @@ namespace DM
         public IEnumerable<GameObject> GetProps() => m_characterProps.Values;
 
         public IEnumerable<VoiceBundle> GetVoiceBundles() => m_voiceBundles.Values;
-
-        public IEnumerable<Faction> GetFactions() => m_factions.Values;
 
         public IEnumerable<Faction> GetDefaultHotbarFactions() =>
             m_defaultHotbarFactionIds.Select(GetFaction).Where(faction => faction != null);
@@ -223,8 +176,6 @@ namespace DM
 
         public UnityEngine.Object LoadAsset(DatabaseID id) =>
             m_nonStreamableAssets.TryGetValue(id, out UnityEngine.Object asset) ? asset : null;
-
-        public T LoadAsset<T>(DatabaseID id) where T : UnityEngine.Object => LoadAsset(id) as T;
     }
 
     // The list of unit bodies the Unit Creator offers.
@@ -294,8 +245,6 @@ namespace Landfall.TABS.Workshop
         Weapon,
         Ability,
         Prop,
-        Projectile,
-        UnitBase,
         VoiceBundle,
     }
 
@@ -315,8 +264,6 @@ namespace TFBGames
     public enum FileHandlingFileType
     {
         CustomContent,
-        Settings,
-        Save,
     }
 
     // File access with completion callbacks; here every call completes before it returns.
@@ -336,15 +283,6 @@ namespace TFBGames
             }
             catch (Exception exception) { error = exception; }
             callback?.Invoke(error);
-        }
-
-        public void ReadAllText(string path, FileHandlingFileType fileType, Action<string, Exception> callback)
-        {
-            string text = null;
-            Exception error = null;
-            try { text = File.ReadAllText(path); }
-            catch (Exception exception) { error = exception; }
-            callback?.Invoke(text, error);
         }
     }
 }

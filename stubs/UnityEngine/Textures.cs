@@ -11,18 +11,10 @@ namespace UnityEngine
     public enum TextureFormat
     {
         Alpha8 = 1,
-        ARGB4444 = 2,
         RGB24 = 3,
         RGBA32 = 4,
         ARGB32 = 5,
-        RGB565 = 7,
-        R16 = 9,
-        DXT1 = 10,
-        DXT5 = 12,
-        RGBA4444 = 13,
-        BGRA32 = 14,
-        RGBAHalf = 17,
-        RGBAFloat = 20
+        BGRA32 = 14
     }
 
     public enum TextureWrapMode
@@ -35,26 +27,19 @@ namespace UnityEngine
 
     public enum FilterMode
     {
-        Point = 0,
-        Bilinear = 1,
-        Trilinear = 2
+        Bilinear = 1
     }
 
     public enum RenderTextureFormat
     {
         ARGB32 = 0,
-        Depth = 1,
-        ARGBHalf = 2,
-        Default = 7,
-        ARGBFloat = 11,
-        DefaultHDR = 9
+        Default = 7
     }
 
     public enum RenderTextureReadWrite
     {
         Default = 0,
-        Linear = 1,
-        sRGB = 2
+        Linear = 1
     }
 
     public class Texture : Object
@@ -69,7 +54,6 @@ namespace UnityEngine
 
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public int anisoLevel { get; set; } = 1;
 
         public virtual bool isReadable => true;
 
@@ -196,18 +180,6 @@ namespace UnityEngine
             return (Color[])m_Pixels.Clone();
         }
 
-        public Color[] GetPixels(int miplevel) => GetPixels();
-
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            CheckReadable();
-            CheckBlock(x, y, blockWidth, blockHeight);
-            Color[] result = new Color[blockWidth * blockHeight];
-            for (int row = 0; row < blockHeight; row++)
-                Array.Copy(m_Pixels, (y + row) * width + x, result, row * blockWidth, blockWidth);
-            return result;
-        }
-
         public Color32[] GetPixels32()
         {
             CheckReadable();
@@ -216,18 +188,7 @@ namespace UnityEngine
             return result;
         }
 
-        public void SetPixel(int x, int y, Color color)
-        {
-            CheckReadable();
-            if (width == 0 || height == 0) return;
-            Color[] next = (Color[])m_Pixels.Clone();
-            next[Wrap(y, height) * width + Wrap(x, width)] = Stored(color);
-            m_Pixels = next;
-        }
-
         public void SetPixels(Color[] colors) => SetPixels(0, 0, width, height, colors);
-
-        public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
 
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
         {
@@ -264,22 +225,6 @@ namespace UnityEngine
             if (makeNoLongerReadable) m_Readable = false;
         }
 
-        public bool Reinitialize(int width, int height)
-        {
-            CheckReadable();
-            Allocate(width, height);
-            return true;
-        }
-
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
-        {
-            Reinitialize(width, height);
-            this.format = format;
-            return true;
-        }
-
-        public bool Resize(int width, int height) => Reinitialize(width, height);
-
         /// <summary>Copies a block of RenderTexture.active (origin bottom-left) to (destX, destY).</summary>
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
         {
@@ -313,17 +258,6 @@ namespace UnityEngine
     public class RenderTexture : Texture
     {
         private static readonly List<RenderTexture> Pool = new List<RenderTexture>();
-        private bool m_Created;
-
-        public RenderTexture(int width, int height, int depth)
-            : this(width, height, depth, RenderTextureFormat.Default, RenderTextureReadWrite.Default)
-        {
-        }
-
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
-            : this(width, height, depth, format, RenderTextureReadWrite.Default)
-        {
-        }
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
@@ -339,19 +273,10 @@ namespace UnityEngine
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
-        public bool sRGB => readWrite != RenderTextureReadWrite.Linear;
         internal RenderTextureReadWrite readWrite { get; private set; }
         internal bool Temporary { get; set; }
 
-        public bool Create()
-        {
-            m_Created = true;
-            return true;
-        }
-
-        public void Release() => m_Created = false;
-
-        public bool IsCreated() => m_Created;
+        public bool Create() => true;
 
         /// <summary>A free pooled texture of that description, or a new one.</summary>
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default,
@@ -397,7 +322,6 @@ namespace UnityEngine
 
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
 
         /// <summary>Pivot in pixels from the rect's bottom-left corner.</summary>
         public Vector2 pivot { get; private set; }
@@ -406,18 +330,6 @@ namespace UnityEngine
         public Vector4 border { get; private set; }
         public bool packed => false;
         public Texture2D associatedAlphaSplitTexture => null;
-
-        /// <summary>Box of the sprite's quad in units, around the pivot.</summary>
-        public Bounds bounds
-        {
-            get
-            {
-                Vector2 min = -pivot / pixelsPerUnit, max = (rect.size - pivot) / pixelsPerUnit;
-                Bounds b = new Bounds();
-                b.SetMinMax(new Vector3(min.x, min.y, 0f), new Vector3(max.x, max.y, 0f));
-                return b;
-            }
-        }
 
         /// <summary>The quad's corners in units around the pivot: bottom-left, top-left, top-right, bottom-right.</summary>
         public Vector2[] vertices
