@@ -35,8 +35,6 @@ namespace UnityEngine.EventSystems
         {
             return isActiveAndEnabled;
         }
-
-        protected virtual void OnRectTransformDimensionsChange() { }
     }
 
     public enum MoveDirection
@@ -74,8 +72,6 @@ namespace UnityEngine.EventSystems
     {
         public AxisEventData(EventSystem eventSystem) : base(eventSystem) { }
 
-        public Vector2 moveVector { get; set; }
-
         public MoveDirection moveDir { get; set; } = MoveDirection.None;
     }
 
@@ -85,21 +81,14 @@ namespace UnityEngine.EventSystems
         public float distance;
         public int depth;
         public int sortingOrder;
-        public Vector3 worldPosition;
         public Vector2 screenPosition;
-
-        public bool isValid { get { return gameObject != null; } }
-
-        public void Clear() { this = default(RaycastResult); }
     }
 
     public class PointerEventData : BaseEventData
     {
         public enum InputButton
         {
-            Left = 0,
-            Right = 1,
-            Middle = 2
+            Left = 0
         }
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
@@ -110,42 +99,22 @@ namespace UnityEngine.EventSystems
         public Vector2 pressPosition { get; set; }
         public Vector2 scrollDelta { get; set; }
         public InputButton button { get; set; }
-        public int clickCount { get; set; }
-        public float clickTime { get; set; }
         public bool eligibleForClick { get; set; }
-        public bool dragging { get; set; }
-        public bool useDragThreshold { get; set; } = true;
-        public GameObject pointerEnter { get; set; }
-        public GameObject pointerPress { get; set; }
-        public GameObject rawPointerPress { get; set; }
-        public GameObject pointerDrag { get; set; }
-        public RaycastResult pointerCurrentRaycast { get; set; }
         public RaycastResult pointerPressRaycast { get; set; }
-        public List<GameObject> hovered = new List<GameObject>();
-        public Camera enterEventCamera { get { return null; } }
         public Camera pressEventCamera { get { return null; } }
-
-        public bool IsPointerMoving() { return delta.x != 0 || delta.y != 0; }
     }
 
     public interface IEventSystemHandler { }
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
-    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
-    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IInitializePotentialDragHandler : IEventSystemHandler { void OnInitializePotentialDrag(PointerEventData eventData); }
     public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
     public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
     public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
-    public interface IDropHandler : IEventSystemHandler { void OnDrop(PointerEventData eventData); }
     public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
-    public interface IUpdateSelectedHandler : IEventSystemHandler { void OnUpdateSelected(BaseEventData eventData); }
     public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
     public interface IMoveHandler : IEventSystemHandler { void OnMove(AxisEventData eventData); }
-    public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
-    public interface ICancelHandler : IEventSystemHandler { void OnCancel(BaseEventData eventData); }
 
     /// <summary>Sends an event to every enabled component of an object that handles it.</summary>
     public static class ExecuteEvents
@@ -165,15 +134,6 @@ namespace UnityEngine.EventSystems
             foreach (var handler in handlers) functor(handler, eventData);
             return handlers.Count > 0;
         }
-
-        public static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
-        {
-            for (var t = root != null ? root.transform : null; t != null; t = t.parent)
-            {
-                if (Execute(t.gameObject, eventData, functor)) return t.gameObject;
-            }
-            return null;
-        }
     }
 
     /// <summary>Where the input module reads the pointer; input does nothing here, so it reports no presses.</summary>
@@ -183,13 +143,7 @@ namespace UnityEngine.EventSystems
 
         public virtual Vector2 mousePosition { get { return Vector2.zero; } }
 
-        public virtual Vector2 mouseScrollDelta { get { return Vector2.zero; } }
-
         public virtual bool GetMouseButtonDown(int button) { return false; }
-
-        public virtual bool GetMouseButtonUp(int button) { return false; }
-
-        public virtual bool GetMouseButton(int button) { return false; }
     }
 
     public abstract class BaseInputModule : UIBehaviour
@@ -211,8 +165,6 @@ namespace UnityEngine.EventSystems
         }
     }
 
-    public class StandaloneInputModule : BaseInputModule { }
-
     /// <summary>Holds the selection, sends select/deselect events and asks the raycasters what lies under a pointer.</summary>
     public class EventSystem : UIBehaviour
     {
@@ -233,12 +185,6 @@ namespace UnityEngine.EventSystems
         }
 
         public GameObject currentSelectedGameObject { get { return _selected; } }
-
-        public GameObject firstSelectedGameObject { get; set; }
-
-        public bool sendNavigationEvents { get; set; } = true;
-
-        public int pixelDragThreshold { get; set; } = 10;
 
         public bool alreadySelecting { get { return _selecting; } }
 
@@ -268,16 +214,6 @@ namespace UnityEngine.EventSystems
                 if (raycaster.isActiveAndEnabled) raycaster.Raycast(eventData, raycastResults);
             raycastResults.Sort((a, b) => a.sortingOrder != b.sortingOrder
                 ? b.sortingOrder.CompareTo(a.sortingOrder) : b.depth.CompareTo(a.depth));
-        }
-
-        public bool IsPointerOverGameObject()
-        {
-            return false;
-        }
-
-        public bool IsPointerOverGameObject(int pointerId)
-        {
-            return false;
         }
 
         protected override void OnEnable()

@@ -15,53 +15,22 @@ namespace TMPro
     public enum TextAlignmentOptions
     {
         TopLeft = 0x101,
-        Top = 0x102,
-        TopRight = 0x104,
-        TopJustified = 0x108,
         Left = 0x201,
         Center = 0x202,
-        Right = 0x204,
-        Justified = 0x208,
-        BottomLeft = 0x401,
-        Bottom = 0x402,
-        BottomRight = 0x404,
-        BottomJustified = 0x408,
-        BaselineLeft = 0x801,
-        Baseline = 0x802,
-        BaselineRight = 0x804,
-        MidlineLeft = 0x1001,
-        Midline = 0x1002,
-        MidlineRight = 0x1004,
-        CaplineLeft = 0x2001,
-        Capline = 0x2002,
-        CaplineRight = 0x2004
+        Right = 0x204
     }
 
     public enum TextOverflowModes
     {
         Overflow = 0,
-        Ellipsis = 1,
-        Masking = 2,
-        Truncate = 3,
-        ScrollRect = 4,
-        Page = 5,
-        Linked = 6
+        Ellipsis = 1
     }
 
     [Flags]
     public enum FontStyles
     {
-        Normal = 0,
-        Bold = 1,
-        Italic = 2,
-        Underline = 4,
         LowerCase = 8,
-        UpperCase = 16,
-        SmallCaps = 32,
-        Strikethrough = 64,
-        Superscript = 128,
-        Subscript = 256,
-        Highlight = 512
+        UpperCase = 16
     }
 
     /// <summary>A font: the set of characters it has glyphs for.</summary>
@@ -109,7 +78,7 @@ namespace TMPro
             set { _fontSize = value; SetVerticesDirty(); SetLayoutDirty(); }
         }
 
-        private float _fontSizeMin = 18f, _fontSizeMax = 72f, _characterSpacing, _wordSpacing, _lineSpacing;
+        private float _fontSizeMin = 18f, _fontSizeMax = 72f, _characterSpacing, _lineSpacing;
         private bool _enableAutoSizing, _enableWordWrapping = true, _richText = true;
         private TextAlignmentOptions _alignment = TextAlignmentOptions.TopLeft;
         private FontStyles _fontStyle;
@@ -128,9 +97,7 @@ namespace TMPro
         public bool richText { get { return _richText; } set { _richText = value; SetVerticesDirty(); SetLayoutDirty(); } }
         public Vector4 margin { get { return _margin; } set { _margin = value; SetVerticesDirty(); SetLayoutDirty(); } }
         public float characterSpacing { get { return _characterSpacing; } set { _characterSpacing = value; SetVerticesDirty(); SetLayoutDirty(); } }
-        public float wordSpacing { get { return _wordSpacing; } set { _wordSpacing = value; SetVerticesDirty(); } }
         public float lineSpacing { get { return _lineSpacing; } set { _lineSpacing = value; SetVerticesDirty(); SetLayoutDirty(); } }
-        public int maxVisibleCharacters { get; set; } = 99999;
         public TMP_FontAsset font { get { return _font; } set { _font = value; SetVerticesDirty(); SetLayoutDirty(); } }
         public Material fontSharedMaterial { get { return _fontSharedMaterial; } set { _fontSharedMaterial = value; SetMaterialDirty(); } }
 
@@ -141,18 +108,6 @@ namespace TMPro
         {
             base.SetVerticesDirty();
             havePropertiesChanged = true;
-        }
-
-        public Material fontMaterial { get { return fontSharedMaterial; } set { fontSharedMaterial = value; } }
-
-        public void SetText(string sourceText)
-        {
-            text = sourceText;
-        }
-
-        public void SetText(string sourceText, bool syncTextInputBox)
-        {
-            text = sourceText;
         }
 
         /// <summary>Nothing is drawn, so there is no mesh to refresh (the estimates are always current); it clears havePropertiesChanged.</summary>
@@ -220,21 +175,6 @@ namespace TMPro
         public virtual float flexibleHeight { get { return -1f; } }
         public virtual int layoutPriority { get { return 0; } }
 
-        public Vector2 GetPreferredValues()
-        {
-            return new Vector2(preferredWidth, preferredHeight);
-        }
-
-        public bool isTextOverflowing
-        {
-            get
-            {
-                if (rectTransform == null) return false;
-                var r = rectTransform.rect;
-                return preferredWidth > r.width + 0.01f && !enableWordWrapping || preferredHeight > r.height + 0.01f;
-            }
-        }
-
         /// <summary>Where the text lies in local space, placed by the alignment inside the rectangle less the margins.</summary>
         public Bounds textBounds
         {
@@ -265,27 +205,20 @@ namespace TMPro
     /// An editable text box. Setting <see cref="text"/> raises onValueChanged; ending the edit (deactivating, submitting,
     /// losing the selection) raises onEndEdit with the text.
     /// </summary>
-    public class TMP_InputField : Selectable, ISubmitHandler, ICancelHandler
+    public class TMP_InputField : Selectable
     {
         public enum ContentType
         {
             Standard = 0,
-            Autocorrected = 1,
-            IntegerNumber = 2,
             DecimalNumber = 3,
             Alphanumeric = 4,
-            Name = 5,
-            EmailAddress = 6,
             Password = 7,
-            Pin = 8,
-            Custom = 9
+            Pin = 8
         }
 
         public enum LineType
         {
-            SingleLine = 0,
-            MultiLineSubmit = 1,
-            MultiLineNewline = 2
+            SingleLine = 0
         }
 
         [Serializable]
@@ -298,7 +231,6 @@ namespace TMPro
         public class SelectionEvent : UnityEvent<string> { }
 
         private string _text = "";
-        private string _textAtActivation = "";
         private TMP_Text _textComponent;
         private int _characterLimit;
         private int _anchor, _focus;
@@ -313,15 +245,12 @@ namespace TMPro
         public LineType lineType { get; set; }
         public Graphic placeholder { get; set; }
         public RectTransform textViewport { get; set; }
-        public bool readOnly { get; set; }
-        public bool richText { get; set; } = true;
         public bool customCaretColor { get; set; }
         public Color caretColor { get; set; } = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
         public float caretBlinkRate { get; set; } = 0.85f;
         public int caretWidth { get; set; } = 1;
         public Color selectionColor { get; set; } = new Color(168f / 255f, 206f / 255f, 255f / 255f, 192f / 255f);
         public bool onFocusSelectAll { get; set; } = true;
-        public bool resetOnDeActivation { get; set; } = true;
 
         public bool isFocused { get; private set; }
 
@@ -410,12 +339,6 @@ namespace TMPro
             set { selectionStringFocusPosition = value; }
         }
 
-        public int caretPosition
-        {
-            get { return _focus; }
-            set { selectionStringAnchorPosition = value; selectionStringFocusPosition = value; }
-        }
-
         /// <summary>Starts editing: the field takes focus and selects all its text when onFocusSelectAll is set.</summary>
         public void ActivateInputField()
         {
@@ -423,7 +346,6 @@ namespace TMPro
             if (isFocused) return;
             isFocused = true;
             wasCanceled = false;
-            _textAtActivation = _text;
             _anchor = onFocusSelectAll ? 0 : _text.Length;
             _focus = _text.Length;
         }
@@ -462,15 +384,6 @@ namespace TMPro
             }
             DeactivateInputField();
             onSubmit.Invoke(_text);
-        }
-
-        /// <summary>Cancelling puts back the text the edit started with and ends the edit.</summary>
-        public virtual void OnCancel(BaseEventData eventData)
-        {
-            if (!isFocused) return;
-            wasCanceled = true;
-            if (resetOnDeActivation) SetText(_textAtActivation, true);
-            DeactivateInputField();
         }
 
         protected override void OnDisable()

@@ -9,7 +9,7 @@ namespace UnityEngine.UI
     /// Moves its content rectangle inside the viewport. The normalized positions are measured from the content's and
     /// the viewport's rectangles: 0 shows the left/bottom end of the content, 1 the right/top end.
     /// </summary>
-    public class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler,
+    public class ScrollRect : UIBehaviour, IBeginDragHandler, IDragHandler,
         IEndDragHandler, IScrollHandler
     {
         public enum MovementType
@@ -21,15 +21,12 @@ namespace UnityEngine.UI
 
         public enum ScrollbarVisibility
         {
-            Permanent = 0,
-            AutoHide = 1,
-            AutoHideAndExpandViewport = 2
+            AutoHide = 1
         }
 
         [Serializable]
         public class ScrollRectEvent : UnityEvent<Vector2> { }
 
-        private Scrollbar _horizontalScrollbar;
         private Scrollbar _verticalScrollbar;
         private bool _dragging;
         private Vector2 _pointerStart;
@@ -49,23 +46,8 @@ namespace UnityEngine.UI
         public float decelerationRate { get; set; } = 0.135f;
         public float scrollSensitivity { get; set; } = 1f;
         public Vector2 velocity { get; set; }
-        public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
-        public float horizontalScrollbarSpacing { get; set; }
-        public float verticalScrollbarSpacing { get; set; }
         public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
-
-        public Scrollbar horizontalScrollbar
-        {
-            get { return _horizontalScrollbar; }
-            set
-            {
-                if (_horizontalScrollbar != null) _horizontalScrollbar.onValueChanged.RemoveListener(SetHorizontalNormalizedPosition);
-                _horizontalScrollbar = value;
-                if (value != null) value.onValueChanged.AddListener(SetHorizontalNormalizedPosition);
-                UpdateScrollbars();
-            }
-        }
 
         public Scrollbar verticalScrollbar
         {
@@ -134,8 +116,6 @@ namespace UnityEngine.UI
             if (hidden <= 0f) return viewMin > contentMin + 0.001f ? 1f : 0f;
             return (viewMin - contentMin) / hidden;
         }
-
-        private void SetHorizontalNormalizedPosition(float value) { SetNormalizedPosition(value, 0); }
 
         private void SetVerticalNormalizedPosition(float value) { SetNormalizedPosition(value, 1); }
 
@@ -297,12 +277,6 @@ namespace UnityEngine.UI
             if (content == null || viewRect == null) return;
             ContentBounds(out var min, out var max);
             var view = viewRect.rect;
-            if (_horizontalScrollbar != null)
-            {
-                float size = max.x - min.x;
-                _horizontalScrollbar.size = size > 0f ? Mathf.Clamp01(view.width / size) : 1f;
-                _horizontalScrollbar.SetValueWithoutNotify(horizontalNormalizedPosition);
-            }
             if (_verticalScrollbar != null)
             {
                 float size = max.y - min.y;
@@ -315,11 +289,6 @@ namespace UnityEngine.UI
         {
             base.OnEnable();
             // A copied scroll view gets its scrollbars' listeners again.
-            if (_horizontalScrollbar != null)
-            {
-                _horizontalScrollbar.onValueChanged.RemoveListener(SetHorizontalNormalizedPosition);
-                _horizontalScrollbar.onValueChanged.AddListener(SetHorizontalNormalizedPosition);
-            }
             if (_verticalScrollbar != null)
             {
                 _verticalScrollbar.onValueChanged.RemoveListener(SetVerticalNormalizedPosition);
@@ -340,7 +309,6 @@ namespace UnityEngine.UI
     {
         public enum Direction
         {
-            LeftToRight = 0,
             RightToLeft = 1,
             BottomToTop = 2,
             TopToBottom = 3

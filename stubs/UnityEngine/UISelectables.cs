@@ -21,7 +21,6 @@ namespace UnityEngine.UI
         }
 
         public Mode mode { get; set; }
-        public bool wrapAround { get; set; }
         public Selectable selectOnUp { get; set; }
         public Selectable selectOnDown { get; set; }
         public Selectable selectOnLeft { get; set; }
@@ -66,45 +65,29 @@ namespace UnityEngine.UI
     [Serializable]
     public struct SpriteState
     {
-        public Sprite highlightedSprite { get; set; }
-        public Sprite pressedSprite { get; set; }
-        public Sprite selectedSprite { get; set; }
-        public Sprite disabledSprite { get; set; }
     }
 
     /// <summary>
     /// A control that can be selected, hovered and pressed. It keeps its state; the visual transition is not drawn.
     /// </summary>
-    public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPointerUpHandler,
+    public class Selectable : UIBehaviour, IMoveHandler,
         IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
         public enum Transition
         {
             None = 0,
-            ColorTint = 1,
-            SpriteSwap = 2,
-            Animation = 3
+            ColorTint = 1
         }
 
         private static readonly List<Selectable> s_enabled = new List<Selectable>();
 
         private bool _interactable = true;
 
-        public static Selectable[] allSelectablesArray { get { return s_enabled.ToArray(); } }
-
-        public static int allSelectableCount { get { return s_enabled.Count; } }
-
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
         public Transition transition { get; set; } = Transition.ColorTint;
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         public SpriteState spriteState { get; set; }
         public Graphic targetGraphic { get; set; }
-
-        public Image image
-        {
-            get { return targetGraphic as Image; }
-            set { targetGraphic = value; }
-        }
 
         public bool interactable
         {
@@ -121,7 +104,6 @@ namespace UnityEngine.UI
         }
 
         protected bool isPointerInside { get; set; }
-        protected bool isPointerDown { get; set; }
         protected bool hasSelection { get; set; }
 
         /// <summary>Interactable, and no CanvasGroup above it turns interaction off.</summary>
@@ -224,22 +206,6 @@ namespace UnityEngine.UI
             eventData.selectedObject = target.gameObject;
         }
 
-        public virtual void OnPointerDown(PointerEventData eventData)
-        {
-            if (eventData.button != PointerEventData.InputButton.Left) return;
-            if (IsInteractable() && navigation.mode != Navigation.Mode.None && EventSystem.current != null)
-            {
-                EventSystem.current.SetSelectedGameObject(gameObject, eventData);
-            }
-            isPointerDown = true;
-        }
-
-        public virtual void OnPointerUp(PointerEventData eventData)
-        {
-            if (eventData.button != PointerEventData.InputButton.Left) return;
-            isPointerDown = false;
-        }
-
         public virtual void OnPointerEnter(PointerEventData eventData)
         {
             isPointerInside = true;
@@ -269,13 +235,13 @@ namespace UnityEngine.UI
         protected override void OnDisable()
         {
             s_enabled.Remove(this);
-            isPointerInside = isPointerDown = hasSelection = false;
+            isPointerInside = hasSelection = false;
             base.OnDisable();
         }
     }
 
     /// <summary>Invokes onClick when clicked with the left button or submitted, while active and interactable.</summary>
-    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Button : Selectable, IPointerClickHandler
     {
         [Serializable]
         public class ButtonClickedEvent : UnityEvent { }
@@ -297,11 +263,6 @@ namespace UnityEngine.UI
         public virtual void OnPointerClick(PointerEventData eventData)
         {
             if (eventData.button != PointerEventData.InputButton.Left) return;
-            Press();
-        }
-
-        public virtual void OnSubmit(BaseEventData eventData)
-        {
             Press();
         }
     }
