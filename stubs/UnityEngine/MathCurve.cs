@@ -6,12 +6,9 @@ namespace UnityEngine
 {
     public enum WrapMode
     {
-        Default = 0,
-        Once = 1,
         Clamp = 1,
         Loop = 2,
-        PingPong = 4,
-        ClampForever = 8
+        PingPong = 4
     }
 
     [Serializable]
@@ -77,35 +74,6 @@ namespace UnityEngine
             return result;
         }
 
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-
-        /// <summary>Adds a key and returns its index, or -1 when a key already sits at that time.</summary>
-        public int AddKey(Keyframe key)
-        {
-            for (int i = 0; i < m_Keys.Length; i++)
-                if (m_Keys[i].time == key.time) return -1;
-            Keyframe[] next = new Keyframe[m_Keys.Length + 1];
-            Array.Copy(m_Keys, next, m_Keys.Length);
-            next[m_Keys.Length] = key;
-            m_Keys = Sorted(next);
-            return Array.FindIndex(m_Keys, k => k.time == key.time);
-        }
-
-        public int MoveKey(int index, Keyframe key)
-        {
-            RemoveKey(index);
-            return AddKey(key);
-        }
-
-        public void RemoveKey(int index)
-        {
-            if (index < 0 || index >= m_Keys.Length) throw new ArgumentOutOfRangeException(nameof(index));
-            Keyframe[] next = new Keyframe[m_Keys.Length - 1];
-            Array.Copy(m_Keys, 0, next, 0, index);
-            Array.Copy(m_Keys, index + 1, next, index, m_Keys.Length - index - 1);
-            m_Keys = next;
-        }
-
         public float Evaluate(float time)
         {
             Keyframe[] k = m_Keys;
@@ -153,12 +121,6 @@ namespace UnityEngine
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
         {
             return Linear(timeStart, value, timeEnd, value);
-        }
-
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
         }
     }
 }

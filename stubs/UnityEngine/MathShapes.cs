@@ -21,12 +21,6 @@ namespace UnityEngine
             m_Height = height;
         }
 
-        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y)
-        {
-        }
-
-        public static Rect zero => new Rect(0f, 0f, 0f, 0f);
-
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax)
         {
             return new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
@@ -64,26 +58,6 @@ namespace UnityEngine
             {
                 m_XMin = value.x - m_Width * 0.5f;
                 m_YMin = value.y - m_Height * 0.5f;
-            }
-        }
-
-        public Vector2 min
-        {
-            get => new Vector2(xMin, yMin);
-            set
-            {
-                xMin = value.x;
-                yMin = value.y;
-            }
-        }
-
-        public Vector2 max
-        {
-            get => new Vector2(xMax, yMax);
-            set
-            {
-                xMax = value.x;
-                yMax = value.y;
             }
         }
 
@@ -125,13 +99,6 @@ namespace UnityEngine
         public bool Contains(Vector2 point)
         {
             return point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-        }
-
-        public bool Contains(Vector3 point) => Contains((Vector2)point);
-
-        public bool Overlaps(Rect other)
-        {
-            return other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
         }
 
         public static bool operator ==(Rect a, Rect b) => a.m_XMin == b.m_XMin && a.m_YMin == b.m_YMin && a.m_Width == b.m_Width && a.m_Height == b.m_Height;

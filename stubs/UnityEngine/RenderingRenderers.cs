@@ -5,10 +5,8 @@ using System;
 
 namespace UnityEngine.Rendering
 {
-    // The mod's files import this namespace and use nothing in it; this type keeps the namespace in being.
-    public enum ShadowCastingMode
-    {
-    }
+    // The mod imports this namespace without naming a type from it; a namespace exists only through its types.
+    public static class RenderingNamespace { }
 }
 
 namespace UnityEngine
