@@ -196,11 +196,6 @@ namespace UnityEngine
             foreach (Coroutine child in s_Coroutines.Where(x => x.m_Parent == c).ToArray()) Stop(child);
         }
 
-        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine c in s_Coroutines.Where(x => x.m_Owner == owner && x.m_Routine == routine).ToArray()) Stop(c);
-        }
-
         internal static void StopAll(MonoBehaviour owner)
         {
             foreach (Coroutine c in s_Coroutines.Where(x => ReferenceEquals(x.m_Owner, owner)).ToArray()) Stop(c);

@@ -32,8 +32,6 @@ namespace UnityEngine
 
         public Transform transform => m_Transform;
 
-        public GameObject gameObject => this;
-
         public int layer
         {
             get => m_Layer;
@@ -113,8 +111,6 @@ namespace UnityEngine
 
         public Component GetComponentInParent(Type type) => InParents(false).FirstOrDefault(type.IsInstanceOfType);
 
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-
         public T[] GetComponentsInParent<T>(bool includeInactive) => InParents(includeInactive).OfType<T>().ToArray();
 
         // Depth first, this object first; inactive objects are skipped unless asked for.
@@ -163,8 +159,6 @@ namespace UnityEngine
 
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
 
-        public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);
-
         public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>();
 
         public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
@@ -180,8 +174,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
 
         public Component GetComponentInParent(Type t) => m_GameObject.GetComponentInParent(t);
-
-        public T[] GetComponentsInParent<T>() => m_GameObject.GetComponentsInParent<T>();
 
         public T[] GetComponentsInParent<T>(bool includeInactive) => m_GameObject.GetComponentsInParent<T>(includeInactive);
     }
@@ -227,8 +219,6 @@ namespace UnityEngine
         {
             if (routine != null && routine.m_Owner == this) EngineLoop.Stop(routine);
         }
-
-        public void StopCoroutine(IEnumerator routine) => EngineLoop.Stop(this, routine);
 
         public void StopAllCoroutines() => EngineLoop.StopAll(this);
     }

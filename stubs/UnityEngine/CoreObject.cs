@@ -9,14 +9,7 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
         HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61
     }
 
@@ -133,8 +126,6 @@ namespace UnityEngine
         public static Object FindObjectOfType(Type type) => Found(type).FirstOrDefault();
 
         public static T[] FindObjectsOfType<T>() where T : Object => Found(typeof(T)).Cast<T>().ToArray();
-
-        public static Object[] FindObjectsOfType(Type type) => Found(type).ToArray();
 
         // Live objects of the type; components and GameObjects only when active in the hierarchy.
         static IEnumerable<Object> Found(Type type)

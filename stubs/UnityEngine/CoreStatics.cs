@@ -1,7 +1,6 @@
 // Stand-in for the engine's Debug, Application, Input, KeyCode, Random and SceneManagement, written from the
 // mod's calls; not the engine's code. Debug prints to the console; input reports nothing pressed.
 using System;
-using System.Linq;
 using System.Runtime.InteropServices;
 
 namespace UnityEngine
@@ -9,7 +8,6 @@ namespace UnityEngine
     public enum LogType
     {
         Error = 0,
-        Assert = 1,
         Warning = 2,
         Log = 3,
         Exception = 4
@@ -17,8 +15,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Write(LogType.Log, message?.ToString() ?? "Null", "");
-
         public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString() ?? "Null", "");
 
         public static void LogError(object message) => Write(LogType.Error, message?.ToString() ?? "Null", "");
@@ -37,12 +33,9 @@ namespace UnityEngine
 
     public enum RuntimePlatform
     {
-        OSXEditor = 0,
         OSXPlayer = 1,
         WindowsPlayer = 2,
-        WindowsEditor = 7,
-        LinuxPlayer = 13,
-        LinuxEditor = 16
+        LinuxPlayer = 13
     }
 
     public static class Application
@@ -61,23 +54,14 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0,
-        Backspace = 8,
         Tab = 9,
-        Return = 13,
         Escape = 27,
-        Space = 32,
-        Delete = 127,
         UpArrow = 273,
         DownArrow = 274,
         RightArrow = 275,
         LeftArrow = 276,
         RightShift = 303,
-        LeftShift = 304,
-        RightControl = 305,
-        LeftControl = 306,
-        Mouse0 = 323,
-        Mouse1 = 324
+        LeftShift = 304
     }
 
     /// <summary>No device is attached: nothing is ever pressed.</summary>
@@ -91,8 +75,6 @@ namespace UnityEngine
     public static class Random
     {
         static System.Random s_Random = new System.Random();
-
-        public static void InitState(int seed) => s_Random = new System.Random(seed);
 
         public static float value => (float)s_Random.NextDouble();
 
@@ -136,13 +118,5 @@ namespace UnityEngine.SceneManagement
         static Scene s_Active = new Scene("SampleScene");
 
         public static Scene GetActiveScene() => s_Active;
-
-        public static void LoadScene(string sceneName)
-        {
-            foreach (Object o in Object.s_Live.Values.ToArray())
-                if (o is GameObject go && !go.m_Destroyed && ReferenceEquals(go.transform.m_Parent, null) && !go.m_DontDestroyOnLoad)
-                    Object.DestroyImmediate(go);
-            s_Active = new Scene(sceneName);
-        }
     }
 }

@@ -151,8 +151,6 @@ namespace UnityEngine
 
         public Vector3 right => rotation * Vector3.right;
 
-        public Vector3 up => rotation * Vector3.up;
-
         public Matrix4x4 localToWorldMatrix =>
             ReferenceEquals(m_Parent, null)
                 ? Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale)

@@ -361,12 +361,6 @@ namespace Unity.Jobs
 
 namespace Unity.Collections
 {
-    public enum Allocator
-    {
-        Invalid,
-        None,
-        Temp,
-        TempJob,
-        Persistent
-    }
+    // The mod imports this namespace without naming a type from it; a namespace exists only through its types.
+    public static class CollectionsNamespace { }
 }

@@ -7,8 +7,6 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
 
     /// <summary>Listeners added in code, plus the persistent (serialized) calls a scene would carry.</summary>
     [Serializable]
@@ -36,8 +34,6 @@ namespace UnityEngine.Events
         {
             _persistent.Add(new KeyValuePair<Object, string>(target, methodName));
         }
-
-        public abstract void RemoveAllListeners();
 
         protected void InvokePersistent(object[] args)
         {
@@ -67,8 +63,6 @@ namespace UnityEngine.Events
 
         public void RemoveListener(UnityAction call) { _calls.Remove(call); }
 
-        public override void RemoveAllListeners() { _calls.Clear(); }
-
         public void Invoke()
         {
             InvokePersistent(new object[0]);
@@ -85,30 +79,10 @@ namespace UnityEngine.Events
 
         public void RemoveListener(UnityAction<T0> call) { _calls.Remove(call); }
 
-        public override void RemoveAllListeners() { _calls.Clear(); }
-
         public void Invoke(T0 arg0)
         {
             InvokePersistent(new object[] { arg0 });
             foreach (var call in _calls.ToArray()) call?.Invoke(arg0);
-        }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        private readonly List<UnityAction<T0, T1>> _calls = new List<UnityAction<T0, T1>>();
-
-        public void AddListener(UnityAction<T0, T1> call) { _calls.Add(call); }
-
-        public void RemoveListener(UnityAction<T0, T1> call) { _calls.Remove(call); }
-
-        public override void RemoveAllListeners() { _calls.Clear(); }
-
-        public void Invoke(T0 arg0, T1 arg1)
-        {
-            InvokePersistent(new object[] { arg0, arg1 });
-            foreach (var call in _calls.ToArray()) call?.Invoke(arg0, arg1);
         }
     }
 }

@@ -7,7 +7,6 @@ namespace UnityEngine
 {
     public enum ColorSpace
     {
-        Uninitialized = -1,
         Gamma = 0,
         Linear = 1
     }
@@ -17,13 +16,6 @@ namespace UnityEngine
         private float? m_Aspect;
 
         public float fieldOfView { get; set; } = 60f;
-        public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public float depth { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public RenderTexture targetTexture { get; set; }
 
         /// <summary>Pixel size of what the camera draws into: its target texture, or a 1920 x 1080 screen.</summary>
@@ -36,29 +28,11 @@ namespace UnityEngine
             get => m_Aspect ?? (pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f);
             set => m_Aspect = value;
         }
-
-        public void ResetAspect() => m_Aspect = null;
-
-        public void Render()
-        {
-        }
-    }
-
-    public enum LightType
-    {
-        Spot = 0,
-        Directional = 1,
-        Point = 2,
-        Area = 3
     }
 
     public class Light : Behaviour
     {
-        public LightType type { get; set; } = LightType.Point;
-        public Color color { get; set; } = Color.white;
-        public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
     }
 
     public static class GL
@@ -80,19 +54,7 @@ namespace UnityEngine
             if (Matrices.Count > 0) Matrices.Pop();
         }
 
-        public static void LoadPixelMatrix()
-        {
-        }
-
         public static void LoadPixelMatrix(float left, float right, float bottom, float top)
-        {
-        }
-
-        public static void LoadOrtho()
-        {
-        }
-
-        public static void LoadIdentity()
         {
         }
     }
@@ -100,14 +62,6 @@ namespace UnityEngine
     public static class Graphics
     {
         public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix)
-        {
-        }
-
-        public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix, int materialIndex)
-        {
-        }
-
-        public static void DrawMeshNow(Mesh mesh, Vector3 position, Quaternion rotation)
         {
         }
     }

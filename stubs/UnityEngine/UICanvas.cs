@@ -29,9 +29,7 @@ namespace UnityEngine
         public bool overrideSorting { get; set; }
         public float scaleFactor { get; set; } = 1f;
         public Camera worldCamera { get; set; }
-        public bool pixelPerfect { get; set; }
         public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
 
         public bool isRootCanvas
         {
@@ -101,17 +99,6 @@ namespace UnityEngine.UI
 {
     public class GraphicRaycaster : BaseRaycaster
     {
-        public enum BlockingObjects
-        {
-            None = 0,
-            TwoD = 1,
-            ThreeD = 2,
-            All = 3
-        }
-
-        public bool ignoreReversedGraphics { get; set; } = true;
-        public BlockingObjects blockingObjects { get; set; }
-
         /// <summary>
         /// The graphics of this canvas (not of a canvas nested in it) that take the screen point; a graphic later
         /// in the hierarchy lies above the earlier ones and gets the greater depth.

@@ -8,15 +8,7 @@ namespace UnityEngine
 {
     public enum TextAnchor
     {
-        UpperLeft = 0,
-        UpperCenter = 1,
-        UpperRight = 2,
-        MiddleLeft = 3,
-        MiddleCenter = 4,
-        MiddleRight = 5,
-        LowerLeft = 6,
-        LowerCenter = 7,
-        LowerRight = 8
+        UpperLeft = 0
     }
 }
 
@@ -52,7 +44,6 @@ namespace UnityEngine.UI
         private TextAnchor _childAlignment = TextAnchor.UpperLeft;
 
         public RectOffset padding { get { return _padding; } set { _padding = value ?? new RectOffset(); SetDirty(); } }
-        public TextAnchor childAlignment { get { return _childAlignment; } set { _childAlignment = value; SetDirty(); } }
 
         public RectTransform rectTransform { get { return RectOf(this); } }
 
@@ -122,11 +113,6 @@ namespace UnityEngine.UI
             SetDirty();
             base.OnDisable();
         }
-
-        protected virtual void OnTransformChildrenChanged()
-        {
-            SetDirty();
-        }
     }
 
     /// <summary>Stacks the children in a row or a column with spacing between them.</summary>
@@ -135,16 +121,12 @@ namespace UnityEngine.UI
         private float _spacing;
         private bool _childForceExpandWidth = true, _childForceExpandHeight = true;
         private bool _childControlWidth = true, _childControlHeight = true;
-        private bool _childScaleWidth, _childScaleHeight, _reverseArrangement;
 
         public float spacing { get { return _spacing; } set { _spacing = value; SetDirty(); } }
         public bool childForceExpandWidth { get { return _childForceExpandWidth; } set { _childForceExpandWidth = value; SetDirty(); } }
         public bool childForceExpandHeight { get { return _childForceExpandHeight; } set { _childForceExpandHeight = value; SetDirty(); } }
         public bool childControlWidth { get { return _childControlWidth; } set { _childControlWidth = value; SetDirty(); } }
         public bool childControlHeight { get { return _childControlHeight; } set { _childControlHeight = value; SetDirty(); } }
-        public bool childScaleWidth { get { return _childScaleWidth; } set { _childScaleWidth = value; SetDirty(); } }
-        public bool childScaleHeight { get { return _childScaleHeight; } set { _childScaleHeight = value; SetDirty(); } }
-        public bool reverseArrangement { get { return _reverseArrangement; } set { _reverseArrangement = value; SetDirty(); } }
 
         protected abstract bool isVertical { get; }
 
@@ -181,7 +163,6 @@ namespace UnityEngine.UI
         public override void SetLayout()
         {
             var children = rectChildren;
-            if (_reverseArrangement) children.Reverse();
             var size = rectTransform.rect.size;
             int main = isVertical ? 1 : 0;
             int cross = 1 - main;
@@ -253,21 +234,13 @@ namespace UnityEngine.UI
     {
         public enum Corner
         {
-            UpperLeft = 0,
             UpperRight = 1,
             LowerLeft = 2,
             LowerRight = 3
         }
 
-        public enum Axis
-        {
-            Horizontal = 0,
-            Vertical = 1
-        }
-
         public enum Constraint
         {
-            Flexible = 0,
             FixedColumnCount = 1,
             FixedRowCount = 2
         }
@@ -277,12 +250,7 @@ namespace UnityEngine.UI
         private Constraint _constraint;
         private int _constraintCount = 2;
 
-        public Vector2 cellSize { get { return _cellSize; } set { _cellSize = value; SetDirty(); } }
-        public Vector2 spacing { get { return _spacing; } set { _spacing = value; SetDirty(); } }
         public Corner startCorner { get; set; }
-        public Axis startAxis { get; set; }
-        public Constraint constraint { get { return _constraint; } set { _constraint = value; SetDirty(); } }
-        public int constraintCount { get { return _constraintCount; } set { _constraintCount = Mathf.Max(1, value); SetDirty(); } }
 
         private int Columns(int count, float width)
         {
@@ -399,7 +367,6 @@ namespace UnityEngine.UI
     {
         public enum AspectMode
         {
-            None = 0,
             WidthControlsHeight = 1,
             HeightControlsWidth = 2,
             FitInParent = 3,
@@ -413,8 +380,6 @@ namespace UnityEngine.UI
         public float aspectRatio { get { return _aspectRatio; } set { _aspectRatio = value; SetDirty(); } }
 
         public virtual void SetLayoutHorizontal() { Fit(); }
-
-        public virtual void SetLayoutVertical() { Fit(); }
 
         private void Fit()
         {
