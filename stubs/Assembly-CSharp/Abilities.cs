@@ -44,18 +44,6 @@ namespace Landfall.TABS
             isHumanoid = rootUnit != null && rootUnit.GetComponentInChildren<HoldingHandler>() != null;
         }
 
-        /// <summary>Spawns after spawnDelay seconds.</summary>
-        public void SpawnDelayed()
-        {
-            if (isActiveAndEnabled) StartCoroutine(SpawnAfterDelay());
-        }
-
-        private IEnumerator SpawnAfterDelay()
-        {
-            if (spawnDelay > 0f) yield return new WaitForSeconds(spawnDelay);
-            Spawn();
-        }
-
         /// <summary>Spawns amountToSpawn units now, on the root unit's team.</summary>
         public void Spawn()
         {

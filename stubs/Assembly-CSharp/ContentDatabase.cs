@@ -245,7 +245,7 @@ namespace Landfall.TABS.Workshop
         Weapon,
         Ability,
         Prop,
-        VoiceBundle,
+        VoiceBundle = 7,
     }
 
     // Where custom content lives on disk. Root defaults to a folder under the working directory and can be moved.

@@ -113,7 +113,6 @@ namespace Landfall.TABS
 
         public string VocalRef => voiceBundle != null && !string.IsNullOrEmpty(voiceBundle.VocalRef) ? voiceBundle.VocalRef : vocalRef;
         public string DeathRef => voiceBundle != null && !string.IsNullOrEmpty(voiceBundle.DeathRef) ? voiceBundle.DeathRef : deathRef;
-        public string FootRef => footRef;
 
         public string UnitDescription
         {

@@ -22,8 +22,6 @@ namespace Landfall.TABS
 
         public bool IsDefaultID() => m_modID == 0 && m_ID == 0;
 
-        public bool IsValid() => !IsDefaultID();
-
         public bool Equals(DatabaseID other) => m_modID == other.m_modID && m_ID == other.m_ID;
 
         public override bool Equals(object obj) => obj is DatabaseID other && Equals(other);
@@ -69,10 +67,6 @@ namespace Landfall.TABS
             get => m_name;
             set => m_name = value;
         }
-
-        public string UnlockKey => m_unlockKey;
-
-        public WorkshopContentType ContentType => m_contentType;
 
         public Sprite SpriteIcon => m_spriteIcon;
 

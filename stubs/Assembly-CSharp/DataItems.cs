@@ -41,15 +41,11 @@ namespace Landfall.TABS
         public enum TagType
         {
             Faction,
-            Category,
-            Subcategory,
         }
 
         [Flags]
         public enum UnitBaseRestrictions
         {
-            None = 0,
-            Humanoid = 1,
             Mage = 2,
             Any = ~0,
         }
@@ -144,7 +140,6 @@ namespace Landfall.TABS
         public DatabaseEntity Entity => m_entity;
         public string DisplayName => m_entity?.Name ?? name;
         public bool ShowInEditor => m_showInEditor;
-        public UnitBaseRestrictions UnitBaseRestriction => m_unitBasesRestriction;
         public RendererMaterialWrapper[] SharedMaterials => m_materials;
         public RendererMaterialWrapper[] DefaultColors => m_defaultColors;
 

@@ -259,8 +259,6 @@ namespace Landfall.TABS.UnitEditor
 
         public bool IsActive => IsOpen && gameObject.activeInHierarchy;
 
-        public bool IsSubUnit => isSubUnit;
-
         public void SetLabels(LocalizeText movement, LocalizeText targeting)
         {
             selectedMovementTypeName = movement;
@@ -422,11 +420,6 @@ namespace Landfall.TABS.UnitEditor
             current.spawnedProp?.SetPropData(data, current.spawnedProp.team);
         }
 
-        public void OnColorPreview(int index)
-        {
-            previewIndex = index;
-        }
-
         // Ends a colour preview: the item shows its chosen colours again.
         public void OnColorPreviewExit()
         {
@@ -526,10 +519,6 @@ namespace Landfall.TABS.UnitEditor
             if (icon != null) icon.sprite = null;
             item?.Entity?.GetSpriteIconAsync(sprite => { if (this != null && icon != null && this.item == item) icon.sprite = sprite; });
         }
-
-        public virtual void Pick()
-        {
-        }
     }
 
     // A weapon in the content grid; picking it puts it in the grid's hand.
@@ -548,11 +537,6 @@ namespace Landfall.TABS.UnitEditor
             if (item == null || grid == null) return;
             grid.Picked(item);
         }
-
-        public override void Pick()
-        {
-            SetWeapon();
-        }
     }
 
     // An ability in the content grid.
@@ -561,11 +545,6 @@ namespace Landfall.TABS.UnitEditor
         public override void Initialize(CharacterItem item)
         {
             base.Initialize(item);
-        }
-
-        public override void Pick()
-        {
-            if (item != null && grid != null) grid.Picked(item);
         }
     }
 
@@ -602,10 +581,6 @@ namespace Landfall.TABS.UnitEditor
         private readonly List<UnitEditorItemCell> cells = new List<UnitEditorItemCell>();
         private readonly List<ContentCatagoryUI> categories = new List<ContentCatagoryUI>();
         private string filter = "";
-
-        public CharacterItem[] Items => itemData;
-
-        public ContentType CurrentContentType => currentContenctType;
 
         // Shows the items, one group per faction, as cells of the content type.
         public void PopulateCells(CharacterItem[] items, ContentType contentType, int page)
@@ -754,9 +729,6 @@ namespace Landfall.TABS.UnitEditor
         public UnitEditorUIManager uiManager;
         private List<UnitEditorSelectableListItem> spawnedItems = new List<UnitEditorSelectableListItem>();
         private UnitEditorManager.EquipedWeaponWrapper weaponToGiveProjectile;
-        private ListType listType;
-
-        public ListType CurrentListType => listType;
 
         public IReadOnlyList<UnitEditorSelectableListItem> SpawnedItems => spawnedItems;
 
@@ -802,7 +774,6 @@ namespace Landfall.TABS.UnitEditor
 
         private void SetUI(ListType type)
         {
-            listType = type;
             if (header != null)
             {
                 header.Localized = true;
@@ -884,8 +855,6 @@ namespace Landfall.TABS.UnitEditor
         public TMP_Text label;
         [SerializeField] private int unitBaseIndex;
         private UnitEditorUIManager uiManager;
-
-        public int UnitBaseIndex => unitBaseIndex;
 
         public void Setup(UnitEditorManager.UnitBaseWrapper wrapper, int index, UnitEditorUIManager manager)
         {

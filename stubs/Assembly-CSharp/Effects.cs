@@ -290,8 +290,7 @@ public class LineEffects : MonoBehaviour
 {
     public enum LineType
     {
-        Line,
-        Circle
+        Circle = 1
     }
 
     public LineType lineType;

@@ -28,12 +28,6 @@ public class DelayEvent : MonoBehaviour
         if (isActiveAndEnabled) StartCoroutine(Delayed());
     }
 
-    /// <summary>Puts the delay back to the authored one.</summary>
-    public void ResetDelay()
-    {
-        delay = originalDelay;
-    }
-
     private IEnumerator Delayed()
     {
         float wait = delay + UnityEngine.Random.Range(0f, randomDelay);
@@ -116,14 +110,12 @@ public class EventCondition
 
     public enum ValueType
     {
-        Absolute,
-        Percentage
+        Percentage = 1
     }
 
     public enum RangeType
     {
-        Fixed,
-        AddWeaponRange
+        AddWeaponRange = 1
     }
 
     public ConditionType conditionType;

@@ -40,19 +40,6 @@ namespace Landfall.TABS
             m_units = (m_units ?? Array.Empty<UnitBlueprint>()).Select(unit => unit?.Entity?.GUID ?? default).ToArray(),
         };
 
-        // A custom faction from its saved form; units are looked up by id and missing ones left out.
-        public static Faction Deserialize(SerializedFaction data, Func<DatabaseID, UnitBlueprint> lookup)
-        {
-            if (data == null) return null;
-            var faction = CreateInstance<Faction>();
-            faction.name = data.m_name ?? "";
-            faction.m_entity = new DatabaseEntity(WorkshopContentType.Faction) { GUID = data.m_id, Name = data.m_name };
-            if (!string.IsNullOrEmpty(data.m_icon)) faction.m_entity.SetSpriteIconPath(data.m_icon);
-            faction.m_units = (data.m_units ?? Array.Empty<DatabaseID>()).Select(id => lookup?.Invoke(id)).Where(unit => unit != null).ToArray();
-            faction.IsCustom = true;
-            return faction;
-        }
-
         // The file of a custom faction: <factions folder>/<id>/<id>.json; null for one that is not custom.
         public static void GetCustomFactionPathAsync(Faction faction, Action<string> callback)
         {
@@ -80,9 +67,6 @@ namespace Landfall.TABS
         public Button editButton;
         public TMP_Text FactionName;
         [SerializeField] List<GameObject> objectsToClear = new List<GameObject>();
-        Faction m_faction;
-
-        public Faction Faction => m_faction;
 
         void Awake()
         {
@@ -101,7 +85,6 @@ namespace Landfall.TABS
         // Shows the faction's name and one unit button per unit.
         public void ShowFaction(Faction faction)
         {
-            m_faction = faction;
             foreach (GameObject old in objectsToClear) if (old != null) Destroy(old);
             objectsToClear.Clear();
             if (FactionName != null) FactionName.text = faction?.Entity?.Name ?? "";

@@ -173,9 +173,7 @@ namespace InControl
     // The state of one input control for this frame.
     public class InputControl
     {
-        public bool IsPressed;
         public bool WasPressed;
-        public bool WasReleased;
     }
 }
 
@@ -289,11 +287,6 @@ public class UISounds : MonoBehaviour
 public static class Localizer
 {
     private static readonly Dictionary<string, string> s_phrases = new Dictionary<string, string>();
-
-    public static void AddPhrase(string key, string phrase)
-    {
-        if (key != null) s_phrases[key] = phrase;
-    }
 
     // The text for the key, or the key itself when there is none.
     public static string GetSinglePhrase(string key)

@@ -18,12 +18,6 @@ namespace Landfall.TABS.UnitPlacement
         [SerializeField] Vector3 m_offset;
         [SerializeField] Vector3 m_size;
 
-        public PlacementSquare(Vector3 offset, Vector3 size)
-        {
-            m_offset = offset;
-            m_size = size;
-        }
-
         public Vector3 Offset => m_offset;
         public Vector3 Size => m_size;
     }
@@ -32,11 +26,9 @@ namespace Landfall.TABS.UnitPlacement
     public class UnitPlacementBrush
     {
         [SerializeField] UnitBlueprint m_unitToSpawn;
-        readonly List<Unit> m_placedUnits = new List<Unit>();
 
         public Team Team { get; set; }
         public BrushBehaviourBase Behaviour { get; }
-        public IReadOnlyList<Unit> PlacedUnits => m_placedUnits;
 
         public UnitPlacementBrush()
         {
@@ -47,18 +39,12 @@ namespace Landfall.TABS.UnitPlacement
 
         public void SetUnitToSpawn(UnitBlueprint unit) => m_unitToSpawn = unit;
 
-        internal void Placed(Unit unit)
-        {
-            if (unit != null) m_placedUnits.Add(unit);
-        }
-
         public void RemoveUnit(Unit unit) => RemoveUnitInternal(unit);
 
         // Takes the unit, and everything spawned with it, off the field and out of the game mode.
         void RemoveUnitInternal(Unit unit)
         {
             if (unit == null) return;
-            m_placedUnits.Remove(unit);
             ServiceLocator.GetService<GameModeService>()?.CurrentGameMode?.OnUnitRemoved(unit, unit.Team);
             foreach (GameObject spawned in unit.spawnedObjects ?? System.Array.Empty<GameObject>())
                 if (spawned != null) UnityEngine.Object.Destroy(spawned);
@@ -89,7 +75,6 @@ namespace Landfall.TABS.UnitPlacement
             blueprint.Spawn(position, rotation, team, out Unit unit);
             if (unit == null) return null;
             PlaceUnitBox(unit);
-            UnitPlacementBrush.Placed(unit);
             ServiceLocator.GetService<GameModeService>()?.CurrentGameMode?.OnUnitSpawned(unit, team);
             return unit;
         }
@@ -247,8 +232,6 @@ namespace Landfall.TABS
     {
         readonly List<UnitButtonBase> m_buttons = new List<UnitButtonBase>();
 
-        public IReadOnlyList<UnitButtonBase> Buttons => m_buttons;
-
         public void Spawn(UnitBlueprint[] units)
         {
             foreach (UnitButtonBase old in m_buttons) if (old != null) Destroy(old.gameObject);
@@ -279,7 +262,6 @@ namespace Landfall.TABS
         public PlacementFactionBar FactionBar => factionBar;
         public UILayoutGroup UnitLayoutGroup => unitLayoutGroup;
         public Faction SelectedFaction => m_selectedFaction;
-        public DatabaseID LastSelectedUnit => m_lastSelectedUnit;
 
         void Awake()
         {

@@ -24,10 +24,6 @@ public static class ServiceLocator
         else s_services[typeof(T)] = service;
     }
 
-    public static void Unregister<T>() where T : class => s_services.Remove(typeof(T));
-
-    public static void Clear() => s_services.Clear();
-
     static object Alive(object service) => service is UnityEngine.Object unityObject && unityObject == null ? null : service;
 }
 
@@ -35,13 +31,10 @@ namespace Landfall.TABS.GameState
 {
     public enum GameState
     {
-        None,
-        MainMenu,
-        PlacementState,
+        PlacementState = 2,
         BattleState,
         Gameplay,
         SandboxGame,
-        UnitCreator,
     }
 
     // The current phase of the game.
@@ -76,9 +69,6 @@ namespace Landfall.TABS.GameMode
     public class GameModeBase
     {
         readonly Dictionary<Team, List<Unit>> m_units = new Dictionary<Team, List<Unit>>();
-
-        public IReadOnlyList<Unit> GetUnits(Team team) =>
-            m_units.TryGetValue(team, out List<Unit> units) ? units : (IReadOnlyList<Unit>)Array.Empty<Unit>();
 
         public virtual void OnUnitSpawned(Unit unit, Team team)
         {
@@ -126,8 +116,6 @@ namespace Landfall.TABS
     {
         readonly List<RuntimeReference> m_references = new List<RuntimeReference>();
 
-        public IReadOnlyList<RuntimeReference> References => m_references;
-
         public RuntimeReference CreateReference(Unit unit)
         {
             var reference = new RuntimeReference(m_references.Count + 1, unit);
@@ -158,8 +146,6 @@ namespace Landfall.TABS.RuntimeCleanup
     public class RuntimeGarbageCollector
     {
         readonly List<GameObject> m_objects = new List<GameObject>();
-
-        public IReadOnlyList<GameObject> Objects => m_objects;
 
         public void AddGameObject(GameObject gameObject)
         {

@@ -10,15 +10,12 @@ public class SettingsInstance
     public enum SettingsType
     {
         Options,
-        Slider,
-        Toggle,
     }
 
     public SettingsType settingsType;
     public string[] options = Array.Empty<string>();
     public int defaultValue;
     public int currentValue;
-    public float sliderValue;
     public string m_settingsKey = "";
     public string settingName = "";
     public string toolTip = "";
@@ -31,8 +28,6 @@ public class SettingsInstance
         currentValue = value;
         OnValueChanged?.Invoke(value);
     }
-
-    public void ResetToDefault() => ChangeValue(defaultValue);
 }
 
 // Holds every setting, grouped by menu page, and a lookup by key built by Init.
@@ -49,10 +44,6 @@ public class GlobalSettingsHandler : MonoBehaviour
         get => m_gameplaySettings;
         set => m_gameplaySettings = value ?? Array.Empty<SettingsInstance>();
     }
-
-    public SettingsInstance[] VideoSettings => m_videoSettings;
-    public SettingsInstance[] AudioSettings => m_audioSettings;
-    public SettingsInstance[] ControlSettings => m_controlSettings;
 
     // Rebuilds the key lookup from the pages; with resetValues every setting goes back to its default.
     public void Init(bool resetValues)

@@ -25,7 +25,6 @@ namespace TFBGames
         public string Effect => m_effect;
         public float EffectPitch => m_effectPitch;
         public float EffectVolume => m_effectVolume;
-        public string Path => m_category + "/" + m_effect;
 
         // "Category/Effect" as an AudioPathData; null for an empty or slash-less path.
         public static AudioPathData FromPath(string path, float pitch = 1f, float volume = 1f)
@@ -68,10 +67,6 @@ public class SoundEffectVariations
 public class SoundPlayer
 {
     public SoundBank soundBank;
-
-    public void PlaySoundEffect(string soundRef, float volume, Vector3 position)
-    {
-    }
 }
 
 // Plays one sound of the bank, optionally when it wakes.
@@ -90,9 +85,5 @@ public class PlaySoundEffect : MonoBehaviour
             soundRef = value ?? "";
             soundPathData = TFBGames.AudioPathData.FromPath(soundRef, soundPathData?.EffectPitch ?? 1f, soundPathData?.EffectVolume ?? 1f);
         }
-    }
-
-    public void Play()
-    {
     }
 }

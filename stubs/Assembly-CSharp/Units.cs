@@ -202,7 +202,6 @@ public class GeneralInput : MonoBehaviour
 
 public enum DamageType
 {
-    Default
 }
 
 public class Damagable : MonoBehaviour

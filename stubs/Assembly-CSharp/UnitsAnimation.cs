@@ -117,8 +117,7 @@ namespace Landfall.TABS
     {
         public enum ForceType
         {
-            Force,
-            ForceAtPosition
+            ForceAtPosition = 1
         }
 
         public string name;
@@ -190,8 +189,7 @@ namespace Landfall.TABS
     {
         public enum ForceType
         {
-            Local,
-            World
+            Local
         }
 
         public string name;
@@ -255,7 +253,6 @@ namespace Landfall.TABS
     [System.Serializable]
     public class CurveAnimationInstance
     {
-        public string name;
         public int ID;
         public AnimationCurve curve = AnimationCurve.Linear(0f, 1f, 1f, 1f);
         public float force = 1f;

@@ -102,8 +102,7 @@ namespace Landfall.TABS
             Head,
             Torso,
             Hip,
-            LeftHand,
-            RightHand
+            LeftHand
         }
 
         public BodyPart part;

@@ -57,11 +57,6 @@ namespace Landfall.TABS
         /// <summary>The unit holding this weapon, if any.</summary>
         public Unit OwnUnit => connectedData != null && connectedData.unit != null ? connectedData.unit : GetComponentInParent<Unit>();
 
-        /// <summary>Seconds that must pass after an attack, with up to half again at random.</summary>
-        public float Cooldown => randomCooldown ? internalCooldown * UnityEngine.Random.Range(1f, 1.5f) : internalCooldown;
-
-        public bool CanAttack => internalCounter >= internalCooldown;
-
         /// <summary>Starts an attack at a world position; the counter restarts.</summary>
         public virtual void Attack(Vector3 position, Rigidbody targetRig)
         {
