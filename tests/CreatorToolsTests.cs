@@ -132,10 +132,8 @@ namespace Tabs.PersistentHealth.Mod.Tests
         public void Job33_ChosenPngBecomesTheUnitIcon()
         {
             using var creator = new Creator();
-            Texture2D picture = creator.Keep(new Texture2D(4, 2));
-            picture.SetPixels(Enumerable.Repeat(Color.red, 8).ToArray());
             string png = Path.Combine(creator.Folder, "knight.png");
-            File.WriteAllBytes(png, picture.EncodeToPNG());
+            File.WriteAllBytes(png, Convert.FromBase64String(RedPng));
             string bad = Path.Combine(creator.Folder, "notes.png");
             File.WriteAllText(bad, "not a picture");
 
@@ -159,6 +157,9 @@ namespace Tabs.PersistentHealth.Mod.Tests
             Assert.False(creator.UI.photoUI.IsOpen);
         }
 
+        /// <summary>A 4 x 2 opaque red PNG (8-bit RGB).</summary>
+        private const string RedPng = "iVBORw0KGgoAAAANSUhEUgAAAAQAAAACCAIAAADwyuo0AAAAEElEQVR42mP4z8AARwzIHABvqgf5aN2vpwAAAABJRU5ErkJggg==";
+
         /// <summary>What the Windows file dialog prints, handed to the open picker request in place of PowerShell.</summary>
         private static void Answer(Creator creator, int exitCode, string output)
         {
@@ -177,7 +178,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
         {
             using var creator = new Creator();
             string icon = Path.Combine(creator.Folder, "scout.png");
-            File.WriteAllBytes(icon, creator.Keep(new Texture2D(2, 2)).EncodeToPNG());
+            File.WriteAllBytes(icon, Convert.FromBase64String(RedPng));
             UnitBlueprint[] scouts = Enumerable.Range(1, 30).Select(i => creator.Unit($"T6 Scout {i:00}")).ToArray();
             foreach (UnitBlueprint scout in scouts) scout.Entity.SetSpriteIconPath(icon);
             UnitEditorListSelectScreen picker = creator.UI.listSelectScreen;
@@ -299,27 +300,25 @@ namespace Tabs.PersistentHealth.Mod.Tests
         }
 
         // Job 33 rule: the PNG header must be a PNG signature and IHDR, and the size at most 8192 a side and 16 megapixels.
-        [Theory]
-        [InlineData(4096, 4096, true)]
-        [InlineData(0, 2, false)]
-        [InlineData(8193, 1, false)]
-        [InlineData(8192, 4096, false)]
-        public void PortraitHeaderLimitsTheSize(int width, int height, bool accepted)
-        {
-            Exception error = Record.Exception(() => PortraitPng.Validate(Header(width, height)));
-            Assert.Equal(accepted, error == null);
-            if (!accepted) Assert.Equal("Choose a PNG up to 8192 pixels per side and 16 megapixels.", Assert.IsType<InvalidDataException>(error).Message);
-        }
-
         [Fact]
-        public void PortraitHeaderMustBeAPng()
+        public void PortraitHeaderIsAPngOfLimitedSize()
         {
-            byte[] wrongSignature = Header(4, 2);
-            wrongSignature[1] = (byte)'J';
-            byte[] noHeaderChunk = Header(4, 2);
-            noHeaderChunk[12] = (byte)'i';
-            foreach (byte[] bytes in new[] { null, Header(4, 2).Take(32).ToArray(), wrongSignature, noHeaderChunk })
-                Assert.Equal("This file is not a valid PNG image.", Assert.Throws<InvalidDataException>(() => PortraitPng.Validate(bytes)).Message);
+            const string notPng = "This file is not a valid PNG image.", tooBig = "Choose a PNG up to 8192 pixels per side and 16 megapixels.";
+            byte[] Changed(int index, char value)
+            {
+                byte[] bytes = Header(4, 2);
+                bytes[index] = (byte)value;
+                return bytes;
+            }
+            foreach (var (bytes, message) in new (byte[], string)[]
+            {
+                (Header(4096, 4096), null), (Header(0, 2), tooBig), (Header(8193, 1), tooBig), (Header(8192, 4096), tooBig),
+                (null, notPng), (Header(4, 2).Take(32).ToArray(), notPng), (Changed(1, 'J'), notPng), (Changed(12, 'i'), notPng)
+            })
+            {
+                Exception error = Record.Exception(() => PortraitPng.Validate(bytes));
+                Assert.Equal(message, error == null ? null : Assert.IsType<InvalidDataException>(error).Message);
+            }
         }
 
         private static byte[] Header(int width, int height)

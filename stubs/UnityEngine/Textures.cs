@@ -1,6 +1,6 @@
 // Stand-in for the engine's textures, render textures, sprites and image loading (UnityEngine), written from the
 // mod's calls; not the engine's code. Textures keep their pixels on the CPU (row 0 is the bottom row).
-// ImageConversion reads and writes real PNG files.
+// ImageConversion reads real PNG files.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -178,14 +178,6 @@ namespace UnityEngine
         {
             CheckReadable();
             return (Color[])m_Pixels.Clone();
-        }
-
-        public Color32[] GetPixels32()
-        {
-            CheckReadable();
-            Color32[] result = new Color32[m_Pixels.Length];
-            for (int i = 0; i < result.Length; i++) result[i] = m_Pixels[i];
-            return result;
         }
 
         public void SetPixels(Color[] colors) => SetPixels(0, 0, width, height, colors);
@@ -402,20 +394,12 @@ namespace UnityEngine
             if (markNonReadable) tex.MarkNonReadable();
             return true;
         }
-
-        /// <summary>The texture as an 8-bit RGBA PNG file.</summary>
-        public static byte[] EncodeToPNG(this Texture2D tex)
-        {
-            if (tex == null) throw new ArgumentNullException(nameof(tex));
-            return Png.Encode(tex.width, tex.height, tex.GetPixels32());
-        }
     }
 
-    // PNG reading (all colour types, bit depths 1 to 16, Adam7 interlacing) and writing (8-bit RGBA).
+    // PNG reading (all colour types, bit depths 1 to 16, Adam7 interlacing).
     internal static class Png
     {
         private static readonly byte[] Signature = { 137, 80, 78, 71, 13, 10, 26, 10 };
-        private static uint[] s_CrcTable;
 
         internal static bool Decode(byte[] data, out int width, out int height, out Color[] pixels)
         {
@@ -611,99 +595,9 @@ namespace UnityEngine
             }
         }
 
-        internal static byte[] Encode(int width, int height, Color32[] pixels)
-        {
-            byte[] raw = new byte[(width * 4 + 1) * height];
-            int pos = 0;
-            for (int y = height - 1; y >= 0; y--)
-            {
-                raw[pos++] = 0;
-                for (int x = 0; x < width; x++)
-                {
-                    Color32 c = pixels[y * width + x];
-                    raw[pos++] = c.r;
-                    raw[pos++] = c.g;
-                    raw[pos++] = c.b;
-                    raw[pos++] = c.a;
-                }
-            }
-            MemoryStream zlib = new MemoryStream();
-            zlib.WriteByte(0x78);
-            zlib.WriteByte(0x9C);
-            using (DeflateStream deflater = new DeflateStream(zlib, CompressionMode.Compress, true))
-                deflater.Write(raw, 0, raw.Length);
-            uint adler = Adler32(raw);
-            zlib.WriteByte((byte)(adler >> 24));
-            zlib.WriteByte((byte)(adler >> 16));
-            zlib.WriteByte((byte)(adler >> 8));
-            zlib.WriteByte((byte)adler);
-
-            MemoryStream file = new MemoryStream();
-            file.Write(Signature, 0, Signature.Length);
-            byte[] header = new byte[13];
-            WriteUInt(header, 0, (uint)width);
-            WriteUInt(header, 4, (uint)height);
-            header[8] = 8;
-            header[9] = 6;
-            WriteChunk(file, "IHDR", header);
-            WriteChunk(file, "IDAT", zlib.ToArray());
-            WriteChunk(file, "IEND", new byte[0]);
-            return file.ToArray();
-        }
-
-        private static void WriteChunk(Stream stream, string type, byte[] data)
-        {
-            byte[] head = new byte[8];
-            WriteUInt(head, 0, (uint)data.Length);
-            for (int i = 0; i < 4; i++) head[4 + i] = (byte)type[i];
-            stream.Write(head, 0, 8);
-            stream.Write(data, 0, data.Length);
-            uint crc = Crc(head, 4, 4, 0xFFFFFFFFu);
-            crc = Crc(data, 0, data.Length, crc) ^ 0xFFFFFFFFu;
-            byte[] tail = new byte[4];
-            WriteUInt(tail, 0, crc);
-            stream.Write(tail, 0, 4);
-        }
-
-        private static uint Crc(byte[] data, int start, int length, uint crc)
-        {
-            if (s_CrcTable == null)
-            {
-                uint[] table = new uint[256];
-                for (uint n = 0; n < 256; n++)
-                {
-                    uint c = n;
-                    for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320u ^ (c >> 1) : c >> 1;
-                    table[n] = c;
-                }
-                s_CrcTable = table;
-            }
-            for (int i = start; i < start + length; i++) crc = s_CrcTable[(crc ^ data[i]) & 0xFF] ^ (crc >> 8);
-            return crc;
-        }
-
-        private static uint Adler32(byte[] data)
-        {
-            uint a = 1, b = 0;
-            foreach (byte value in data)
-            {
-                a = (a + value) % 65521;
-                b = (b + a) % 65521;
-            }
-            return b << 16 | a;
-        }
-
         private static uint ReadUInt(byte[] data, int offset)
         {
             return (uint)(data[offset] << 24 | data[offset + 1] << 16 | data[offset + 2] << 8 | data[offset + 3]);
-        }
-
-        private static void WriteUInt(byte[] data, int offset, uint value)
-        {
-            data[offset] = (byte)(value >> 24);
-            data[offset + 1] = (byte)(value >> 16);
-            data[offset + 2] = (byte)(value >> 8);
-            data[offset + 3] = (byte)value;
         }
     }
 }
