@@ -140,7 +140,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             Assert.Equal((-3f, 270f), (formation.units[1].right, formation.units[1].rotation));
             Assert.Equal((true, 2f), (formation.customPlacement, formation.placementForward));
             EngineLoop.Run(5);
-            var preview = UnityEngine.Object.FindObjectsOfType<Unit>().Where(unit => unit.IsFrozen).ToArray();
+            var preview = UnityEngine.Object.FindObjectsOfType<Unit>().Where(unit => unit.unitBlueprint?.Name is "Archer" or "Knight").ToArray();
             Assert.Equal(new[] { ("Archer", new Vector3(1.8f, 0f, 0f)), ("Knight", new Vector3(-3f, 0f, 0f)) },
                 preview.Select(unit => (unit.unitBlueprint.Name, unit.transform.position)).OrderBy(item => item.Name));
         }
@@ -177,8 +177,9 @@ namespace Tabs.PersistentHealth.Mod.Tests
             Assert.Equal(180f, group[1].transform.rotation.eulerAngles.y, 3);
             Assert.All(group.Skip(1), unit => Assert.Equal(placed, unit.GetComponent<FormationCompanion>().Owner));
             Assert.Equal(3, brush.Behaviour.UnitBoxes.Count);
+            foreach (var unit in group) unit.gameObject.AddComponent<Rigidbody>().velocity = Vector3.up;
             placed.FreezeBody();
-            Assert.All(group, unit => Assert.True(unit.IsFrozen));
+            Assert.All(group, unit => Assert.Equal(Vector3.zero, unit.GetComponent<Rigidbody>().velocity));
 
             brush.RemoveUnit(group[2]);
             EngineLoop.Run(1);

@@ -23,7 +23,7 @@ namespace Landfall.TABS
         public bool isUnitCopy;
         public bool IsRider;
         public bool IsRemotelyControlled;
-        public bool IsFrozen;
+        internal bool IsFrozen;
         public float thickness;
         public float turnSpeedMultiplier = 1f;
         public float m_AttackDistance;
