@@ -16,14 +16,6 @@ namespace UnityEngine
             Vertical = 1
         }
 
-        public enum Edge
-        {
-            Left = 0,
-            Right = 1,
-            Top = 2,
-            Bottom = 3
-        }
-
         private Vector2 _anchorMin = new Vector2(0.5f, 0.5f);
         private Vector2 _anchorMax = new Vector2(0.5f, 0.5f);
         private Vector2 _pivot = new Vector2(0.5f, 0.5f);
@@ -66,12 +58,6 @@ namespace UnityEngine
                 var reference = AnchorReference();
                 localPosition = new Vector3(value.x + reference.x, value.y + reference.y, localPosition.z);
             }
-        }
-
-        public Vector3 anchoredPosition3D
-        {
-            get { var a = anchoredPosition; return new Vector3(a.x, a.y, localPosition.z); }
-            set { anchoredPosition = new Vector2(value.x, value.y); var l = localPosition; localPosition = new Vector3(l.x, l.y, value.z); }
         }
 
         /// <summary>Lower-left corner relative to the lower-left anchor.</summary>
@@ -123,23 +109,6 @@ namespace UnityEngine
             sizeDelta = delta;
         }
 
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            bool horizontal = edge == Edge.Left || edge == Edge.Right;
-            bool far = edge == Edge.Right || edge == Edge.Top;
-            float anchor = far ? 1f : 0f;
-            var keep = anchoredPosition;
-            Change(() =>
-            {
-                if (horizontal) { _anchorMin.x = _anchorMax.x = anchor; _sizeDelta.x = size; }
-                else { _anchorMin.y = _anchorMax.y = anchor; _sizeDelta.y = size; }
-            });
-            float p = horizontal ? _pivot.x : _pivot.y;
-            float position = far ? -inset - size * (1f - p) : inset + size * p;
-            if (horizontal) keep.x = position; else keep.y = position;
-            anchoredPosition = keep;
-        }
-
         public void GetLocalCorners(Vector3[] fourCornersArray)
         {
             if (fourCornersArray == null || fourCornersArray.Length < 4) return;
@@ -156,8 +125,6 @@ namespace UnityEngine
             GetLocalCorners(fourCornersArray);
             for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
         }
-
-        public void ForceUpdateRectTransforms() { }
 
         private Vector2 Size()
         {
@@ -238,11 +205,6 @@ namespace UnityEngine
             return true;
         }
 
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint)
-        {
-            return RectangleContainsScreenPoint(rect, screenPoint, null);
-        }
-
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
         {
             if (rect == null || !ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var local)) return false;
@@ -271,11 +233,6 @@ namespace UnityEngine
             if (any) bounds.size = max - min;
             return bounds;
         }
-
-        public static Bounds CalculateRelativeRectTransformBounds(Transform trans)
-        {
-            return CalculateRelativeRectTransformBounds(trans, trans);
-        }
     }
 
     /// <summary>Four insets, as layout groups use for padding.</summary>
@@ -288,14 +245,6 @@ namespace UnityEngine
         public int bottom;
 
         public RectOffset() { }
-
-        public RectOffset(int left, int right, int top, int bottom)
-        {
-            this.left = left;
-            this.right = right;
-            this.top = top;
-            this.bottom = bottom;
-        }
 
         public int horizontal { get { return left + right; } }
 
