@@ -1,6 +1,7 @@
 // Stand-in for the engine's Debug, Application, Input, KeyCode, Random and SceneManagement, written from the
 // mod's calls; not the engine's code. Debug prints to the console; input reports nothing pressed.
 using System;
+using System.Linq;
 using System.Runtime.InteropServices;
 
 namespace UnityEngine
@@ -118,5 +119,13 @@ namespace UnityEngine.SceneManagement
         static Scene s_Active = new Scene("SampleScene");
 
         public static Scene GetActiveScene() => s_Active;
+
+        public static void LoadScene(string sceneName)
+        {
+            foreach (Object o in Object.s_Live.Values.ToArray())
+                if (o is GameObject go && !go.m_Destroyed && ReferenceEquals(go.transform.m_Parent, null) && !go.m_DontDestroyOnLoad)
+                    Object.DestroyImmediate(go);
+            s_Active = new Scene(sceneName);
+        }
     }
 }

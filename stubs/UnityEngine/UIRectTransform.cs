@@ -126,6 +126,8 @@ namespace UnityEngine
             for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
         }
 
+        public void ForceUpdateRectTransforms() { }
+
         private Vector2 Size()
         {
             var parentSize = ParentRect().size;
