@@ -254,7 +254,7 @@ namespace TMPro
 
         public bool isFocused { get; private set; }
 
-        /// <summary>True when the last edit ended by cancelling (which put the text back).</summary>
+        /// <summary>True when the last edit ended by cancelling; nothing here cancels an edit.</summary>
         public bool wasCanceled { get; private set; }
 
         public TMP_Text textComponent
