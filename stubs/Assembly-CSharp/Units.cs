@@ -24,7 +24,7 @@ namespace Landfall.TABS
         public bool isUnitCopy;
         public bool IsRider;
         public bool IsRemotelyControlled;
-        public bool IsFrozen;
+        internal bool IsFrozen;
         public float thickness;
         public float turnSpeedMultiplier = 1f;
         public float m_AttackDistance;
@@ -203,7 +203,6 @@ public class GeneralInput : MonoBehaviour
 
 public enum DamageType
 {
-    Default
 }
 
 public class Damagable : MonoBehaviour

@@ -9,7 +9,6 @@ namespace UnityEngine
     public enum LogType
     {
         Error = 0,
-        Assert = 1,
         Warning = 2,
         Log = 3,
         Exception = 4
@@ -17,8 +16,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Write(LogType.Log, message?.ToString() ?? "Null", "");
-
         public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString() ?? "Null", "");
 
         public static void LogError(object message) => Write(LogType.Error, message?.ToString() ?? "Null", "");
@@ -37,12 +34,9 @@ namespace UnityEngine
 
     public enum RuntimePlatform
     {
-        OSXEditor = 0,
         OSXPlayer = 1,
         WindowsPlayer = 2,
-        WindowsEditor = 7,
-        LinuxPlayer = 13,
-        LinuxEditor = 16
+        LinuxPlayer = 13
     }
 
     public static class Application
@@ -61,23 +55,14 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0,
-        Backspace = 8,
         Tab = 9,
-        Return = 13,
         Escape = 27,
-        Space = 32,
-        Delete = 127,
         UpArrow = 273,
         DownArrow = 274,
         RightArrow = 275,
         LeftArrow = 276,
         RightShift = 303,
-        LeftShift = 304,
-        RightControl = 305,
-        LeftControl = 306,
-        Mouse0 = 323,
-        Mouse1 = 324
+        LeftShift = 304
     }
 
     /// <summary>No device is attached: nothing is ever pressed.</summary>
@@ -91,8 +76,6 @@ namespace UnityEngine
     public static class Random
     {
         static System.Random s_Random = new System.Random();
-
-        public static void InitState(int seed) => s_Random = new System.Random(seed);
 
         public static float value => (float)s_Random.NextDouble();
 

@@ -1,6 +1,6 @@
 // Stand-in for the engine's textures, render textures, sprites and image loading (UnityEngine), written from the
 // mod's calls; not the engine's code. Textures keep their pixels on the CPU (row 0 is the bottom row).
-// ImageConversion reads and writes real PNG files.
+// ImageConversion reads real PNG files.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,18 +11,10 @@ namespace UnityEngine
     public enum TextureFormat
     {
         Alpha8 = 1,
-        ARGB4444 = 2,
         RGB24 = 3,
         RGBA32 = 4,
         ARGB32 = 5,
-        RGB565 = 7,
-        R16 = 9,
-        DXT1 = 10,
-        DXT5 = 12,
-        RGBA4444 = 13,
-        BGRA32 = 14,
-        RGBAHalf = 17,
-        RGBAFloat = 20
+        BGRA32 = 14
     }
 
     public enum TextureWrapMode
@@ -35,26 +27,19 @@ namespace UnityEngine
 
     public enum FilterMode
     {
-        Point = 0,
-        Bilinear = 1,
-        Trilinear = 2
+        Bilinear = 1
     }
 
     public enum RenderTextureFormat
     {
         ARGB32 = 0,
-        Depth = 1,
-        ARGBHalf = 2,
-        Default = 7,
-        ARGBFloat = 11,
-        DefaultHDR = 9
+        Default = 7
     }
 
     public enum RenderTextureReadWrite
     {
         Default = 0,
-        Linear = 1,
-        sRGB = 2
+        Linear = 1
     }
 
     public class Texture : Object
@@ -69,7 +54,6 @@ namespace UnityEngine
 
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public int anisoLevel { get; set; } = 1;
 
         public virtual bool isReadable => true;
 
@@ -196,38 +180,7 @@ namespace UnityEngine
             return (Color[])m_Pixels.Clone();
         }
 
-        public Color[] GetPixels(int miplevel) => GetPixels();
-
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            CheckReadable();
-            CheckBlock(x, y, blockWidth, blockHeight);
-            Color[] result = new Color[blockWidth * blockHeight];
-            for (int row = 0; row < blockHeight; row++)
-                Array.Copy(m_Pixels, (y + row) * width + x, result, row * blockWidth, blockWidth);
-            return result;
-        }
-
-        public Color32[] GetPixels32()
-        {
-            CheckReadable();
-            Color32[] result = new Color32[m_Pixels.Length];
-            for (int i = 0; i < result.Length; i++) result[i] = m_Pixels[i];
-            return result;
-        }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            CheckReadable();
-            if (width == 0 || height == 0) return;
-            Color[] next = (Color[])m_Pixels.Clone();
-            next[Wrap(y, height) * width + Wrap(x, width)] = Stored(color);
-            m_Pixels = next;
-        }
-
         public void SetPixels(Color[] colors) => SetPixels(0, 0, width, height, colors);
-
-        public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
 
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
         {
@@ -264,22 +217,6 @@ namespace UnityEngine
             if (makeNoLongerReadable) m_Readable = false;
         }
 
-        public bool Reinitialize(int width, int height)
-        {
-            CheckReadable();
-            Allocate(width, height);
-            return true;
-        }
-
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
-        {
-            Reinitialize(width, height);
-            this.format = format;
-            return true;
-        }
-
-        public bool Resize(int width, int height) => Reinitialize(width, height);
-
         /// <summary>Copies a block of RenderTexture.active (origin bottom-left) to (destX, destY).</summary>
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
         {
@@ -313,17 +250,6 @@ namespace UnityEngine
     public class RenderTexture : Texture
     {
         private static readonly List<RenderTexture> Pool = new List<RenderTexture>();
-        private bool m_Created;
-
-        public RenderTexture(int width, int height, int depth)
-            : this(width, height, depth, RenderTextureFormat.Default, RenderTextureReadWrite.Default)
-        {
-        }
-
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
-            : this(width, height, depth, format, RenderTextureReadWrite.Default)
-        {
-        }
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
@@ -339,19 +265,10 @@ namespace UnityEngine
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
-        public bool sRGB => readWrite != RenderTextureReadWrite.Linear;
         internal RenderTextureReadWrite readWrite { get; private set; }
         internal bool Temporary { get; set; }
 
-        public bool Create()
-        {
-            m_Created = true;
-            return true;
-        }
-
-        public void Release() => m_Created = false;
-
-        public bool IsCreated() => m_Created;
+        public bool Create() => true;
 
         /// <summary>A free pooled texture of that description, or a new one.</summary>
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default,
@@ -397,7 +314,6 @@ namespace UnityEngine
 
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
 
         /// <summary>Pivot in pixels from the rect's bottom-left corner.</summary>
         public Vector2 pivot { get; private set; }
@@ -406,18 +322,6 @@ namespace UnityEngine
         public Vector4 border { get; private set; }
         public bool packed => false;
         public Texture2D associatedAlphaSplitTexture => null;
-
-        /// <summary>Box of the sprite's quad in units, around the pivot.</summary>
-        public Bounds bounds
-        {
-            get
-            {
-                Vector2 min = -pivot / pixelsPerUnit, max = (rect.size - pivot) / pixelsPerUnit;
-                Bounds b = new Bounds();
-                b.SetMinMax(new Vector3(min.x, min.y, 0f), new Vector3(max.x, max.y, 0f));
-                return b;
-            }
-        }
 
         /// <summary>The quad's corners in units around the pivot: bottom-left, top-left, top-right, bottom-right.</summary>
         public Vector2[] vertices
@@ -490,20 +394,12 @@ namespace UnityEngine
             if (markNonReadable) tex.MarkNonReadable();
             return true;
         }
-
-        /// <summary>The texture as an 8-bit RGBA PNG file.</summary>
-        public static byte[] EncodeToPNG(this Texture2D tex)
-        {
-            if (tex == null) throw new ArgumentNullException(nameof(tex));
-            return Png.Encode(tex.width, tex.height, tex.GetPixels32());
-        }
     }
 
-    // PNG reading (all colour types, bit depths 1 to 16, Adam7 interlacing) and writing (8-bit RGBA).
+    // PNG reading (all colour types, bit depths 1 to 16, Adam7 interlacing).
     internal static class Png
     {
         private static readonly byte[] Signature = { 137, 80, 78, 71, 13, 10, 26, 10 };
-        private static uint[] s_CrcTable;
 
         internal static bool Decode(byte[] data, out int width, out int height, out Color[] pixels)
         {
@@ -699,99 +595,9 @@ namespace UnityEngine
             }
         }
 
-        internal static byte[] Encode(int width, int height, Color32[] pixels)
-        {
-            byte[] raw = new byte[(width * 4 + 1) * height];
-            int pos = 0;
-            for (int y = height - 1; y >= 0; y--)
-            {
-                raw[pos++] = 0;
-                for (int x = 0; x < width; x++)
-                {
-                    Color32 c = pixels[y * width + x];
-                    raw[pos++] = c.r;
-                    raw[pos++] = c.g;
-                    raw[pos++] = c.b;
-                    raw[pos++] = c.a;
-                }
-            }
-            MemoryStream zlib = new MemoryStream();
-            zlib.WriteByte(0x78);
-            zlib.WriteByte(0x9C);
-            using (DeflateStream deflater = new DeflateStream(zlib, CompressionMode.Compress, true))
-                deflater.Write(raw, 0, raw.Length);
-            uint adler = Adler32(raw);
-            zlib.WriteByte((byte)(adler >> 24));
-            zlib.WriteByte((byte)(adler >> 16));
-            zlib.WriteByte((byte)(adler >> 8));
-            zlib.WriteByte((byte)adler);
-
-            MemoryStream file = new MemoryStream();
-            file.Write(Signature, 0, Signature.Length);
-            byte[] header = new byte[13];
-            WriteUInt(header, 0, (uint)width);
-            WriteUInt(header, 4, (uint)height);
-            header[8] = 8;
-            header[9] = 6;
-            WriteChunk(file, "IHDR", header);
-            WriteChunk(file, "IDAT", zlib.ToArray());
-            WriteChunk(file, "IEND", new byte[0]);
-            return file.ToArray();
-        }
-
-        private static void WriteChunk(Stream stream, string type, byte[] data)
-        {
-            byte[] head = new byte[8];
-            WriteUInt(head, 0, (uint)data.Length);
-            for (int i = 0; i < 4; i++) head[4 + i] = (byte)type[i];
-            stream.Write(head, 0, 8);
-            stream.Write(data, 0, data.Length);
-            uint crc = Crc(head, 4, 4, 0xFFFFFFFFu);
-            crc = Crc(data, 0, data.Length, crc) ^ 0xFFFFFFFFu;
-            byte[] tail = new byte[4];
-            WriteUInt(tail, 0, crc);
-            stream.Write(tail, 0, 4);
-        }
-
-        private static uint Crc(byte[] data, int start, int length, uint crc)
-        {
-            if (s_CrcTable == null)
-            {
-                uint[] table = new uint[256];
-                for (uint n = 0; n < 256; n++)
-                {
-                    uint c = n;
-                    for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320u ^ (c >> 1) : c >> 1;
-                    table[n] = c;
-                }
-                s_CrcTable = table;
-            }
-            for (int i = start; i < start + length; i++) crc = s_CrcTable[(crc ^ data[i]) & 0xFF] ^ (crc >> 8);
-            return crc;
-        }
-
-        private static uint Adler32(byte[] data)
-        {
-            uint a = 1, b = 0;
-            foreach (byte value in data)
-            {
-                a = (a + value) % 65521;
-                b = (b + a) % 65521;
-            }
-            return b << 16 | a;
-        }
-
         private static uint ReadUInt(byte[] data, int offset)
         {
             return (uint)(data[offset] << 24 | data[offset + 1] << 16 | data[offset + 2] << 8 | data[offset + 3]);
-        }
-
-        private static void WriteUInt(byte[] data, int offset, uint value)
-        {
-            data[offset] = (byte)(value >> 24);
-            data[offset + 1] = (byte)(value >> 16);
-            data[offset + 2] = (byte)(value >> 8);
-            data[offset + 3] = (byte)value;
         }
     }
 }
