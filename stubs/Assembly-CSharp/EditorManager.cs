@@ -739,13 +739,6 @@ namespace Landfall.TABS.UnitEditor
             UIManager?.UpdateItemCounts();
         }
 
-        public void RemoveProp(EquipedClothingWrapper equipedClothingWrapper)
-        {
-            if (equipedClothingWrapper == null || !equipedClothes.Remove(equipedClothingWrapper)) return;
-            if (equipedClothingWrapper.spawnedProp != null) Destroy(equipedClothingWrapper.spawnedProp.gameObject);
-            UIManager?.UpdateItemCounts();
-        }
-
         private void SpawnProp(EquipedClothingWrapper wrapper)
         {
             if (wrapper?.prop == null || spawnedUnit == null) return;

@@ -8,7 +8,7 @@
 // IgnoreCollision pairs are honoured; the All/NonAlloc forms list hits in scene order, not by distance. As the
 // engine syncs transforms to its physics scene, a collider's box is taken at its first query in a frame and again
 // after SyncTransforms, so a move made in between is not seen. No simulation: bodies do not move by themselves.
-// Ignore settings between colliders and layers are kept, so they read back as set.
+// Ignore settings between colliders are kept, so they read back as set; no layer pair is ignored.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -66,7 +66,6 @@ namespace UnityEngine
         internal static readonly List<Collider> s_Colliders = new List<Collider>();
         private static int s_Epoch, s_Frame = -1;
         private static readonly ConditionalWeakTable<Collider, HashSet<Collider>> IgnoredPairs = new ConditionalWeakTable<Collider, HashSet<Collider>>();
-        private static readonly bool[,] IgnoredLayers = new bool[32, 32];
 
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -180,19 +179,7 @@ namespace UnityEngine
             return IgnoredPairs.TryGetValue(collider1, out HashSet<Collider> set) && set.Contains(collider2);
         }
 
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            if (layer1 < 0 || layer1 > 31 || layer2 < 0 || layer2 > 31)
-                throw new ArgumentException("Layer numbers must be between 0 and 31.");
-            IgnoredLayers[layer1, layer2] = ignore;
-            IgnoredLayers[layer2, layer1] = ignore;
-        }
-
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2)
-        {
-            if (layer1 < 0 || layer1 > 31 || layer2 < 0 || layer2 > 31) return false;
-            return IgnoredLayers[layer1, layer2];
-        }
+        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => false;
 
         // The enabled colliders of active objects that the mask and the trigger rule let through, in scene order.
         private static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction triggers)

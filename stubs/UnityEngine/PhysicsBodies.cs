@@ -9,44 +9,18 @@ namespace UnityEngine
     public enum RigidbodyConstraints
     {
         None = 0,
-        FreezePositionX = 2,
-        FreezePositionY = 4,
-        FreezePositionZ = 8,
-        FreezePosition = 14,
-        FreezeRotationX = 16,
-        FreezeRotationY = 32,
-        FreezeRotationZ = 64,
-        FreezeRotation = 112,
-        FreezeAll = 126
-    }
-
-    public enum RigidbodyInterpolation
-    {
-        None = 0,
-        Interpolate = 1,
-        Extrapolate = 2
-    }
-
-    public enum CollisionDetectionMode
-    {
-        Discrete = 0,
-        Continuous = 1,
-        ContinuousDynamic = 2,
-        ContinuousSpeculative = 3
+        FreezeRotation = 112
     }
 
     public enum ForceMode
     {
         Force = 0,
         Impulse = 1,
-        VelocityChange = 2,
         Acceleration = 5
     }
 
     public class Rigidbody : Component
     {
-        private bool m_Sleeping;
-
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
@@ -56,16 +30,9 @@ namespace UnityEngine
         public bool useGravity { get; set; } = true;
         public bool detectCollisions { get; set; } = true;
         public RigidbodyConstraints constraints { get; set; }
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
         public int solverIterations { get; set; } = 6;
         public int solverVelocityIterations { get; set; } = 1;
-        public float maxAngularVelocity { get; set; } = 7f;
-        public float maxDepenetrationVelocity { get; set; } = 1e10f;
-        public float sleepThreshold { get; set; } = 0.005f;
         public Vector3 centerOfMass { get; set; }
-        public Vector3 inertiaTensor { get; set; } = Vector3.one;
-        public Quaternion inertiaTensorRotation { get; set; } = Quaternion.identity;
 
         public bool freezeRotation
         {
@@ -90,31 +57,14 @@ namespace UnityEngine
         /// <summary>centerOfMass (local) in world space.</summary>
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
 
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-
         /// <summary>Changes the velocity at once, as one fixed step of the force would.</summary>
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
             if (isKinematic) return;
             velocity += VelocityChange(force, mode);
-            m_Sleeping = false;
         }
 
         public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.rotation * force, mode);
-
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            angularVelocity += VelocityChange(torque, mode);
-            m_Sleeping = false;
-        }
-
-        public void AddTorque(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddTorque(new Vector3(x, y, z), mode);
-
-        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.rotation * torque, mode);
 
         /// <summary>The force plus the torque it makes about the world centre of mass.</summary>
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
@@ -122,7 +72,6 @@ namespace UnityEngine
             if (isKinematic) return;
             velocity += VelocityChange(force, mode);
             angularVelocity += VelocityChange(Vector3.Cross(position - worldCenterOfMass, force), mode);
-            m_Sleeping = false;
         }
 
         private Vector3 VelocityChange(Vector3 amount, ForceMode mode)
@@ -136,32 +85,6 @@ namespace UnityEngine
                 default: return amount;
             }
         }
-
-        public Vector3 GetPointVelocity(Vector3 worldPoint)
-        {
-            return velocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
-        }
-
-        public Vector3 GetRelativePointVelocity(Vector3 relativePoint) => GetPointVelocity(transform.TransformPoint(relativePoint));
-
-        public void ResetCenterOfMass() => centerOfMass = Vector3.zero;
-
-        public void ResetInertiaTensor()
-        {
-            inertiaTensor = Vector3.one;
-            inertiaTensorRotation = Quaternion.identity;
-        }
-
-        public void Sleep()
-        {
-            velocity = Vector3.zero;
-            angularVelocity = Vector3.zero;
-            m_Sleeping = true;
-        }
-
-        public void WakeUp() => m_Sleeping = false;
-
-        public bool IsSleeping() => m_Sleeping;
     }
 
     public class Collider : Component
@@ -184,8 +107,6 @@ namespace UnityEngine
 
         /// <summary>Closest point on the collider to a world position; a point inside is returned as is.</summary>
         public virtual Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
-
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
         internal Matrix4x4 LocalToWorld => transform.localToWorldMatrix;
     }
@@ -347,18 +268,8 @@ namespace UnityEngine
         public Vector3 relativeVelocity { get; }
         public Vector3 impulse { get; }
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-        public Transform transform => collider != null ? collider.transform : null;
-        public GameObject gameObject => collider != null ? collider.gameObject : null;
         public int contactCount => m_Contacts.Length;
-        public ContactPoint[] contacts => (ContactPoint[])m_Contacts.Clone();
 
         public ContactPoint GetContact(int index) => m_Contacts[index];
-
-        public int GetContacts(ContactPoint[] contacts)
-        {
-            int count = Math.Min(contacts.Length, m_Contacts.Length);
-            Array.Copy(m_Contacts, contacts, count);
-            return count;
-        }
     }
 }

@@ -126,8 +126,6 @@ namespace UnityEngine
             for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
         }
 
-        public void ForceUpdateRectTransforms() { }
-
         /// <summary>The size of the screen the stand-in engine shows, in pixels.</summary>
         internal static readonly Vector2 ScreenSize = new Vector2(1920f, 1080f);
 
@@ -251,8 +249,6 @@ namespace UnityEngine
         public int right;
         public int top;
         public int bottom;
-
-        public RectOffset() { }
 
         public int horizontal { get { return left + right; } }
 
