@@ -21,7 +21,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
 {
     public sealed class AbilityTests : GameTest
     {
-        // Job 13: a special ability opens on ABILITY SETTINGS; SAVE ABILITY keeps each slot's values and the
+        // Job 13: special abilities picked with ADD ABILITY; each opens on ABILITY SETTINGS; SAVE ABILITY keeps each slot's values and the
         // abilities spawned with the unit use them.
         [Fact]
         public void Job13_AbilitySettingsSavedPerSlotReachTheSpawnedAbilities()
@@ -32,8 +32,10 @@ namespace Tabs.PersistentHealth.Mod.Tests
             GameObject[] spawned = Array.Empty<GameObject>();
             try
             {
-                manager.EquipNewAbility(first.GetComponent<CharacterItem>());
-                manager.EquipNewAbility(second.GetComponent<CharacterItem>());
+                DM.ContentDatabase.Instance().LandfallContentDatabase.AddCombatMove(first);
+                DM.ContentDatabase.Instance().LandfallContentDatabase.AddCombatMove(second);
+                CreatorKit.Pick(manager, "CLOTHES", "ADD ABILITY", first.GetComponent<CharacterItem>());
+                CreatorKit.Pick(manager, "CLOTHES", "ADD ABILITY", second.GetComponent<CharacterItem>());
                 UnitEditorEquipedClothing page = Kit.OpenAbility(manager, 0);
                 Assert.Equal("ABILITY SETTINGS", Kit.Text(page, "WeaponHeading"));
                 // A typo is refused with a message.
@@ -76,7 +78,11 @@ namespace Tabs.PersistentHealth.Mod.Tests
             {
                 // MOD ONLY: registered as a combat move, hidden from the Creator's list.
                 Assert.Equal("Spawner", spawner.GetComponent<SpecialAbility>().DisplayName);
-                Assert.False(spawner.GetComponent<SpecialAbility>().ShowInEditor);
+                CreatorKit.Click(manager.UIManager.UnitPage, "CLOTHES");
+                CreatorKit.Click(manager.UIManager.UnitPage, "ADD ABILITY");
+                Assert.NotEmpty(CreatorKit.Shown(manager));
+                Assert.DoesNotContain(spawner.GetComponent<CharacterItem>(), CreatorKit.Shown(manager));
+                manager.UIManager.GoBack();
                 manager.EquipNewAbility(spawner.GetComponent<CharacterItem>());
                 manager.EquipNewAbility(spawner.GetComponent<CharacterItem>());
                 manager.EquipNewAbility(spawner.GetComponent<CharacterItem>());

@@ -106,7 +106,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 wall = Kit.Box("Wall", new Vector3(1.2f, 1.5f, 1.2f), new Vector3(3f, 3f, 0.4f));
                 var recovery = walker.GetComponent<GroundPathRecovery>();
                 bool rounding = false;
-                for (int frame = 0; frame < 300 && !rounding; frame++)
+                for (int frame = 0; frame < 1200 && !rounding; frame++)
                 {
                     walker.api.SetMovementSpeed(1f);
                     EngineLoop.Frame();

@@ -98,6 +98,20 @@ namespace Tabs.PersistentHealth.Mod.Tests
             EngineLoop.Run(1);
         }
 
+        /// <summary>The items of the cells the content grid shows.</summary>
+        internal static CharacterItem[] Shown(UnitEditorManager manager) =>
+            manager.UIManager.contentGrid.contentParent.GetComponentsInChildren<UnitEditorItemCell>().Select(cell => cell.Item).ToArray();
+
+        /// <summary>From the unit page, clicks the tab and the control that open the content grid, then the item's cell.</summary>
+        internal static void Pick(UnitEditorManager manager, string tab, string control, CharacterItem item)
+        {
+            manager.UIManager.EquipedClothing.BackToUnitPage();
+            Click(manager.UIManager.UnitPage, tab);
+            Click(manager.UIManager.UnitPage, control);
+            manager.UIManager.contentGrid.contentParent.GetComponentsInChildren<UnitEditorItemCell>().Single(cell => cell.Item == item).OnPointerClick(null);
+            EngineLoop.Run(1);
+        }
+
         /// <summary>The number field of the mod's row whose name text reads so.</summary>
         internal static TMPro.TMP_InputField Field(Component root, string name) =>
             root.GetComponentsInChildren<TMPro.TMP_Text>().Single(text => text.name == "Name" && text.text == name)

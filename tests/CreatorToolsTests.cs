@@ -17,16 +17,18 @@ namespace Tabs.PersistentHealth.Mod.Tests
 {
     public sealed class CreatorToolsTests : GameTest
     {
-        // Job 30: clothing and abilities go past the game's limits (15 and 3), and the counter shows no limit.
+        // Job 30: clothing and abilities picked with ADD CLOTHING / ADD ABILITY go past the game's limits (15 and 3), and the counter shows no limit.
         [Fact]
         public void Job30_ClothingAndAbilitiesGoPastTheLimits()
         {
             using var creator = new Creator();
             CharacterItem hat = creator.Item<CharacterItem>("T6 Hat");
             SpecialAbility rage = creator.Item<SpecialAbility>("T6 Rage");
-            for (int i = 0; i < 17; i++) creator.Manager.EquipNewProp(hat);
+            DM.ContentDatabase.Instance().LandfallContentDatabase.AddCharacterProp(hat.gameObject);
+            DM.ContentDatabase.Instance().LandfallContentDatabase.AddCombatMove(rage.gameObject);
+            for (int i = 0; i < 17; i++) CreatorKit.Pick(creator.Manager, "CLOTHES", "ADD CLOTHING", hat);
             creator.Manager.EquipNewProp(null);
-            for (int i = 0; i < 5; i++) creator.Manager.EquipNewAbility(rage);
+            for (int i = 0; i < 5; i++) CreatorKit.Pick(creator.Manager, "CLOTHES", "ADD ABILITY", rage);
 
             Assert.Equal(17, creator.Clothes.Count);
             Assert.Equal(5, creator.Abilities.Count);

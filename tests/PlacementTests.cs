@@ -192,8 +192,8 @@ namespace Tabs.PersistentHealth.Mod.Tests
             }
         }
 
-        // Job 39: the creator's pool is sorted, the faction saves that order, and the order the units were
-        // added is kept beside it in <faction>/<id>/<id>.BetterTracingOrder.json.
+        // Job 39: the creator's pool is sorted and dragged, the faction saves that order, and the order the units were
+        // added is kept beside it in <faction>/<id>/<id>.BetterTracingOrder.json; the grids lay their cells out again.
         [Fact]
         public void Job39_FactionCreatorSortsAndRemembersTheAddedOrder()
         {
@@ -209,6 +209,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 creator.AddNewUnit(alpha);
                 Click(creator, "Alphabetical");
                 Assert.Equal(new[] { alpha, zed }, creator.Units);
+                AssertLaidOut(creator.FactionListParent);
                 faction = creator.GetFaction();
                 new CustomFactionHandler().SaveFaction(faction);
                 string folder = Path.Combine(CustomContentFilePaths.FilePathFaction, faction.Entity.GUID.ToString());
@@ -226,6 +227,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 EngineLoop.Run(1);
                 Ui.Drag(creator.FactionListParent.GetChild(1), creator.FactionListParent.GetChild(0).position);
                 Assert.Equal(new[] { zed, alpha }, creator.Units);
+                AssertLaidOut(creator.FactionListParent);
 
                 // The side panel sorts the saved faction and writes its file.
                 ServiceLocator.Register(new FileIOWrapper());
@@ -233,6 +235,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 side.ShowFaction(faction);
                 Click(side, "Order added");
                 Assert.Equal(new[] { zed, alpha }, faction.Units);
+                AssertLaidOut(side.unitsGrid);
                 file = JsonUtility.FromJson<SerializedFaction>(File.ReadAllText(Path.Combine(folder, faction.Entity.GUID + ".json")));
                 Assert.Equal(new[] { zed.Entity.GUID, alpha.Entity.GUID }, file.m_units);
 
@@ -254,6 +257,14 @@ namespace Tabs.PersistentHealth.Mod.Tests
                     Directory.Delete(Path.Combine(CustomContentFilePaths.FilePathFaction, faction.Entity.GUID.ToString()), true);
                 }
             }
+        }
+
+        // The grid's shown cells after the next frame: each on its own spot, in reading order by sibling index.
+        private static void AssertLaidOut(Transform grid)
+        {
+            EngineLoop.Run(1);
+            var spots = grid.Cast<RectTransform>().Where(cell => cell.gameObject.activeSelf).Select(cell => cell.anchoredPosition).ToArray();
+            Assert.Equal(spots.Distinct().OrderByDescending(spot => spot.y).ThenBy(spot => spot.x), spots);
         }
 
         // Job 39 rule: remembered ids first (each as often as it is present), then the rest in their order.

@@ -69,6 +69,8 @@ namespace Tabs.PersistentHealth.Mod.Tests
             var weapon = asset.AddComponent<T>();
             if (weapon is RangeWeapon range) range.ObjectToSpawn = projectile;
             Database.AddWeapon(asset);
+            // The Creator's hand grids list the game's weapons.
+            DM.ContentDatabase.Instance().LandfallContentDatabase.AddWeapon(asset);
             return asset;
         }
 

@@ -10,7 +10,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
 {
     public sealed class WeaponTests : GameTest
     {
-        // Job 9: the WEAPON SETTINGS panel on each hand's weapon page; SAVE WEAPON reaches the
+        // Job 9: weapons picked from the hands' grids; the WEAPON SETTINGS panel on each hand's weapon page; SAVE WEAPON reaches the
         // preview, and the unit built from the editor fires with the saved values in battle; a
         // shot's blast radius goes to its own copy, not the shared blast; SAVE TO BOTH with two bows.
         [Fact]
@@ -23,8 +23,8 @@ namespace Tabs.PersistentHealth.Mod.Tests
             var blast = kit.Asset("Blast").AddComponent<Explosion>();
             arrow.GetComponent<ProjectileHit>().objectsToSpawn = new[] { new ObjectToSpawn { objectToSpawn = blast.gameObject } };
             var manager = kit.Editor();
-            manager.EquipWeapon(bow.GetComponent<WeaponItem>(), true);
-            manager.EquipWeapon(crossbow.GetComponent<WeaponItem>(), false);
+            CreatorKit.Pick(manager, "WEAPONS", "MainSlot", bow.GetComponent<WeaponItem>());
+            CreatorKit.Pick(manager, "WEAPONS", "OffhandSlot", crossbow.GetComponent<WeaponItem>());
 
             var panel = Open(manager, true);
             var cooldown = WeaponKit.Field(panel, "Attack cooldown");
@@ -142,7 +142,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
                     .GetComponentsInChildren<UnitEditorWeaponCell>().Single(cell => (cell.Item as WeaponSoundChoice)?.Path == "Misc/Pop").nameText.LocaleID);
                 grid.EnterFilter("misc");
                 Assert.Equal(new[] { "Misc/Pop" }, Shown(grid));
-                grid.contentParent.GetComponentsInChildren<UnitEditorWeaponCell>().Single().SetWeapon();
+                grid.contentParent.GetComponentsInChildren<UnitEditorWeaponCell>().Single().OnPointerClick(null);
 
                 Assert.True(panel.gameObject.activeInHierarchy);
                 Assert.Empty(Shown(grid));

@@ -96,6 +96,8 @@ namespace DM
 
         public void AddCombatMove(GameObject combatMove) => Add(m_combatMoves, combatMove);
 
+        public void AddCharacterProp(GameObject prop) => Add(m_characterProps, prop);
+
         public UnitBlueprint GetUnitBlueprint(DatabaseID id) =>
             m_unitBlueprints.TryGetValue(id, out UnitBlueprint unit) ? unit : null;
 

@@ -501,7 +501,7 @@ namespace Landfall.TABS.UnitEditor
     }
 
     // A cell of the content grid: one item that can be picked.
-    public class UnitEditorItemCell : Selectable
+    public class UnitEditorItemCell : Selectable, IPointerClickHandler
     {
         public LocalizeText nameText;
         public Image icon;
@@ -525,6 +525,12 @@ namespace Landfall.TABS.UnitEditor
             if (icon != null) icon.sprite = null;
             item?.Entity?.GetSpriteIconAsync(sprite => { if (this != null && icon != null && this.item == item) icon.sprite = sprite; });
         }
+
+        // A click picks the cell's item.
+        public virtual void OnPointerClick(PointerEventData eventData)
+        {
+            if (grid != null) grid.Picked(item);
+        }
     }
 
     // A weapon in the content grid; picking it puts it in the grid's hand.
@@ -537,6 +543,9 @@ namespace Landfall.TABS.UnitEditor
             base.Initialize(item);
             if (weaponTypeIcon != null) weaponTypeIcon.gameObject.SetActive(item is WeaponItem);
         }
+
+        // A click on a weapon cell goes through SetWeapon.
+        public override void OnPointerClick(PointerEventData eventData) => SetWeapon();
 
         public void SetWeapon()
         {

@@ -144,7 +144,7 @@ namespace Landfall.TABS.UnitEditor
             EquipedClothing.Setup(weapon);
         }
 
-        // Opens the content grid with the items of that kind.
+        // Opens the content grid with the items of that kind that the editor shows.
         public void OpenContent(UnitEditorContentGrid.ContentType contentType)
         {
             if (contentGrid == null) return;
@@ -152,7 +152,7 @@ namespace Landfall.TABS.UnitEditor
             IEnumerable<GameObject> assets = contentType == UnitEditorContentGrid.ContentType.Clothing ? database.GetAllProps()
                 : contentType == UnitEditorContentGrid.ContentType.Ability ? database.GetAllCombatMoves()
                 : database.GetAllWeapons();
-            CharacterItem[] items = assets.Where(asset => asset != null).Select(asset => asset.GetComponent<CharacterItem>()).Where(item => item != null).ToArray();
+            CharacterItem[] items = assets.Where(asset => asset != null).Select(asset => asset.GetComponent<CharacterItem>()).Where(item => item != null && item.ShowInEditor).ToArray();
             contentGrid.PopulateCells(items, contentType, 1);
             contentGrid.EnterFilter("");
             OpenUIComponent(contentGrid, false);

@@ -94,11 +94,23 @@ namespace UnityEngine
         /// <summary>Moves the transform under a new parent (or to the root) without changing its local values.</summary>
         internal static void Reparent(Transform t, Transform parent, int index)
         {
-            t.m_Parent?.m_Children.Remove(t);
+            Transform old = t.m_Parent;
+            old?.m_Children.Remove(t);
             t.m_Parent = parent;
+            ChildrenChanged(old);
             if (ReferenceEquals(parent, null)) return;
             if (index < 0 || index > parent.m_Children.Count) parent.m_Children.Add(t);
             else parent.m_Children.Insert(index, t);
+            ChildrenChanged(parent);
+        }
+
+        /// <summary>Sends OnTransformChildrenChanged to the enabled behaviours of a parent whose children were added, removed or reordered.</summary>
+        internal static void ChildrenChanged(Transform parent)
+        {
+            if (ReferenceEquals(parent, null) || ReferenceEquals(parent.m_GameObject, null)) return;
+            List<Component> components = parent.m_GameObject.m_Components;
+            for (int i = 0; i < components.Count; i++)
+                if (components[i] is MonoBehaviour mb && mb.m_OnEnableCalled && !mb.m_Destroyed) Invoke(mb, "OnTransformChildrenChanged");
         }
 
         /// <summary>

@@ -83,6 +83,7 @@ namespace UnityEngine
             List<Transform> siblings = m_Parent.m_Children;
             siblings.Remove(this);
             siblings.Insert(Math.Max(0, Math.Min(index, siblings.Count)), this);
+            Lifecycle.ChildrenChanged(m_Parent);
         }
 
         public void SetAsFirstSibling() => SetSiblingIndex(0);

@@ -35,6 +35,18 @@ namespace UnityEngine.UI
         {
             if (transform is RectTransform rect) LayoutRebuilder.MarkLayoutForRebuild(rect);
         }
+
+        protected override void OnEnable()
+        {
+            base.OnEnable();
+            SetDirty();
+        }
+
+        protected override void OnDisable()
+        {
+            SetDirty();
+            base.OnDisable();
+        }
     }
 
     /// <summary>Arranges the child rectangles; it also reports the size its children need.</summary>
@@ -113,6 +125,8 @@ namespace UnityEngine.UI
             SetDirty();
             base.OnDisable();
         }
+
+        protected virtual void OnTransformChildrenChanged() => SetDirty();
     }
 
     /// <summary>Stacks the children in a row or a column with spacing between them.</summary>
