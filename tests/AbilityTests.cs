@@ -80,8 +80,8 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 Assert.Equal("Spawner", spawner.GetComponent<SpecialAbility>().DisplayName);
                 CreatorKit.Click(manager.UIManager.UnitPage, "CLOTHES");
                 CreatorKit.Click(manager.UIManager.UnitPage, "ADD ABILITY");
-                Assert.NotEmpty(CreatorKit.Shown(manager));
-                Assert.DoesNotContain(spawner.GetComponent<CharacterItem>(), CreatorKit.Shown(manager));
+                Assert.NotEmpty(CreatorKit.Cells(manager));
+                Assert.DoesNotContain(CreatorKit.Cells(manager), cell => cell.Item == spawner.GetComponent<CharacterItem>());
                 manager.UIManager.GoBack();
                 manager.EquipNewAbility(spawner.GetComponent<CharacterItem>());
                 manager.EquipNewAbility(spawner.GetComponent<CharacterItem>());

@@ -98,9 +98,9 @@ namespace Tabs.PersistentHealth.Mod.Tests
             EngineLoop.Run(1);
         }
 
-        /// <summary>The items of the cells the content grid shows.</summary>
-        internal static CharacterItem[] Shown(UnitEditorManager manager) =>
-            manager.UIManager.contentGrid.contentParent.GetComponentsInChildren<UnitEditorItemCell>().Select(cell => cell.Item).ToArray();
+        /// <summary>The cells the content grid shows.</summary>
+        internal static UnitEditorItemCell[] Cells(UnitEditorManager manager) =>
+            manager.UIManager.contentGrid.contentParent.GetComponentsInChildren<UnitEditorItemCell>();
 
         /// <summary>From the unit page, clicks the tab and the control that open the content grid, then the item's cell.</summary>
         internal static void Pick(UnitEditorManager manager, string tab, string control, CharacterItem item)
@@ -108,7 +108,7 @@ namespace Tabs.PersistentHealth.Mod.Tests
             manager.UIManager.EquipedClothing.BackToUnitPage();
             Click(manager.UIManager.UnitPage, tab);
             Click(manager.UIManager.UnitPage, control);
-            manager.UIManager.contentGrid.contentParent.GetComponentsInChildren<UnitEditorItemCell>().Single(cell => cell.Item == item).OnPointerClick(null);
+            Cells(manager).Single(cell => cell.Item == item).OnPointerClick(null);
             EngineLoop.Run(1);
         }
 
