@@ -263,11 +263,14 @@ internal sealed class BetterTracingController : MonoBehaviour
             return;
         }
 
-        // Only a drop of over 0.035 counts as progress, so jitter near a wall still accumulates
-        // toward the 1.15 s timeout.
-        if (distance < _lastDestinationDistance - 0.035f) _noProgressFor = 0f;
+        // Only a drop of over 0.035 below the distance at the last progress counts as progress, so
+        // jitter near a wall still accumulates toward the 1.15 s timeout.
+        if (distance < _lastDestinationDistance - 0.035f)
+        {
+            _noProgressFor = 0f;
+            _lastDestinationDistance = distance;
+        }
         else _noProgressFor += Time.deltaTime;
-        _lastDestinationDistance = distance;
         // A longer 1 s retry delay after a stall than after reaching the destination.
         if (_noProgressFor >= NoProgressTimeout) StopSteering(1f);
     }

@@ -130,12 +130,13 @@ namespace Tabs.PersistentHealth.Mod.Tests
         }
 
         // Job 4: a short-range shooter stops to shoot once its enemy is in range (not a friend), and a native
-        // detour is cut at the first spot in range with a clear shot.
+        // detour is cut at the first spot in range with a clear shot; out of range it steers along its route as it walks.
         [Fact]
         public void Job04_ShortRangeShooterStopsInRangeAndShortensDetours()
         {
             Unit shooter = Kit.Body("Shooter", Vector3.zero), enemy = Kit.Body("Enemy", new Vector3(0f, 0f, 20f), Team.Blue);
             Unit friend = Kit.Body("Friend", new Vector3(0f, 0f, 5f));
+            Collider floor = null;
             var bow = new GameObject("Bow").AddComponent<RangeWeapon>();
             shooter.WeaponHandler.rightWeapon = bow;
             shooter.m_AttackDistance = 8f;
@@ -166,10 +167,24 @@ namespace Tabs.PersistentHealth.Mod.Tests
                 Kit.Aim(shooter, enemy);
                 shooter.api.SetMovementSpeed(1f);
                 Assert.Equal(0f, shooter.Input.inputDirection.z);
+
+                // Out of range over open floor it steers along its route, and walking the way it is steered at 0.02 m a
+                // frame keeps it steering.
+                floor = Kit.Floor();
+                enemy.transform.position = new Vector3(0f, 0f, 20f);
+                var controller = shooter.GetComponent<BetterTracingController>();
+                for (int frame = 0; frame < 60 && !controller.IsSteering; frame++) EngineLoop.Frame();
+                Assert.True(controller.IsSteering);
+                for (int frame = 0; frame < 90; frame++)
+                {
+                    shooter.transform.position += shooter.Input.Direction.forward * 0.02f;
+                    EngineLoop.Frame();
+                }
+                Assert.True(controller.IsSteering);
             }
             finally
             {
-                Kit.Destroy(shooter, enemy, friend, bow);
+                Kit.Destroy(shooter, enemy, friend, bow, floor);
             }
         }
 
