@@ -2,7 +2,7 @@
  * Rescales the particle systems under an effect root about a world-space center, by a relative
  * factor. Capture snapshots each owned system's live particles together with the matrix of its
  * simulation space. When a system's scaling mode is not Hierarchy, Resize scales its module
- * settings. It then maps each snapshot particle to world space through the capture-time matrix and
+ * settings. It then maps each snapshot particle to world space through the snapshot's stored matrix and
  * scales its position about the center and its velocity. Finally it writes each particle back
  * through the current space. Each call multiplies the current values, so repeated calls compound.
  */
@@ -128,6 +128,7 @@ namespace Tabs.PersistentHealth.Mod
                 // Replaces the live particles with the scaled snapshot. The snapshot array is
                 // updated in place, so later calls start from these values.
                 system.SetParticles(state.Particles, state.Particles.Length);
+                state.Space = Space(system);
             }
         }
 
