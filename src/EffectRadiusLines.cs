@@ -94,6 +94,8 @@ namespace Tabs.PersistentHealth.Mod
                     if (effect.lineType == LineEffects.LineType.Circle && Mathf.Abs(rootScale) > 0.00001f) effect.radius *= factor * state.RootScale / rootScale;
                     foreach (LineEffectInstance instance in effect.effects ?? Array.Empty<LineEffectInstance>())
                         if (instance.curveType == LineEffectInstance.CurveType.Width) instance.mainCurveMultiplier *= factor;
+                    state.Inherited = inherited;
+                    state.RootScale = rootScale;
                 }
                 else
                 {
