@@ -187,6 +187,8 @@ namespace Tabs.PersistentHealth.Mod
                         effect.radius *= factor * line.RootScale / rootScale;
                     if (effect.effects != null) foreach (LineEffectInstance instance in effect.effects)
                             if (instance.curveType == LineEffectInstance.CurveType.GrowingBuiltIn) instance.mainCurveMultiplier *= factor;
+                    line.Inherited = scale;
+                    line.RootScale = rootScale;
                     continue;
                 }
                 renderer.widthMultiplier *= factor;
@@ -304,6 +306,7 @@ namespace Tabs.PersistentHealth.Mod
                     capture.Particles[i] = particle;
                 }
                 system.SetParticles(capture.Particles, capture.Particles.Length);
+                capture.Space = Space(system);
             }
         }
         /// <summary>
