@@ -105,10 +105,10 @@ namespace Tabs.PersistentHealth.Mod
             editor._creator = creator;
             // The sort controls borrow their look from the creator itself: the
             // first of its buttons that shows a sprite.
-            var openSource = creator.GetComponentsInChildren<Button>(true)
+            var spriteSource = creator.GetComponentsInChildren<Button>(true)
                 .FirstOrDefault(item => (item.targetGraphic as Image)?.sprite != null);
             editor.BuildSort(creator.GetComponentInChildren<TMP_Text>(true),
-                (openSource?.targetGraphic as Image)?.sprite,
+                (spriteSource?.targetGraphic as Image)?.sprite,
                 creator.GetComponentInChildren<UISounds>(true),
                 creator.FactionListParent.parent);
             return editor;
@@ -282,15 +282,15 @@ namespace Tabs.PersistentHealth.Mod
         internal static T[] Sorted<T, TKey>(IEnumerable<T> units, IEnumerable<TKey> added,
             System.Func<T, TKey> id, System.Func<T, uint> gold, System.Func<T, string> name, Sort sort)
         {
-            var units1 = InAddedOrder(units, added, id);
+            var inAddedOrder = InAddedOrder(units, added, id);
             switch (sort)
             {
                 // Enumerable.OrderBy is stable, so units of equal cost keep the saved order.
-                case Sort.Gold: return units1.OrderBy(gold).ToArray();
+                case Sort.Gold: return inAddedOrder.OrderBy(gold).ToArray();
                 // Names compare case-insensitively under the invariant culture, so the result
                 // doesn't change with the player's locale.
-                case Sort.Alphabetical: return units1.OrderBy(name, System.StringComparer.InvariantCultureIgnoreCase).ToArray();
-                default: return units1;
+                case Sort.Alphabetical: return inAddedOrder.OrderBy(name, System.StringComparer.InvariantCultureIgnoreCase).ToArray();
+                default: return inAddedOrder;
             }
         }
 
