@@ -243,15 +243,15 @@ namespace Tabs.PersistentHealth.Mod
         private void Track()
         {
             var grid = Grid;
-            var centres = new float[grid.childCount];
-            for (var i = 0; i < centres.Length; i++)
+            var squaredDistances = new float[grid.childCount];
+            for (var i = 0; i < squaredDistances.Length; i++)
             {
                 var cell = (RectTransform)grid.GetChild(i);
                 // Squared distances order the same as distances. The gap is one of the children,
                 // so the nearest cell can be where it already sits.
-                centres[i] = ((Vector2)cell.TransformPoint(cell.rect.center) - (Vector2)_pointer).sqrMagnitude;
+                squaredDistances[i] = ((Vector2)cell.TransformPoint(cell.rect.center) - (Vector2)_pointer).sqrMagnitude;
             }
-            var nearest = FactionUnitOrder.Nearest(centres);
+            var nearest = FactionUnitOrder.Nearest(squaredDistances);
             if (nearest >= 0) { _gap.SetSiblingIndex(nearest); }
         }
 
