@@ -162,8 +162,7 @@ namespace Tabs.PersistentHealth.Mod
         {
             CloseMenu();
             if (!Editing) { return; }
-            var current = Units;
-            var sorted = Sorted(current, Added(), sort);
+            var sorted = Sorted(Units, Added(), sort);
             // When the order is already sorted, nothing is committed or rearranged.
             if (sorted.SequenceEqual(Units)) { return; }
 
