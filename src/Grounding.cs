@@ -30,7 +30,7 @@ namespace Tabs.PersistentHealth.Mod
             internal void Bind(Unit unit, GameObject source)
             {
                 foreach (Contact contact in Contacts) contact.Restore();
-                foreach (Projection joint in Projections) joint.Resize(1f);
+                foreach (Projection projection in Projections) projection.Resize(1f);
                 foreach (Solver solver in Solvers) solver.Resize(1f);
                 Contacts.Clear();
                 Projections.Clear();
@@ -97,7 +97,7 @@ namespace Tabs.PersistentHealth.Mod
                 if (ratio != AppliedRatio)
                 {
                     foreach (Contact contact in Contacts) contact.Resize(ratio);
-                    foreach (Projection joint in Projections) joint.Resize(ratio);
+                    foreach (Projection projection in Projections) projection.Resize(ratio);
                     foreach (Solver solver in Solvers) solver.Resize(ratio);
                     AppliedRatio = ratio;
                 }
