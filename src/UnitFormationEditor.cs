@@ -388,10 +388,10 @@ internal sealed class UnitFormationEditor : MonoBehaviour
         _ui.MatchRowHover(button, rider);
 
         _rows = FormationUI.Rect("AddedUnits", _section);
-        var rows = _rows.gameObject.AddComponent<VerticalLayoutGroup>();
-        rows.spacing = 8f;
-        rows.childControlWidth = rows.childControlHeight = true;
-        rows.childForceExpandHeight = false;
+        var rowsLayout = _rows.gameObject.AddComponent<VerticalLayoutGroup>();
+        rowsLayout.spacing = 8f;
+        rowsLayout.childControlWidth = rowsLayout.childControlHeight = true;
+        rowsLayout.childForceExpandHeight = false;
         _rows.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
         _status = _ui.Text(
@@ -1243,9 +1243,9 @@ internal sealed class UnitFormationEditor : MonoBehaviour
         FormationUI.Place(zoomOut.transform as RectTransform, -86f, -14f, 34f, 34f, Vector2.one, Vector2.one);
         var zoomIn = _ui.Button("ZoomIn", _board, "+", () => Zoom(.8f), null, 24);
         FormationUI.Place(zoomIn.transform as RectTransform, -128f, -14f, 34f, 34f, Vector2.one, Vector2.one);
-        foreach (var buttonLabel in new[] { zoomOut, zoomIn })
+        foreach (var zoomButton in new[] { zoomOut, zoomIn })
         {
-            var label = buttonLabel.GetComponentInChildren<TMP_Text>();
+            var label = zoomButton.GetComponentInChildren<TMP_Text>();
             FormationUI.Stretch(label.rectTransform, Vector2.zero, Vector2.zero);
             label.overflowMode = TMPro.TextOverflowModes.Overflow;
         }
