@@ -1155,8 +1155,7 @@ internal sealed class UnitFormationEditor : MonoBehaviour
             root.transform,
             new Color(.015f, .015f, .035f, .88f)
         );
-        var overlayRect = overlay.rectTransform;
-        FormationUI.Stretch(overlayRect, Vector2.zero, Vector2.zero);
+        FormationUI.Stretch(overlay.rectTransform, Vector2.zero, Vector2.zero);
         _overlay = overlay.gameObject;
         var overlayCanvas = _overlay.AddComponent<Canvas>();
         overlayCanvas.overrideSorting = true;
@@ -1593,9 +1592,8 @@ internal sealed class UnitFormationEditor : MonoBehaviour
         else
         {
             var member = _draft.units[_selected];
-            var text = "UNIT " + (_selected + 1) + "  ·  "
+            _selectedName.text = "UNIT " + (_selected + 1) + "  ·  "
                 + UnitName(UnitFormationData.ResolveMember(member));
-            _selectedName.text = text;
             _rightInput.SetTextWithoutNotify(Number(member.right));
             _forwardInput.SetTextWithoutNotify(Number(member.forward));
             _rotationInput.SetTextWithoutNotify(Number(member.rotation));
@@ -1982,9 +1980,8 @@ internal sealed class UnitFormationEditor : MonoBehaviour
         // Prefer the spawned base; fall back to the blueprint's base before the first spawn.
         var spawnedBases = AccessTools.Field(typeof(UnitEditorManager), "spawnedBase")
             ?.GetValue(_manager) as GameObject[];
-        var unit = spawnedBases?.FirstOrDefault()?.GetComponent<Unit>()
+        return spawnedBases?.FirstOrDefault()?.GetComponent<Unit>()
             ?? CurrentBlueprint()?.UnitBase?.GetComponent<Unit>();
-        return unit;
     }
 
     private Vector3 PlacementPosition()
