@@ -81,9 +81,9 @@ namespace Tabs.PersistentHealth.Mod;
                 // The primary actor may not exist yet; the pass ends and a later request after the
                 // respawn runs again.
                 if (primary?.GetComponent<Unit>() == null) yield break;
-                var companions = UnitFormationData.ForEditor(_manager);
+                var formation = UnitFormationData.ForEditor(_manager);
                 // When the team, formation and displayed actors are unchanged, skip the rebuild and only reframe for a new primary.
-                if (_team == _manager.currentTeam && ReferenceEquals(_editorFormation, companions) && _displayed?.Matches(companions, FormationPreviewRecipes.LibraryRevision) == true && _objects.All(item => item != null))
+                if (_team == _manager.currentTeam && ReferenceEquals(_editorFormation, formation) && _displayed?.Matches(formation, FormationPreviewRecipes.LibraryRevision) == true && _objects.All(item => item != null))
                 {
                     // Reframing happens only when the primary actor changed and there are
                     // companions to frame around.
@@ -94,9 +94,9 @@ namespace Tabs.PersistentHealth.Mod;
                 ClearActors();
                 // Cached recipe copies belong to the previous formation object, so they are
                 // disposed only when that object is replaced.
-                if (!ReferenceEquals(_editorFormation, companions)) _recipes?.Dispose();
-                _editorFormation = companions;
-                var snapshot = new FormationPreviewSnapshot(companions, FormationPreviewRecipes.LibraryRevision);
+                if (!ReferenceEquals(_editorFormation, formation)) _recipes?.Dispose();
+                _editorFormation = formation;
+                var snapshot = new FormationPreviewSnapshot(formation, FormationPreviewRecipes.LibraryRevision);
                 var rebuild = RebuildPreview(snapshot.Formation, all);
                 while (rebuild.MoveNext()) yield return rebuild.Current;
                 // The snapshot is recorded only after a full rebuild, so an aborted rebuild never
@@ -171,8 +171,8 @@ namespace Tabs.PersistentHealth.Mod;
         if (spinner == null || camera == null) return;
         // Frame the visible mesh renderers of the primary unit and all companions.
         var bounds = default(Bounds); var found = false;
-        foreach (var primary in (mainObjects ?? Array.Empty<GameObject>()).Concat(_objects).Where(item => item != null))
-            foreach (var renderer in primary.GetComponentsInChildren<Renderer>())
+        foreach (var actor in (mainObjects ?? Array.Empty<GameObject>()).Concat(_objects).Where(item => item != null))
+            foreach (var renderer in actor.GetComponentsInChildren<Renderer>())
             {
                 // Only enabled mesh and skinned renderers count, so particles and hidden parts do
                 // not inflate the bounds.
