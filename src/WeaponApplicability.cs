@@ -38,11 +38,11 @@ namespace Tabs.PersistentHealth.Mod
         {
             var shot = new Shot(projectile);
             // Each weapon's own ObjectToSpawn is inspected once per Filter call, not once per row.
-            var parts = new Dictionary<RangeWeapon, Shot>();
-            rows.RemoveAll(row => !Applies(row, shot, parts));
+            var ownShots = new Dictionary<RangeWeapon, Shot>();
+            rows.RemoveAll(row => !Applies(row, shot, ownShots));
         }
 
-        internal static bool Applies(WeaponParameter row, Shot shot, Dictionary<RangeWeapon, Shot> parts = null)
+        internal static bool Applies(WeaponParameter row, Shot shot, Dictionary<RangeWeapon, Shot> ownShots = null)
         {
             if (row.Owner is RangeWeapon weapon)
             {
@@ -50,15 +50,15 @@ namespace Tabs.PersistentHealth.Mod
                 // weapon's own projectile.
                 if (RangeApplies(row.Member, weapon, shot))
                     return true;
-                var part = weapon.ObjectToSpawn;
+                var ownProjectile = weapon.ObjectToSpawn;
                 // Identical to the projectile already tested, so the answer can't change.
-                if (part == null || part == shot.Root)
+                if (ownProjectile == null || ownProjectile == shot.Root)
                     return false;
-                if (parts == null)
-                    return RangeApplies(row.Member, weapon, new Shot(part));
-                if (!parts.TryGetValue(weapon, out var shape))
-                    parts[weapon] = shape = new Shot(part);
-                return RangeApplies(row.Member, weapon, shape);
+                if (ownShots == null)
+                    return RangeApplies(row.Member, weapon, new Shot(ownProjectile));
+                if (!ownShots.TryGetValue(weapon, out var ownShot))
+                    ownShots[weapon] = ownShot = new Shot(ownProjectile);
+                return RangeApplies(row.Member, weapon, ownShot);
             }
             if (row.Owner is RaycastTrail ray)
                 return row.Member != "radius" || ray.useSphereCastOnUnits;
