@@ -36,10 +36,9 @@ namespace Tabs.PersistentHealth.Mod
                 "Help units navigate obstacles and protect fast-moving ragdolls from tunnelling through terrain.");
             _harmony = new Harmony(PluginGuid);
             int patches = 0;
-            Type selfType = typeof(BetterTracingPlugin);
             // Patch each patch class separately so that one failing class
             // does not keep the others from being installed.
-            foreach (Type type in selfType.Assembly.GetTypes())
+            foreach (Type type in typeof(BetterTracingPlugin).Assembly.GetTypes())
             {
                 // Only types carrying a HarmonyPatch attribute are processed; the count covers
                 // classes patched without an exception.
