@@ -57,9 +57,9 @@ namespace Tabs.PersistentHealth.Mod
         internal static void EditorBlueprint(UnitEditorManager manager, UnitBlueprint unit)
         {
             var data = ForEditor(manager).Clone();
-            var children = unit.objectsToSpawnAsChildren?.Length ?? 0;
+            var childCount = unit.objectsToSpawnAsChildren?.Length ?? 0;
             for (var i = 0; i < data.slots.Count; i++)
-                if (i >= children || data.slots[i]?.Matches(Id(unit.objectsToSpawnAsChildren[i])) != true)
+                if (i >= childCount || data.slots[i]?.Matches(Id(unit.objectsToSpawnAsChildren[i])) != true)
                     data.slots[i] = null;
             Set(unit, data);
         }
