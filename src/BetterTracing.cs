@@ -61,7 +61,7 @@ namespace Tabs.PersistentHealth.Mod
         /// Nesting depth of Begin and End calls; Defer acts only while this is exactly zero or
         /// above, and declines at zero.
         /// </summary>
-        private static int s_filling;
+        private static int s_fillDepth;
         /// <summary>
         /// Stamped on each Request. Any increment makes older requests and their pending callbacks
         /// stale.
@@ -78,7 +78,7 @@ namespace Tabs.PersistentHealth.Mod
         {
             // Returns the generation at entry, which lets a caller tell whether a Cancel has
             // happened since.
-            s_filling++;
+            s_fillDepth++;
             return s_generation;
         }
 
@@ -86,7 +86,7 @@ namespace Tabs.PersistentHealth.Mod
         {
             // Keeps an unmatched End from driving the depth below zero, where Defer's zero test
             // would treat deferral as switched on.
-            if (s_filling > 0) s_filling--;
+            if (s_fillDepth > 0) s_fillDepth--;
         }
 
         internal static void Cancel()
@@ -125,7 +125,7 @@ namespace Tabs.PersistentHealth.Mod
         {
             // Declines outside a fill, during the mod's own load, and for null input, letting the
             // game load the icon normally.
-            if (s_filling == 0 || s_loading || ReferenceEquals(entity, null) || callback == null) return false;
+            if (s_fillDepth == 0 || s_loading || ReferenceEquals(entity, null) || callback == null) return false;
             UnitButtonBase owner = callback.Target as UnitButtonBase;
             // Only button callbacks are deferred. An entity that already holds its icon in
             // m_spriteIcon is left to the original method.
