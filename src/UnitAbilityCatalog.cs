@@ -1,7 +1,7 @@
 /*
  * Builds the list of editable ability settings for a unit's ability object; the editor then reads
  * and writes each entry through its Read and Write delegates. A static table of specs is filled
- * once by the static constructor through rg, and it maps component type names to a member, label,
+ * once by the static constructor through Define, and it maps component type names to a member, label,
  * hint, category and range. Scan walks every component under a root and matches specs against each
  * type in the component's inheritance chain. It also adds hand-built entries for particular
  * components and event conditions, then follows linked assets recursively. Build runs Scan, drops
@@ -27,7 +27,7 @@ namespace Tabs.PersistentHealth.Mod {
     /// </summary>
     private sealed class Spec { internal string Type, Member, Label, Hint; internal WeaponCategory Category; internal float Min, Max, Step; }
     /// <summary>
-    /// Filled only through rg, in call order. Scan emits a component's table entries in this same
+    /// Filled only through Define, in call order. Scan emits a component's table entries in this same
     /// order, because SpecsNamed keeps it.
     /// </summary>
     private static readonly List<Spec> Fields = new List<Spec>();
@@ -39,7 +39,7 @@ namespace Tabs.PersistentHealth.Mod {
     /// Returns the specs whose Type equals name, building the array on the first request and
     /// reusing it afterwards. The lock lets concurrent scans share the cache. A name with no specs
     /// caches an empty array, so later lookups of unmatched base types cost only a dictionary read.
-    /// Rows added through rg after a name was first looked up never appear in that name's cached
+    /// Rows added through Define after a name was first looked up never appear in that name's cached
     /// array.
     /// </summary>
     private static Spec[] SpecsNamed(string name) {
@@ -63,135 +63,135 @@ namespace Tabs.PersistentHealth.Mod {
     static UnitAbilityCatalog() {
       // Single-letter aliases for the five categories, used only to keep the rows below short.
       const WeaponCategory c = WeaponCategory.Combat, f = WeaponCategory.Firing, p = WeaponCategory.Projectiles, e = WeaponCategory.Effects, h = WeaponCategory.Handling;
-      rg("ConditionalEvent", "controllableByPlayer", "Use while possessing", "Allow the ability's normal possession input.", f);
-      rg("ConditionalEvent", "isStunnable", "Interruptible", "Allow other ability events to temporarily interrupt this ability.", f);
+      Define("ConditionalEvent", "controllableByPlayer", "Use while possessing", "Allow the ability's normal possession input.", f);
+      Define("ConditionalEvent", "isStunnable", "Interruptible", "Allow other ability events to temporarily interrupt this ability.", f);
       // A minimum of -1000 lets the editor enter negative multipliers for this movement force.
-      rg("DodgeMove", "forceMultiplier", "Movement strength", "Scale the force of this dodge, jump or charge.", h, -1000, 1000);
+      Define("DodgeMove", "forceMultiplier", "Movement strength", "Scale the force of this dodge, jump or charge.", h, -1000, 1000);
       // Speed rows start at 0.01, so the editor cannot set zero or negative playback speeds.
-      rg("DodgeMove", "animationSpeed", "Movement speed", "Playback speed of the movement; higher values finish sooner.", h, 0.01f, 100);
-      rg("DodgeMove", "animationSpeedWhenPositiveCurve", "Forward movement speed", "Playback speed during the positive part of the movement.", h, 0.01f, 100);
-      rg("DodgeMove", "divideForceByMass", "Weight affects movement", "Use the native mass adjustment for the movement force.", h);
-      rg("BlockMove", "projectilesPerBlock", "Projectiles per block", "Maximum projectiles deflected in one block.", c, 1, 1000, 1);
-      rg("BlockMove", "blockPower", "Block power", "Power available to stop or deflect incoming projectiles.", c);
-      rg("BlockMove", "blockAngle", "Block angle", "Allowed incoming angle, in degrees.", c, 0, 360, 5);
-      rg("BlockMove", "blockMoveImpulse", "Block movement force", "Impulse applied to the blocking body part.", h);
-      rg("BlockMove", "reflect", "Reflect projectiles", "Redirect projectiles instead of only stopping them.", c);
-      rg("BlockMove", "destoryProjectile", "Destroy blocked projectiles", "Remove projectiles that this block catches.", c);
-      rg("BlockMove", "goodReflectChance", "Accurate reflection chance", "Chance from 0 to 1 of reflecting toward the attacker.", c, 0, 1, 0.05f);
-      rg("BlockMoveHealth", "maxHealth", "Block durability", "Damage the block can absorb before it needs to recharge.", c, 1, 100000);
-      rg("BlockMoveHealth", "rechargeTime", "Block recharge", "Seconds needed to restore the block.", f, 0.01f, 100000);
-      rg("Parry", "parryPower", "Parry power", "Strength used to overpower the incoming melee attack.", c);
-      rg("Parry", "force", "Parry force", "Force applied to the attacking weapon.", c);
-      rg("Riposte", "secondsTilAttack", "Counterattack delay", "Seconds before the riposte attack.", f);
-      rg("SpinToWinBehaviour", "spinForce", "Spin strength", "Turning force while the spin ability is active.", h);
-      rg("SpinToWinBehaviour", "timeToReachFullSpin", "Spin acceleration time", "Seconds to reach full spin strength.", f, 0.01f, 100000);
-      rg("Wings", "flightForce", "Flight lift", "Upward force used to maintain flight.", h);
-      rg("Wings", "heightVariance", "Height variation", "Variation in flying height between units.", h);
-      rg("Wings", "variationSpeed", "Flight variation speed", "How quickly the flying height varies.", h);
-      rg("Wings", "rotationTorque", "Flight turning strength", "Turning force applied during flight.", h);
-      rg("BalloonBackPack", "willFlyFor", "Flight duration", "Seconds the backpack remains airborne.", f, 0.05f, 100000);
-      rg("BalloonBackPack", "force", "Balloon lift", "Upward force from the backpack.", h);
-      rg("BalloonBackPack", "meteorChance", "Meteor dive chance", "Chance from 0 to 1 of the native meteor dive.", h, 0, 1, 0.05f);
+      Define("DodgeMove", "animationSpeed", "Movement speed", "Playback speed of the movement; higher values finish sooner.", h, 0.01f, 100);
+      Define("DodgeMove", "animationSpeedWhenPositiveCurve", "Forward movement speed", "Playback speed during the positive part of the movement.", h, 0.01f, 100);
+      Define("DodgeMove", "divideForceByMass", "Weight affects movement", "Use the native mass adjustment for the movement force.", h);
+      Define("BlockMove", "projectilesPerBlock", "Projectiles per block", "Maximum projectiles deflected in one block.", c, 1, 1000, 1);
+      Define("BlockMove", "blockPower", "Block power", "Power available to stop or deflect incoming projectiles.", c);
+      Define("BlockMove", "blockAngle", "Block angle", "Allowed incoming angle, in degrees.", c, 0, 360, 5);
+      Define("BlockMove", "blockMoveImpulse", "Block movement force", "Impulse applied to the blocking body part.", h);
+      Define("BlockMove", "reflect", "Reflect projectiles", "Redirect projectiles instead of only stopping them.", c);
+      Define("BlockMove", "destoryProjectile", "Destroy blocked projectiles", "Remove projectiles that this block catches.", c);
+      Define("BlockMove", "goodReflectChance", "Accurate reflection chance", "Chance from 0 to 1 of reflecting toward the attacker.", c, 0, 1, 0.05f);
+      Define("BlockMoveHealth", "maxHealth", "Block durability", "Damage the block can absorb before it needs to recharge.", c, 1, 100000);
+      Define("BlockMoveHealth", "rechargeTime", "Block recharge", "Seconds needed to restore the block.", f, 0.01f, 100000);
+      Define("Parry", "parryPower", "Parry power", "Strength used to overpower the incoming melee attack.", c);
+      Define("Parry", "force", "Parry force", "Force applied to the attacking weapon.", c);
+      Define("Riposte", "secondsTilAttack", "Counterattack delay", "Seconds before the riposte attack.", f);
+      Define("SpinToWinBehaviour", "spinForce", "Spin strength", "Turning force while the spin ability is active.", h);
+      Define("SpinToWinBehaviour", "timeToReachFullSpin", "Spin acceleration time", "Seconds to reach full spin strength.", f, 0.01f, 100000);
+      Define("Wings", "flightForce", "Flight lift", "Upward force used to maintain flight.", h);
+      Define("Wings", "heightVariance", "Height variation", "Variation in flying height between units.", h);
+      Define("Wings", "variationSpeed", "Flight variation speed", "How quickly the flying height varies.", h);
+      Define("Wings", "rotationTorque", "Flight turning strength", "Turning force applied during flight.", h);
+      Define("BalloonBackPack", "willFlyFor", "Flight duration", "Seconds the backpack remains airborne.", f, 0.05f, 100000);
+      Define("BalloonBackPack", "force", "Balloon lift", "Upward force from the backpack.", h);
+      Define("BalloonBackPack", "meteorChance", "Meteor dive chance", "Chance from 0 to 1 of the native meteor dive.", h, 0, 1, 0.05f);
 
       // Count rows use a minimum of 1 and a step of 1, so the editor offers whole numbers from one
       // upwards. Add also forces a step of at least 1 for integer members.
-      rg("SpawnObject", "numberToSpawn", "Objects per activation", "Number of shots or objects created by this emitter.", p, 1, 1000, 1);
-      rg("SpawnObject", "spread", "Shot spread", "Lower values make the ability's shots more accurate.", p);
-      rg("SpawnObject", "timeBetweenSpawns", "Time between shots", "Seconds between objects in one activation.", f, 0.005f, 100000);
-      rg("SpawnObject", "waitBeforeFirstSpawn", "Delay first shot", "Wait one shot interval before the first object spawns.", f);
-      rg("SpawnObject", "spawnIfUnitDead", "Continue after death", "Let an already started activation finish after its unit dies.", p);
-      rg("UnitSpawner", "amountToSpawn", "Units per activation", "Number of units created by this summoning ability.", p, 1, 100, 1);
-      rg("UnitSpawner", "spawnDelay", "Summon delay", "Seconds before the summoned unit appears.", f);
-      rg("UnitSpawner", "unitInvincibleFor", "Summon protection time", "Seconds of protection after the summoned unit appears.", e);
-      rg("UnitSpawner", "addRemoveAfterSecons", "Limit summon lifetime", "Remove summoned units after their configured lifetime.", p);
-      rg("UnitSpawner", "time", "Summon lifetime", "Seconds before removing a summon when its lifetime limit is enabled.", p, 0.05f, 100000);
-      rg("UnitDontWalkFor", "time", "Stop walking time", "Seconds this ability stops units from walking.", e);
-      rg("UnitDontFallForSeconds", "seconds", "Fall protection time", "Seconds the unit stays upright instead of falling over.", f);
-      rg("FreezeBody", "freezePosisiton", "Freeze in place", "Lock the body position while frozen.", e);
-      rg("FreezeBody", "freezeRotation", "Freeze rotation", "Lock rotation instead; this replaces the position lock.", e);
+      Define("SpawnObject", "numberToSpawn", "Objects per activation", "Number of shots or objects created by this emitter.", p, 1, 1000, 1);
+      Define("SpawnObject", "spread", "Shot spread", "Lower values make the ability's shots more accurate.", p);
+      Define("SpawnObject", "timeBetweenSpawns", "Time between shots", "Seconds between objects in one activation.", f, 0.005f, 100000);
+      Define("SpawnObject", "waitBeforeFirstSpawn", "Delay first shot", "Wait one shot interval before the first object spawns.", f);
+      Define("SpawnObject", "spawnIfUnitDead", "Continue after death", "Let an already started activation finish after its unit dies.", p);
+      Define("UnitSpawner", "amountToSpawn", "Units per activation", "Number of units created by this summoning ability.", p, 1, 100, 1);
+      Define("UnitSpawner", "spawnDelay", "Summon delay", "Seconds before the summoned unit appears.", f);
+      Define("UnitSpawner", "unitInvincibleFor", "Summon protection time", "Seconds of protection after the summoned unit appears.", e);
+      Define("UnitSpawner", "addRemoveAfterSecons", "Limit summon lifetime", "Remove summoned units after their configured lifetime.", p);
+      Define("UnitSpawner", "time", "Summon lifetime", "Seconds before removing a summon when its lifetime limit is enabled.", p, 0.05f, 100000);
+      Define("UnitDontWalkFor", "time", "Stop walking time", "Seconds this ability stops units from walking.", e);
+      Define("UnitDontFallForSeconds", "seconds", "Fall protection time", "Seconds the unit stays upright instead of falling over.", f);
+      Define("FreezeBody", "freezePosisiton", "Freeze in place", "Lock the body position while frozen.", e);
+      Define("FreezeBody", "freezeRotation", "Freeze rotation", "Lock rotation instead; this replaces the position lock.", e);
 
-      rg("DelayEvent", "delay", "Activation delay", "Seconds before this ability event runs.", f);
-      rg("DelayEvent", "randomDelay", "Delay variation", "Additional random delay for the event.", f);
+      Define("DelayEvent", "delay", "Activation delay", "Seconds before this ability event runs.", f);
+      Define("DelayEvent", "randomDelay", "Delay variation", "Additional random delay for the event.", f);
       // Scan filters these three CountEvent rows by useRandom, so a given component shows either
       // the fixed seconds row or the random pair, never both.
-      rg("CountEvent", "seconds", "Repeat interval", "Seconds between repeated events.", f, 0.005f, 100000);
-      rg("CountEvent", "randomMin", "Minimum repeat interval", "Shortest randomized interval between events.", f, 0.005f, 100000);
-      rg("CountEvent", "randomMax", "Maximum repeat interval", "Longest randomized interval between events.", f, 0.005f, 100000);
-      rg("CountEvent", "failChance", "Skip chance", "Chance from 0 to 1 of skipping a repeated event.", f, 0, 1, 0.05f);
-      rg("Counter", "cooldown", "Event cooldown", "Seconds between activations of this counter.", f, 0.005f, 100000);
-      rg("Counter", "extraRandomCooldown", "Cooldown variation", "Additional randomized seconds between activations.", f);
+      Define("CountEvent", "seconds", "Repeat interval", "Seconds between repeated events.", f, 0.005f, 100000);
+      Define("CountEvent", "randomMin", "Minimum repeat interval", "Shortest randomized interval between events.", f, 0.005f, 100000);
+      Define("CountEvent", "randomMax", "Maximum repeat interval", "Longest randomized interval between events.", f, 0.005f, 100000);
+      Define("CountEvent", "failChance", "Skip chance", "Chance from 0 to 1 of skipping a repeated event.", f, 0, 1, 0.05f);
+      Define("Counter", "cooldown", "Event cooldown", "Seconds between activations of this counter.", f, 0.005f, 100000);
+      Define("Counter", "extraRandomCooldown", "Cooldown variation", "Additional randomized seconds between activations.", f);
       // Damage rows allow negative values. When a member named damage currently reads below zero,
       // Add presents it as a positive healing amount.
-      rg("Explosion", "damage", "Area damage", "Base damage dealt by this area effect. Negative values heal.", c, -100000, 100000);
-      rg("Explosion", "percentDamage", "Health-based damage", "Native damage fraction based on the target's health.", c, 0, 100);
-      rg("Explosion", "radius", "Effect radius", "Radius in metres. The effect's graphics and radius growth scale down or up with this value. Shared graphics follow the first edited area radius.", c, 0.01f, 1000);
-      rg("Explosion", "force", "Area knockback", "Force applied by the area effect.", c, -100000, 100000);
-      rg("Explosion", "stopAttacksFor", "Attack interruption", "Seconds the area effect prevents the target from attacking.", e);
-      rg("Explosion", "ignoreTeamMates", "Protect allies", "Exclude teammates from this area effect.", e);
-      rg("VapireBite", "damage", "Bite damage", "Damage dealt by each bite. Negative values reverse the damage.", c, -100000, 100000);
-      rg("VapireBite", "bites", "Bites per attack", "Number of bites in one activation.", c, 1, 1000, 1);
-      rg("VapireBite", "rate", "Time between bites", "Seconds between bites.", f, 0.01f, 100000);
-      rg("VapireBite", "dist", "Bite reach", "Maximum distance from the vampire's head to its target.", c, 0.01f, 100);
-      rg("FearEffect", "multiplier", "Fear strength", "Strength of the frightened unit's retreat response.", e);
-      rg("FearEffect", "force", "Fear movement force", "Force used to move the frightened unit away.", e);
-      rg("SetAttackSpeed", "attackSpeedMultiplier", "Attack speed bonus", "Added to the unit's attack-speed multiplier while this buff is active.", e, -1000, 1000);
-      rg("AddMeleeCopy", "triggerChance", "Copy chance", "Chance from 0 to 1 of creating a copy on attack.", p, 0, 1, 0.05f);
-      rg("DarkPHand", "throwDmg", "Throw damage", "Damage dealt by the dark hand's throw. Negative values heal.", c, -100000, 100000);
-      rg("DarkPHand", "throwForce", "Throw force", "Force used to throw a grabbed target.", h);
-      rg("DarkPHand", "throwForceBluntProj", "Projectile throw force", "Force used to throw back a caught blunt projectile.", h);
-      rg("DarkPHand", "upForce", "Grab lift", "Upward force while lifting a grabbed target.", h);
-      rg("DarkPHand", "exploDelay", "Grab explosion delay", "Delay before the dark hand's explosion.", f);
-      rg("SpookySwords", "followSpeed", "Sword follow speed", "How quickly hovering swords return to their positions.", h);
-      rg("SpookySwords", "throwSpeed", "Sword launch speed", "Speed of the launched swords.", h);
-      rg("SpookySwords", "attackRate", "Sword attack interval", "Seconds between sword attacks before attack-speed scaling.", f, 0.01f, 100000);
-      rg("GravityField", "drag", "Pull resistance", "Drag applied to caught units.", e);
-      rg("GravityField", "force", "Pull strength", "Force drawing units toward the gravity field.", e, -100000, 100000);
-      rg("GravityField", "upMulti", "Upward pull multiplier", "Vertical weighting of the gravity pull.", e, -1000, 1000);
-      rg("ProjectileGravityField", "dragToAdd", "Projectile slowing", "Extra drag applied to affected projectiles.", e);
-      rg("ProjectileGravityField", "rotAmount", "Projectile deflection", "How strongly the field redirects projectiles.", e);
-      rg("StormCloud", "radius", "Lightning hit radius", "Radius used to find lightning targets.", c, 0.01f, 1000);
-      rg("StormCloud", "interval", "Lightning interval", "Seconds between lightning strikes.", f, 0.01f, 100000);
-      rg("StormCloud", "cloudRadius", "Storm coverage", "Radius covered by the cloud's random strikes. Cloud graphics resize with the coverage.", c, 0.01f, 1000);
-      rg("StormCloud", "stormHeight", "Storm height", "Height of the cloud above the strike position.", h);
-      rg("ProjectileHit", "damage", "Projectile damage", "Damage dealt by an ability projectile. Negative values heal.", c, -100000, 100000);
-      rg("ProjectileHit", "force", "Projectile knockback", "Force delivered by an ability projectile.", c, -100000, 100000);
-      rg("ProjectileHit", "allowedHits", "Projectile hit count", "Hits allowed before the projectile expires.", p, 1, 1000, 1);
+      Define("Explosion", "damage", "Area damage", "Base damage dealt by this area effect. Negative values heal.", c, -100000, 100000);
+      Define("Explosion", "percentDamage", "Health-based damage", "Native damage fraction based on the target's health.", c, 0, 100);
+      Define("Explosion", "radius", "Effect radius", "Radius in metres. The effect's graphics and radius growth scale down or up with this value. Shared graphics follow the first edited area radius.", c, 0.01f, 1000);
+      Define("Explosion", "force", "Area knockback", "Force applied by the area effect.", c, -100000, 100000);
+      Define("Explosion", "stopAttacksFor", "Attack interruption", "Seconds the area effect prevents the target from attacking.", e);
+      Define("Explosion", "ignoreTeamMates", "Protect allies", "Exclude teammates from this area effect.", e);
+      Define("VapireBite", "damage", "Bite damage", "Damage dealt by each bite. Negative values reverse the damage.", c, -100000, 100000);
+      Define("VapireBite", "bites", "Bites per attack", "Number of bites in one activation.", c, 1, 1000, 1);
+      Define("VapireBite", "rate", "Time between bites", "Seconds between bites.", f, 0.01f, 100000);
+      Define("VapireBite", "dist", "Bite reach", "Maximum distance from the vampire's head to its target.", c, 0.01f, 100);
+      Define("FearEffect", "multiplier", "Fear strength", "Strength of the frightened unit's retreat response.", e);
+      Define("FearEffect", "force", "Fear movement force", "Force used to move the frightened unit away.", e);
+      Define("SetAttackSpeed", "attackSpeedMultiplier", "Attack speed bonus", "Added to the unit's attack-speed multiplier while this buff is active.", e, -1000, 1000);
+      Define("AddMeleeCopy", "triggerChance", "Copy chance", "Chance from 0 to 1 of creating a copy on attack.", p, 0, 1, 0.05f);
+      Define("DarkPHand", "throwDmg", "Throw damage", "Damage dealt by the dark hand's throw. Negative values heal.", c, -100000, 100000);
+      Define("DarkPHand", "throwForce", "Throw force", "Force used to throw a grabbed target.", h);
+      Define("DarkPHand", "throwForceBluntProj", "Projectile throw force", "Force used to throw back a caught blunt projectile.", h);
+      Define("DarkPHand", "upForce", "Grab lift", "Upward force while lifting a grabbed target.", h);
+      Define("DarkPHand", "exploDelay", "Grab explosion delay", "Delay before the dark hand's explosion.", f);
+      Define("SpookySwords", "followSpeed", "Sword follow speed", "How quickly hovering swords return to their positions.", h);
+      Define("SpookySwords", "throwSpeed", "Sword launch speed", "Speed of the launched swords.", h);
+      Define("SpookySwords", "attackRate", "Sword attack interval", "Seconds between sword attacks before attack-speed scaling.", f, 0.01f, 100000);
+      Define("GravityField", "drag", "Pull resistance", "Drag applied to caught units.", e);
+      Define("GravityField", "force", "Pull strength", "Force drawing units toward the gravity field.", e, -100000, 100000);
+      Define("GravityField", "upMulti", "Upward pull multiplier", "Vertical weighting of the gravity pull.", e, -1000, 1000);
+      Define("ProjectileGravityField", "dragToAdd", "Projectile slowing", "Extra drag applied to affected projectiles.", e);
+      Define("ProjectileGravityField", "rotAmount", "Projectile deflection", "How strongly the field redirects projectiles.", e);
+      Define("StormCloud", "radius", "Lightning hit radius", "Radius used to find lightning targets.", c, 0.01f, 1000);
+      Define("StormCloud", "interval", "Lightning interval", "Seconds between lightning strikes.", f, 0.01f, 100000);
+      Define("StormCloud", "cloudRadius", "Storm coverage", "Radius covered by the cloud's random strikes. Cloud graphics resize with the coverage.", c, 0.01f, 1000);
+      Define("StormCloud", "stormHeight", "Storm height", "Height of the cloud above the strike position.", h);
+      Define("ProjectileHit", "damage", "Projectile damage", "Damage dealt by an ability projectile. Negative values heal.", c, -100000, 100000);
+      Define("ProjectileHit", "force", "Projectile knockback", "Force delivered by an ability projectile.", c, -100000, 100000);
+      Define("ProjectileHit", "allowedHits", "Projectile hit count", "Hits allowed before the projectile expires.", p, 1, 1000, 1);
       // Dotted members such as selfImpulse.z are passed unchanged to UnitWeaponCatalog.Bind. If
       // Bind returns null for a row, that row is skipped.
-      rg("MoveTransform", "selfImpulse.z", "Projectile speed", "Forward launch speed of this ability's projectile.", p, -100000, 100000);
-      rg("MoveTransform", "worldImpulse.y", "Upward launch speed", "Additional launch speed in world space.", p, -100000, 100000);
-      rg("MoveTransform", "gravity", "Projectile gravity", "Gravity applied to the ability's projectile.", p, -10000, 10000);
-      rg("MoveTransform", "drag", "Projectile drag", "Resistance applied while the projectile travels.", p);
-      rg("CollisionWeapon", "damage", "Contact damage", "Damage caused by an ability's collision attack. Negative values heal.", c, -100000, 100000);
-      rg("CollisionWeapon", "cooldown", "Contact hit interval", "Seconds between collision hits.", f, 0.005f, 100000);
-      rg("CollisionWeapon", "onImpactForce", "Contact knockback", "Additional force applied on collision.", c, -100000, 100000);
-      rg("DamageOverTimeEffect", "damagePerStack", "Damage per stack", "Damage added by each application of this effect. Negative values heal over time.", e, -100000, 100000);
-      rg("DamageOverTimeEffect", "effectDuration", "Damage effect duration", "Number of native effect cycles. Increasing this extends the effect and can increase total damage or healing.", e, 0.01f, 100000);
-      rg("DamageOverTimeEffect", "forcePerStack", "Knockback per stack", "Force added by each damage-effect stack.", e, -100000, 100000);
-      rg("RemoveAfterSeconds", "seconds", "Effect lifetime", "Seconds before this effect, area or summoned object disappears. Domains and zones end sooner or last longer.", f, 0.01f, 3600);
+      Define("MoveTransform", "selfImpulse.z", "Projectile speed", "Forward launch speed of this ability's projectile.", p, -100000, 100000);
+      Define("MoveTransform", "worldImpulse.y", "Upward launch speed", "Additional launch speed in world space.", p, -100000, 100000);
+      Define("MoveTransform", "gravity", "Projectile gravity", "Gravity applied to the ability's projectile.", p, -10000, 10000);
+      Define("MoveTransform", "drag", "Projectile drag", "Resistance applied while the projectile travels.", p);
+      Define("CollisionWeapon", "damage", "Contact damage", "Damage caused by an ability's collision attack. Negative values heal.", c, -100000, 100000);
+      Define("CollisionWeapon", "cooldown", "Contact hit interval", "Seconds between collision hits.", f, 0.005f, 100000);
+      Define("CollisionWeapon", "onImpactForce", "Contact knockback", "Additional force applied on collision.", c, -100000, 100000);
+      Define("DamageOverTimeEffect", "damagePerStack", "Damage per stack", "Damage added by each application of this effect. Negative values heal over time.", e, -100000, 100000);
+      Define("DamageOverTimeEffect", "effectDuration", "Damage effect duration", "Number of native effect cycles. Increasing this extends the effect and can increase total damage or healing.", e, 0.01f, 100000);
+      Define("DamageOverTimeEffect", "forcePerStack", "Knockback per stack", "Force added by each damage-effect stack.", e, -100000, 100000);
+      Define("RemoveAfterSeconds", "seconds", "Effect lifetime", "Seconds before this effect, area or summoned object disappears. Domains and zones end sooner or last longer.", f, 0.01f, 3600);
 
-      rg("MeleeWeaponStick", "time", "Grab time", "Seconds a grabbing attack holds on to its target.", e, 0, 3600);
-      rg("MeleeWeaponStick", "breakForce", "Grab break force", "Force needed to tear the target free from the grab.", e);
-      rg("AddCollisionEventToUnit", "cd", "Body hit interval", "Seconds between hits from the unit's own body while this ability is active.", f, 0, 3600);
-      rg("AddCollisionEventToUnit", "impactMultiplier", "Body hit strength", "Multiplier for the impact of those body hits.", c, 0, 1000);
-      rg("MoveTransformMissile", "force", "Homing strength", "How hard the projectile steers toward its target.", p, -100000, 100000);
-      rg("MoveTransformMissile", "drag", "Homing drag", "Resistance while the projectile steers; higher values make tighter, slower turns.", p);
-      rg("AimForRandomTarget", "radius", "Target search radius", "Distance within which the projectile picks a random target.", p, 0, 1000);
+      Define("MeleeWeaponStick", "time", "Grab time", "Seconds a grabbing attack holds on to its target.", e, 0, 3600);
+      Define("MeleeWeaponStick", "breakForce", "Grab break force", "Force needed to tear the target free from the grab.", e);
+      Define("AddCollisionEventToUnit", "cd", "Body hit interval", "Seconds between hits from the unit's own body while this ability is active.", f, 0, 3600);
+      Define("AddCollisionEventToUnit", "impactMultiplier", "Body hit strength", "Multiplier for the impact of those body hits.", c, 0, 1000);
+      Define("MoveTransformMissile", "force", "Homing strength", "How hard the projectile steers toward its target.", p, -100000, 100000);
+      Define("MoveTransformMissile", "drag", "Homing drag", "Resistance while the projectile steers; higher values make tighter, slower turns.", p);
+      Define("AimForRandomTarget", "radius", "Target search radius", "Distance within which the projectile picks a random target.", p, 0, 1000);
       // PullStick force has a much wider range and a step of 1000, unlike the other force rows.
-      rg("PullStick", "force", "Pull strength", "Force that drags a caught unit toward the caster.", e, -1e9f, 1e9f, 1000);
-      rg("DealDamageToParentUnit", "dmg", "Direct damage", "Damage dealt straight to the affected unit. Negative values heal.", e, -100000, 100000);
-      rg("StunEffect", "damage", "Stun damage", "Damage dealt by the stun effect. Negative values heal.", e, -100000, 100000);
-      rg("StunEffect", "stunTime", "Stun duration", "Seconds the target remains stunned.", e);
-      rg("StunEffect", "stunDelay", "Stun delay", "Seconds before the stun takes effect.", f);
-      rg("StunEffect", "force", "Stun knockback", "Force delivered with the stun.", e, -100000, 100000);
-      rg("StunEffect", "forceUp", "Stun upward force", "Additional vertical knockback.", e, -100000, 100000);
-      rg("Effect_IceArrow", "effectAmount", "Freeze strength", "Freezing added by each application.", e);
-      rg("Effect_IceArrow", "dragPerAmount", "Freeze slowing", "Drag added per unit of freezing.", e);
-      rg("Effect_IceArrow", "removeDragSpeed", "Freeze recovery", "How quickly the target recovers from freezing.", e, 0.01f, 100000);
+      Define("PullStick", "force", "Pull strength", "Force that drags a caught unit toward the caster.", e, -1e9f, 1e9f, 1000);
+      Define("DealDamageToParentUnit", "dmg", "Direct damage", "Damage dealt straight to the affected unit. Negative values heal.", e, -100000, 100000);
+      Define("StunEffect", "damage", "Stun damage", "Damage dealt by the stun effect. Negative values heal.", e, -100000, 100000);
+      Define("StunEffect", "stunTime", "Stun duration", "Seconds the target remains stunned.", e);
+      Define("StunEffect", "stunDelay", "Stun delay", "Seconds before the stun takes effect.", f);
+      Define("StunEffect", "force", "Stun knockback", "Force delivered with the stun.", e, -100000, 100000);
+      Define("StunEffect", "forceUp", "Stun upward force", "Additional vertical knockback.", e, -100000, 100000);
+      Define("Effect_IceArrow", "effectAmount", "Freeze strength", "Freezing added by each application.", e);
+      Define("Effect_IceArrow", "dragPerAmount", "Freeze slowing", "Drag added per unit of freezing.", e);
+      Define("Effect_IceArrow", "removeDragSpeed", "Freeze recovery", "How quickly the target recovers from freezing.", e, 0.01f, 100000);
       // These rows reuse the copyDuration and copyTriggerChance member names that Scan also
       // attaches to AddMeleeCopy as hand-built entries.
-      rg("MeleeWeaponCopySelf", "copyDuration", "Copy lifetime", "Seconds each copy remains alive.", p, 0.05f, 100000);
-      rg("MeleeWeaponCopySelf", "copyTriggerChance", "Copy's copy chance", "Chance from 0 to 1 that a summoned copy makes another copy.", p, 0, 1, 0.05f);
+      Define("MeleeWeaponCopySelf", "copyDuration", "Copy lifetime", "Seconds each copy remains alive.", p, 0.05f, 100000);
+      Define("MeleeWeaponCopySelf", "copyTriggerChance", "Copy's copy chance", "Chance from 0 to 1 that a summoned copy makes another copy.", p, 0, 1, 0.05f);
     }
 
     /// <summary>
@@ -552,7 +552,7 @@ namespace Tabs.PersistentHealth.Mod {
     /// Appends one row with the same defaults as Add: min 0, max 100000 and step 0.1. Because it is
     /// internal, rows can also be added from outside the class.
     /// </summary>
-    internal static void rg(string type, string member, string label, string hint, WeaponCategory category,
+    internal static void Define(string type, string member, string label, string hint, WeaponCategory category,
       float min = 0, float max = 100000, float step = 0.1f) => Fields.Add(new Spec {
         Type = type, Member = member, Label = label, Hint = hint, Category = category, Min = min, Max = max, Step = step
       });
