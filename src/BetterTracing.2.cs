@@ -194,7 +194,7 @@ namespace Tabs.PersistentHealth.Mod
         /// Returns early when a hook has already read the unit or every kind of data is already
         /// present. Flee data is required only when the unit has flee.
         /// </summary>
-        internal static void RestoreWeaponFile(UnitBlueprint unit)
+        internal static void RestoreFromUnitFile(UnitBlueprint unit)
         {
             if (unit?.IsCustomUnit != true || JsonHookTracking.ReadByHooks(unit) ||
                 (UnitWeaponData.Get(unit)?.HasValues == true &&
@@ -280,7 +280,7 @@ namespace Tabs.PersistentHealth.Mod
         /// Runs after the unit is marked custom, because restoring requires the custom flag and the
         /// file path.
         /// </summary>
-        static void Postfix(UnitBlueprint __instance) => SavedUnitSelection.RestoreWeaponFile(__instance);
+        static void Postfix(UnitBlueprint __instance) => SavedUnitSelection.RestoreFromUnitFile(__instance);
     }
 }
 namespace Tabs.PersistentHealth.Mod

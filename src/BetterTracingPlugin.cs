@@ -116,7 +116,7 @@ namespace Tabs.PersistentHealth.Mod
                 // patched in.
                 foreach (UnitBlueprint unit in DM.ContentDatabase.Instance().GetUserUnitBlueprints())
                 {
-                    SavedUnitSelection.RestoreWeaponFile(unit);
+                    SavedUnitSelection.RestoreFromUnitFile(unit);
                 }
             }
             catch (Exception ex)

@@ -46,7 +46,7 @@ namespace Tabs.PersistentHealth.Mod
         /// Reads the unit file again only when a custom unit with a file path is missing at least
         /// one stored settings block; failures are logged and do not stop the load.
         /// </summary>
-        internal static void RestoreWeaponFile(UnitBlueprint unit)
+        internal static void RestoreFromUnitFile(UnitBlueprint unit)
         {
             if (unit?.IsCustomUnit != true ||
                 (UnitWeaponData.Get(unit)?.HasValues == true &&
@@ -129,6 +129,6 @@ namespace Tabs.PersistentHealth.Mod
     internal static class SavedWeaponLoadPatch
     {
         private static void Postfix(UnitBlueprint __instance) =>
-            SavedUnitSelection.RestoreWeaponFile(__instance);
+            SavedUnitSelection.RestoreFromUnitFile(__instance);
     }
 }
