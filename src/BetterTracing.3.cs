@@ -56,11 +56,11 @@ namespace Tabs.PersistentHealth.Mod
             var frame = list.parent as RectTransform;
             if (frame == null) { _building = null; yield break; }
             var corners = new Vector3[4]; list.GetWorldCorners(corners);
-            var min = frame.InverseTransformPoint(corners[1]); var max = frame.InverseTransformPoint(corners[2]);
+            var topLeft = frame.InverseTransformPoint(corners[1]); var bottomRight = frame.InverseTransformPoint(corners[2]);
             var viewport = FormationUI.Rect("BetterTracingStatsViewport", list.parent);
             // The viewport is fitted to the list's measured corners, widened by 12 on each side,
             // with its bottom edge 112 units above the frame's bottom.
-            FormationUI.Stretch(viewport, new Vector2(min.x - frame.rect.xMin - 12f, 112f), new Vector2(max.x - frame.rect.xMax + 12f, min.y - frame.rect.yMax));
+            FormationUI.Stretch(viewport, new Vector2(topLeft.x - frame.rect.xMin - 12f, 112f), new Vector2(bottomRight.x - frame.rect.xMax + 12f, topLeft.y - frame.rect.yMax));
             viewport.gameObject.AddComponent<Image>().color = Color.clear; viewport.gameObject.AddComponent<RectMask2D>();
             list.SetParent(viewport, false); list.anchorMin = new Vector2(0, 1); list.anchorMax = Vector2.one; list.pivot = new Vector2(.5f, 1);
             // The 24-unit width cut offsets the viewport's 12-unit widening on each side.
