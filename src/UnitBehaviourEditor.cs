@@ -113,18 +113,18 @@ internal sealed class BehaviourStatsButton
 		var canvas = row?.GetComponentInParent<Canvas>();
 		if (row == null || canvas == null) return null;
 		var background = row.targetGraphic as Image;
-		var formation = new FormationUI(page.GetComponentInChildren<TMPro.TMP_Text>(true), background?.sprite, row.GetComponent<UISounds>());
+		var ui = new FormationUI(page.GetComponentInChildren<TMPro.TMP_Text>(true), background?.sprite, row.GetComponent<UISounds>());
 		var widget = new BehaviourStatsButton { _editor = editor, _targeting = targeting, _row = row, _canvas = canvas, _parents = row.GetComponentsInParent<CanvasGroup>(true), _masks = row.GetComponentsInParent<Mask>(true), _rectMasks = row.GetComponentsInParent<RectMask2D>(true) };
 		// Parenting to the root canvas keeps the button outside the row's masks and canvas groups,
 		// so Sync has to apply their fading and clipping by hand.
-		widget._button = formation.Button(targeting ? "Targeting stats" : "Movement stats", canvas.rootCanvas.transform, "", () => editor.Show(targeting));
+		widget._button = ui.Button(targeting ? "Targeting stats" : "Movement stats", canvas.rootCanvas.transform, "", () => editor.Show(targeting));
 		var graphic = widget._button.GetComponent<Image>();
 		if (background != null) {
 			graphic.sprite = background.sprite; graphic.type = background.type; graphic.color = background.color;
 			graphic.material = background.material; graphic.pixelsPerUnitMultiplier = background.pixelsPerUnitMultiplier;
 		}
 		widget._button.colors = row.colors; widget._button.transition = row.transition; widget._button.spriteState = row.spriteState;
-		var childIcon = formation.Panel("Stats icon", widget._button.transform, Color.white, false);
+		var childIcon = ui.Panel("Stats icon", widget._button.transform, Color.white, false);
 		childIcon.sprite = icon.sprite; childIcon.type = icon.type; childIcon.material = icon.material;
 		childIcon.preserveAspect = true; childIcon.raycastTarget = false;
 		// The icon is inset by 16 units on every side of the button.
@@ -185,17 +185,17 @@ internal sealed class BehaviourStatsButton
 		foreach (var mask in _masks)
 		{
 			if (mask == null || !mask.isActiveAndEnabled) continue;
-			var rows = Bounds(mask.rectTransform, rect.parent);
+			var maskBounds = Bounds(mask.rectTransform, rect.parent);
 			// The button is only shown while the row lies fully inside each active mask
 			// vertically, with 0.5 units of slack for rounding. Otherwise it would float over the
 			// clipped edge of a scrolled list.
-			visible &= bounds.yMin >= rows.yMin - 0.5f && bounds.yMax <= rows.yMax + 0.5f;
+			visible &= bounds.yMin >= maskBounds.yMin - 0.5f && bounds.yMax <= maskBounds.yMax + 0.5f;
 		}
 		foreach (var mask in _rectMasks)
 		{
 			if (mask == null || !mask.isActiveAndEnabled) continue;
-			var rows = Bounds(mask.rectTransform, rect.parent);
-			visible &= bounds.yMin >= rows.yMin - 0.5f && bounds.yMax <= rows.yMax + 0.5f;
+			var maskBounds = Bounds(mask.rectTransform, rect.parent);
+			visible &= bounds.yMin >= maskBounds.yMin - 0.5f && bounds.yMax <= maskBounds.yMax + 0.5f;
 		}
 		// Nearly transparent buttons are deactivated so they cannot take clicks.
 		_button.gameObject.SetActive(visible && alpha > 0.001f);
