@@ -46,8 +46,8 @@ internal sealed class UnitBehaviourEditor : MonoBehaviour
 		var movement = AccessTools.Field(typeof(UnitEditorBasePageUI), "movementType").GetValue(page) as UnitEditorSelectableItem;
 		var movementRow = movement == null ? null : AccessTools.Field(typeof(UnitEditorSelectableItem), "correspondingButton").GetValue(movement) as Button;
 		editor._ui = new FormationUI(owner.GetComponentInChildren<TMPro.TMP_Text>(true),
-			((object)movementRow?.targetGraphic as Image)?.sprite,
-			((object)movementRow as Component)?.GetComponent<UISounds>());
+			(movementRow?.targetGraphic as Image)?.sprite,
+			movementRow?.GetComponent<UISounds>());
 
 		editor._movement = BehaviourStatsButton.Create(editor, page, "movementType", icon, false);
 		editor._targeting = BehaviourStatsButton.Create(editor, page, "targettingType", icon, true);
