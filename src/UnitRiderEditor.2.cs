@@ -38,7 +38,7 @@ namespace Tabs.PersistentHealth.Mod
         private readonly List<RectTransform> _pinRects = new List<RectTransform>(), _lines = new List<RectTransform>(), _dots = new List<RectTransform>();
         private readonly List<TMP_Text> _names = new List<TMP_Text>();
         private readonly List<GameObject> _rowPortraits = new List<GameObject>(), _pinPortraits = new List<GameObject>();
-        private readonly List<UnitBlueprint> _portraits = new List<UnitBlueprint>();
+        private readonly List<UnitBlueprint> _shownRiders = new List<UnitBlueprint>();
         private TMP_Text _title, _help, _detail, _status;
         private RiderDraftSession _session;
         private int _selected = 0, _swapFrom = -1, _closedFrame = -1;
@@ -192,7 +192,7 @@ namespace Tabs.PersistentHealth.Mod
             FormationUI.Place(_ui.Text("Rear", _board, "BACK", 13, TextAlignmentOptions.Center, FormationUI.Muted).rectTransform, 0, 8, 120, 24, new Vector2(.5f, 0), new Vector2(.5f, 0));
             // These lists are parallel and indexed by slot. They are cleared on every build so
             // index i always refers to slot i of the current body.
-            _rows.Clear(); _pins.Clear(); _pinRects.Clear(); _lines.Clear(); _dots.Clear(); _names.Clear(); _editButtons.Clear(); _rowPortraits.Clear(); _pinPortraits.Clear(); _portraits.Clear();
+            _rows.Clear(); _pins.Clear(); _pinRects.Clear(); _lines.Clear(); _dots.Clear(); _names.Clear(); _editButtons.Clear(); _rowPortraits.Clear(); _pinPortraits.Clear(); _shownRiders.Clear();
             for (int index = 0; index < _session.Body.Slots.Length; index++)
             {
                 // The index is copied into a local so each lambda captures its own slot number and
@@ -211,7 +211,7 @@ namespace Tabs.PersistentHealth.Mod
                 // in.
                 _rowPortraits.Add(null);
                 _pinPortraits.Add(null);
-                _portraits.Add(null);
+                _shownRiders.Add(null);
                 var line = _ui.Panel("AnchorLine" + index, _board, FormationUI.Muted, false); line.raycastTarget = false;
                 _lines.Add(line.rectTransform);
                 var dot = _ui.Panel("NativeAnchor" + index, _board, FormationUI.Placement, false); dot.raycastTarget = false;
@@ -312,11 +312,11 @@ namespace Tabs.PersistentHealth.Mod
                 var unit = _session.Draft.Resolve(index);
                 // Portraits are rebuilt only when the slot's unit changed, or before the first
                 // build. Otherwise the old objects are kept.
-                if (unit != _portraits[index] || _rowPortraits[index] == null)
+                if (unit != _shownRiders[index] || _rowPortraits[index] == null)
                 {
                     if (_rowPortraits[index] != null) Destroy(_rowPortraits[index]);
                     if (_pinPortraits[index] != null) Destroy(_pinPortraits[index]);
-                    _portraits[index] = unit;
+                    _shownRiders[index] = unit;
                     // Unit portrait in the slot row.
                     Image image = _ui.Portrait("RiderPortrait", _rows[index].transform, unit, 44);
                     FormationUI.Place(image.rectTransform, 12, -20, 44, 44);

@@ -325,7 +325,7 @@ namespace Tabs.PersistentHealth.Mod
             // are cleared together and filled once per slot below so they stay parallel.
             _rows.Clear(); _pins.Clear(); _pinRects.Clear(); _lines.Clear();
             _dots.Clear(); _names.Clear(); _editButtons.Clear();
-            _rowPortraits.Clear(); _pinPortraits.Clear(); _portraits.Clear();
+            _rowPortraits.Clear(); _pinPortraits.Clear(); _shownRiders.Clear();
             _slotZones.Clear(); _rowGroups.Clear();
             for (var slotIndex = 0; slotIndex < _session.Body.Slots.Length; slotIndex++)
             {
@@ -371,7 +371,7 @@ namespace Tabs.PersistentHealth.Mod
                 // Null placeholders make Refresh create both portraits on its first pass, because
                 // it rebuilds whenever the row portrait is null.
                 _rowPortraits.Add(null); _pinPortraits.Add(null);
-                _portraits.Add(null);
+                _shownRiders.Add(null);
 
                 // The guide line and dot ignore raycasts, so a drop over them still reaches the
                 // pin's RiderSlotTarget.
@@ -522,7 +522,7 @@ namespace Tabs.PersistentHealth.Mod
             for (var i = 0; i < slots.Length; i++)
             {
                 var rider = _session.Draft.Resolve(i);
-                if (rider != _portraits[i] || _rowPortraits[i] == null)
+                if (rider != _shownRiders[i] || _rowPortraits[i] == null)
                 {
                     // Old portraits are deactivated before Destroy because Destroy is deferred.
                     // Without that, the old and new images would both show for one frame.
@@ -536,7 +536,7 @@ namespace Tabs.PersistentHealth.Mod
                         _pinPortraits[i].SetActive(false);
                         Destroy(_pinPortraits[i]);
                     }
-                    _portraits[i] = rider;
+                    _shownRiders[i] = rider;
                     var image = _ui.Portrait("RiderPortrait", _rows[i].transform, rider, 44f);
                     FormationUI.Place(image.rectTransform, 12f, -20f, 44f, 44f);
                     _rowPortraits[i] = image.gameObject;
@@ -1200,6 +1200,6 @@ namespace Tabs.PersistentHealth.Mod
         /// The blueprint each slot's portraits currently show. It is compared with the resolved
         /// rider to decide whether to rebuild them.
         /// </summary>
-        private readonly List<UnitBlueprint> _portraits = new List<UnitBlueprint>();
+        private readonly List<UnitBlueprint> _shownRiders = new List<UnitBlueprint>();
     }
 }
