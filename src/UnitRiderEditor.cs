@@ -577,12 +577,12 @@ namespace Tabs.PersistentHealth.Mod
             // sets Edit visibility.
             for (var slotIndex = 0; slotIndex < slots.Length; slotIndex++)
             {
-                var slot = _rows[slotIndex].GetComponent<Button>();
+                var rowButton = _rows[slotIndex].GetComponent<Button>();
                 var edit = _editButtons[slotIndex];
                 var up = slotIndex > 0 ? _rows[slotIndex - 1].GetComponent<Button>() : _choose;
                 var down = slotIndex + 1 < slots.Length
                     ? _rows[slotIndex + 1].GetComponent<Button>() : _choose;
-                slot.navigation = new Navigation
+                rowButton.navigation = new Navigation
                 {
                     mode = Navigation.Mode.Explicit,
                     selectOnUp = up,
@@ -593,7 +593,7 @@ namespace Tabs.PersistentHealth.Mod
                 edit.navigation = new Navigation
                 {
                     mode = Navigation.Mode.Explicit,
-                    selectOnLeft = slot,
+                    selectOnLeft = rowButton,
                     selectOnUp = up,
                     selectOnDown = down
                 };
