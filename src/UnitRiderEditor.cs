@@ -342,8 +342,7 @@ namespace Tabs.PersistentHealth.Mod
                 target.Slot = slot;
                 var button = _ui.Button("Slot" + slotIndex, slotZone, "",
                     () => Select(slot), FormationUI.Surface, 16f);
-                var buttonRect = (RectTransform)button.transform;
-                FormationUI.Stretch(buttonRect, Vector2.zero, Vector2.zero);
+                FormationUI.Stretch((RectTransform)button.transform, Vector2.zero, Vector2.zero);
                 _rows.Add(button.GetComponent<Image>());
                 // The CanvasGroup lets a drag turn off raycasts on every row, so hits fall through
                 // to the zones and pins underneath.
@@ -1054,12 +1053,11 @@ namespace Tabs.PersistentHealth.Mod
                 .GroupBy(body => body.Id).Select(group => group.First())
                 .OrderBy(body => body.Name))
             {
-                var text = "  ·  No attachments";
                 // Each line shows the base's slot count and its distinct slot kinds. Bases without
                 // slots are greyed and read "No attachments".
                 FormationUI.Height(_ui.Text("Base", content,
                     body.Name + "  ·  " + body.Slots.Length + " native slots"
-                    + (body.Slots.Length == 0 ? text
+                    + (body.Slots.Length == 0 ? "  ·  No attachments"
                         : "  ·  " + string.Join(", ",
                             body.Slots.Select(slot => slot.Kind).Distinct())),
                     16f, TextAlignmentOptions.Left,
