@@ -269,8 +269,8 @@ internal static class WeaponProjectileColorSelection
     /// </summary>
     [System.ThreadStatic] private static Scope _current;
     [System.ThreadStatic] private static LoadScope _loading;
-    private static readonly System.Reflection.FieldInfo Right = AccessTools.Field(typeof(UnitEditorManager), "projectileMainHand");
-    private static readonly System.Reflection.FieldInfo Left = AccessTools.Field(typeof(UnitEditorManager), "projectileOffhand");
+    private static readonly System.Reflection.FieldInfo RightProjectile = AccessTools.Field(typeof(UnitEditorManager), "projectileMainHand");
+    private static readonly System.Reflection.FieldInfo LeftProjectile = AccessTools.Field(typeof(UnitEditorManager), "projectileOffhand");
 
     internal static GameObject Projectile => _current?.Model;
 
@@ -283,7 +283,7 @@ internal static class WeaponProjectileColorSelection
         var model = manager != null && _loading?.Manager == manager
             ? (right ? _loading.Blueprint?.rightProjectile : _loading.Blueprint?.leftProjectile)?.gameObject
             : manager != null
-                ? ((right ? Right : Left)?.GetValue(manager) as ProjectileEntity)?.gameObject
+                ? ((right ? RightProjectile : LeftProjectile)?.GetValue(manager) as ProjectileEntity)?.gameObject
                 : (right ? blueprint?.rightProjectile : blueprint?.leftProjectile)?.gameObject;
         var scope = new Scope { Previous = _current, Model = model };
         _current = scope;
