@@ -48,12 +48,12 @@ namespace Tabs.PersistentHealth.Mod
                 _pending[blast] = (target, damage);
                 return false;
             }
-            if (percentageDamage && _pending.TryGetValue(blast, out var marker))
+            if (percentageDamage && _pending.TryGetValue(blast, out var heldFlat))
             {
                 _pending.Remove(blast);
                 // A pending flat part for another target is dropped, not added.
-                if (marker.Target == target)
-                    combined += marker.Damage;
+                if (heldFlat.Target == target)
+                    combined += heldFlat.Damage;
             }
             return TryDamage(target, combined);
         }
