@@ -113,7 +113,7 @@ namespace Tabs.PersistentHealth.Mod
         /// Projectile overrides are written before the game's own stat code runs on the new
         /// projectile.
         /// </summary>
-        [HarmonyLib.HarmonyPriority(800)]
+        [HarmonyLib.HarmonyPriority(HarmonyLib.Priority.First)]
         static void Prefix(RangeWeapon __instance, GameObject spawnedObject) => UnitWeaponRuntime.ApplyProjectile(__instance, spawnedObject);
         static void Postfix(GameObject spawnedObject) => spawnedObject?.GetComponent<WeaponProjectileState>()?.AfterNativeStats();
     }
