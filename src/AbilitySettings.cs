@@ -87,8 +87,8 @@ namespace Tabs.PersistentHealth.Mod
                 result.slots.Add(new WeaponSlotSettings { weaponMod = abilityMods[i], weaponId = abilityIds[i], customName = names != null && i < names.Length ? names[i] : null });
             // Values beyond the shortest of indices, keys and numbers are skipped. A short texts
             // array only leaves text null.
-            var values = Math.Min(indices.Length, Math.Min(keys.Length, numbers.Length));
-            for (var i = 0; i < values; i++)
+            var valueCount = Math.Min(indices.Length, Math.Min(keys.Length, numbers.Length));
+            for (var i = 0; i < valueCount; i++)
                 if (indices[i] >= 0 && indices[i] < result.slots.Count)
                     result.slots[indices[i]].values.Add(new WeaponSettingValue
                     {
