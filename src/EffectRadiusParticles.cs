@@ -111,10 +111,10 @@ namespace Tabs.PersistentHealth.Mod
                 for (int i = 0; i < state.Particles.Length; i++)
                 {
                     ParticleSystem.Particle particle = state.Particles[i];
-                    Vector3 local = state.Space.MultiplyPoint3x4(particle.position);
+                    Vector3 world = state.Space.MultiplyPoint3x4(particle.position);
                     // Scales the world position about the center. A particle 3 units from the
                     // center ends 6 units away with a factor of 2, in the same direction.
-                    particle.position = inverse.MultiplyPoint3x4(center + (local - center) * factor);
+                    particle.position = inverse.MultiplyPoint3x4(center + (world - center) * factor);
                     particle.velocity = inverse.MultiplyVector(state.Space.MultiplyVector(particle.velocity) * factor);
                     if (scaled)
                     {
