@@ -29,11 +29,11 @@ internal sealed class FleeDistanceEditor : MonoBehaviour
         var owner = page.GetComponentInParent<UnitEditorUnitPage>();
         var manager = owner?.manager ?? FindObjectOfType<UnitEditorManager>();
         if (manager == null || owner == null) return;
-        var main = Of(manager) ?? manager.gameObject.AddComponent<FleeDistanceEditor>();
-        main.Manager = manager;
+        var editor = Of(manager) ?? manager.gameObject.AddComponent<FleeDistanceEditor>();
+        editor.Manager = manager;
         // Rebuilding happens only when the page owner changes or the button is gone; otherwise
         // Ensure returns early.
-        if (main._button != null && main._owner == owner) return;
+        if (editor._button != null && editor._owner == owner) return;
 
         var movementType = AccessTools.Field(typeof(UnitEditorBasePageUI), "movementType")?.GetValue(page) as UnitEditorSelectableItem;
         var movement = movementType == null ? null : AccessTools.Field(typeof(UnitEditorSelectableItem), "correspondingButton")?.GetValue(movementType) as Button;
@@ -43,21 +43,21 @@ internal sealed class FleeDistanceEditor : MonoBehaviour
         if (movement == null || source == null) return;
         // The old button is destroyed only after both lookups succeed, so a failed lookup leaves
         // the working button in place.
-        if (main._button != null) Destroy(main._button.gameObject);
+        if (editor._button != null) Destroy(editor._button.gameObject);
 
-        main._owner = owner;
-        main._movement = movement;
-        main._canvas = movement.GetComponentInParent<Canvas>();
-        if (main._canvas == null) return;
-        main._parents = movement.GetComponentsInParent<CanvasGroup>(true);
-        main._masks = movement.GetComponentsInParent<Mask>(true);
-        main._rectMasks = movement.GetComponentsInParent<RectMask2D>(true);
+        editor._owner = owner;
+        editor._movement = movement;
+        editor._canvas = movement.GetComponentInParent<Canvas>();
+        if (editor._canvas == null) return;
+        editor._parents = movement.GetComponentsInParent<CanvasGroup>(true);
+        editor._masks = movement.GetComponentsInParent<Mask>(true);
+        editor._rectMasks = movement.GetComponentsInParent<RectMask2D>(true);
         var image = movement.targetGraphic as Image;
-        main._ui = new FormationUI(owner.GetComponentInChildren<TMPro.TMP_Text>(true), image?.sprite, movement.GetComponent<UISounds>());
+        editor._ui = new FormationUI(owner.GetComponentInChildren<TMPro.TMP_Text>(true), image?.sprite, movement.GetComponent<UISounds>());
         // Parented to the root canvas instead of the movement row, so layout groups and masks
         // along the row cannot clip or reposition it; Sync places it by hand.
-        main._button = main._ui.Button("Flee Distance stats", main._canvas.rootCanvas.transform, "", main.Show, null, 16f);
-        var background = main._button.GetComponent<Image>();
+        editor._button = editor._ui.Button("Flee Distance stats", editor._canvas.rootCanvas.transform, "", editor.Show, null, 16f);
+        var background = editor._button.GetComponent<Image>();
         if (image != null)
         {
             background.sprite = image.sprite;
@@ -66,21 +66,21 @@ internal sealed class FleeDistanceEditor : MonoBehaviour
             background.material = image.material;
             background.pixelsPerUnitMultiplier = image.pixelsPerUnitMultiplier;
         }
-        main._button.colors = movement.colors;
-        main._button.transition = movement.transition;
-        main._button.spriteState = movement.spriteState;
-        var icon = main._ui.Panel("Stats icon", main._button.transform, Color.white, false);
+        editor._button.colors = movement.colors;
+        editor._button.transition = movement.transition;
+        editor._button.spriteState = movement.spriteState;
+        var icon = editor._ui.Panel("Stats icon", editor._button.transform, Color.white, false);
         icon.sprite = source.sprite;
         icon.type = source.type;
         icon.material = source.material;
         icon.preserveAspect = true;
         icon.raycastTarget = false;
         FormationUI.Stretch(icon.rectTransform, new Vector2(16f, 16f), new Vector2(-16f, -16f));
-        ((RectTransform)main._button.transform).pivot = new Vector2(1f, .5f);
-        main._group = main._button.gameObject.AddComponent<CanvasGroup>();
+        ((RectTransform)editor._button.transform).pivot = new Vector2(1f, .5f);
+        editor._group = editor._button.gameObject.AddComponent<CanvasGroup>();
         // ignoreLayout keeps any parent layout group from moving the manually positioned button.
-        main._button.gameObject.AddComponent<LayoutElement>().ignoreLayout = true;
-        main._button.gameObject.SetActive(false);
+        editor._button.gameObject.AddComponent<LayoutElement>().ignoreLayout = true;
+        editor._button.gameObject.SetActive(false);
     }
 
     /// <summary>
@@ -137,16 +137,16 @@ internal sealed class FleeDistanceEditor : MonoBehaviour
         foreach (var mask in _masks)
             if (mask != null && mask.isActiveAndEnabled)
             {
-                var bounds2 = Bounds(mask.rectTransform, rect.parent);
+                var maskBounds = Bounds(mask.rectTransform, rect.parent);
                 // Because the button lives outside the masks, it is hidden whenever the movement
                 // row scrolls past a mask edge; the 0.5 tolerance absorbs rounding.
-                visible &= bounds.yMin >= bounds2.yMin - .5f && bounds.yMax <= bounds2.yMax + .5f;
+                visible &= bounds.yMin >= maskBounds.yMin - .5f && bounds.yMax <= maskBounds.yMax + .5f;
             }
         foreach (var mask in _rectMasks)
             if (mask != null && mask.isActiveAndEnabled)
             {
-                var bounds2 = Bounds(mask.rectTransform, rect.parent);
-                visible &= bounds.yMin >= bounds2.yMin - .5f && bounds.yMax <= bounds2.yMax + .5f;
+                var maskBounds = Bounds(mask.rectTransform, rect.parent);
+                visible &= bounds.yMin >= maskBounds.yMin - .5f && bounds.yMax <= maskBounds.yMax + .5f;
             }
         // A near-zero alpha means the row has faded out, so the button is deactivated instead of
         // left as an invisible click target.
