@@ -198,11 +198,11 @@ namespace Tabs.PersistentHealth.Mod
             _lastSize = size;
             int needed = Needed();
             while (_rows.Count < needed) AddRow();
-            var viewBottom = _content.InverseTransformPoint(_viewport.TransformPoint(new Vector3(0, _viewport.rect.yMax, 0))).y;
+            var viewTopY = _content.InverseTransformPoint(_viewport.TransformPoint(new Vector3(0, _viewport.rect.yMax, 0))).y;
             // Distance from the content top to the viewport top, minus padding, divided by the row
             // pitch, keeping one spare row above. At 250 below, with top 5 and pitch 100,
             // floor(2.45) - 1 = 1, then clamped so the pool never runs past the last match.
-            int first = Mathf.Clamp(Mathf.FloorToInt((_content.rect.yMax - viewBottom - _top) / (_height + _spacing)) - 1, 0, Mathf.Max(0, _filtered.Count - needed));
+            int first = Mathf.Clamp(Mathf.FloorToInt((_content.rect.yMax - viewTopY - _top) / (_height + _spacing)) - 1, 0, Mathf.Max(0, _filtered.Count - needed));
             if (!force && first == _first) return;
             _first = first;
             var selected = UnityEngine.EventSystems.EventSystem.current?.currentSelectedGameObject;
