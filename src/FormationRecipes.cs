@@ -73,8 +73,7 @@ namespace Tabs.PersistentHealth.Mod
             // The whole edited unit is stored as a full-unit recipe in equipmentJson, and
             // abilitiesJson is cleared.
             var payload = new SerializedFormationEquipment { fullUnit = true, recipe = RiderRecipe.Capture(edited) };
-            string equipment = JsonUtility.ToJson(payload);
-            Member.equipmentJson = equipment;
+            Member.equipmentJson = JsonUtility.ToJson(payload);
             Member.abilitiesJson = null;
             UnitFormationStats.Commit(Member, null);
             FormationEquipmentData.Invalidate(Member);
