@@ -382,9 +382,9 @@ namespace Tabs.PersistentHealth.Mod
                 controller.AdjustSpeed(ref movementSpeed, false);
                 return;
             }
-            FormationSpawnGroup leader = __instance.GetComponent<FormationSpawnGroup>();
-            if (leader != null)
-                movementSpeed = UnitFormationMovement.LeaderPace(leader, movementSpeed);
+            FormationSpawnGroup group = __instance.GetComponent<FormationSpawnGroup>();
+            if (group != null)
+                movementSpeed = UnitFormationMovement.LeaderPace(group, movementSpeed);
         }
     }
 }
