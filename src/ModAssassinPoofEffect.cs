@@ -407,13 +407,13 @@ namespace Tabs.PersistentHealth.Mod
                 // Radius fractions cycle through 0, 0.2, 0.4, 0.6, 0.8 and 1.0 every six attempts.
                 // Near and far rings are therefore both tried early, instead of only after every
                 // close ring has failed.
-                float radius = attempt % 6 / 5f;
+                float radiusFraction = attempt % 6 / 5f;
 
                 // Keep candidates thoroughly clear of the target, then spread them through
                 // the search width, preventing destinations where both units occupy one
                 // another's capsule radii.
                 float desiredHorizontalDistance = minimumHorizontalDistance +
-                    radius * searchWidth +
+                    radiusFraction * searchWidth +
                     UnityEngine.Random.Range(-0.12f, 0.12f);
 
                 Vector3 direction =
@@ -497,32 +497,32 @@ namespace Tabs.PersistentHealth.Mod
             // This is the distance from the main rig down to the lowest foot point. It is negative
             // only if the measured feet sit above the rig, and such a shape can't be placed by
             // this offset.
-            float grounderToFoot = currentPosition.y - casterShape.BottomY;
-            if (grounderToFoot < 0f)
+            float rigToFeet = currentPosition.y - casterShape.BottomY;
+            if (rigToFeet < 0f)
             {
                 return false;
             }
 
             // The main rig is placed so the feet rest LandingClearance above the hit point. For
             // example, with ground at y 3.0 and a rig 1.1 above the feet, the rig goes to y 4.18.
-            Vector3 grounderPosition = new Vector3(
+            Vector3 rigDestination = new Vector3(
                 horizontalPoint.x,
-                ground.point.y + grounderToFoot + LandingClearance,
+                ground.point.y + rigToFeet + LandingClearance,
                 horizontalPoint.z);
 
-            if (!IsLandingVolumeClear(grounderPosition, casterShape, caster))
+            if (!IsLandingVolumeClear(rigDestination, casterShape, caster))
             {
                 return false;
             }
 
             // A point on the other side of a wall can still have clear space. Cast
             // from the target's body to the destination to reject that case.
-            if (HasEnvironmentBetweenTargetAndDestination(target, grounderPosition))
+            if (HasEnvironmentBetweenTargetAndDestination(target, rigDestination))
             {
                 return false;
             }
 
-            groundedDelta = grounderPosition - currentPosition;
+            groundedDelta = rigDestination - currentPosition;
 
             // Capsule checks only see the main body. Ragdoll limbs, head and other
             // independently colliding parts must move with the root through the same
@@ -615,11 +615,11 @@ namespace Tabs.PersistentHealth.Mod
 
             // A box spanning the full body plus a small wall clearance catches
             // obstacles the narrower capsule can miss.
-            float boxHeight = Mathf.Max(0.12f, (shape.LowerExtent + shape.UpperExtent) * 0.5f - 0.06f);
-            Vector3 box = mainRigPosition + Vector3.up * ((shape.UpperExtent - shape.LowerExtent) * 0.5f + 0.06f);
-            Vector3 halfExtents = new Vector3(radius * 1.08f, boxHeight, radius * 1.08f);
+            float boxHalfHeight = Mathf.Max(0.12f, (shape.LowerExtent + shape.UpperExtent) * 0.5f - 0.06f);
+            Vector3 boxCenter = mainRigPosition + Vector3.up * ((shape.UpperExtent - shape.LowerExtent) * 0.5f + 0.06f);
+            Vector3 halfExtents = new Vector3(radius * 1.08f, boxHalfHeight, radius * 1.08f);
             Collider[] boxOverlaps = Physics.OverlapBox(
-                box,
+                boxCenter,
                 halfExtents,
                 Quaternion.identity,
                 ~0,
