@@ -581,15 +581,15 @@ namespace Tabs.PersistentHealth.Mod
                 {
                     // Widen the range to include the current value, so opening the menu
                     // cannot silently change a unit's behaviour.
-                    float startup = p.Read();
+                    float current = p.Read();
                     // The range is widened only when FormationMember.Finite accepts the value
                     // read. For example, a shield recharge record of 0.01 to 100000 with a current
                     // value of 250000 opens with Max 250000, and a current value of 0.001 lowers
                     // Min to 0.001.
-                    if (FormationMember.Finite(startup))
+                    if (FormationMember.Finite(current))
                     {
-                        p.Min = Math.Min(p.Min, startup);
-                        p.Max = Math.Max(p.Max, startup);
+                        p.Min = Math.Min(p.Min, current);
+                        p.Max = Math.Max(p.Max, current);
                     }
                 }
                 // Called after the key, label and final bounds are set, so Wrap sees the finished
@@ -615,17 +615,17 @@ namespace Tabs.PersistentHealth.Mod
             {
                 // All keyword tests below run on the lower-cased label. "Hit effect chance (%)"
                 // becomes "hit effect chance (%)" and contains "chance".
-                string hint = field.Label.ToLowerInvariant();
+                string lowerLabel = field.Label.ToLowerInvariant();
                 // Only labels naming damage, force, knockback or lift may go negative. Every other
                 // label starts at 0.
-                float min = hint.Contains("damage") || hint.Contains("force") || hint.Contains("knockback")
-                    || hint.Contains("lift") ? -1_000_000f : 0f;
+                float min = lowerLabel.Contains("damage") || lowerLabel.Contains("force") || lowerLabel.Contains("knockback")
+                    || lowerLabel.Contains("lift") ? -1_000_000f : 0f;
                 // Time-like labels are capped at 3600 seconds, and everything else at 1000000000.
-                float max = hint.Contains("interval") || hint.Contains("duration") || hint.Contains("delay")
-                    || hint.Contains("lifetime") ? 3600f : 1_000_000_000f;
+                float max = lowerLabel.Contains("interval") || lowerLabel.Contains("duration") || lowerLabel.Contains("delay")
+                    || lowerLabel.Contains("lifetime") ? 3600f : 1_000_000_000f;
                 // Overrides a negative minimum from the previous step, so no interval can reach 0
                 // or go below it.
-                if (hint.Contains("interval")) min = 0.005f;
+                if (lowerLabel.Contains("interval")) min = 0.005f;
                 // Applies to this member in any type. Its labels contain "duration", so the result
                 // is 0.005 to 3600.
                 if (field.Member == "减速总时间") min = 0.005f;
@@ -639,7 +639,7 @@ namespace Tabs.PersistentHealth.Mod
                 // Chance labels and the listed member names become fractions from 0 to 1. Because
                 // this comes after the interval rule, a label with both words would end up with 0
                 // to 1.
-                if (hint.Contains("chance") || field.Member == "减伤比例"
+                if (lowerLabel.Contains("chance") || field.Member == "减伤比例"
                     || field.Member == "设置减免伤害百分比" || field.Member == "斩杀线" || field.Member == "侧向速度保留")
                 {
                     min = 0f;
@@ -650,8 +650,8 @@ namespace Tabs.PersistentHealth.Mod
                 // Only labels containing "count" or equal to one of these three exact labels are
                 // limited to 0 to 1000. Labels that only contain "per activation" keep their
                 // earlier range.
-                if (hint.Contains("count") || hint == "objects per activation"
-                    || hint == "units per activation" || hint == "totem revives")
+                if (lowerLabel.Contains("count") || lowerLabel == "objects per activation"
+                    || lowerLabel == "units per activation" || lowerLabel == "totem revives")
                 {
                     min = 0f;
                     max = 1000f;
@@ -661,43 +661,43 @@ namespace Tabs.PersistentHealth.Mod
                 // cooldown multiplier" has neither damage nor time words and gets the multiplier
                 // hint. A label with no keyword gets its own label followed by " used by the
                 // native effect.".
-                string hint2 = hint.Contains("chance") ? field.Member == "poss"
+                string hint = lowerLabel.Contains("chance") ? field.Member == "poss"
                     ? "Chance from 0 to 100 percent that a hit applies its effect."
                     : "Chance from 0 to 1 that the effect triggers."
-                    : hint.Contains("interval") || hint.Contains("duration") || hint.Contains("delay")
-                    || hint.Contains("lifetime") ? "Time in seconds used by this part of the effect."
-                    : hint.Contains("damage") && !hint.Contains("multiplier") && !hint.Contains("resistance")
+                    : lowerLabel.Contains("interval") || lowerLabel.Contains("duration") || lowerLabel.Contains("delay")
+                    || lowerLabel.Contains("lifetime") ? "Time in seconds used by this part of the effect."
+                    : lowerLabel.Contains("damage") && !lowerLabel.Contains("multiplier") && !lowerLabel.Contains("resistance")
                     ? "Damage dealt by this part of the attack. Negative values heal where the native effect supports healing."
-                    : hint.Contains("multiplier") ? "Multiplier for this part of the effect; 1 keeps its normal strength."
-                    : hint.Contains("range") || hint.Contains("radius") || hint.Contains("distance")
+                    : lowerLabel.Contains("multiplier") ? "Multiplier for this part of the effect; 1 keeps its normal strength."
+                    : lowerLabel.Contains("range") || lowerLabel.Contains("radius") || lowerLabel.Contains("distance")
                     ? "Distance in metres used by this part of the effect."
-                    : hint.Contains("force") || hint.Contains("knockback") || hint.Contains("lift")
+                    : lowerLabel.Contains("force") || lowerLabel.Contains("knockback") || lowerLabel.Contains("lift")
                     ? "Strength of the force used by this part of the effect."
-                    : hint.Contains("count") || hint.Contains("per activation")
+                    : lowerLabel.Contains("count") || lowerLabel.Contains("per activation")
                     ? "Number of targets or objects used in one activation."
                     : field.Label + " used by the native effect.";
                 // Overrides the keyword hint for member percent in any type, whatever its label.
                 if (field.Member == "percent")
-                    hint2 = "Fraction of the target's health dealt by a hit; 0.1 means 10%.";
+                    hint = "Fraction of the target's health dealt by a hit; 0.1 means 10%.";
                 // Matches "Damage resistance" by exact label, or the listed member by name.
                 // "Projectile damage resistance" is covered by the member check.
-                if (hint == "damage resistance" || field.Member == "设置减免伤害百分比")
-                    hint2 = "Fraction of incoming damage blocked; 0.8 blocks 80%.";
+                if (lowerLabel == "damage resistance" || field.Member == "设置减免伤害百分比")
+                    hint = "Fraction of incoming damage blocked; 0.8 blocks 80%.";
                 // EndsWith ignores the namespace prefix, so the check only depends on the last
                 // part of the type name. The hint then applies to this member in every type ending
                 // that way.
                 if (type.EndsWith("手臂爬行添加向外力", StringComparison.Ordinal) && field.Member == "最大距离")
-                    hint2 = "Maximum arm reach in metres when Automatic arm reach is off.";
+                    hint = "Maximum arm reach in metres when Automatic arm reach is off.";
                 // Only the 最大射程 record of this type is affected. The separately registered 继承最大射程
                 // record keeps its keyword hint.
                 if (type.EndsWith("机械霸王龙.生成对象", StringComparison.Ordinal) && field.Member == "最大射程")
-                    hint2 = "Emitter range in metres when Inherit weapon range is off. Zero removes the emitter's range check.";
+                    hint = "Emitter range in metres when Inherit weapon range is off. Zero removes the emitter's range check.";
                 // Every generated record uses step 0.1. Whole-number members rely on Collect
                 // raising the step to 1 when Bind marks them Integer.
                 Specs.Add(new Spec
                 {
                     Assembly = assembly, Type = type, Member = field.Member, Label = field.Label,
-                    Category = category, Hint = hint2, Min = min, Max = max, Step = 0.1f
+                    Category = category, Hint = hint, Min = min, Max = max, Step = 0.1f
                 });
             }
         }
