@@ -153,7 +153,7 @@ namespace Tabs.PersistentHealth.Mod
 
         // Records parsed through the JSON hooks.
         private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<
-            SerializedUnitBlueprint, object> Parsed_ =
+            SerializedUnitBlueprint, object> ParsedRecords =
             new System.Runtime.CompilerServices.ConditionalWeakTable<SerializedUnitBlueprint, object>();
 
         // Units deserialized from such records.
@@ -168,8 +168,8 @@ namespace Tabs.PersistentHealth.Mod
             // ConditionalWeakTable.Add throws if the key already exists. Removing first lets the
             // same record be parsed twice, for example through FromJsonOverwrite onto an instance
             // that was already marked.
-            Parsed_.Remove(inst);
-            Parsed_.Add(inst, Mark);
+            ParsedRecords.Remove(inst);
+            ParsedRecords.Add(inst, Mark);
         }
 
         internal static void Deserialized(SerializedUnitBlueprint record, UnitBlueprint unit)
@@ -180,7 +180,7 @@ namespace Tabs.PersistentHealth.Mod
             // returns true. If R was built without FromJson, U stays unmarked and the result is
             // false.
             Loaded.Remove(unit);
-            if (record != null && Parsed_.TryGetValue(record, out object _))
+            if (record != null && ParsedRecords.TryGetValue(record, out object _))
                 Loaded.Add(unit, Mark);
         }
 
