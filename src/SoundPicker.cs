@@ -39,7 +39,7 @@ internal sealed class UnitWeaponSoundPicker : MonoBehaviour
     /// database entity, which carries its display name and icon.
     /// </summary>
     private static readonly FieldInfo Items = AccessTools.Field(typeof(UnitEditorContentGrid),"itemData");
-    private static readonly FieldInfo Type = AccessTools.Field(typeof(UnitEditorContentGrid),"currentContenctType");
+    private static readonly FieldInfo ContentTypeField = AccessTools.Field(typeof(UnitEditorContentGrid),"currentContenctType");
     private static readonly FieldInfo Entity = AccessTools.Field(typeof(CharacterItem),"m_entity");
     private static Sprite _speaker;
     private UnitEditorManager _manager;
@@ -81,7 +81,7 @@ internal sealed class UnitWeaponSoundPicker : MonoBehaviour
         picker._bookmark = editor.CaptureForTest();if(picker._bookmark == null)return false;
         picker._grid = manager.UIManager.contentGrid;
         picker._previous = Items.GetValue(picker._grid) as CharacterItem[] ?? Array.Empty<CharacterItem>();
-        picker._previousType = (UnitEditorContentGrid.ContentType)Type.GetValue(picker._grid);
+        picker._previousType = (UnitEditorContentGrid.ContentType)ContentTypeField.GetValue(picker._grid);
         try
         {
             var key = picker.ChoiceKey(bank,selected);

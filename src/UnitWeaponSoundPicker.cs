@@ -17,7 +17,7 @@ namespace Tabs.PersistentHealth.Mod;
 internal sealed class UnitWeaponSoundPicker : MonoBehaviour
 {
     private static readonly FieldInfo Items = AccessTools.Field(typeof(UnitEditorContentGrid), "itemData");
-    private static readonly FieldInfo Type = AccessTools.Field(typeof(UnitEditorContentGrid), "currentContenctType");
+    private static readonly FieldInfo ContentTypeField = AccessTools.Field(typeof(UnitEditorContentGrid), "currentContenctType");
     private static readonly FieldInfo Entity = AccessTools.Field(typeof(CharacterItem), "m_entity");
     private static UnitWeaponSoundPicker _active;
     private static Sprite _speaker;
@@ -54,7 +54,7 @@ internal sealed class UnitWeaponSoundPicker : MonoBehaviour
         // Captured before repopulating so Cleanup can put the editor's own items and content type
         // back.
         picker._previous = Items.GetValue(picker._grid) as CharacterItem[] ?? Array.Empty<CharacterItem>();
-        picker._previousType = (UnitEditorContentGrid.ContentType)Type.GetValue(picker._grid);
+        picker._previousType = (UnitEditorContentGrid.ContentType)ContentTypeField.GetValue(picker._grid);
         try
         {
             // Parent for every choice object; kept inactive so the cards never run as live items,
