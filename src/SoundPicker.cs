@@ -147,7 +147,7 @@ internal sealed class UnitWeaponSoundPicker : MonoBehaviour
             var item = root == null ? null : root.GetComponent<CharacterItem>();if(item == null)continue;
             // Sounds from a weapon and from the projectiles its range weapons spawn are all
             // credited to the root weapon item.
-            Add(root); foreach(var api in root.GetComponentsInChildren<RangeWeapon>(true))Add(api.ObjectToSpawn);
+            Add(root); foreach(var rangeWeapon in root.GetComponentsInChildren<RangeWeapon>(true))Add(rangeWeapon.ObjectToSpawn);
             void Add(GameObject held)
             {
                 if(held == null)return;
