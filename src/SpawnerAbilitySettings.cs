@@ -47,7 +47,7 @@ namespace Tabs.PersistentHealth.Mod {
             c.SpeedMultiplier=Clamp(SpeedMultiplier,0f,100f,1f);
             c.SizeMultiplier=Clamp(SizeMultiplier,.01f,100f,1f);
             // The enum goes through a float so that out-of-range values fall back to Off.
-            c.SpawnEffect=SpawnerEffectOptions.Normalize((float)(int)SpawnEffect);
+            c.SpawnEffect=SpawnerEffectOptions.Normalize((int)SpawnEffect);
             c.EffectScale=Clamp(EffectScale,.1f,10f,1f);
             c.EffectDuration=Clamp(EffectDuration,.1f,30f,2f);
             c.EffectSpeed=Clamp(EffectSpeed,.1f,5f,1f);
@@ -121,7 +121,7 @@ values.FirstOrDefault(value=>value.key==Prefix+key)?.number ?? original;
             Number("count",value.UnitsPerWave,1f);Number("aliveLimit",value.MaxAlive,0f);Number("totalLimit",value.MaxTotal,0f);Number("level",(int)value.SpawnLevel,0f);
             Number("distance",value.SpawnDistance,0f);Number("spread",value.SpawnSpread,0f);Number("facing",value.Facing,0f);
             Number("health",value.HealthMultiplier,1f);Number("damage",value.DamageMultiplier,1f);Number("speed",value.SpeedMultiplier,1f);Number("size",value.SizeMultiplier,1f);
-Number("effect",(float)(int)value.SpawnEffect,0f);
+Number("effect",(int)value.SpawnEffect,0f);
             Number("effectSize",value.EffectScale,1f);Number("effectDuration",value.EffectDuration,2f);Number("effectSpeed",value.EffectSpeed,1f);Number("effectHeight",value.EffectHeight,0f);
             return slot;
         }
@@ -162,7 +162,7 @@ Number("effect",(float)(int)value.SpawnEffect,0f);
             if(grouped && _unitRemaining>0f)return 0;
             // If a limit blocks a queued unit, the rest of the wave is dropped and the next wave
             // is scheduled a full Interval later.
-            if(_pending>0){int n=Allowed(1,living);if(n==0){_pending=0;_unitRemaining=0f;_remaining=_settings.Interval;return 0;}_pending--;_unitRemaining=_settings.MultiUnitInterval;return 1;}
+            if(_pending>0){if(Allowed(1,living)==0){_pending=0;_unitRemaining=0f;_remaining=_settings.Interval;return 0;}_pending--;_unitRemaining=_settings.MultiUnitInterval;return 1;}
             if(_remaining>0f)return 0;
             // The next wave is timed from when this one is due, even when the limits allow 0
             // units.
@@ -230,7 +230,7 @@ Number("effect",(float)(int)value.SpawnEffect,0f);
                        : (SpawnerSpawnEffect)(int)value;
         }
         internal static string PrefabFor(SpawnerSpawnEffect effect){
-            return PrefabNames[(int)Normalize((float)(int)effect)];
+            return PrefabNames[(int)Normalize((int)effect)];
         }
     }
 
