@@ -45,7 +45,7 @@ namespace Tabs.PersistentHealth.Mod
   int _hoverPart = -1;
   Team _previewTeam;
   Team _renderedTeam;
-  int _region;
+  int _selectedPart;
   bool _ready;
   bool _previewing;
   bool _committing;
@@ -332,7 +332,7 @@ namespace Tabs.PersistentHealth.Mod
    }
    // The wheel's back-navigation targets the selected part's row, or the search box when that row
    // is filtered out of the list.
-   _wheel?.Connect(_rows.FirstOrDefault(row => row.Index == _region)?.Button ?? (Selectable)_search, _hex);
+   _wheel?.Connect(_rows.FirstOrDefault(row => row.Index == _selectedPart)?.Button ?? (Selectable)_search, _hex);
   }
 
   void UpdateRows()
@@ -343,7 +343,7 @@ namespace Tabs.PersistentHealth.Mod
     row.Red.color = color.Display(Team.Red);
     row.Blue.color = color.Display(Team.Blue);
     row.Blue.enabled = color.Team;
-    row.Button.GetComponent<Image>().color = row.Index == _region ? FormationUI.Accent : FormationUI.Inset;
+    row.Button.GetComponent<Image>().color = row.Index == _selectedPart ? FormationUI.Accent : FormationUI.Inset;
     // A part reads as ORIGINAL only when the draft holds no entry for its key; palette team colors
     // found by Current still count as original.
     row.State.text = _draft.colors.Any(value => value.key == _regions[row.Index].Key) ? (color.Team ? "TEAM COLOR" : "CUSTOM COLOR") : "ORIGINAL";
@@ -355,7 +355,7 @@ namespace Tabs.PersistentHealth.Mod
    // Commit first so hex text typed for the previous part is applied to that part, not to the
    // newly selected one.
    CommitInput();
-   _region = index;
+   _selectedPart = index;
    ClearHover();
    RefreshSelection();
    UpdateRows();
@@ -373,11 +373,11 @@ namespace Tabs.PersistentHealth.Mod
     _hex.SetTextWithoutNotify("");
     return;
    }
-   BaseColorSwatch color = Current(_region);
+   BaseColorSwatch color = Current(_selectedPart);
    // For team colors the hex field edits the side of the team being previewed; single colors
    // always show Red, which equals Blue for them.
    int hex = color.Team && _previewTeam == Team.Blue ? color.Blue : color.Red;
-   _partTitle.text = (_region + 1) + "  " + Name(_regions[_region]);
+   _partTitle.text = (_selectedPart + 1) + "  " + Name(_regions[_selectedPart]);
    // X6 pads to six uppercase digits, e.g. 0x00FF33 shows as "00FF33", matching the six-digit rule
    // in ApplyHex.
    _hex.SetTextWithoutNotify(hex.ToString("X6"));
@@ -385,7 +385,7 @@ namespace Tabs.PersistentHealth.Mod
    _currentRed.color = color.Display(Team.Red);
    _currentBlue.color = color.Display(Team.Blue);
    _currentBlue.enabled = color.Team;
-   _colorType.text = _draft.colors.Any(value => value.key == _regions[_region].Key) ? (color.Team ? "TEAM COLOR  ·  RED / BLUE" : "CUSTOM COLOR") : "ORIGINAL COLOR";
+   _colorType.text = _draft.colors.Any(value => value.key == _regions[_selectedPart].Key) ? (color.Team ? "TEAM COLOR  ·  RED / BLUE" : "CUSTOM COLOR") : "ORIGINAL COLOR";
    _wheel.SetSelected(color);
    _redTeam.GetComponent<Image>().color = _previewTeam == Team.Red ? Red : FormationUI.Inset;
    _blueTeam.GetComponent<Image>().color = _previewTeam == Team.Blue ? Blue : FormationUI.Inset;
@@ -394,7 +394,7 @@ namespace Tabs.PersistentHealth.Mod
   void Choose(BaseColorSwatch color)
   {
    if (_regions.Length == 0) return;
-   string key = _regions[_region].Key;
+   string key = _regions[_selectedPart].Key;
    // Removing before adding keeps at most one draft entry per part key.
    _draft.colors.RemoveAll(value => value.key == key);
    _draft.colors.Add(new BaseColorValue { key = key, red = color.Red, blue = color.Blue, team = color.Team });
@@ -409,7 +409,7 @@ namespace Tabs.PersistentHealth.Mod
   void RestorePart()
   {
    if (_regions.Length == 0) return;
-   _draft.colors.RemoveAll(value => value.key == _regions[_region].Key);
+   _draft.colors.RemoveAll(value => value.key == _regions[_selectedPart].Key);
    ClearHover();
    RefreshSelection();
    UpdateRows();
@@ -430,7 +430,7 @@ namespace Tabs.PersistentHealth.Mod
     RefreshSelection();
     return;
    }
-   BaseColorSwatch color = Current(_region);
+   BaseColorSwatch color = Current(_selectedPart);
    if (color.Team)
    {
     if (_previewTeam == Team.Blue) color.Blue = selected;
@@ -439,7 +439,7 @@ namespace Tabs.PersistentHealth.Mod
    else color.Red = color.Blue = selected;
    // Choose is skipped when nothing changed, so re-submitting the same hex does not create an
    // override for a part still at its original color.
-   if (!color.Same(Current(_region))) Choose(color);
+   if (!color.Same(Current(_selectedPart))) Choose(color);
   }
 
   internal void CommitInput()
@@ -480,7 +480,7 @@ namespace Tabs.PersistentHealth.Mod
    _draft = draft;
    // Keeps the selection inside the region list; with no regions it stays 0, and the
    // RefreshSelection and Choose guards keep index 0 from being read.
-   _region = Mathf.Clamp(_region, 0, Math.Max(0, _regions.Length - 1));
+   _selectedPart = Mathf.Clamp(_selectedPart, 0, Math.Max(0, _regions.Length - 1));
    ClearHover();
    UpdateRows();
    RefreshSelection();
@@ -519,7 +519,7 @@ namespace Tabs.PersistentHealth.Mod
    UnitBaseSettings preview = _draft;
    // A hovered part takes priority; otherwise a hovered wheel swatch is previewed on the selected
    // part.
-   int hoverPart = _hoverPart >= 0 ? _hoverPart : _region;
+   int hoverPart = _hoverPart >= 0 ? _hoverPart : _selectedPart;
    // Without a hover swatch, a hovered part is flashed in a fixed highlight color so it can be
    // spotted on the model; a clone is used so the draft itself is never changed.
    if (hoverPart < _regions.Length && (_hoverColor != null || _hoverPart >= 0))
