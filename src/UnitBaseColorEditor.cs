@@ -544,8 +544,7 @@ namespace Tabs.PersistentHealth.Mod
    // body still uses this asset, so another unit is not overwritten.
    if (_owner != null && _owner.Manager != null && _previewRoot != null && _previewRoot == _owner.PreviewRoot)
    {
-    UnityEngine.Object preferred = UnitRiderRuntime.Body(_owner.Manager)?.UnitBase;
-    if (preferred == _asset)
+    if (UnitRiderRuntime.Body(_owner.Manager)?.UnitBase == _asset)
     {
      _owner.Preview(new UnitBaseSettings());
      foreach (TeamColor teamColor in TeamRenderers()) teamColor.SetTeamColor(_owner.Team);
