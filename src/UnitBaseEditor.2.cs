@@ -44,8 +44,8 @@ internal sealed class UnitBaseEditor : MonoBehaviour
         if (editor._row != null) Destroy(editor._row.gameObject);
         editor.Manager = manager; editor.Page = page; editor.Owner = owner; editor._content = content;
         var unitBase = AccessTools.Field(typeof(UnitEditorBasePageUI), "unitBase").GetValue(page) as UnitEditorSelectableItem;
-        var author = unitBase == null ? null : AccessTools.Field(typeof(UnitEditorSelectableItem), "correspondingButton").GetValue(unitBase) as Button;
-        editor._ui = new(page.GetComponentInChildren<TMP_Text>(true), (author?.targetGraphic as Image)?.sprite, author?.GetComponent<UISounds>());
+        var unitBaseButton = unitBase == null ? null : AccessTools.Field(typeof(UnitEditorSelectableItem), "correspondingButton").GetValue(unitBase) as Button;
+        editor._ui = new(page.GetComponentInChildren<TMP_Text>(true), (unitBaseButton?.targetGraphic as Image)?.sprite, unitBaseButton?.GetComponent<UISounds>());
         var row = FormationUI.Rect("BetterTracingBaseControls", content);
         editor._row = row;
         var layoutStart = unitBase != null ? unitBase.transform : null;
@@ -63,11 +63,11 @@ internal sealed class UnitBaseEditor : MonoBehaviour
         { var element = button.gameObject.AddComponent<LayoutElement>(); element.minWidth = 0; element.flexibleWidth = 1; }
         var voice = AccessTools.Field(typeof(UnitEditorBasePageUI), "voiceSelect").GetValue(page) as UnitEditorSelectableItem;
         var voiceButton = voice == null ? null : AccessTools.Field(typeof(UnitEditorSelectableItem), "correspondingButton").GetValue(voice) as Button;
-        // Explicit navigation fits the new row between the author button and the voice button for
+        // Explicit navigation fits the new row between the unit base button and the voice button for
         // controller and keyboard input, and the lines below point those neighbours back to it.
-        editor._stats.navigation = new() { mode = Navigation.Mode.Explicit, selectOnUp = author, selectOnDown = voiceButton, selectOnRight = editor._colors };
-        editor._colors.navigation = new() { mode = Navigation.Mode.Explicit, selectOnUp = author, selectOnDown = voiceButton, selectOnLeft = editor._stats };
-        if (author != null) { var nav = author.navigation; nav.selectOnDown = editor._stats; author.navigation = nav; }
+        editor._stats.navigation = new() { mode = Navigation.Mode.Explicit, selectOnUp = unitBaseButton, selectOnDown = voiceButton, selectOnRight = editor._colors };
+        editor._colors.navigation = new() { mode = Navigation.Mode.Explicit, selectOnUp = unitBaseButton, selectOnDown = voiceButton, selectOnLeft = editor._stats };
+        if (unitBaseButton != null) { var nav = unitBaseButton.navigation; nav.selectOnDown = editor._stats; unitBaseButton.navigation = nav; }
         if (voiceButton != null) { var nav = voiceButton.navigation; nav.selectOnUp = editor._colors; voiceButton.navigation = nav; }
         LayoutRebuilder.MarkLayoutForRebuild(content);
     }
