@@ -92,7 +92,7 @@ internal sealed class UnitBaseEditor : MonoBehaviour
     internal GameObject[] PreviewObjects
     { get { return Manager == null ? null : AccessTools.Field(typeof(UnitEditorManager), "spawnedBase").GetValue(Manager) as GameObject[]; } }
     internal GameObject PreviewRoot
-    { get { var roots = PreviewObjects; return roots?.FirstOrDefault(root => root != null); } }
+    { get { return PreviewObjects?.FirstOrDefault(root => root != null); } }
 
     internal void Preview(UnitBaseSettings data, Team? team = null)
     {
