@@ -261,11 +261,11 @@ internal static class UnitDefaultsEditor
             s.unitStat == UnitEditorManager.StatsWrapper.UnitStat.TeamControl) ?? false;
         var equipment = manager.Stats?.Any(s =>
             s.unitStat == UnitEditorManager.StatsWrapper.UnitStat.Equipment) ?? false;
-        var attackSpeed = manager.Stats?.Any(s =>
+        var turnControl = manager.Stats?.Any(s =>
             s.unitStat == UnitEditorManager.StatsWrapper.UnitStat.Turn) ?? false;
         var jump = manager.Stats?.Any(s =>
             s.unitStat == UnitEditorManager.StatsWrapper.UnitStat.Jump) ?? false;
-        UnitDefaultsData.MergeHiddenStats(draft.Source, target, control, equipment, draft.VoiceChanged, attackSpeed, jump);
+        UnitDefaultsData.MergeHiddenStats(draft.Source, target, control, equipment, draft.VoiceChanged, turnControl, jump);
     }
 
     /// <summary>
