@@ -22,7 +22,7 @@ namespace Tabs.PersistentHealth.Mod
             // Size is rounded and is at least one pixel, so a 127.6 by 0.3 rect gives 128 by 1.
             int width=Mathf.Max(1,Mathf.RoundToInt(rect.width)), height=Mathf.Max(1,Mathf.RoundToInt(rect.height));
             Shader shader=Shader.Find("Sprites/Default"); if (shader==null) throw new InvalidOperationException("The native sprite shader is unavailable.");
-            RenderTexture old=RenderTexture.active, target=null; bool oldWrite=GL.sRGBWrite, matrix=false; Material material=null; Mesh mesh=null; Texture2D texture=null;
+            RenderTexture old=RenderTexture.active, target=null; bool oldWrite=GL.sRGBWrite, matrixPushed=false; Material material=null; Mesh mesh=null; Texture2D texture=null;
             try
             {
                 // The native sprite shader uses the sprite's display pivot as its local
@@ -44,7 +44,7 @@ namespace Tabs.PersistentHealth.Mod
                 target=RenderTexture.GetTemporary(width,height,0,RenderTextureFormat.ARGB32,RenderTextureReadWrite.Linear);
                 // One unit is one pixel with the origin at bottom-left, matching the vertex
                 // coordinates. The flag lets finally pop only a matrix that was pushed.
-                RenderTexture.active=target; GL.sRGBWrite=false; GL.Clear(true,true,Color.clear); GL.PushMatrix(); matrix=true; GL.LoadPixelMatrix(0,width,0,height);
+                RenderTexture.active=target; GL.sRGBWrite=false; GL.Clear(true,true,Color.clear); GL.PushMatrix(); matrixPushed=true; GL.LoadPixelMatrix(0,width,0,height);
                 if (!material.SetPass(0)) throw new InvalidOperationException("The native sprite pass is unavailable.");
                 Graphics.DrawMeshNow(mesh,Matrix4x4.identity);
                 Texture2D output=new Texture2D(width,height,TextureFormat.RGBA32,false){name="BetterTracingPortrait"}; output.wrapMode=TextureWrapMode.Clamp; output.filterMode=source.filterMode; texture=output;
@@ -61,7 +61,7 @@ namespace Tabs.PersistentHealth.Mod
             }
             finally
             {
-                if (matrix) GL.PopMatrix();
+                if (matrixPushed) GL.PopMatrix();
                 GL.sRGBWrite=oldWrite; RenderTexture.active=old; if (target!=null) RenderTexture.ReleaseTemporary(target);
                 if (material!=null) UnityEngine.Object.Destroy(material); if (mesh!=null) UnityEngine.Object.Destroy(mesh); if (texture!=null) UnityEngine.Object.Destroy(texture);
             }
