@@ -57,7 +57,7 @@ namespace Tabs.PersistentHealth.Mod
                 // Remove runs first because Add throws on a key that is already present, such as
                 // an entry whose texture was destroyed. Clearing texture stops finally from
                 // destroying the result.
-                output.SetPixels(pixels); output.Apply(false,false); Cache.Remove(sprite); Cache.Add(sprite,new Portrait{Texture=output}); Texture2D result=output; texture=null; return result;
+                output.SetPixels(pixels); output.Apply(false,false); Cache.Remove(sprite); Cache.Add(sprite,new Portrait{Texture=output}); texture=null; return output;
             }
             finally
             {
