@@ -185,12 +185,12 @@ namespace Tabs.PersistentHealth.Mod {
     }
 
     static void SyncChoice(UnitEditorManager manager, UnitRiderSettings data) {
-      var body = data.Resolve(0);
-      var id = body?.Entity?.GUID ?? new DatabaseID();
+      var rider = data.Resolve(0);
+      var id = rider?.Entity?.GUID ?? new DatabaseID();
       // Exits when the game's fields already show this rider, so the UI is not refreshed for no
       // change.
-      if (HasRider.GetValue(manager) is bool has && has == (body != null) && Rider.GetValue(manager) is DatabaseID current && current == id) return;
-      HasRider.SetValue(manager, body != null); Rider.SetValue(manager, id); manager.UIManager?.UpdateRider(body);
+      if (HasRider.GetValue(manager) is bool has && has == (rider != null) && Rider.GetValue(manager) is DatabaseID current && current == id) return;
+      HasRider.SetValue(manager, rider != null); Rider.SetValue(manager, id); manager.UIManager?.UpdateRider(rider);
     }
 
     internal static void Blueprint(UnitEditorManager manager, UnitBlueprint unit) {
