@@ -114,10 +114,10 @@ namespace Tabs.PersistentHealth.Mod
         }
         internal static readonly TargetHook[] TargetHooks =
         {
-            new TargetHook("FindEnemyTargetSystem", "Landfall.TABS.AI.Components.Tags.EnemyLeastWeightTargeting", (0.05f, 22)),
-            new TargetHook("FindFriendlyTargetSystem", "Landfall.TABS.AI.Components.Tags.FriendlyLeastHealthTargeting", (3, 23), (2, 24)),
-            new TargetHook("FindNearestFriendTargetSystem", "Landfall.TABS.AI.Components.Tags.FindNearestFriendTargeting", (2, 24), (0.5f, 25), (100000, 26), (20, 27)),
-            new TargetHook("FindFriendlyHighestPriceTargetSystem", "Landfall.TABS.AI.Components.Tags.FriendlyHighestPriceTargeting", (2, 24), (100000, 26))
+            new TargetHook("FindEnemyTargetSystem", "Landfall.TABS.AI.Components.Tags.EnemyLeastWeightTargeting", (0.05f, BehaviourCatalog.Crowding)),
+            new TargetHook("FindFriendlyTargetSystem", "Landfall.TABS.AI.Components.Tags.FriendlyLeastHealthTargeting", (3, BehaviourCatalog.HealthUrgency), (2, BehaviourCatalog.Proximity)),
+            new TargetHook("FindNearestFriendTargetSystem", "Landfall.TABS.AI.Components.Tags.FindNearestFriendTargeting", (2, BehaviourCatalog.Proximity), (0.5f, BehaviourCatalog.ReachBias), (100000, BehaviourCatalog.SameTypePenalty), (20, BehaviourCatalog.RiderPenalty)),
+            new TargetHook("FindFriendlyHighestPriceTargetSystem", "Landfall.TABS.AI.Components.Tags.FriendlyHighestPriceTargeting", (2, BehaviourCatalog.Proximity), (100000, BehaviourCatalog.SameTypePenalty))
         };
 
             internal static void Bind(Unit unit)
@@ -163,7 +163,7 @@ namespace Tabs.PersistentHealth.Mod
         /// Profile field 2 multiplies turning speed; with no profile or field the factor is 1, so
         /// the value is unchanged.
         /// </summary>
-        internal static float Turn(float original, UnitAPI api) => Automated(api) ? original * (Movement(api)?.Read(2, 1) ?? 1) : original;
+        internal static float Turn(float original, UnitAPI api) => Automated(api) ? original * (Movement(api)?.Read(BehaviourCatalog.Turn, 1) ?? 1) : original;
         internal static void Preferred(UnitAPI api, ref float range) => range = BehaviourRules.Preferred(range, Movement(api));
         internal static void Speed(UnitAPI api, ref float speed)
         {
