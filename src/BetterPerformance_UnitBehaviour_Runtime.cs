@@ -53,9 +53,9 @@ namespace Tabs.PersistentHealth.Mod
         internal static SerializedUnitBehaviour From(UnitBehaviourSettings settings)
         {
             var profiles = settings.Clone().profiles;
-            // Flattens every profile into parallel entries; "value" here is the position within
+            // Flattens every profile into parallel entries; "position" here is the index within
             // the profile's fields, used to read the matching value.
-            var entries = profiles.SelectMany((profile, index) => profile.fields.Select((field, value) => new { index, field, value = profile.values[value] })).ToArray();
+            var entries = profiles.SelectMany((profile, index) => profile.fields.Select((field, position) => new { index, field, value = profile.values[position] })).ToArray();
             return new SerializedUnitBehaviour
             {
                 types = profiles.Select(profile => profile.type).ToArray(),
@@ -126,25 +126,25 @@ namespace Tabs.PersistentHealth.Mod
                 var conversion = unit.GetComponent<GameObjectEntity>();
                 var api = unit.GetComponent<UnitAPI>();
                 var source = UnitBehaviourData.Get(unit.unitBlueprint)?.Find(BehaviourCatalog.Key(api?.CurrentTargetingType ?? unit.unitBlueprint?.TargetingComponent), true);
-                var previous = unit.GetComponent<UnitBehaviourLease>();
+                var lease = unit.GetComponent<UnitBehaviourLease>();
                 if (conversion == null || conversion.EntityManager == null || !conversion.EntityManager.IsCreated || !conversion.EntityManager.Exists(conversion.Entity) || source == null)
                 {
                     // If the entity is gone or no targeting profile applies, the lease's entry is
                     // dropped so that stale tuning cannot outlive the binding.
-                    if (previous != null) { Release(previous.Entity, previous.Snapshot); UnityEngine.Object.Destroy(previous); }
+                    if (lease != null) { Release(lease.Entity, lease.Snapshot); UnityEngine.Object.Destroy(lease); }
                     return;
                 }
                 // Nothing changes while the entity, the source profile and the registered snapshot
                 // are all unchanged, so repeated ECS updates do not allocate snapshots.
-                if (previous != null && previous.Entity == conversion.Entity && previous.Source == source && Targets.TryGetValue(conversion.Entity, out var current) && ReferenceEquals(current, previous.Snapshot)) return;
-                if (previous == null) previous = unit.gameObject.AddComponent<UnitBehaviourLease>();
+                if (lease != null && lease.Entity == conversion.Entity && lease.Source == source && Targets.TryGetValue(conversion.Entity, out var current) && ReferenceEquals(current, lease.Snapshot)) return;
+                if (lease == null) lease = unit.gameObject.AddComponent<UnitBehaviourLease>();
                 // Release must run before the lease fields are overwritten, because it removes the
                 // pair only when it still holds the old snapshot.
-                Release(previous.Entity, previous.Snapshot);
-                previous.Entity = conversion.Entity;
-                previous.Source = source;
-                previous.Snapshot = new BehaviourTargetSnapshot(source);
-                Targets[conversion.Entity] = previous.Snapshot;
+                Release(lease.Entity, lease.Snapshot);
+                lease.Entity = conversion.Entity;
+                lease.Source = source;
+                lease.Snapshot = new BehaviourTargetSnapshot(source);
+                Targets[conversion.Entity] = lease.Snapshot;
             }
             /// <summary>
             /// Removing the key-value pair, not just the key, keeps a lease from deleting a
@@ -288,15 +288,15 @@ namespace Tabs.PersistentHealth.Mod
                     result.Add(new CodeInstruction(OpCodes.Stloc, length));
                 }
                 if (instruction.opcode != OpCodes.Ldc_R4) continue;
-                for (var value = 0; value < hook.Constants.Length; value++)
+                for (var constant = 0; constant < hook.Constants.Length; constant++)
                 {
                     // Exact float match against the native literal; each constant is left on the
                     // stack and then passed through Constant, which may swap it for the profile
                     // value keyed by the field id.
-                    if ((float)instruction.operand != hook.Constants[value].Value) continue;
-                    constants[value]++;
+                    if ((float)instruction.operand != hook.Constants[constant].Value) continue;
+                    constants[constant]++;
                     result.Add(LoadLocal(attackerIndex));
-                    result.Add(new CodeInstruction(OpCodes.Ldc_I4, hook.Constants[value].Field));
+                    result.Add(new CodeInstruction(OpCodes.Ldc_I4, hook.Constants[constant].Field));
                     result.Add(new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(UnitBehaviourRuntime), nameof(Constant))));
                 }
             }
