@@ -71,7 +71,7 @@ internal static class BehaviourCatalog {
     /// </summary>
     internal static BehaviourParameter[] Parameters(string type,bool targeting,object component=null){
         List<BehaviourParameter> result=new(); if(string.IsNullOrEmpty(type)||!targeting&&HasExistingMovementStats(type))return result.ToArray();
-        void pd(int id,string name,string hint,int group,float original,float min,float max,string native=null){
+        void AddParameter(int id,string name,string hint,int group,float original,float min,float max,string native=null){
             // With a live component, the default comes from its native field when that field
             // exists, so the shown value matches the unit's current setting.
             if(component is not null&&native is not null&&component.GetType().GetField(native)?.GetValue(component) is { } value){
@@ -86,35 +86,35 @@ internal static class BehaviourCatalog {
             result.Add(new(id,name,hint,group,original,min,max,native));
         }
         if(!targeting){
-            pd(Advance,"Advance speed","Speed multiplier while this movement type moves forward. Zero stops forward travel.",0,1,0,5);
+            AddParameter(Advance,"Advance speed","Speed multiplier while this movement type moves forward. Zero stops forward travel.",0,1,0,5);
             // Keep-running movement never backs away or holds spacing, so it gets no reverse or
             // distance settings.
             var keepRunning=type.EndsWith(".NeverStopRunning",StringComparison.Ordinal);
-            if(!keepRunning) pd(Reverse,"Reverse speed","Speed multiplier when the movement AI backs away. Zero stops reverse travel.",0,1,0,5);
-            pd(Turn,"Turning speed","Multiplier for AI turning toward its target. Player control keeps its normal turning.",0,1,.05f,10);
+            if(!keepRunning) AddParameter(Reverse,"Reverse speed","Speed multiplier when the movement AI backs away. Zero stops reverse travel.",0,1,0,5);
+            AddParameter(Turn,"Turning speed","Multiplier for AI turning toward its target. Player control keeps its normal turning.",0,1,.05f,10);
             if(type=="TGCore.Library.CircleTargetUnitEditor"){
                 // Both circle distances default to their native fields; only these and waiting
                 // distance and mount priority read live values.
-                pd(CircleMin,"Minimum circle distance","Start circling only at or beyond this target distance, in metres.",1,0f,0f,1_000f,nameof(CircleTargetUnitEditor.minCircleDistance));
-                pd(CircleMax,"Maximum circle distance","Stop circling beyond this target distance, in metres. Must be at least the minimum.",1,10f,0f,1_000f,nameof(CircleTargetUnitEditor.maxCircleDistance));
+                AddParameter(CircleMin,"Minimum circle distance","Start circling only at or beyond this target distance, in metres.",1,0f,0f,1_000f,nameof(CircleTargetUnitEditor.minCircleDistance));
+                AddParameter(CircleMax,"Maximum circle distance","Stop circling beyond this target distance, in metres. Must be at least the minimum.",1,10f,0f,1_000f,nameof(CircleTargetUnitEditor.maxCircleDistance));
             } else if(!keepRunning) {
-                pd(DistanceScale,"Preferred distance multiplier","Multiply the spacing chosen by the unit's weapons. Attack reach stays separate.",1,1,0,10);
-                pd(DistanceOffset,"Preferred distance offset","Add metres to the preferred spacing. Negative values make the unit close in further.",1,0,-100,100);
-                if(type.EndsWith(".KeepRangedDistance",StringComparison.Ordinal)) pd(Waiting,"Waiting distance","Distance at which a ranged unit may pause for an approaching target while its path is obstructed.",1,0,0,1_000,nameof(KeepRangedDistance.WaitingDistance));
+                AddParameter(DistanceScale,"Preferred distance multiplier","Multiply the spacing chosen by the unit's weapons. Attack reach stays separate.",1,1,0,10);
+                AddParameter(DistanceOffset,"Preferred distance offset","Add metres to the preferred spacing. Negative values make the unit close in further.",1,0,-100,100);
+                if(type.EndsWith(".KeepRangedDistance",StringComparison.Ordinal)) AddParameter(Waiting,"Waiting distance","Distance at which a ranged unit may pause for an approaching target while its path is obstructed.",1,0,0,1_000,nameof(KeepRangedDistance.WaitingDistance));
             }
         } else {
-            pd(SearchRadius,"Target search radius","Maximum target distance in metres. Zero keeps unlimited target search.",0,0,0,1_000);
-            if(type is Enemy or Health or Nearest or Price) pd(DistanceBias,"Extra nearby preference","Extra score penalty per metre. Higher values favor closer eligible targets; zero keeps the usual preference.",0,0,0,100);
-            if(type==Enemy) pd(Crowding,"Crowding penalty","Avoid enemies already targeted by allies. Zero lets units concentrate freely on one enemy.",1,.05f,0,10);
-            if(type==Health) pd(HealthUrgency,"Missing health priority","Score bonus for each missing health point. Increase this to focus healing on wounded allies.",1,3,0,100);
-            if(type is Health or Price or Nearest) pd(Proximity,"Distance priority",type==Nearest?"Extra distance penalty, in addition to the normal nearest-friend distance score.":"Score penalty per metre of distance. Zero removes this part of distance preference.",1,2,0,100);
-            if(type==Nearest) pd(ReachBias,"Ally reach priority","Score bonus per metre of an ally's weapon reach. Zero removes preference for allies with longer reach.",1,.5f,0,100);
+            AddParameter(SearchRadius,"Target search radius","Maximum target distance in metres. Zero keeps unlimited target search.",0,0,0,1_000);
+            if(type is Enemy or Health or Nearest or Price) AddParameter(DistanceBias,"Extra nearby preference","Extra score penalty per metre. Higher values favor closer eligible targets; zero keeps the usual preference.",0,0,0,100);
+            if(type==Enemy) AddParameter(Crowding,"Crowding penalty","Avoid enemies already targeted by allies. Zero lets units concentrate freely on one enemy.",1,.05f,0,10);
+            if(type==Health) AddParameter(HealthUrgency,"Missing health priority","Score bonus for each missing health point. Increase this to focus healing on wounded allies.",1,3,0,100);
+            if(type is Health or Price or Nearest) AddParameter(Proximity,"Distance priority",type==Nearest?"Extra distance penalty, in addition to the normal nearest-friend distance score.":"Score penalty per metre of distance. Zero removes this part of distance preference.",1,2,0,100);
+            if(type==Nearest) AddParameter(ReachBias,"Ally reach priority","Score bonus per metre of an ally's weapon reach. Zero removes preference for allies with longer reach.",1,.5f,0,100);
             // The default of 100000 equals the maximum, so same-type allies are avoided as
             // strongly as allowed until lowered.
-            if(type is Nearest or Price) pd(SameTypePenalty,"Same unit type penalty","Avoid choosing an ally with the same native unit type. Zero allows them equally.",1,100_000,0,100_000);
+            if(type is Nearest or Price) AddParameter(SameTypePenalty,"Same unit type penalty","Avoid choosing an ally with the same native unit type. Zero allows them equally.",1,100_000,0,100_000);
             if(type==Nearest){
-                pd(PrioritizeMount,"Prioritize mounts","One favors mounts over their riders; zero treats mounts and riders equally.",1,0,0,1,nameof(FindNearestFriendTargeting.PrioritizeMount));
-                pd(RiderPenalty,"Rider penalty","Score penalty for riders when Prioritize mounts is one. Higher values favor their mounts more strongly.",1,20,0,100_000);
+                AddParameter(PrioritizeMount,"Prioritize mounts","One favors mounts over their riders; zero treats mounts and riders equally.",1,0,0,1,nameof(FindNearestFriendTargeting.PrioritizeMount));
+                AddParameter(RiderPenalty,"Rider penalty","Score penalty for riders when Prioritize mounts is one. Higher values favor their mounts more strongly.",1,20,0,100_000);
             }
         }
         return result.ToArray();
