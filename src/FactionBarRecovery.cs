@@ -21,7 +21,7 @@ namespace Tabs.PersistentHealth.Mod
         /// Squared distance: a button more than 64 units from its follow target (64² = 4096) counts
         /// as stale.
         /// </summary>
-        const float Probe = 4096f;
+        const float StaleDistanceSquared = 4096f;
         static readonly FieldInfo Bar = AccessTools.Field(typeof(PlacementUI), "factionBar");
         static readonly FieldInfo Buttons = AccessTools.Field(typeof(PlacementFactionBar), "factionButtons");
         static readonly FieldInfo SelectedFaction = AccessTools.Field(typeof(PlacementUI), "m_selectedFaction");
@@ -185,7 +185,7 @@ namespace Tabs.PersistentHealth.Mod
                 bool stale = !button.gameObject.activeSelf || !button.enabled ||
                     !Finite(button.transform.position) || !Finite(button.transform.localScale) ||
                     button.transform.localScale.sqrMagnitude < .0001f ||
-                    (button.transform.position - target.position).sqrMagnitude > Probe ||
+                    (button.transform.position - target.position).sqrMagnitude > StaleDistanceSquared ||
                     drift == null || !drift.enabled ||
                     !Finite((Vector3)Velocity.GetValue(drift)) || SpringTarget.GetValue(drift) as Transform != target;
                 if (!stale) continue;
