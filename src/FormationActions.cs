@@ -226,7 +226,7 @@ namespace Tabs.PersistentHealth.Mod
             if (AllUnits) return SaveAll(destination);
             // Members are compared by reference, so the edited member must still be part of the
             // formation being saved.
-            if (destination?.units == null || !destination.units.Any(member => (object)member == (object)Member)) return false;
+            if (destination?.units == null || !destination.units.Any(member => member == Member)) return false;
             var overrides = UnitFormationStats.ReadOverrides(Member.statsJson);
             foreach (var wrapper in Stats)
             {
@@ -253,7 +253,7 @@ namespace Tabs.PersistentHealth.Mod
             // Both lists must hold the same members in the same order, compared by reference, so a
             // formation that was edited while this session was open is refused rather than given
             // stats meant for other units.
-            if (destination?.units == null || destination.units.Count != _targets.Length || _targets.Where((member, index) => (object)member != (object)destination.units[index]).Any()) return false;
+            if (destination?.units == null || destination.units.Count != _targets.Length || _targets.Where((member, index) => member != destination.units[index]).Any()) return false;
             var chosen = new System.Collections.Generic.Dictionary<string, float>();
             foreach (var wrapper in Stats)
             {
