@@ -60,7 +60,7 @@ internal static class FleeDistanceData
         // Swaps in a fresh FleeDistance rather than changing the existing one, so a component
         // instance shared with other blueprints is left untouched.
         unit.MovementComponents = unit.MovementComponents.Select(component => component is FleeDistance
-            ? (IMovementComponent)new FleeDistance { Value = data.distance } : component).ToList();
+            ? new FleeDistance { Value = data.distance } : component).ToList();
     }
 
     internal static void Copy(UnitBlueprint unit, UnitBlueprint source) => Set(unit, Get(source));
