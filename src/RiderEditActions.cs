@@ -137,7 +137,7 @@ internal sealed class RiderEditActions : MonoBehaviour
     {
         if (_content == null || _toolbar == null) return;
         if (_statsScroll == null) _statsScroll = _content.GetComponentsInParent<ScrollRect>(true).FirstOrDefault();
-        RectTransform viewport = (RectTransform)(_statsScroll?.viewport ?? _content);
+        RectTransform viewport = _statsScroll?.viewport ?? _content;
         RectTransform page = (RectTransform)_page.transform;
         // Top-left corner of the stats viewport, moved into page-local space so the buttons line
         // up with the Stats heading.
