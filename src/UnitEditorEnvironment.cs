@@ -244,12 +244,11 @@ namespace Tabs.PersistentHealth.Mod
             // The old bookmark is cleared first, so an early return below leaves nothing to
             // restore.
             controller._bookmark=null;
-            FieldInfo current=AccessTools.Field(
-                typeof(UIStateManager.InterfaceStateManager),
-                "currentState");
             // Only a page that is fully open is bookmarked; any other state returns with no
             // bookmark.
-            var state=current.GetValue(manager.UIManager)
+            var state=AccessTools.Field(
+                typeof(UIStateManager.InterfaceStateManager),
+                "currentState").GetValue(manager.UIManager)
                 as GamepadUI.StateManager.Core.UIComponentContainer;
             if (state==null||state.Component
                 ==null||state.Component.State
