@@ -458,8 +458,8 @@ namespace Tabs.PersistentHealth.Mod
         // Block primary unit page updates while the local settings page is active.
         private static bool Prefix(UnitEditorUnitPage __instance)
         {
-            FleeDistanceEditor lifetime = FleeDistanceEditor.Of(__instance.manager);
-            return lifetime == null || lifetime.Page == null || !lifetime.Page.gameObject.activeInHierarchy;
+            FleeDistanceEditor editor = FleeDistanceEditor.Of(__instance.manager);
+            return editor == null || editor.Page == null || !editor.Page.gameObject.activeInHierarchy;
         }
     }
 

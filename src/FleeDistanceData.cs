@@ -40,8 +40,8 @@ internal static class FleeDistanceData
         if (manager == null) return false;
         // Reads the private current movement index by reflection; a missing field yields -1, which
         // the range check below turns into false.
-        int key = (int)(AccessTools.Field(typeof(UnitEditorManager), "currentMovementType")?.GetValue(manager) ?? -1);
-        return manager.MovementTypesComponents != null && key >= 0 && key < manager.MovementTypesComponents.Count && manager.MovementTypesComponents[key] is FleeDistance;
+        int movementIndex = (int)(AccessTools.Field(typeof(UnitEditorManager), "currentMovementType")?.GetValue(manager) ?? -1);
+        return manager.MovementTypesComponents != null && movementIndex >= 0 && movementIndex < manager.MovementTypesComponents.Count && manager.MovementTypesComponents[movementIndex] is FleeDistance;
     }
 
     internal static FleeDistanceEditorData ForEditor(UnitEditorManager manager) => Editors.GetValue(manager, owner => new FleeDistanceEditorData { DefaultDistance = NativeDistance(owner.MovementTypesComponents) });
