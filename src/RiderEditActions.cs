@@ -119,12 +119,12 @@ internal sealed class RiderEditActions : MonoBehaviour
         // "FAILED" can be swapped in directly.
         label.Localized = false;
         label.LocaleID = text;
-        foreach (TMP_Text local in clone.GetComponentsInChildren<TMP_Text>(true))
+        foreach (TMP_Text caption in clone.GetComponentsInChildren<TMP_Text>(true))
         {
-            local.enableAutoSizing = true;
-            local.fontSizeMin = 12f;
-            local.fontSizeMax = 21f;
-            local.enableWordWrapping = false;
+            caption.enableAutoSizing = true;
+            caption.fontSizeMin = 12f;
+            caption.fontSizeMax = 21f;
+            caption.enableWordWrapping = false;
         }
         clone.transform.localScale = Vector3.one;
         clone.transform.localRotation = Quaternion.identity;
