@@ -420,12 +420,12 @@ namespace Tabs.PersistentHealth.Mod
         /// </summary>
         internal static GameObject[] Missing(this IEnumerable<GameObject> existing, IEnumerable<GameObject> offered)
         {
-            var objectIds = new HashSet<GameObject>();
+            var seenObjects = new HashSet<GameObject>();
             var assetIds = new HashSet<DatabaseID>();
             foreach (GameObject item in existing ?? Enumerable.Empty<GameObject>())
             {
                 if (item == null) continue;
-                objectIds.Add(item);
+                seenObjects.Add(item);
                 var id = UnitRiderCatalog.Id(item);
                 if (id.m_ID != 0) assetIds.Add(id);
             }
@@ -433,7 +433,7 @@ namespace Tabs.PersistentHealth.Mod
             foreach (GameObject item in offered ?? Enumerable.Empty<GameObject>())
             {
                 var id = UnitRiderCatalog.Id(item);
-                if (item != null && id.m_ID != 0 && objectIds.Add(item) && assetIds.Add(id)) missing.Add(item);
+                if (item != null && id.m_ID != 0 && seenObjects.Add(item) && assetIds.Add(id)) missing.Add(item);
             }
             return missing.ToArray();
         }
