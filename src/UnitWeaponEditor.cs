@@ -502,12 +502,12 @@ namespace Tabs.PersistentHealth.Mod {
             // Each projectilesPerShot row is moved right after the numberOfObjects row with the
             // same prefix. For example, the key "x/numberOfObjects" loses its last 15 characters,
             // giving "x/", which becomes "x/projectilesPerShot".
-            foreach (var attacksPerShot in parameters.Where(parameter => parameter.Key.EndsWith("/numberOfObjects", StringComparison.Ordinal)).ToArray()) {
-                string shotKey = attacksPerShot.Key.Substring(0, attacksPerShot.Key.Length - "numberOfObjects".Length) + "projectilesPerShot";
+            foreach (var projectilesPerAttack in parameters.Where(parameter => parameter.Key.EndsWith("/numberOfObjects", StringComparison.Ordinal)).ToArray()) {
+                string shotKey = projectilesPerAttack.Key.Substring(0, projectilesPerAttack.Key.Length - "numberOfObjects".Length) + "projectilesPerShot";
                 var projectilesPerShot = parameters.Find(parameter => parameter.Key == shotKey);
                 if (projectilesPerShot != null) {
                     parameters.Remove(projectilesPerShot);
-                    parameters.Insert(parameters.IndexOf(attacksPerShot) + 1, projectilesPerShot);
+                    parameters.Insert(parameters.IndexOf(projectilesPerAttack) + 1, projectilesPerShot);
                 }
             }
             var rows = parameters.ToArray();
@@ -725,9 +725,9 @@ namespace Tabs.PersistentHealth.Mod {
                 if (!UnitWeaponSoundPicker.Open(this, _manager, parameter, Chosen(parameter).text))
                     _status.text = "The sound list is unavailable. Try opening the weapon settings again.";
             }, fontSize: 14);
-            var name = selector.GetComponentInChildren<TMP_Text>();
-            name.enableWordWrapping = false;
-            name.overflowMode = TextOverflowModes.Ellipsis;
+            var label = selector.GetComponentInChildren<TMP_Text>();
+            label.enableWordWrapping = false;
+            label.overflowMode = TextOverflowModes.Ellipsis;
             FormationUI.Place(selector.transform, -12, -7, 210, 30, Vector2.one, Vector2.one);
             var pitch = _parameters.FirstOrDefault(item => item.Key == parameter.SoundPitchKey);
             var volume = _parameters.FirstOrDefault(item => item.Key == parameter.SoundVolumeKey);
@@ -743,7 +743,7 @@ namespace Tabs.PersistentHealth.Mod {
             TMP_InputField pitchInput = SoundControl(row, pitch, "Pitch", 6);
             var reset = _ui.Button("ResetValue", row, "RESET", () => {
                 Change(parameter, _defaults[parameter.Key].Clone());
-                name.text = WeaponSoundNames.Display(Chosen(parameter).text);
+                label.text = WeaponSoundNames.Display(Chosen(parameter).text);
                 foreach (var companion in new[] { volume, pitch }) if (companion != null) Change(companion, _defaults[companion.Key].Clone());
                 if (volumeInput != null) volumeInput.SetTextWithoutNotify(Format(volume, Chosen(volume)));
                 if (pitchInput != null) pitchInput.SetTextWithoutNotify(Format(pitch, Chosen(pitch)));
@@ -957,10 +957,10 @@ namespace Tabs.PersistentHealth.Mod {
             if (saveCount == 0) { _status.text = "No added companions have this ability."; return; }
             // The comparison is made before SaveCore stores the draft, so it tells whether the
             // owner's stored slot differs from what is being saved.
-            bool acquiredChanged = !saved.SameValues(UnitAbilityData.ForEditor(_manager).At(_abilityIndex, UnitAbilityData.Id(_abilityWrapper.prop.gameObject)));
+            bool ownerSlotChanged = !saved.SameValues(UnitAbilityData.ForEditor(_manager).At(_abilityIndex, UnitAbilityData.Id(_abilityWrapper.prop.gameObject)));
             _draft = saved;
-            SaveCore(acquiredChanged); // respawn only if the owner's copy actually differs
-            if (!acquiredChanged) UnitFormationEditor.Find(_manager)?.Refresh();
+            SaveCore(ownerSlotChanged); // respawn only if the owner's copy actually differs
+            if (!ownerSlotChanged) UnitFormationEditor.Find(_manager)?.Refresh();
             _status.text = "Ability saved to " + saveCount + (saveCount == 1 ? " companion." : " companions.") + " Save the unit when finished.";
         }
         /// <summary>
