@@ -278,15 +278,15 @@ namespace Tabs.PersistentHealth.Mod
             if (member == null || depth >= 64) return 0;
             var blueprint = FormationEquipmentData.Resolve(member,
                 UnitFormationData.ResolveSource(member));
-            var full = member.IsCopy && !member.EquipmentFullUnit;
+            var partialCopy = member.IsCopy && !member.EquipmentFullUnit;
             var cycle = blueprint?.Entity?.GUID ?? member.unit;
-            if (blueprint == null || (!full && !path.Add(cycle))) return 0;
+            if (blueprint == null || (!partialCopy && !path.Add(cycle))) return 0;
             try
             {
                 var count = (blueprint.objectsToSpawnAsChildren ?? Array.Empty<UnityEngine.GameObject>())
                     .Take(256).Count(asset => UnitAbilityData.Id(asset) == ability);
                 if (count > 0) units++;
-                if (!full)
+                if (!partialCopy)
                     foreach (var child in UnitFormationData.Get(blueprint)?.units ?? Enumerable.Empty<FormationMember>())
                     {
                         count += CountMatches(child, ability, path, depth + 1, out var nested);
@@ -294,7 +294,7 @@ namespace Tabs.PersistentHealth.Mod
                     }
                 return count;
             }
-            finally { if (!full) path.Remove(cycle); }
+            finally { if (!partialCopy) path.Remove(cycle); }
         }
 
         /// <summary>
