@@ -599,9 +599,9 @@ namespace Tabs.PersistentHealth.Mod
             if (distance < 0.1f) return true;
             // A thinner probe than the walking one is used, clamped to 0.12..0.3 m, so narrow gaps
             // are not mistaken for full cover.
-            float walkProbeRadius = Mathf.Clamp(GetProbeRadius(source) * 0.55f, 0.12f, 0.3f);
+            float shotProbeRadius = Mathf.Clamp(GetProbeRadius(source) * 0.55f, 0.12f, 0.3f);
             if (TryFindEnvironmentBlock(
-                    candidateGround, currentDistance / distance, distance, walkProbeRadius,
+                    candidateGround, currentDistance / distance, distance, shotProbeRadius,
                     source, target, out RaycastHit block))
                 return IsLowObstacle(block.collider, candidateGround, currentGround, source);
             return false;
@@ -624,8 +624,8 @@ namespace Tabs.PersistentHealth.Mod
             // is clamped to 0.75..2.6 m.
             if (!IsFinite(height) || height < 0.55f)
             {
-                Vector3 translatedEyeSample = (source.Hip != null ? source.Hip.position : source.transform.position);
-                height = translatedEyeSample.y - currentGround.y;
+                Vector3 hipPosition = (source.Hip != null ? source.Hip.position : source.transform.position);
+                height = hipPosition.y - currentGround.y;
             }
             return Mathf.Clamp(height, NativePathFiringSampleMeters, 2.6f);
         }
