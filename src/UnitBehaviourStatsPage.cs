@@ -58,43 +58,43 @@ sealed class UnitBehaviourStatsPage : UnitEditorStatsPageUI
 		// raycaster makes its buttons receive clicks.
 		canvas.sortingOrder = 30000;
 		root.gameObject.AddComponent<GraphicRaycaster>();
-		var page2 = root.gameObject.AddComponent<UnitBehaviourStatsPage>();
-		page2._owner = owner;
-		page2._manager = owner.Manager.UIManager;
-		page2._base = page.GetComponentInChildren<UnitEditorBasePageUI>(true);
+		var statsPage = root.gameObject.AddComponent<UnitBehaviourStatsPage>();
+		statsPage._owner = owner;
+		statsPage._manager = owner.Manager.UIManager;
+		statsPage._base = page.GetComponentInChildren<UnitEditorBasePageUI>(true);
 		// Remember the base page's focus so Suspend can give back exactly what it took.
-		page2._focus = page2._base.HasFocus;
-		page2._groups = (AccessTools.Field(typeof(UINavigationGroupManager), "navigationGroups")
-				.GetValue(page2._manager) as List<UINavigationGroup>)?
+		statsPage._focus = statsPage._base.HasFocus;
+		statsPage._groups = (AccessTools.Field(typeof(UINavigationGroupManager), "navigationGroups")
+				.GetValue(statsPage._manager) as List<UINavigationGroup>)?
 			.Where(group => group != null && group.NavigationEnabled).ToArray() ?? Array.Empty<UINavigationGroup>();
-		page2._data = UnitBehaviourData.ForEditor(owner.Manager);
-		page2._type = BehaviourCatalog.Key(component);
-		page2._targeting = targeting;
+		statsPage._data = UnitBehaviourData.ForEditor(owner.Manager);
+		statsPage._type = BehaviourCatalog.Key(component);
+		statsPage._targeting = targeting;
 		// The parameters read from the unit's component decide which fields appear. Their
 		// definitions come from the prototype and are filtered to the ids that component has.
-		var authored = BehaviourCatalog.Parameters(page2._type, targeting, component);
-		page2._parameters = BehaviourCatalog.Parameters(
-			page2._type, targeting, UnitBehaviourData.Prototype(owner.Manager, targeting))
+		var authored = BehaviourCatalog.Parameters(statsPage._type, targeting, component);
+		statsPage._parameters = BehaviourCatalog.Parameters(
+			statsPage._type, targeting, UnitBehaviourData.Prototype(owner.Manager, targeting))
 			.Where(parameter => authored.Any(original => original.Id == parameter.Id)).ToArray();
 		// One tab per group, cut to the highest group in use. With only group 0 in use there is a
 		// single tab; a group past the named pair still gets just two tabs. Max throws when no
 		// parameter is left.
-		page2._categoryNames = ((targeting
+		statsPage._categoryNames = ((targeting
 				? new[] { "SELECTION", "PRIORITIES" }
 				: new[] { "MOVEMENT", "DISTANCE" })
-			.Take(page2._parameters.Max(parameter => parameter.Group) + 1)).ToArray();
-		page2._defaults = new BehaviourProfile
+			.Take(statsPage._parameters.Max(parameter => parameter.Group) + 1)).ToArray();
+		statsPage._defaults = new BehaviourProfile
 		{
-			type = page2._type, targeting = targeting,
-			fields = page2._parameters.Select(parameter => parameter.Id).ToArray(),
-			values = page2._parameters.Select(parameter => parameter.Default).ToArray()
+			type = statsPage._type, targeting = targeting,
+			fields = statsPage._parameters.Select(parameter => parameter.Id).ToArray(),
+			values = statsPage._parameters.Select(parameter => parameter.Default).ToArray()
 		};
 		// A saved profile is cloned so edits and reverts never write into the stored settings.
 		// Without one, the opening values are the component's own defaults, not the prototype's.
-		var saved = page2._data.Settings.Find(page2._type, targeting)?.Clone();
-		page2._opening = saved ?? new BehaviourProfile
+		var saved = statsPage._data.Settings.Find(statsPage._type, targeting)?.Clone();
+		statsPage._opening = saved ?? new BehaviourProfile
 		{
-			type = page2._type, targeting = targeting,
+			type = statsPage._type, targeting = targeting,
 			fields = authored.Select(parameter => parameter.Id).ToArray(),
 			values = authored.Select(parameter => parameter.Default).ToArray()
 		};
@@ -102,23 +102,23 @@ sealed class UnitBehaviourStatsPage : UnitEditorStatsPageUI
 		// exception is passed on.
 		try
 		{
-			page2.Build(ui);
-			page2.Init(page2._manager);
-			page2.SetUpdateGlyphs(false);
-			page2.PressedBackButton += _ => page2.Back();
-			page2.statsCell = page2._manager.StatsPage.statsCell;
-			page2.SetDraft(page2._opening);
-			page2.ShowCategory(0);
-			page2._base.SetFocus(false);
+			statsPage.Build(ui);
+			statsPage.Init(statsPage._manager);
+			statsPage.SetUpdateGlyphs(false);
+			statsPage.PressedBackButton += _ => statsPage.Back();
+			statsPage.statsCell = statsPage._manager.StatsPage.statsCell;
+			statsPage.SetDraft(statsPage._opening);
+			statsPage.ShowCategory(0);
+			statsPage._base.SetFocus(false);
 			root.gameObject.SetActive(true);
-			page2.Open();
-			page2._manager.EnableGroup(page2.GetComponent<UINavigationGroup>(), true, true);
-			EventSystem.current?.SetSelectedGameObject(page2._back.gameObject);
-			return page2;
+			statsPage.Open();
+			statsPage._manager.EnableGroup(statsPage.GetComponent<UINavigationGroup>(), true, true);
+			EventSystem.current?.SetSelectedGameObject(statsPage._back.gameObject);
+			return statsPage;
 		}
 		catch
 		{
-			page2.Back();
+			statsPage.Back();
 			throw;
 		}
 	}
