@@ -430,9 +430,7 @@ sealed class UnitBehaviourStatsPage : UnitEditorStatsPageUI
 			Back();
 			return;
 		}
-		bool escape = _resumedFrame != Time.frameCount &&
-			Input.GetKeyDown(KeyCode.Escape);
-		if (escape)
+		if (_resumedFrame != Time.frameCount && Input.GetKeyDown(KeyCode.Escape))
 		{
 			Back();
 			return;
