@@ -485,7 +485,7 @@ sealed class UnitBehaviourStatsPage : UnitEditorStatsPageUI
 			value = Mathf.Clamp(value, stat.minValue, stat.maxValue);
 			// Field id 28 only takes whole numbers; rounding comes after the clamp, so a range
 			// with fractional limits could round just past them.
-			if (Fields.TryGetValue(stat, out var field) && field.Id == 28)
+			if (Fields.TryGetValue(stat, out var field) && field.Id == BehaviourCatalog.PrioritizeMount)
 				value = Mathf.Round(value);
 			AccessTools.Field(typeof(UnitEditorStatCell), "value").SetValue(cell, value);
 			cell.UpdateValue(false);
