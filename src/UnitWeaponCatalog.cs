@@ -362,7 +362,7 @@ internal static class UnitWeaponCatalog
             // A row without an Owner, such as a synthetic scale row, gets an empty name and never
             // matches the blast cases.
             var name = row.Owner?.gameObject.name ?? "";
-            var damage = row.Key.Contains("/objectToSpawn:") && row.Owner is Explosion &&
+            var smiteBlast = row.Key.Contains("/objectToSpawn:") && row.Owner is Explosion &&
                 name == "Expl";
             // Checked first, so a stuck-damage row is renamed wherever it sits in the projectile
             // tree.
@@ -371,12 +371,12 @@ internal static class UnitWeaponCatalog
                 row.Label = "Smite target damage";
                 row.Hint = "Damage the smite beam deals to the unit the missile is lodged in. Negative values heal.";
             }
-            else if (damage && row.Member == nameof(Explosion.damage))
+            else if (smiteBlast && row.Member == nameof(Explosion.damage))
             {
                 row.Label = "Smite blast damage";
                 row.Hint = "Damage of the beam's blast around where it strikes. Negative values heal.";
             }
-            else if (damage && row.Member == nameof(Explosion.radius))
+            else if (smiteBlast && row.Member == nameof(Explosion.radius))
                 row.Label = "Smite blast radius";
         }
     }
@@ -755,8 +755,8 @@ internal static class UnitWeaponCatalog
                 (MemberInfo?)type.GetProperty(name, BindingFlags.Instance | BindingFlags.Public);
             if (memberInfo == null) return null;
             // A non-public field is accepted only when marked SerializeField.
-            if (memberInfo is FieldInfo phaseField && !phaseField.IsPublic &&
-                !phaseField.IsDefined(typeof(SerializeField), false)) return null;
+            if (memberInfo is FieldInfo fieldInfo && !fieldInfo.IsPublic &&
+                !fieldInfo.IsDefined(typeof(SerializeField), false)) return null;
             path.Add(memberInfo);
             type = memberInfo is FieldInfo field ? field.FieldType : ((PropertyInfo)memberInfo).PropertyType;
         }
