@@ -76,8 +76,8 @@ namespace Tabs.PersistentHealth.Mod
             _icon=fileIcon.gameObject.AddComponent<PortraitFileIcon>();_icon.raycastTarget=false;
             _photoLabel=_photo.GetComponentsInChildren<TMP_Text>(true).LastOrDefault();
             clone.AddComponent<PortraitImportHint>().Owner=this;
-            var text=new FormationUI(_photoLabel as TMP_Text,_photo.GetComponent<Image>()?.sprite,_photo.GetComponent<UISounds>());
-            _notice=text.Text("PNG hint",_carrier.parent,"Choose PNG",16,TextAlignmentOptions.Center);
+            var ui=new FormationUI(_photoLabel as TMP_Text,_photo.GetComponent<Image>()?.sprite,_photo.GetComponent<UISounds>());
+            _notice=ui.Text("PNG hint",_carrier.parent,"Choose PNG",16,TextAlignmentOptions.Center);
             _notice.enableWordWrapping=true;_notice.gameObject.SetActive(false);
             // LateUpdate keeps the carrier hidden until a later frame, so it is not shown before
             // the photo button has been laid out.
