@@ -227,8 +227,7 @@ namespace Tabs.PersistentHealth.Mod
             // before deactivating the field, so a callback arriving while not editing is ignored.
             _input = ui.Number("EquipmentNameInput", _label.transform, _ => { if (_editing) Finish(!_input.wasCanceled); });
             _input.GetComponent<Image>().color = Color.clear;
-            RectTransform inputRect = (RectTransform)_input.transform;
-            FormationUI.Stretch(inputRect);
+            FormationUI.Stretch((RectTransform)_input.transform);
             FormationUI.Stretch(_input.textViewport);
             _input.contentType = TMP_InputField.ContentType.Standard;
             _input.characterLimit = 80;
