@@ -175,8 +175,7 @@ internal sealed class UnitBaseColorWheel
                 }
                 else _choose(swatch);
             }, Color.white, 16);
-            var rect = (RectTransform)button.transform;
-            FormationUI.Stretch(rect, Vector2.zero, Vector2.zero);
+            FormationUI.Stretch((RectTransform)button.transform, Vector2.zero, Vector2.zero);
             button.GetComponent<Image>().enabled = false;
             var sector = FormationUI.Rect("SectorSurface", button.transform);
             FormationUI.Stretch(sector, Vector2.zero, Vector2.zero);
