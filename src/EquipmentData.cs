@@ -114,8 +114,7 @@ namespace Tabs.PersistentHealth.Mod
             if (!ReferenceEquals(current, _formation) || current?.units?.Contains(Member) != true ||
                 edited == null || Member.unit != _unit || Member.copyJson != _copy ||
                 Member.equipmentJson != _equipment || Member.abilitiesJson != _abilities) return false;
-            var equipment = FormationEquipmentData.Capture(Source, edited);
-            Member.equipmentJson = equipment;
+            Member.equipmentJson = FormationEquipmentData.Capture(Source, edited);
             // Ability overrides are cleared because the captured recipe already carries the edited
             // unit's abilities.
             Member.abilitiesJson = null;
