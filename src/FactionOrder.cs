@@ -85,8 +85,7 @@ namespace Tabs.PersistentHealth.Mod
             // controls borrow their look and sounds from the panel's edit button.
             if (_faction == null) { ShowSort(false); return; }
 
-            var image = _sidebar.editButton?.GetComponent<Image>();
-            BuildSort(_sidebar.FactionName, image?.sprite, _sidebar.editButton?.GetComponent<UISounds>(), _sidebar.factionParent.transform);
+            BuildSort(_sidebar.FactionName, _sidebar.editButton?.GetComponent<Image>()?.sprite, _sidebar.editButton?.GetComponent<UISounds>(), _sidebar.factionParent.transform);
             ShowSort(true);
 
             foreach (var button in Buttons) Attach(button.gameObject);
