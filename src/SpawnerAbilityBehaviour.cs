@@ -31,10 +31,10 @@ namespace Tabs.PersistentHealth.Mod
                     spawner => spawner.GetComponentInParent<Unit>() == m_owner));
             // The position among the owner's own spawners selects which saved settings entry
             // applies; the order must match the order the settings were stored in.
-            int instance = System.Array.IndexOf(owned, this);
+            int spawnerIndex = System.Array.IndexOf(owned, this);
             // Without settings the behaviour stays idle, because Update returns early while
             // m_settings is null.
-            if (instance < 0 || !SpawnerAbilityData.TryGetRuntimeSettings(m_owner.unitBlueprint, instance, out SpawnerAbilitySettings settings)) yield break;
+            if (spawnerIndex < 0 || !SpawnerAbilityData.TryGetRuntimeSettings(m_owner.unitBlueprint, spawnerIndex, out SpawnerAbilitySettings settings)) yield break;
             m_settings = settings;
             m_gameStateManager = ServiceLocator.GetService<GameStateManager>();
             m_schedule = new SpawnerSchedule(m_settings);
