@@ -493,7 +493,7 @@ namespace Tabs.PersistentHealth.Mod
             return state != null && state.GameState == GameState.SandboxGame;
         }
 
-        private bool State()
+        private bool UpdateFleeing()
         {
             // The result is cached per frame, so BlocksAttack and LateUpdate share one policy
             // update.
@@ -564,7 +564,7 @@ namespace Tabs.PersistentHealth.Mod
 
         internal bool BlocksAttack()
         {
-            State();
+            UpdateFleeing();
             return Automated() && _policy.BlocksAttack(UnityEngine.Time.time);
         }
 
@@ -675,7 +675,7 @@ namespace Tabs.PersistentHealth.Mod
 
         private void LateUpdate()
         {
-            if (!State())
+            if (!UpdateFleeing())
             {
                 return;
             }
