@@ -463,17 +463,17 @@ namespace Tabs.PersistentHealth.Mod
                 controller._geometry.Initialize(controller._api);
             }
             FleeDistanceSettings own = FleeDistanceData.Get(unit.unitBlueprint);
-            float preliminaryDistance =
+            float entityDistance =
                 bridge.EntityManager.GetComponentData<FleeDistance>(bridge.Entity).Value;
             // When the blueprint settings are unchanged, no rebind takes place. For a unit with no
             // settings of its own, a changed entity distance still forces a rebuild.
             if (controller._settings != null && own == controller._source &&
-                (own != null || controller._settings.distance == preliminaryDistance))
+                (own != null || controller._settings.distance == entityDistance))
             {
                 return;
             }
             controller._source = own;
-            controller._settings = own?.Clone() ?? new FleeDistanceSettings { distance = preliminaryDistance };
+            controller._settings = own?.Clone() ?? new FleeDistanceSettings { distance = entityDistance };
         }
 
         private bool Automated()
