@@ -48,7 +48,7 @@ namespace Tabs.PersistentHealth.Mod
         {
             // An empty array is returned unchanged because existing[0] is needed later as the
             // fallback donor and as the placeholder icon.
-            if ((UnityEngine.Object)manager == (UnityEngine.Object)null || existing == null || existing.Length == 0)
+            if (manager == null || existing == null || existing.Length == 0)
                 return existing;
 
             // Reusing the component that is already on the manager keeps the _entries cache across
@@ -77,7 +77,7 @@ namespace Tabs.PersistentHealth.Mod
 
             // Only non-null, non-custom blueprints can serve as donors for a missing base.
             UnitBlueprint[] bodies = database.GetAllUnitBlueprints()
-                .Where(u => (UnityEngine.Object)u != (UnityEngine.Object)null && !u.IsCustomUnit)
+                .Where(u => u != null && !u.IsCustomUnit)
                 .ToArray();
             UnitBlueprint fallback = existing[0].UnitBaseBlueprint;
             VoiceBundle[] voices = database.GetAllVoiceBundles().ToArray();
@@ -92,15 +92,15 @@ namespace Tabs.PersistentHealth.Mod
             // wrapper, every wrapper in the manager's current list with the same base, and every
             // button whose GameObject name equals the display name.
             Action<Sprite> setBaseIcon = icon => {
-                if ((UnityEngine.Object)choices == (UnityEngine.Object)null ||
-                    (UnityEngine.Object)choices._manager == (UnityEngine.Object)null ||
-                    (UnityEngine.Object)icon == (UnityEngine.Object)null)
+                if (choices == null ||
+                    choices._manager == null ||
+                    icon == null)
                     return;
 
                 captured.BaseIcon = icon;
 
                 foreach (UnitEditorManager.UnitBaseWrapper wrapper in
-                    choices._manager.UnitBases.Where(w => (UnityEngine.Object)w?.UnitBaseBlueprint?.UnitBase == (UnityEngine.Object)asset))
+                    choices._manager.UnitBases.Where(w => w?.UnitBaseBlueprint?.UnitBase == asset))
                     wrapper.BaseIcon = icon;
 
                 foreach (UnitEditorUnitBaseButton button in choices._manager.UIManager
@@ -116,9 +116,9 @@ namespace Tabs.PersistentHealth.Mod
                     // false sorts before true, and then by ordinal name. This keeps the choice
                     // stable: with an unmounted "B" and a mounted "A", "B" wins. If no donor uses
                     // the base, the first existing blueprint is used instead.
-                    UnitBlueprint donor = bodies.Where(u => (UnityEngine.Object)u.UnitBase == (UnityEngine.Object)asset)
-                        .OrderBy(u => (UnityEngine.Object)u.Mount != (UnityEngine.Object)null)
-                        .ThenBy(u => ((UnityEngine.Object)u).name, System.StringComparer.Ordinal)
+                    UnitBlueprint donor = bodies.Where(u => u.UnitBase == asset)
+                        .OrderBy(u => u.Mount != null)
+                        .ThenBy(u => u.name, System.StringComparer.Ordinal)
                         .FirstOrDefault() ?? fallback;
                     body = UnitDefaultsData.CreateEditorBody(donor);
                     body.UnitBase = asset;
@@ -130,7 +130,7 @@ namespace Tabs.PersistentHealth.Mod
                         choices._voices.Add(body.voiceBundle);
                     // Rider data is copied only from a donor that really uses this base, never
                     // from the fallback.
-                    if ((UnityEngine.Object)donor.UnitBase == (UnityEngine.Object)asset)
+                    if (donor.UnitBase == asset)
                         UnitRiderData.Set(body, UnitRiderData.From(donor));
 
                     // The first existing icon stands in until the asynchronous icon request
@@ -181,11 +181,11 @@ namespace Tabs.PersistentHealth.Mod
         private void OnDestroy()
         {
             foreach (UnitEditorManager.UnitBaseWrapper wrapper in this._entries.Values)
-                if ((UnityEngine.Object)wrapper.UnitBaseBlueprint != (UnityEngine.Object)null)
+                if (wrapper.UnitBaseBlueprint != null)
                     UnityEngine.Object.Destroy(wrapper.UnitBaseBlueprint);
 
             foreach (VoiceBundle voice in this._voices)
-                if ((UnityEngine.Object)voice != (UnityEngine.Object)null)
+                if (voice != null)
                     UnityEngine.Object.Destroy(voice);
         }
 
@@ -196,7 +196,7 @@ namespace Tabs.PersistentHealth.Mod
             // if either is missing the grid is left as it is.
             Transform container = HarmonyLib.AccessTools.Field(typeof(UnitEditorUnitBaseGrid), "listContainer").GetValue(grid) as Transform;
             System.Reflection.FieldInfo indexField = HarmonyLib.AccessTools.Field(typeof(UnitEditorUnitBaseButton), "unitBaseIndex");
-            if ((UnityEngine.Object)container == (UnityEngine.Object)null || wrappers == null || indexField == null)
+            if (container == null || wrappers == null || indexField == null)
                 return;
 
             System.Collections.Generic.HashSet<GameObject> offered = new System.Collections.Generic.HashSet<GameObject>(
@@ -204,7 +204,7 @@ namespace Tabs.PersistentHealth.Mod
                     .Offered(ContentDatabase.Instance().GetAllUnitBlueprints().UsedByModUnits()));
             foreach (UnitEditorUnitBaseButton button in container.GetComponentsInChildren<UnitEditorUnitBaseButton>(true)) {
                 // The template button is never removed, since later spawns clone it.
-                if ((UnityEngine.Object)button.gameObject == (UnityEngine.Object)grid.unitBaseButton)
+                if (button.gameObject == grid.unitBaseButton)
                     continue;
 
                 // The button's index points into wrappers; buttons with out-of-range indices are
@@ -225,7 +225,7 @@ namespace Tabs.PersistentHealth.Mod
         {
             RectTransform container = HarmonyLib.AccessTools.Field(typeof(UnitEditorUnitBaseGrid), "listContainer")
                 .GetValue(grid) as RectTransform;
-            if ((UnityEngine.Object)container == (UnityEngine.Object)null) return;
+            if (container == null) return;
 
             // The viewport is built only once and is recognised by its parent's name; later calls
             // skip this step and rerun only the padding, selection and back-button steps.
@@ -292,7 +292,7 @@ namespace Tabs.PersistentHealth.Mod
             // Only active, non-template buttons count, so those HideModBases deactivated are
             // ignored.
             UnitEditorUnitBaseButton[] buttons = container.GetComponentsInChildren<UnitEditorUnitBaseButton>(true)
-                .Where(button => (UnityEngine.Object)button.gameObject != (UnityEngine.Object)grid.unitBaseButton && button.gameObject.activeSelf)
+                .Where(button => button.gameObject != grid.unitBaseButton && button.gameObject.activeSelf)
                 .ToArray();
 
             GridLayoutGroup layout = container.GetComponent<GridLayoutGroup>();
@@ -302,7 +302,7 @@ namespace Tabs.PersistentHealth.Mod
                 foreach (RectTransform card in buttons
                              .Select(button => (RectTransform)button.transform)
                              .Concat(new RectTransform[] { grid.unitBaseButton?.transform as RectTransform })
-                             .Where(item => (UnityEngine.Object)item != (UnityEngine.Object)null))
+                             .Where(item => item != null))
                 {
                     Bounds bounds = CardBounds(card, card);
                     overhang = Mathf.Max(overhang, card.rect.yMin - bounds.min.y);
@@ -368,15 +368,15 @@ namespace Tabs.PersistentHealth.Mod
 
         internal static void Ensure(UnitEditorUnitBaseGrid grid, RectTransform viewport)
         {
-            if ((UnityEngine.Object)grid == (UnityEngine.Object)null || (UnityEngine.Object)viewport == (UnityEngine.Object)null)
+            if (grid == null || viewport == null)
                 return;
 
             // Only a direct child of the grid whose name starts with "Back", ignoring case, is
             // moved; if there is none, nothing changes.
             Button back = grid.GetComponentsInChildren<Button>(true)
-                .FirstOrDefault(button => (UnityEngine.Object)button.transform.parent == (UnityEngine.Object)grid.transform &&
+                .FirstOrDefault(button => button.transform.parent == grid.transform &&
                     button.name.StartsWith("Back", StringComparison.OrdinalIgnoreCase));
-            if ((UnityEngine.Object)back == (UnityEngine.Object)null)
+            if (back == null)
                 return;
 
             UnitBasePickerBack script = grid.GetComponent<UnitBasePickerBack>()
@@ -425,9 +425,9 @@ namespace Tabs.PersistentHealth.Mod
         /// </summary>
         private void Position()
         {
-            if ((UnityEngine.Object)this._button == (UnityEngine.Object)null ||
-                (UnityEngine.Object)this._viewport == (UnityEngine.Object)null ||
-                (UnityEngine.Object)this._page == (UnityEngine.Object)null) return;
+            if (this._button == null ||
+                this._viewport == null ||
+                this._page == null) return;
 
             Vector3 corner = this._page.InverseTransformPoint(
                 this._viewport.TransformPoint(new Vector3(this._viewport.rect.xMin, this._viewport.rect.yMax)));
@@ -440,11 +440,11 @@ namespace Tabs.PersistentHealth.Mod
             Vector2 position = new Vector2(gutter - 12f - width * .5f, corner.y - this._page.rect.yMax - this._rowHeight * .5f);
             // Each value is written only when it differs, so running every frame does not dirty
             // the layout.
-            if ((Vector2)this._button.anchorMin != anchor) this._button.anchorMin = anchor;
-            if ((Vector2)this._button.anchorMax != anchor) this._button.anchorMax = anchor;
-            if ((Vector2)this._button.pivot != pivot) this._button.pivot = pivot;
-            if ((Vector2)this._button.sizeDelta != size) this._button.sizeDelta = size;
-            if ((Vector2)this._button.anchoredPosition != position) this._button.anchoredPosition = position;
+            if (this._button.anchorMin != anchor) this._button.anchorMin = anchor;
+            if (this._button.anchorMax != anchor) this._button.anchorMax = anchor;
+            if (this._button.pivot != pivot) this._button.pivot = pivot;
+            if (this._button.sizeDelta != size) this._button.sizeDelta = size;
+            if (this._button.anchoredPosition != position) this._button.anchoredPosition = position;
         }
     }
 
@@ -456,7 +456,7 @@ namespace Tabs.PersistentHealth.Mod
             // The handler works only inside a ScrollRect with content; the content's top pivot and
             // anchor come from Scroll.
             ScrollRect scroll = this.GetComponentInParent<ScrollRect>();
-            if ((UnityEngine.Object)scroll?.content == (UnityEngine.Object)null) return;
+            if (scroll?.content == null) return;
             // The layout is flushed first, so the card bounds and content size are current.
             Canvas.ForceUpdateCanvases();
             RectTransform content = scroll.content;
@@ -507,9 +507,9 @@ namespace Tabs.PersistentHealth.Mod
         {
             // The same private listContainer field as in HideModBases is read here.
             Transform container = HarmonyLib.AccessTools.Field(typeof(UnitEditorUnitBaseGrid), "listContainer").GetValue(__instance) as Transform;
-            if ((UnityEngine.Object)container == (UnityEngine.Object)null) return;
+            if (container == null) return;
             foreach (UnitEditorUnitBaseButton button in container.GetComponentsInChildren<UnitEditorUnitBaseButton>(true)) {
-                if ((UnityEngine.Object)button.gameObject == (UnityEngine.Object)__instance.unitBaseButton) continue;
+                if (button.gameObject == __instance.unitBaseButton) continue;
                 button.gameObject.SetActive(false);
                 UnityEngine.Object.Destroy(button.gameObject);
             }
