@@ -113,7 +113,7 @@ namespace Tabs.PersistentHealth.Mod
                     // Missing volley counts as 1. Otherwise the value is rounded, e.g. 2.6 gives
                     // 3.
                     weapon.maxProjectilesPerFrane = WeaponVolleyRules.SteppedPerFrame(volley == null ? 1 :
-                        (int)Math.Round((double)volley.number));
+                        (int)Math.Round(volley.number));
                 }
             }
         }
