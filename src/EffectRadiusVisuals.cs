@@ -33,8 +33,7 @@ namespace Tabs.PersistentHealth.Mod
             List<WeaponSettingValue> settingValues = settings != null ? settings.values : null;
             if (settingValues == null)
             {
-                List<WeaponSettingValue> list = new List<WeaponSettingValue>();
-                settingValues = list;
+                settingValues = new List<WeaponSettingValue>();
             }
             // Keys must be unique. A duplicate key makes ToDictionary throw.
             Dictionary<String, float> values = settingValues.ToDictionary(value => value.key, value => value.number);
