@@ -43,9 +43,9 @@ namespace Tabs.PersistentHealth.Mod
             {
                 Explosion[] blasts = root.GetComponentsInChildren<Explosion>(true).Where(component => Owned(root.transform, component.transform)).ToArray();
                 StormCloud[] clouds = root.GetComponentsInChildren<StormCloud>(true).Where(component => Owned(root.transform, component.transform)).ToArray();
-                bool hasAbilityTarget = blasts.Any(component => values.ContainsKey(Key(root, component, prefix, "radius")));
+                bool hasBlastTarget = blasts.Any(component => values.ContainsKey(Key(root, component, prefix, "radius")));
                 bool hasCloudTarget = clouds.Any(component => values.ContainsKey(Key(root, component, prefix, "cloudRadius")));
-                if (!hasAbilityTarget && !hasCloudTarget) return;
+                if (!hasBlastTarget && !hasCloudTarget) return;
                 state = root.AddComponent<EffectRadiusVisuals>();
                 state.blasts = blasts;
                 state.nativeRadii = blasts.Select(component => component.radius).ToArray();
