@@ -64,10 +64,10 @@ namespace Tabs.PersistentHealth.Mod
         {
             if (_prepared) return;
             _move = move; Data = data;
-            var rigType = data.unit && data.unit.RigType == TransformCatalog.RigType.Minotaur;
-            _minotaur = rigType;
+            var isMinotaurRig = data.unit && data.unit.RigType == TransformCatalog.RigType.Minotaur;
+            _minotaur = isMinotaurRig;
             // A Minotaur rig always uses Minotaur timing, whichever ability triggered the move.
-            var motionId = rigType ? MinotaurId : move.GetComponent<SpecialAbility>().Entity.GUID.m_ID;
+            var motionId = isMinotaurRig ? MinotaurId : move.GetComponent<SpecialAbility>().Entity.GUID.m_ID;
             // Authored prefabs are cached per id; a destroyed cached entry is looked up again.
             if (!Authored.TryGetValue(motionId, out var authored) || !authored)
             {
@@ -78,7 +78,7 @@ namespace Tabs.PersistentHealth.Mod
             AuthoredSpeed = authored ? authored.animationSpeed : motionId == MinotaurId ? .7f : .8f; AuthoredPositiveSpeed = authored ? authored.animationSpeedWhenPositiveCurve : 1.2f;
             // The moves are copied so that later force changes never touch authored or shared
             // data.
-            move.moves = authored && rigType && motionId != move.GetComponent<SpecialAbility>().Entity.GUID.m_ID ? authored.moves.Select(CopyMove).ToArray() : move.moves.Select(CopyMove).ToArray();
+            move.moves = authored && isMinotaurRig && motionId != move.GetComponent<SpecialAbility>().Entity.GUID.m_ID ? authored.moves.Select(CopyMove).ToArray() : move.moves.Select(CopyMove).ToArray();
             foreach (var weapon in data.unit.GetComponentsInChildren<CollisionWeapon>(true).Where(weapon => weapon.transform.IsChildOf(move.transform) || (data.head && weapon.transform.IsChildOf(data.head))))
                 weapon.AddCollisionAction((collision, impulse) =>
                 {
