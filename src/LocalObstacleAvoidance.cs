@@ -309,7 +309,7 @@ namespace Tabs.PersistentHealth.Mod {
             height = Mathf.Max(radius * 2f + 0.12f, height);
             height = Mathf.Max(height, _unit.data.baseHeight * _unit.transform.lossyScale.y);
             float normalHeight = _unit.data.baseHeight * _unit.transform.lossyScale.y;
-            float headDrop = _unit.data.mainRig.worldCenterOfMass.y - ground.y;
+            float centerHeight = _unit.data.mainRig.worldCenterOfMass.y - ground.y;
             // Samples the height only while the unit is still and upright: centre of mass 0.6–0.9
             // of normal height above ground and head at least 0.2 of it higher. The maximum is
             // kept until Initialize, so a crouching or falling pose doesn't shrink the capsule.
@@ -317,7 +317,7 @@ namespace Tabs.PersistentHealth.Mod {
                 && _unit.data.isGrounded
                 && _unit.data.head != null
                 && Mathf.Abs(_unit.data.mainRig.velocity.y) <= 0.5f
-                && headDrop >= normalHeight * 0.6f && headDrop <= normalHeight * 0.9f
+                && centerHeight >= normalHeight * 0.6f && centerHeight <= normalHeight * 0.9f
                 && _unit.data.head.position.y - _unit.data.mainRig.worldCenterOfMass.y
                     >= normalHeight * 0.2f) {
                 _standingHeight = Mathf.Max(_standingHeight, height);
@@ -444,7 +444,7 @@ namespace Tabs.PersistentHealth.Mod {
             );
             int steps = Mathf.CeilToInt(distance / normalStep);
             bool aboveClear = true;
-            bool consecutiveStep = false;
+            bool droppedBelowStep = false;
             for (int i = 1; i <= steps; i++) {
                 Vector3 sample = from + direction * (distance * i / steps);
                 // Sampling at the previous ground height makes rise and drop relative to the last
@@ -461,11 +461,11 @@ namespace Tabs.PersistentHealth.Mod {
                     // When the clear test fails, retries with the capsule's bottom lifted,
                     // ignoring low obstacles a fighter steps over. A sharper drop allows a larger
                     // lift (0.75 vs 0.5 of body height). Once false, aboveClear stays false.
-                    float headStep = next.y < grounded.y - step
+                    float liftFraction = next.y < grounded.y - step
                         ? 0.75f
                         : 0.5f;
                     float lift = Mathf.Min(
-                        _unit.data.baseHeight * _unit.transform.lossyScale.y * headStep,
+                        _unit.data.baseHeight * _unit.transform.lossyScale.y * liftFraction,
                         Mathf.Max(0f, height - radius * 2f - 0.12f)
                     );
                     aboveClear = lift >= 0.05f
@@ -486,23 +486,23 @@ namespace Tabs.PersistentHealth.Mod {
                     minimumNormalY
                 )) return false;
                 // Remembers whether any sample dropped by more than a step.
-                consecutiveStep |= grounded.y - next.y > step;
+                droppedBelowStep |= grounded.y - next.y > step;
                 grounded = next;
             }
             if (aboveClear) return true;
             // The fallback needs such a drop and an end point lower than the start by more than a
             // step.
-            if (!consecutiveStep || grounded.y >= from.y - step) return false;
+            if (!droppedBelowStep || grounded.y >= from.y - step) return false;
 
             Vector3 edge = grounded;
             edge.y = from.y;
-            bool rising = ClearSegment(from, edge, radius, height, minimumNormalY);
-            if (!rising) {
+            bool levelClear = ClearSegment(from, edge, radius, height, minimumNormalY);
+            if (!levelClear) {
                 float lift = Mathf.Min(
                     _unit.data.baseHeight * _unit.transform.lossyScale.y * 0.75f,
                     Mathf.Max(0f, height - radius * 2f - 0.12f)
                 );
-                rising = lift >= 0.05f
+                levelClear = lift >= 0.05f
                     && ClearSegment(
                         from + Vector3.up * lift,
                         edge + Vector3.up * lift,
@@ -511,7 +511,7 @@ namespace Tabs.PersistentHealth.Mod {
                         minimumNormalY
                     );
             }
-            return rising && ClearSegment(edge, grounded, radius, height, minimumNormalY);
+            return levelClear && ClearSegment(edge, grounded, radius, height, minimumNormalY);
         }
 
         /// <summary>
@@ -718,13 +718,13 @@ namespace Tabs.PersistentHealth.Mod {
                     out float endDepth
                 )) endDepth = 0f;
                 // Approximate contact point on the obstacle below the bottom sphere.
-                Vector3 step = bottom - direction * (radius - depth);
+                Vector3 contact = bottom - direction * (radius - depth);
                 if (depth <= radius + 0.02f
                     && endDepth <= radius + 0.02f
                     && IsSupportingContact(
                         from,
                         to,
-                        step,
+                        contact,
                         direction,
                         minimumGroundNormalY
                     )) continue;
