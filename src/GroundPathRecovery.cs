@@ -456,7 +456,7 @@ namespace Tabs.PersistentHealth.Mod
             // that as an objective estimate, not as reachability veto.
             bool nativePartial = NativeRouteIsPartial(nativeGoal);
 
-            Vector3 descentLanding = _descentLanding - body; descentLanding.y = 0f;
+            Vector3 toLanding = _descentLanding - body; toLanding.y = 0f;
             Vector3 descentOpening = _descentLanding - _descentStart;
             descentOpening.y = 0f;
             // A descent keeps its landing for up to 2 seconds while still more than 0.25 units
@@ -464,9 +464,9 @@ namespace Tabs.PersistentHealth.Mod
             // away from the goal.
             if (Time.time < _descentUntil &&
                 WalkingDistanceSquared(body, _descentLanding) > 0.25f * 0.25f &&
-                Vector3.Dot(descentLanding, descentOpening) > 0.05f &&
+                Vector3.Dot(toLanding, descentOpening) > 0.05f &&
                 (!nativePartial ||
-                    Vector3.Dot(descentLanding, nativeGoal - body) > 0f) &&
+                    Vector3.Dot(toLanding, nativeGoal - body) > 0f) &&
                 !_history.Blocks(ground, _descentLanding, Time.time) &&
                 _geometry.HasWalkingSupport(ground, _descentLanding, radius))
             {
