@@ -33,12 +33,12 @@ namespace Tabs.PersistentHealth.Mod
             {
                 // A null renderer slot gets palette -1 and no team colour.
                 int paletteIndex = defaults[index]?.m_paletteIndex ?? -1;
-                bool selectedTeamColor = defaults[index]?.m_hasTeamColor ?? false;
+                bool defaultTeamColor = defaults[index]?.m_hasTeamColor ?? false;
                 bool present = index < colors.Length;
                 nextColors[index] = present ? colors[index] : paletteIndex;
                 nextTeamColors[index] = present && index < teamColors.Length
                     ? teamColors[index]
-                    : selectedTeamColor && nextColors[index] == paletteIndex;
+                    : defaultTeamColor && nextColors[index] == paletteIndex;
             }
 
             data.m_colors = nextColors;
