@@ -333,13 +333,13 @@ namespace Tabs.PersistentHealth.Mod
         /// </summary>
         internal static Bounds CardBounds(Transform relativeTo, Transform card)
         {
-            Matrix4x4 toParent = relativeTo.worldToLocalMatrix;
+            Matrix4x4 worldToRelative = relativeTo.worldToLocalMatrix;
             Bounds bounds = default;
             bool first = true;
             foreach (RectTransform rect in card.GetComponentsInChildren<RectTransform>(true)) {
                 rect.GetWorldCorners(CardCorners);
                 for (int corner = 0; corner < CardCorners.Length; corner++) {
-                    Vector3 point = toParent.MultiplyPoint3x4(CardCorners[corner]);
+                    Vector3 point = worldToRelative.MultiplyPoint3x4(CardCorners[corner]);
                     if (first) {
                         bounds = new Bounds(point, Vector3.zero);
                         first = false;
@@ -383,7 +383,7 @@ namespace Tabs.PersistentHealth.Mod
                 ?? grid.gameObject.AddComponent<UnitBasePickerBack>();
             // This is true on the first takeover or when a different button is found, so repeated
             // calls do not multiply fontSizeMax by 1.4 again.
-            bool reparented = script._button != back.transform;
+            bool takingOver = script._button != back.transform;
             script._button = (RectTransform)back.transform;
             script._viewport = viewport;
             script._page = (RectTransform)grid.transform;
@@ -405,7 +405,7 @@ namespace Tabs.PersistentHealth.Mod
                 // The text autosizes between 16.8 and its maximum without wrapping.
                 label.fontSizeMin = 16.8f;
                 // Grow the text only when the button is newly taken over.
-                if (reparented) label.fontSizeMax = label.fontSize * 1.4f;
+                if (takingOver) label.fontSizeMax = label.fontSize * 1.4f;
                 label.enableWordWrapping = false;
             }
             script.Position();
