@@ -63,9 +63,9 @@ namespace Tabs.PersistentHealth.Mod
     {
         private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
-            var source = AccessTools.Method(typeof(Damagable), nameof(Damagable.TakeDamage), new[] { typeof(float), typeof(Vector3), typeof(Unit), typeof(DamageType) });
+            var takeDamage = AccessTools.Method(typeof(Damagable), nameof(Damagable.TakeDamage), new[] { typeof(float), typeof(Vector3), typeof(Unit), typeof(DamageType) });
             var code = instructions.Select(instruction => new CodeInstruction(instruction)).ToList();
-            var calls = code.Where(instruction => instruction.Calls(source)).ToList();
+            var calls = code.Where(instruction => instruction.Calls(takeDamage)).ToList();
             // The flat damage call, then the percentage-of-max-health call; any other count means the
             // game method changed and the patch refuses to guess.
             if (calls.Count != 2)
