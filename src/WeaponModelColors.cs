@@ -284,16 +284,16 @@ namespace Tabs.PersistentHealth.Mod
                         material.HasProperty("_Color"))) continue;
                     int palette = -1;
                     bool team = false;
-                    var color = renderer.GetComponents<TeamColor>()
+                    var teamColor = renderer.GetComponents<TeamColor>()
                         .FirstOrDefault(item => item.materialID == index);
-                    if (color != null)
+                    if (teamColor != null)
                     {
                         // A TeamColor on the same material index makes the slot default to that
                         // palette entry as a team colour, but only when its red material appears
                         // in the editor palette.
                         int paletteIndex = Array.FindIndex(
                             ContentDatabase.Instance().GetUnitEditorColorPalette().TeamColors,
-                            item => item.m_materialRed == color.redMaterial);
+                            item => item.m_materialRed == teamColor.redMaterial);
                         if (paletteIndex >= 0)
                         {
                             team = true;
